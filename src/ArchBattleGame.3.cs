@@ -1,0 +1,452 @@
+using System;
+using System.Threading.Tasks;
+using System.Linq;
+using System.Security.Cryptography;
+using Unity.Collections;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Networking;
+using Unity.Netcode;
+using Unity.Services.Authentication;
+using Unity.Services.Authentication.PlayerAccounts;
+using Unity.Services.Leaderboards;
+
+namespace ArchBattle
+{
+    public sealed partial class ArchBattleGame : MonoBehaviour
+    {
+
+        /// <summary>
+        /// Players without the reward send an empty string, which receivers turn into a null
+        /// scheme.
+        /// </summary>
+        public string OnlineLocalArmyColorsJson => HasArmyColorsReward()
+            ? (localArmyColorScheme ?? ArmyColorSchemeData.CreateDefault()).ToJson()
+            : string.Empty;
+
+        public void ReceiveOnlineArmyColors(string playerOneJson, string playerTwoJson)
+        {
+            // Blank JSON means that player sends no custom colours; the cache is cleared so old
+            // textures are rebuilt.
+            onlinePlayerOneArmyColors = string.IsNullOrWhiteSpace(playerOneJson) ? null : ArmyColorSchemeData.FromJson(playerOneJson);
+            onlinePlayerTwoArmyColors = string.IsNullOrWhiteSpace(playerTwoJson) ? null : ArmyColorSchemeData.FromJson(playerTwoJson);
+            armyColorTextureCache.Clear();
+        }
+
+        private bool HasArmyColorsReward() => playerProfileService?.Profile?.UnlockedRewardIds?
+            .Contains("kickstarter-army-colors") == true;
+
+        private void LoadLocalArmyColorScheme()
+        {
+            localArmyColorScheme = ArmyColorSchemeData.FromJson(playerProfileService?.Profile?.ArmyColorsJson);
+            armyColorTextureCache.Clear();
+        }
+
+        private Texture ArmyColorTextureFor(UnitState unit, Texture source)
+        {
+            if (source == null || unit == null) return source;
+            // Online, each side uses the scheme received for it; offline, only White gets the
+            // local scheme and only with the reward unlocked, else null.
+            ArmyColorSchemeData scheme = onlineMatch
+                ? (unit.Owner == PieceColor.White ? onlinePlayerOneArmyColors : onlinePlayerTwoArmyColors)
+                : (unit.Owner == PieceColor.White && HasArmyColorsReward() ? localArmyColorScheme : null);
+            // Officer index is 1 for White officers, 2 for the other side's officers and 0 for all
+            // non-officers.
+            int officerIndex = unit.IsOfficer ? (unit.Owner == PieceColor.White ? 1 : 2) : 0;
+            return armyColorTextureCache.Get(source, unit.Type, scheme, officerIndex);
+        }
+
+        private void OpenArmyDesigner()
+        {
+            if (!HasArmyColorsReward()) return;
+            // The designer edits a clone, so the saved scheme only changes after a successful
+            // save.
+            armyDesignerDraft = (localArmyColorScheme ?? ArmyColorSchemeData.CreateDefault()).Clone();
+            armyDesignerUnitIndex = 0;
+            armyDesignerRegionIndex = 0;
+            armyDesignerEditOverride = false;
+            armyDesignerEditSecondColor = false;
+            armyDesignerSaving = false;
+            armyDesignerMessage = string.Empty;
+            SetArmyDesignerPickerFromRegion();
+            rankingsPopupOpen = false;
+            alliancesPanelOpen = false;
+            playerRewardsPopupOpen = false;
+            playerProfileBanDialogOpen = false;
+            playerProfileDeleteConfirmationOpen = false;
+            playerProfileOwnDeleteConfirmation = false;
+            screen = ScreenMode.ArmyDesigner;
+            PlayUi();
+        }
+
+        private void DrawArmyDesignerColorButton(Rect rect, string label, string hex, bool selected)
+        {
+            Color color = ParseArmyColor(hex, Color.white);
+            DrawChamferedFrame(rect, new Color(color.r * 0.45f, color.g * 0.45f, color.b * 0.45f, 1f),
+                selected ? MenuYellow : Cyan, selected ? 3f : 1f, 5f);
+            GUI.Label(rect, label, popupChoiceStyle);
+            GUI.Button(rect, GUIContent.none, menuHotspotStyle);
+        }
+
+        private void UpdateArmyDesignerHexKeyboard()
+        {
+            if (!armyDesignerHexFocused || Keyboard.current == null) return;
+            Keyboard keyboard = Keyboard.current;
+            if (keyboard.backspaceKey.wasPressedThisFrame && armyDesignerHexDraft.Length > 0)
+            {
+                armyDesignerHexDraft = armyDesignerHexDraft[..^1];
+                return;
+            }
+            if (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame)
+            {
+                ApplyArmyDesignerHex();
+                armyDesignerHexFocused = false;
+            }
+        }
+
+        private void OnArmyDesignerTextInput(char character)
+        {
+            // The draft holds at most 7 characters, e.g. "#1A2B3C"; '#' is accepted only as the
+            // first character.
+            if (!armyDesignerHexFocused || armyDesignerHexDraft.Length >= 7) return;
+            character = char.ToUpperInvariant(character);
+            if ((character >= '0' && character <= '9') || (character >= 'A' && character <= 'F') ||
+                (character == '#' && armyDesignerHexDraft.Length == 0))
+                armyDesignerHexDraft += character;
+        }
+
+        private void ApplyArmyDesignerHex()
+        {
+            // A missing '#' is added; after that exactly 7 characters are required, so shorthand
+            // like "#FFF" is rejected even though the parser accepts it.
+            string hex = armyDesignerHexDraft.StartsWith("#", StringComparison.Ordinal) ? armyDesignerHexDraft : "#" + armyDesignerHexDraft;
+            if (!ColorUtility.TryParseHtmlString(hex, out Color color) || hex.Length != 7)
+            {
+                armyDesignerMessage = Localization.T("Ungültige HEX-Farbe.", "Invalid HEX color.");
+                // On invalid input the draft and picker revert to the region's stored colour.
+                SetArmyDesignerPickerFromRegion(); return;
+            }
+            // The colour is stored in normalised form "#RRGGBB" in upper case.
+            SetArmyDesignerRegionColor("#" + ColorUtility.ToHtmlStringRGB(color));
+            Color.RGBToHSV(color, out armyDesignerHue, out armyDesignerSaturation, out armyDesignerValue);
+            armyDesignerMessage = string.Empty;
+        }
+
+        private void ApplyArmyDesignerPicker()
+        {
+            Color color = Color.HSVToRGB(armyDesignerHue, armyDesignerSaturation, armyDesignerValue);
+            SetArmyDesignerRegionColor("#" + ColorUtility.ToHtmlStringRGB(color));
+            // -1 never equals a real hue, so the saturation/value texture is rebuilt on the next
+            // draw.
+            armyDesignerSvTextureHue = -1f;
+        }
+
+        private void SetArmyDesignerRegionColor(string hex)
+        {
+            ArmyColorRegionData region = ArmyDesignerRegion();
+            if (armyDesignerEditSecondColor) region.ColorBHex = hex; else region.ColorAHex = hex;
+            // Called before the draft is changed elsewhere so that, while editing the global
+            // scheme, every unit override of the same region is overwritten with a copy of it.
+            ApplyGlobalRegionToOverrides();
+            armyDesignerHexDraft = hex;
+            armyDesignerDraft.UseOriginalColors = false;
+            ArmyDesignerChanged();
+        }
+
+        private void ArmyDesignerChanged()
+        {
+            armyColorTextureCache.Clear();
+            armyDesignerMessage = string.Empty;
+        }
+
+        private void ApplyGlobalRegionToOverrides()
+        {
+            if (armyDesignerEditOverride || armyDesignerDraft?.UnitOverrides == null) return;
+            ArmyColorRegionData source = ArmyDesignerRegion();
+            foreach (ArmyColorUnitOverrideData unitOverride in armyDesignerDraft.UnitOverrides)
+            {
+                if (unitOverride == null) continue;
+                // Region index 1 is secondary, 2 is accent, anything else primary, matching
+                // ArmyDesignerRegion.
+                if (armyDesignerRegionIndex == 1) unitOverride.Secondary = source.Clone();
+                else if (armyDesignerRegionIndex == 2) unitOverride.Accent = source.Clone();
+                else unitOverride.Primary = source.Clone();
+            }
+        }
+
+        private void ShiftArmyDesignerUnit(int amount)
+        {
+            int count = ArmyColorUnitCatalog.SupportedUnits.Length;
+            // Adding count keeps the index non-negative for a step of -1, e.g. (0 - 1 + 8) % 8 =
+            // 7.
+            armyDesignerUnitIndex = (armyDesignerUnitIndex + amount + count) % count;
+            // Override editing stays on only if the newly selected unit actually has an override.
+            armyDesignerEditOverride = armyDesignerDraft.FindOverride(ArmyDesignerUnit()) != null && armyDesignerEditOverride;
+            SetArmyDesignerPickerFromRegion();
+        }
+
+        private UnitType ArmyDesignerUnit() => ArmyColorUnitCatalog.SupportedUnits[Mathf.Clamp(armyDesignerUnitIndex, 0,
+            ArmyColorUnitCatalog.SupportedUnits.Length - 1)];
+
+        private ArmyColorRegionData ArmyDesignerRegion()
+        {
+            // Without an override the global region is edited.
+            ArmyColorUnitOverrideData unitOverride = armyDesignerEditOverride ? armyDesignerDraft.FindOverride(ArmyDesignerUnit()) : null;
+            if (armyDesignerRegionIndex == 1) return unitOverride?.Secondary ?? armyDesignerDraft.Secondary;
+            if (armyDesignerRegionIndex == 2) return unitOverride?.Accent ?? armyDesignerDraft.Accent;
+            return unitOverride?.Primary ?? armyDesignerDraft.Primary;
+        }
+
+        private void SetArmyDesignerPickerFromRegion()
+        {
+            ArmyColorRegionData region = ArmyDesignerRegion();
+            armyDesignerHexDraft = armyDesignerEditSecondColor ? region.ColorBHex : region.ColorAHex;
+            Color.RGBToHSV(ParseArmyColor(armyDesignerHexDraft, Color.white), out armyDesignerHue,
+                out armyDesignerSaturation, out armyDesignerValue);
+            armyDesignerSvTextureHue = -1f;
+        }
+
+        private void EnsureArmyDesignerPickerTextures()
+        {
+            if (armyDesignerHueTexture == null)
+            {
+                armyDesignerHueTexture = new Texture2D(1, 128, TextureFormat.RGB24, false) { name = "ArmyDesignerHue", wrapMode = TextureWrapMode.Clamp };
+                // Row 0 is hue 1 and row 127 is hue 0, so the strip runs top-down in screen space.
+                for (int y = 0; y < 128; y++) armyDesignerHueTexture.SetPixel(0, y, Color.HSVToRGB(1f - y / 127f, 1f, 1f));
+                armyDesignerHueTexture.Apply(false, false);
+            }
+            if (armyDesignerSvTexture == null)
+                armyDesignerSvTexture = new Texture2D(128, 128, TextureFormat.RGB24, false) { name = "ArmyDesignerSaturationValue", wrapMode = TextureWrapMode.Clamp };
+            // The 128x128 texture is only repainted when the hue moved by at least 0.001.
+            if (Mathf.Abs(armyDesignerSvTextureHue - armyDesignerHue) < 0.001f) return;
+            for (int y = 0; y < 128; y++)
+                for (int x = 0; x < 128; x++) armyDesignerSvTexture.SetPixel(x, y, Color.HSVToRGB(armyDesignerHue, x / 127f, y / 127f));
+            armyDesignerSvTexture.Apply(false, false);
+            armyDesignerSvTextureHue = armyDesignerHue;
+        }
+
+        private async void SaveArmyDesigner()
+        {
+            // Guards against overlapping saves from repeated clicks; the finally block always
+            // releases it.
+            if (armyDesignerSaving) return;
+            armyDesignerSaving = true;
+            armyDesignerMessage = Localization.T("Armeefarben werden gespeichert …", "Saving army colors …");
+            try
+            {
+                var profile = await playerProfileService.SaveArmyColorsAsync(armyDesignerDraft);
+                // If the player left the designer during the save, the result is not applied here.
+                if (screen != ScreenMode.ArmyDesigner) return;
+                localArmyColorScheme = ArmyColorSchemeData.FromJson(profile.ArmyColorsJson);
+                // The draft is rebuilt from the profile's returned JSON so it matches what was
+                // stored.
+                armyDesignerDraft = localArmyColorScheme.Clone();
+                armyColorTextureCache.Clear();
+                armyDesignerMessage = Localization.T("Armeefarben gespeichert.", "Army colors saved.");
+            }
+            catch (Exception exception)
+            {
+                if (screen == ScreenMode.ArmyDesigner) armyDesignerMessage = Localization.T("Armeefarben konnten nicht gespeichert werden.", "Could not save army colors.");
+                Debug.LogWarning("[ARMY COLORS] Save failed: " + exception.Message);
+            }
+            finally { armyDesignerSaving = false; }
+        }
+
+        private void CloseArmyDesignerToProfile()
+        {
+            screen = ScreenMode.Menu;
+            armyDesignerHexFocused = false;
+            rankingsPopupOpen = true;
+            alliancesPanelOpen = false;
+            playerProfileOpen = true;
+            PlayUi();
+        }
+
+        private void DisposeArmyDesignerTextures()
+        {
+            if (armyDesignerHueTexture != null) Destroy(armyDesignerHueTexture);
+            if (armyDesignerSvTexture != null) Destroy(armyDesignerSvTexture);
+        }
+
+        private static Color ParseArmyColor(string hex, Color fallback) => ColorUtility.TryParseHtmlString(hex ?? string.Empty, out Color color) ? color : fallback;
+
+        private string ChatLocalId => playerProfileService?.PlayerId ?? string.Empty;
+        private bool ChatPeerBlocked => chatPeer != null && chatFeed.Blocked.Any(x => x.PlayerId == chatPeer.PlayerId);
+        private bool ChatAgeEligible => playerProfileService?.IsChatAgeEligible == true;
+        private Rect ChatSoundRow(Rect menuRect) => UseLandscapeMenu ? LandscapeMiddleButtonRect(menuRect, 4) : MenuRect(menuRect, 59.5f, 23f, 56.2f, 7.1f);
+        private Rect ChatMenuButton(Rect menuRect) { Rect row = ChatSoundRow(menuRect); return new Rect(row.x, row.y, row.width * .5f - 6f, row.height); }
+        private Rect ChatSoundButton(Rect menuRect) { Rect row = ChatSoundRow(menuRect); return new Rect(row.center.x, row.y, row.width * .5f, row.height); }
+        private void DrawChatMenuButtons(Rect menuRect)
+        {
+            string soundLabel = AudioEnabled ? Localization.T("SOUND: AN", "SOUND: ON") : Localization.T("SOUND: AUS", "SOUND: OFF");
+            if (UseLandscapeMenu)
+            {
+                DrawLandscapeMenuLabel(ChatMenuButton(menuRect), ChatAgeEligible ? "CHAT" : Localization.T("CHAT AB 16", "CHAT 16+"), ChatAgeEligible ? MenuText : MenuRed);
+                DrawLandscapeMenuLabel(ChatSoundButton(menuRect), soundLabel, MenuText);
+                return;
+            }
+            DrawSolidRect(ChatSoundRow(menuRect), new Color32(2, 12, 21, 255));
+            DrawGraphicMenuButton(ChatMenuButton(menuRect), ChatAgeEligible ? "CHAT" : Localization.T("CHAT AB 16", "CHAT 16+"), ChatAgeEligible ? Cyan : MenuRed, true, false);
+            DrawGraphicMenuButton(ChatSoundButton(menuRect), soundLabel, AudioEnabled ? MenuYellow : MenuRed, true, false);
+        }
+        private void OpenChatPopup()
+        {
+            if (!ChatAgeEligible) return;
+            chatPopupOpen = true; chatTab = ChatTab.World; chatPeer = null; chatSelectedMessage = null; chatField = ChatField.None; chatScroll = 0f; chatAtBottom = true; chatRevision++; nextChatPollAt = 0f;
+            chatStatus = Localization.T("Chat wird geladen …", "Loading chat …"); PlayMainMenuUi(); RefreshChatAsync();
+        }
+        private void CloseChatPopup() { chatPopupOpen = false; chatRevision++; BlurChatField(); chatDragging = false; PlayUi(); }
+        private async Task RefreshChatAsync()
+        {
+            // A refresh never overlaps another refresh or a pending action, and does nothing while
+            // the popup is closed.
+            if (chatRefreshBusy || chatActionBusy || !chatPopupOpen) return;
+            chatRefreshBusy = true; int revision = chatRevision;
+            try
+            {
+                // The flag passed to the service is true only on the World tab with no
+                // announcement, no incoming direct challenge and a focused window.
+                ChatFeed feed = await chatService.RefreshAsync(chatTab == ChatTab.World && currentAnnouncement == null && incomingDirectChallenge == null && Application.isFocused);
+                // Bumping chatRevision in close, tab actions or sends makes this result stale, so
+                // a slow refresh cannot overwrite a newer state or a closed popup.
+                if (this == null || !chatPopupOpen || revision != chatRevision) return;
+                chatFeed = feed ?? new ChatFeed(); if (!chatFeed.HasAlliance && chatTab == ChatTab.Alliance) SelectChatTab(ChatTab.World);
+                chatStatus = string.Empty;
+                if (chatSelectedMessage != null && chatFeed.Blocked.Any(x => x.PlayerId == chatSelectedMessage.SenderId)) chatSelectedMessage = null;
+                // Polls the World tab every 2 seconds and other tabs every 6; failures back off to
+                // 15 seconds.
+                nextChatPollAt = Time.unscaledTime + (chatTab == ChatTab.World ? 2f : 6f);
+            }
+            catch (Exception)
+            { if (this != null && chatPopupOpen && revision == chatRevision) { chatStatus = Localization.T("Chat nicht erreichbar. Erneuter Versuch in 15 Sekunden.", "Chat unavailable. Retrying in 15 seconds."); nextChatPollAt = Time.unscaledTime + 15f; } }
+            finally { chatRefreshBusy = false; }
+        }
+        private void SelectChatTab(ChatTab tab)
+        { BlurChatField(); chatTab = tab; chatSelectedMessage = null; chatScroll = 0f; chatAtBottom = tab == ChatTab.World || tab == ChatTab.Alliance || (tab == ChatTab.Private && chatPeer != null); }
+        private void OpenPrivateChat(ChatPlayer player)
+        {
+            if (!ChatAgeEligible) return;
+            if (player == null || player.PlayerId == ChatLocalId) return;
+            SelectChatTab(ChatTab.Private); chatPeer = player; chatRecipientInput = player.DisplayName; chatAtBottom = true;
+        }
+        private async void FindChatRecipient()
+        {
+            if (chatActionBusy || string.IsNullOrWhiteSpace(chatRecipientInput)) return;
+            // The revision is bumped before the await, so any later chat action or close drops
+            // this search result.
+            chatActionBusy = true; string name = chatRecipientInput.Trim(); int revision = ++chatRevision; BlurChatField();
+            try { ChatPlayer found = await chatService.FindAsync(name); if (this == null || !chatPopupOpen || revision != chatRevision) return; if (found == null || found.PlayerId == ChatLocalId) chatStatus = Localization.T("Kein anderer Spieler mit diesem Namen gefunden.", "No other player with that name found."); else { OpenPrivateChat(found); chatStatus = string.Empty; } }
+            catch (Exception) { if (this != null) chatStatus = Localization.T("Spielersuche fehlgeschlagen.", "Player search failed."); }
+            finally { chatActionBusy = false; }
+        }
+        private async void SendChatMessage()
+        { if (!ChatAgeEligible)
+            return;
+            // Sends are rejected during the cooldown, on the Blocked tab, and in private chat
+            // without a peer or with a blocked peer; whitespace-only drafts are dropped.
+            if (chatActionBusy || Time.unscaledTime < chatNextSendAt || chatTab == ChatTab.Blocked || (chatTab == ChatTab.Private && (chatPeer == null || ChatPeerBlocked))) return; string text = chatDraft.Trim(); if (text.Length == 0) return;
+            // Alliance messages go to "alliance"; world messages have an empty recipient and
+            // destination; private ones use the peer id.
+            string recipient = chatTab == ChatTab.Private ? chatPeer.PlayerId : string.Empty; bool allianceChat = chatTab == ChatTab.Alliance; string destination = allianceChat ? "alliance" : recipient;
+            // The retry id is kept while text and destination stay the same, so a resend after an
+            // unconfirmed send reuses the same message id; changing either starts a new id.
+            if (chatRetryId == null || chatRetryText != text || chatRetryRecipient != destination) { chatRetryId = Guid.NewGuid().ToString("N"); chatRetryText = text; chatRetryRecipient = destination; }
+            string messageId = chatRetryId; chatActionBusy = true; chatRevision++; BlurChatField();
+            try { ChatSendResponse result = await chatService.SendAsync(messageId, text, recipient, allianceChat); if (this == null) return;
+                if (result?.Message == null)
+                { chatStatus = ChatSendError(result?.Error); if (result?.Error == "SlowDown") chatNextSendAt = Time.unscaledTime + 3f; return; }
+                // The sent message is added only if a refresh has not already delivered it,
+                // matched by id, so it never appears twice.
+                var target = allianceChat ? chatFeed.Alliance : (recipient.Length == 0 ? chatFeed.World : chatFeed.Private); if (!target.Any(x => x.Id == result.Message.Id)) target.Add(result.Message);
+                // The draft is cleared only if it still holds the sent text; anything typed during
+                // the await is kept.
+                if (chatDraft.Trim() == text) chatDraft = string.Empty; chatRetryId = null; chatCursor = 0; chatStatus = string.Empty; chatNextSendAt = Time.unscaledTime + 3f; chatAtBottom = true; nextChatPollAt = 0f;
+            } catch (Exception)
+            { if (this != null) chatStatus = Localization.T("Senden nicht bestätigt. Text bleibt erhalten; bitte erneut senden.", "Send not confirmed. Your text is kept; please retry."); }
+            finally { chatActionBusy = false; }
+        }
+        private static string ChatSendError(string error)
+        {
+            switch (error) { case "SlowDown": return Localization.T("Bitte drei Sekunden zwischen Nachrichten warten.", "Please wait three seconds between messages."); case "NameRequired": return Localization.T("Bitte zuerst im Profil einen Spielernamen festlegen.", "Please set a player name in your profile first."); case "AgeRestricted": return Localization.T("Der Chat ist erst ab 16 Jahren verfügbar.", "Chat is only available from age 16."); case "Unavailable": return Localization.T("Private Nachrichten an diesen Spieler sind nicht möglich.", "Private messages to this player are unavailable."); case "InvalidRecipient": return Localization.T("Empfänger nicht gefunden.", "Recipient not found."); default: return Localization.T("Nachricht ungültig (1–400 Zeichen).", "Invalid message (1–400 characters).");
+            }
+        }
+        private async void SetChatBlock(ChatPlayer player, bool blocked)
+        {
+            if (chatActionBusy || player == null || player.PlayerId == ChatLocalId) return;
+            chatActionBusy = true; chatRevision++;
+            try { await chatService.BlockAsync(player.PlayerId, blocked); if (this == null) return;
+                // Removing first keeps the block list free of duplicates when the player is
+                // blocked again.
+                chatFeed.Blocked.RemoveAll(x => x.PlayerId == player.PlayerId);
+                // Blocking also purges that player's messages from every loaded list, including
+                // private messages sent to them.
+                if (blocked) { chatFeed.Blocked.Add(player); chatFeed.World.RemoveAll(x => x.SenderId == player.PlayerId); chatFeed.Alliance.RemoveAll(x => x.SenderId == player.PlayerId); chatFeed.Private.RemoveAll(x => x.SenderId == player.PlayerId || x.RecipientId == player.PlayerId); chatSelectedMessage = null; }
+                chatStatus = blocked ? Localization.T("Spieler blockiert.", "Player blocked.") : Localization.T("Blockierung aufgehoben.", "Player unblocked.");
+                nextChatPollAt = Time.unscaledTime + 3f;
+            } catch (Exception)
+            { if (this != null) chatStatus = Localization.T("Blockierliste konnte nicht gespeichert werden (max. 100 Spieler).", "Could not save block list (max. 100 players)."); }
+            finally { chatActionBusy = false; }
+        }
+        private async void BlockDirectChallenger(ChatPlayer player)
+        {
+            if (player == null || string.IsNullOrWhiteSpace(player.PlayerId) || player.PlayerId == ChatLocalId)
+                return;
+            try
+            {
+                await chatService.BlockAsync(player.PlayerId, true);
+                if (this == null) return;
+                chatFeed.Blocked.RemoveAll(x => x.PlayerId == player.PlayerId);
+                chatFeed.Blocked.Add(player);
+                chatFeed.World.RemoveAll(x => x.SenderId == player.PlayerId);
+                chatFeed.Alliance.RemoveAll(x => x.SenderId == player.PlayerId);
+                chatFeed.Private.RemoveAll(x => x.SenderId == player.PlayerId || x.RecipientId == player.PlayerId);
+                status = Localization.T("Herausforderer wurde blockiert.", "Challenger was blocked.");
+            }
+            catch (Exception)
+            {
+                if (this != null)
+                    status = Localization.T("Herausforderung abgelehnt, Blockierung konnte aber nicht gespeichert werden.", "Challenge declined, but the block could not be saved.");
+            }
+        }
+        private static string ChatMessageDisplayText(ChatMessage message)
+        {
+            // System messages use their German/English text when either is present; otherwise the
+            // plain text is shown.
+            if (message?.IsSystem == true && (!string.IsNullOrWhiteSpace(message.TextGerman) || !string.IsNullOrWhiteSpace(message.TextEnglish)))
+                return Localization.T(message.TextGerman, message.TextEnglish);
+            return message?.Text ?? string.Empty;
+        }
+        private void ChallengeChatPlayer(ChatPlayer player, bool isBot)
+        { if (player == null || player.PlayerId == ChatLocalId || onlineManager == null || onlineManager.Busy || onlineManager.IsSearchingQuickMatch || !string.IsNullOrEmpty(onlineManager.MatchId) || chatFeed.Blocked.Any(x => x.PlayerId == player.PlayerId)) return; BlurChatField(); chatStatus = Localization.T("Fordere " + player.DisplayName + " heraus …", "Challenging " + player.DisplayName + " …"); onlineManager.StartDirectChallenge(new PlayerRankingEntry { PlayerId = player.PlayerId, PlayerName = player.DisplayName, IsBot = isBot }); }
+        private void DrawChatAction(Rect rect, string label, Action action, bool selected = false, bool enabled = true)
+        { DrawChatButton(rect, label, selected, enabled); if (enabled) chatActions.Add((rect, action)); }
+        private void DrawChatButton(Rect rect, string label, bool selected, bool enabled)
+        {
+            GUI.Label(rect, GUIContent.none, GetPvpPopupButtonStyle());
+            // The shared style's colour is changed only for this label and restored right after.
+            Color old = popupActionStyle.normal.textColor; popupActionStyle.normal.textColor = !enabled ? new Color32(92, 116, 128, 255) : selected ? (Color32)Orange : new Color32(255, 235, 185, 255);
+            GUI.Label(rect, label, popupActionStyle); popupActionStyle.normal.textColor = old; if (selected) DrawSolidRect(new Rect(rect.x + BoardContentYOffset, rect.yMax - 3f, rect.width - 28f, 2f), Orange);
+        }
+        private string ChatSmileyDisplay(string text)
+        {
+            Font font = chatBodyStyle.font != null ? chatBodyStyle.font : GUI.skin.font; if (font == null) return text;
+            // Single-character smileys missing from the font are replaced by their fallback text
+            // at the same index.
+            for (int i = 0; i < ChatSmileys.Length; i++) if (ChatSmileys[i].Length == 1 && !font.HasCharacter(ChatSmileys[i][0])) text = text.Replace(ChatSmileys[i], ChatSmileyFallbacks[i]);
+            return text;
+        }
+        private void DrawChatListAction(Rect rect, string label, Action action)
+        { DrawChatButton(rect, label, false, !chatActionBusy); if (!chatActionBusy) RegisterChatListAction(rect, action); }
+        private void DrawChatField(Rect rect, ChatField field, string value, string placeholder, bool enabled = true)
+        {
+            DrawPixelFrame(rect, new Color32(2, 13, 23, 255), chatField == field ? Cyan : (Color)new Color32(18, 69, 91, 255), 1f);
+            // The cursor is shown as '|' inside the text, clamped to its length.
+            string display = value; if (chatField == field) display = display.Insert(Mathf.Clamp(chatCursor, 0, display.Length), "|");
+            // Long text shows at most 170 characters starting 150 before the cursor, prefixed by
+            // an ellipsis.
+            if (display.Length > 170) display = "…" + display.Substring(Mathf.Max(0, Mathf.Min(chatCursor, display.Length) - 150), Math.Min(170, display.Length - Mathf.Max(0, Mathf.Min(chatCursor, display.Length) - 150)));
+            GUI.Label(rect, display.Length > 0 ? ChatSmileyDisplay(display) : placeholder, chatInputStyle); if (enabled) chatActions.Add((rect, () => FocusChatField(field)));
+        }
+
+    }
+}
