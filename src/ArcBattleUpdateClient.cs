@@ -6,6 +6,7 @@ using System.Text;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Networking;
+using Debug = UnityEngine.Debug;
 
 namespace ArchBattle
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArchBattle.Networking;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;

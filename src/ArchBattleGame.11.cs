@@ -100,8 +100,8 @@ namespace ArchBattle
             {
                 // The loop assumes the recruitment enum's first three values are the selectable
                 // modes.
-                AllianceRecruitmentStatus status = (AllianceRecruitmentStatus)recruitmentIndex;
-                GUI.Button(AlliancePanelContentRect(AllianceRecruitmentRect(recruitmentIndex)), AllianceRecruitmentChoiceName(status), allianceCreateRecruitment == status ? selectedRecruitmentStyle : recruitmentStyle);
+                AllianceRecruitmentStatus recruitmentStatus = (AllianceRecruitmentStatus)recruitmentIndex;
+                GUI.Button(AlliancePanelContentRect(AllianceRecruitmentRect(recruitmentIndex)), AllianceRecruitmentChoiceName(recruitmentStatus), allianceCreateRecruitment == recruitmentStatus ? selectedRecruitmentStyle : recruitmentStyle);
             }
             GUI.Label(new Rect(940f, 568f + managementYOffset, 95f, 24f), Localization.T("Bots erlauben", "Allow bots"), rankingHeaderStyle);
             GUI.Button(AlliancePanelContentRect(AllianceAllowBotsRect), allianceAllowBots ? Localization.T("JA", "YES") : Localization.T("NEIN", "NO"), allianceAllowBots ? difficultySelectedStyle : difficultyButtonStyle);
@@ -394,7 +394,7 @@ namespace ArchBattle
 
         private bool AllianceMatches(AllianceData alliance)
         {
-            if (allianceFilter == AllianceFilter.Helion && alliance.Faction != AllianceFaction.AscendedHelion)
+            if (allianceFilter == AllianceFilter.Helion && alliance.Faction != AllianceFaction.HelionConfederation)
             {
                 return false;
             }
@@ -561,12 +561,12 @@ namespace ArchBattle
                 IReadOnlyList<AllianceRankingEntryData> entries;
                 if (requestedPeriod == RankingPeriod.Month)
                 {
-                    AllianceRankingResponse response = await allianceDataSource.LoadMonthlyRankingAsync(requestedYear, requestedMonth);
+                    MonthlyRankingSnapshotData response = await allianceDataSource.LoadMonthlyRankingAsync(requestedYear, requestedMonth);
                     entries = response?.Alliances;
                 }
                 else
                 {
-                    AllianceRankingResponse response = await allianceDataSource.LoadYearlyRankingAsync(requestedYear);
+                    YearlyRankingSnapshotData response = await allianceDataSource.LoadYearlyRankingAsync(requestedYear);
                     entries = response?.Alliances;
                 }
                 if (generation == allianceHistoryRequestGeneration)

@@ -304,7 +304,7 @@ namespace ArchBattle
         void DrawDifficultySelector(Rect menuRect)
         {
             if (!UseLandscapeMenu) return;
-            string[] difficultyLabels = Localization.Current == LanguageMode.German
+            string[] difficultyLabels = Localization.Current == GameLanguage.German
                 ? new[] { "LEICHT", "MITTEL", "SCHWER" }
                 : new[] { "EASY", "MEDIUM", "HARD" };
             for (int index = 0; index < difficultyLabels.Length; index++)
@@ -341,7 +341,7 @@ namespace ArchBattle
                     "ARENA FIGHT: " + (arenaOn ? "AN" : "AUS"),
                     "ARENA FIGHT: " + (arenaOn ? "ON" : "OFF")),
                 arenaOn ? MenuYellow : MenuRed);
-            string[] speedLabels = Localization.Current == LanguageMode.German
+            string[] speedLabels = Localization.Current == GameLanguage.German
                 ? new[] { "LANGSAM", "MITTEL", "SCHNELL" }
                 : new[] { "SLOW", "MED", "FAST" };
             Color speedHighlight = new Color32(255, 220, 138, 255);
@@ -511,7 +511,7 @@ namespace ArchBattle
                 menuLandscapeBackdrop,
                 new Rect(0.141f, 0.157f, 0.12f, 0.122f));
             // Slot 0 is German and every other language maps to slot 1.
-            int selected = Localization.Current == LanguageMode.German ? 0 : 1;
+            int selected = Localization.Current == GameLanguage.German ? 0 : 1;
             DrawCellOutline(LanguageChoiceRect(menuRect, selected), MenuYellow, 3f);
         }
 
@@ -607,8 +607,8 @@ namespace ArchBattle
             Rect rect,
             string text,
             Color accent,
-            bool enabled,
-            bool emphasized)
+            bool enabled = true,
+            bool emphasized = false)
         {
             // The colors depend on two flags. A disabled button ignores emphasized, and an
             // emphasized button takes the accent for its frame and face, with the shade tinted 20%

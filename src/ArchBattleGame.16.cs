@@ -6,7 +6,6 @@ using Unity.Services.CloudSave;
 using Unity.Services.Leaderboards;
 using Unity.Services.Leaderboards.Models;
 using Unity.Services.Multiplayer;
-using ArchBattle.Story;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
@@ -171,7 +170,7 @@ namespace ArchBattle
                 {
                     // The popup closes whether or not the cancel succeeds; the status only changes
                     // on success.
-                    if (ExecuteMatchAction(MatchAction.Create(model, MatchActionType.CancelFactoryProduction, model.Turn, null, factoryProductionCell)).Success)
+                    if (ExecuteMatchAction(MatchAction.Create(model, MatchActionType.CancelFactory, model.Turn, null, factoryProductionCell)).Success)
                     {
                         status = Localization.T("Fabrikproduktion abgebrochen.", "Factory production cancelled.");
                     }
@@ -197,7 +196,7 @@ namespace ArchBattle
                 }
 
                 UnitType unit = FactoryProductionUnits[index];
-                MatchAction action = MatchAction.Create(model, MatchActionType.QueueFactoryProduction, model.Turn, null, factoryProductionCell);
+                MatchAction action = MatchAction.Create(model, MatchActionType.QueueFactory, model.Turn, null, factoryProductionCell);
                 action.UnitParameter = unit;
                 // Any tap on a unit closes the popup, even when the order is rejected.
                 if (ExecuteMatchAction(action).Success)

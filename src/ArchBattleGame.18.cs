@@ -383,7 +383,7 @@ public sealed partial class ArchBattleGame
         // The flag is set before the screen checks, so the post-login step runs at most once, even
         // if it is skipped because another popup or a match is active.
         loginContinuationCompleted = true;
-        if (screen != Screen.Menu || chatPopupOpen || matchSetupOpen || onlinePopupOpen ||
+        if (screen != ScreenMode.Menu || chatPopupOpen || matchSetupOpen || onlinePopupOpen ||
             (onlineManager?.Busy ?? false) || (onlineManager?.IsSearchingQuickMatch ?? false) ||
             !string.IsNullOrEmpty(onlineManager?.MatchId)) return;
         if (TryRestoreActiveMatch()) return;
@@ -417,7 +417,7 @@ public sealed partial class ArchBattleGame
         // Only one announcement is shown at a time, and only on the idle menu. Otherwise it stays
         // queued until a later call.
         if (currentAnnouncement != null || pendingAnnouncements.Count == 0) return;
-        if (screen != Screen.Menu || chatPopupOpen || matchSetupOpen || onlinePopupOpen ||
+        if (screen != ScreenMode.Menu || chatPopupOpen || matchSetupOpen || onlinePopupOpen ||
             (onlineManager?.Busy ?? false) || (onlineManager?.IsSearchingQuickMatch ?? false) ||
             !string.IsNullOrEmpty(onlineManager?.MatchId)) return;
         currentAnnouncement = pendingAnnouncements.Dequeue();

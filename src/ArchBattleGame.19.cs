@@ -18,9 +18,6 @@ using Unity.Services.Core;
 using Unity.Services.Authentication.PlayerAccounts;
 using Unity.Services.Authentication;
 using Unity.Services.CloudCode;
-using Eco.Hook;
-using Sharing;
-using Style = Theme.Style;
 
 namespace ArchBattle
 {
@@ -61,7 +58,7 @@ namespace ArchBattle
             // The stored category values are fixed English identifiers. Only the button labels are
             // localized, and both arrays must keep the same order and length.
             string[] categories = { "Gameplay", "Graphics", "Network", "Other" };
-            string[] labels = Localization.Current == Locale.German ? new[] { "GAMEPLAY", "GRAFIK", "NETZWERK", "SONSTIGES" } : new[] { "GAMEPLAY", "GRAPHICS", "NETWORK", "OTHER" };
+            string[] labels = Localization.Current == GameLanguage.German ? new[] { "GAMEPLAY", "GRAFIK", "NETZWERK", "SONSTIGES" } : new[] { "GAMEPLAY", "GRAPHICS", "NETWORK", "OTHER" };
             for (int i = 0; i < categories.Length; i++)
                 GUI.Button(BugReportCategoryRect(i), labels[i], bugReportCategory == categories[i] ? difficultySelectedStyle : difficultyButtonStyle);
             GUI.Label(new Rect(195, 236, 195, 30), Localization.T("BETREFF", "SUBJECT"), fieldLabel);

@@ -293,7 +293,7 @@ namespace ArchBattle
 
         private static bool KeyboardDash(Player player, Keyboard keyboard)
         {
-            return keyboard != null && (player == Player.One ? keyboard.leftShiftKey.wasPressedThisFrame : keyboard.rightShiftKey.wasPressedThisFrame);
+            return keyboard != null && (player == Player.P1 ? keyboard.leftShiftKey.wasPressedThisFrame : keyboard.rightShiftKey.wasPressedThisFrame);
         }
 
         private void TryArenaDash(bool attacker, Vector2 movement)
@@ -577,8 +577,8 @@ namespace ArchBattle
 
         private void DrawArenaSupplyClaim(Vector2 centre, float yOffset)
         {
-            Color attackerColor = arenaAttacker.Owner == Player.One ? Cyan : Orange;
-            Color defenderColor = arenaDefender.Owner == Player.One ? Cyan : Orange;
+            Color attackerColor = arenaAttacker.Owner == Player.P1 ? Cyan : Orange;
+            Color defenderColor = arenaDefender.Owner == Player.P1 ? Cyan : Orange;
             float attackerProgress = Mathf.Clamp01(attackerSupplyClaim / ArenaSupplyClaimDuration);
             float defenderProgress = Mathf.Clamp01(defenderSupplyClaim / ArenaSupplyClaimDuration);
             GUI.DrawTexture(new Rect(centre.x - 30f, centre.y + yOffset, 60f, 3f), Texture2D.whiteTexture,

@@ -26,7 +26,7 @@ namespace ArchBattle
             { ResizeCreatorMap(model.Rows, model.Columns + 1); return; }
 
             if (new Rect(828f, 510f, 112f, 34f).Contains(point))
-            { mapCreatorOwner = mapCreatorOwner == Player.Blue ? Player.Red : Player.Blue; return; }
+            { mapCreatorOwner = mapCreatorOwner == Player.P1 ? Player.P2 : Player.P1; return; }
             if (new Rect(944f, 510f, 92f, 34f).Contains(point))
             { mapCreatorTool = MapCreatorTool.Select; mapCreatorMessage = Localization.T("Tile markieren und mit R drehen", "Select a tile and press R to rotate"); return; }
             if (new Rect(1040f, 510f, 100f, 34f).Contains(point))

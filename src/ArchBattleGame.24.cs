@@ -7,8 +7,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using ArchBattle.Graphics;
-using ArchBattle.UI;
 #if UNITY_EDITOR
 using UnityEditor;
 #endif
@@ -76,7 +74,7 @@ namespace ArchBattle
             }
             DrawMapCreatorToolButton(new Rect(1140f, 471f, 98f, 26f), "OFF", mapCreatorTool == MapCreatorTool.Unit && !string.IsNullOrEmpty(mapCreatorOfficerId));
 
-            GUI.Button(new Rect(828f, 510f, 112f, 34f), mapCreatorOwner == Player.Human ? "OWNER P1" : "OWNER P2", difficultyButtonStyle);
+            GUI.Button(new Rect(828f, 510f, 112f, 34f), mapCreatorOwner == Player.P1 ? "OWNER P1" : "OWNER P2", difficultyButtonStyle);
             DrawMapCreatorToolButton(new Rect(944f, 510f, 92f, 34f), "SELECT", mapCreatorTool == MapCreatorTool.Select);
             DrawMapCreatorToolButton(new Rect(1040f, 510f, 100f, 34f), Localization.T("SETUP", "CONFIG"), mapCreatorTool == MapCreatorTool.SpecialConfig);
             DrawMapCreatorToolButton(new Rect(1144f, 510f, 106f, 34f), Localization.T("LÖSCHEN", "ERASE"), mapCreatorTool == MapCreatorTool.Erase);

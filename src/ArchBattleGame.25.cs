@@ -125,7 +125,7 @@ namespace ArchBattle
                     Localization.T("Einheitentyp, der durch den Nachschub erzeugt wird.", "Unit type spawned by this supply tile."));
                 // Only the two trigger values are told apart here. Any value other than Enter is
                 // shown as APPROACH.
-                DrawCreatorSettingStepper(365f, Localization.T("AUSLÖSER", "TRIGGER"), settings.SupplyTrigger == SupplyTrigger.Enter
+                DrawCreatorSettingStepper(365f, Localization.T("AUSLÖSER", "TRIGGER"), settings.SupplyTrigger == SupplyTriggerMode.OnEnter
                     ? Localization.T("BETRETEN", "ENTER TILE") : Localization.T("ANNÄHERUNG", "APPROACH"),
                     Localization.T("Betreten wirkt auf dem Feld; Annäherung auf einem direkten Nachbarfeld.", "Enter triggers on the tile; approach triggers from an adjacent tile."));
             }

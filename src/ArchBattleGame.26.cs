@@ -127,7 +127,7 @@ namespace ArchBattle
                 else GUI.Label(inner, unit.IsOfficer ? "OFF" : UnitRules.Code(unit.Type), boostBadgeStyle);
                 // The outline width scales with the tile at 4 percent, with a floor of 1 pixel. A
                 // 50-pixel tile gets a 2-pixel Player1 or other-faction outline.
-                DrawCellOutline(rect, unit.Owner == Faction.Player1 ? Cyan : Orange, Mathf.Max(1f, rect.width * .04f));
+                DrawCellOutline(rect, unit.Owner == Player.P1 ? Cyan : Orange, Mathf.Max(1f, rect.width * .04f));
             }
             if (model.IsMissionObjective(row, column)) DrawCreatorMissionMarker(rect, ArchBattleModel.ObjectiveCode(model.GetSpecialSettings(row, column)), StoryObjectiveKindFor(model.GetSpecialSettings(row, column).ObjectiveType));
             // The selection outline is drawn last so it stays on top of unit and mission outlines.

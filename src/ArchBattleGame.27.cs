@@ -45,13 +45,13 @@ namespace ArchBattle
                     // so a newly placed factory, recruitment or landing zone is never left with no
                     // access.
                     if (mapCreatorSpecial == SpecialTileType.Factory || mapCreatorSpecial == SpecialTileType.Recruitment || mapCreatorSpecial == SpecialTileType.LandingZone)
-                        settings.Access = mapCreatorOwner == Player.Player1 ? SpecialFactionAccess.Player1 : SpecialFactionAccess.Player2;
+                        settings.Access = mapCreatorOwner == Player.P1 ? SpecialFactionAccess.Player1 : SpecialFactionAccess.Player2;
                     // Supply crates start as single-use.
                     if (mapCreatorSpecial == SpecialTileType.SupplyCrate) settings.UsageLimit = 1;
                     if (mapCreatorSpecial == SpecialTileType.VictoryGoal)
                     {
                         settings.IsMissionObjective = true;
-                        settings.Access = mapCreatorOwner == Player.Player1 ? SpecialFactionAccess.Player1 : SpecialFactionAccess.Player2;
+                        settings.Access = mapCreatorOwner == Player.P1 ? SpecialFactionAccess.Player1 : SpecialFactionAccess.Player2;
                         settings.ObjectiveType = MissionObjectiveType.Goal;
                         // The objective index is computed from the cell being painted, so each new
                         // goal gets its own slot among existing goals.
@@ -93,7 +93,7 @@ namespace ArchBattle
                 // A spawner without access is shown as Player1 in the settings popup. This mutates
                 // the settings object returned by GetSpecialSettings, not a copy made here.
                 if (IsCreatorSpawner(model.Specials[row, column]) &&
-                    settings.Access == SpecialFactionAccess.None)
+                    settings.Access == SpecialFactionAccess.Both)
                     settings.Access = SpecialFactionAccess.Player1;
                 creatorSpecialSettingsOpen = true;
                 mapCreatorPainting = false;
@@ -554,7 +554,7 @@ namespace ArchBattle
             // field in the current UI language when no story field is focused.
             if (creatorTextField != CreatorTextField.StoryGerman &&
                 creatorTextField != CreatorTextField.StoryEnglish)
-                creatorTextField = Localization.Current == AppLanguage.German
+                creatorTextField = Localization.Current == GameLanguage.German
                     ? CreatorTextField.StoryGerman : CreatorTextField.StoryEnglish;
             creatorTextCursor = GetCreatorText(creatorTextField).Length;
             creatorCharacterSelection = -1;

@@ -52,14 +52,14 @@ namespace ArchBattle
                         // through to Soldier, so a new officer needs an entry here to get any
                         // other type.
                         mapCreatorUnit = mapCreatorOfficerId == "varek-thorne"
-                            ? UnitType.Engineer
+                            ? UnitType.Artillery
                             : mapCreatorOfficerId == "selene-krynn"
-                                ? UnitType.DropTech
+                                ? UnitType.Aircraft
                             : mapCreatorOfficerId == "cassian-veyr" ||
                               mapCreatorOfficerId == "nyx-var" ||
                               mapCreatorOfficerId == "mara-vex" ||
                               mapCreatorOfficerId == "marcus-rhen"
-                                ? UnitType.Jet
+                                ? UnitType.Aircraft
                                 : mapCreatorOfficerId == "lyra-sen" || mapCreatorOfficerId == "talia-rourke"
                                     ? UnitType.Tank
                                     : UnitType.Soldier;
@@ -467,9 +467,9 @@ namespace ArchBattle
                 else if (type == SpecialTileType.SupplyCrate
                          && (new Rect(550f, 365f, 42f, 32f).Contains(point)
                              || new Rect(895f, 365f, 42f, 32f).Contains(point)))
-                    settings.SupplyTrigger = settings.SupplyTrigger == SupplyTriggerMode.EntryOnly
-                        ? SupplyTriggerMode.EveryArrival
-                        : SupplyTriggerMode.EntryOnly;
+                    settings.SupplyTrigger = settings.SupplyTrigger == SupplyTriggerMode.OnEnter
+                        ? SupplyTriggerMode.OnApproach
+                        : SupplyTriggerMode.OnEnter;
                 else if (new Rect(550f, 445f, 42f, 32f).Contains(point)) settings.UsageLimit = Mathf.Max(0, settings.UsageLimit - 1);
                 else if (new Rect(895f, 445f, 42f, 32f).Contains(point)) settings.UsageLimit = Mathf.Min(99, settings.UsageLimit + 1);
                 else if (type == SpecialTileType.Hospital

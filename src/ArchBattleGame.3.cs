@@ -48,11 +48,11 @@ namespace ArchBattle
             // Online, each side uses the scheme received for it; offline, only White gets the
             // local scheme and only with the reward unlocked, else null.
             ArmyColorSchemeData scheme = onlineMatch
-                ? (unit.Owner == PieceColor.White ? onlinePlayerOneArmyColors : onlinePlayerTwoArmyColors)
-                : (unit.Owner == PieceColor.White && HasArmyColorsReward() ? localArmyColorScheme : null);
+                ? (unit.Owner == Player.P1 ? onlinePlayerOneArmyColors : onlinePlayerTwoArmyColors)
+                : (unit.Owner == Player.P1 && HasArmyColorsReward() ? localArmyColorScheme : null);
             // Officer index is 1 for White officers, 2 for the other side's officers and 0 for all
             // non-officers.
-            int officerIndex = unit.IsOfficer ? (unit.Owner == PieceColor.White ? 1 : 2) : 0;
+            int officerIndex = unit.IsOfficer ? (unit.Owner == Player.P1 ? 1 : 2) : 0;
             return armyColorTextureCache.Get(source, unit.Type, scheme, officerIndex);
         }
 

@@ -58,8 +58,8 @@ namespace ArchBattle
                 else if (chapterOneMission.IsArcTile(position)) texture = storyArcTexture;
                 else if (chapterOneMission.IsBridgeTile(position)) texture = storyBridgeTexture;
                 else if (terrain == TerrainType.Water) texture = storyWaterTexture;
-                else if (terrain == TerrainType.Plain && chapterOneMission.IsIndustrial(position)) texture = storyIndustrialTexture;
-                else if (terrain == TerrainType.Plain) texture = storyPlainTexture;
+                else if (terrain == TerrainType.None && chapterOneMission.IsIndustrial(position)) texture = storyIndustrialTexture;
+                else if (terrain == TerrainType.None) texture = storyPlainTexture;
             }
             else if (hasSpecialTile)
             {
@@ -222,7 +222,7 @@ namespace ArchBattle
             }
             var unitTexture = TextureFor(piece);
             var unitRect = new Rect(rect.x + rect.width * 0.05f, rect.y + rect.height * 0.04f, rect.width * 0.9f, rect.height * 0.79f);
-            var ownerAccent = piece.Owner == PlayerId.Player ? Cyan : Orange;
+            var ownerAccent = piece.Owner == Player.P1 ? Cyan : Orange;
             GUI.DrawTexture(new Rect(unitRect.x - 4f, unitRect.y - 4f, unitRect.width + 8f, unitRect.height + 8f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(ownerAccent.r, ownerAccent.g, ownerAccent.b, ArenaDashDuration), 0f, 12f);
             if (unitTexture != null)
                 GUI.DrawTexture(unitRect, ArmyColorTextureFor(piece, unitTexture), ScaleMode.ScaleToFit, true);
@@ -269,7 +269,7 @@ namespace ArchBattle
             float hpRatio = Mathf.Clamp01(displayedHp / maxHp);
             var hpBar = new Rect(rect.x + rect.width * 0.1f, rect.y + rect.height * 0.87f, rect.width * 0.8f, Mathf.Max(3f, rect.height * 0.075f));
             GUI.DrawTexture(hpBar, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(0.1f, 0.1f, 0.1f), 0f, 2f);
-            GUI.DrawTexture(new Rect(hpBar.x, hpBar.y, hpBar.width * hpRatio, hpBar.height), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, piece.Owner == PlayerId.Player ? Cyan : Orange, 0f, 2f);
+            GUI.DrawTexture(new Rect(hpBar.x, hpBar.y, hpBar.width * hpRatio, hpBar.height), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, piece.Owner == Player.P1 ? Cyan : Orange, 0f, 2f);
             if (chapterOneMission.Active && chapterOneMission.IsLocked(position))
             {
                 DrawCellOutline(rect, new Color32(190, 110, 255, 255), 3f);

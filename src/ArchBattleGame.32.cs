@@ -1,4 +1,3 @@
-using ArchBattle.UI;
 using Unity.Netcode;
 using Unity.Services.Authentication;
 using UnityEngine;
@@ -474,14 +473,14 @@ namespace ArchBattle
             DrawBoardPanelFrame(panel);
             DrawBoardTopActions();
 
-            var title = Localization.Current == Language.German ? mission.TitleGerman : mission.TitleEnglish;
+            var title = Localization.Current == GameLanguage.German ? mission.TitleGerman : mission.TitleEnglish;
             if (string.IsNullOrWhiteSpace(title)) title = mission.Name;
             var topBar = new Rect(620f, 68f, 642f, 42f);
             DrawChamferedFrame(topBar, new Color32(6, 25, 39, 255), new Color32(29, 66, 87, 255), 3f, 8f);
             GUI.Label(new Rect(632f, 70f, 210f, BoardY), $"{Localization.T("RUNDE", "ROUND")} {model.Round:00}", boardRoundStyle);
             GUI.Label(new Rect(850f, 76f, 400f, 28f), $"{Localization.T("MISSION", "MISSION")} {mission.Mission} · {title.ToUpperInvariant()}", controlHintStyle);
 
-            var missionStatus = Localization.Current == Language.German ? mission.StatusGerman : mission.StatusEnglish;
+            var missionStatus = Localization.Current == GameLanguage.German ? mission.StatusGerman : mission.StatusEnglish;
             if (TryGetBoardDetail(out var detailPosition, out var detailUnit))
             {
                 if (detailUnit != null)
@@ -499,8 +498,8 @@ namespace ArchBattle
             var missionObjectives = BuildFieldMissionObjectiveText(Player.P1, mission);
             // Objective text falls back in order: generated objectives, then authored objectives,
             // then briefing. Semicolon-separated entries become separate lines.
-            if (string.IsNullOrWhiteSpace(missionObjectives)) missionObjectives = Localization.Current == Language.German ? mission.ObjectivesGerman : mission.ObjectivesEnglish;
-            if (string.IsNullOrWhiteSpace(missionObjectives)) missionObjectives = Localization.Current == Language.German ? mission.BriefingGerman : mission.BriefingEnglish;
+            if (string.IsNullOrWhiteSpace(missionObjectives)) missionObjectives = Localization.Current == GameLanguage.German ? mission.ObjectivesGerman : mission.ObjectivesEnglish;
+            if (string.IsNullOrWhiteSpace(missionObjectives)) missionObjectives = Localization.Current == GameLanguage.German ? mission.BriefingGerman : mission.BriefingEnglish;
             missionObjectives = (missionObjectives ?? string.Empty).Replace("; ", "\n").Replace(";", "\n");
             // Height is clamped to 60..218 pixels, and the status panel starts 14 pixels below the
             // text. With the maximum height, the status panel is 636 - 408 = 228 pixels tall.

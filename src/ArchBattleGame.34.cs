@@ -508,8 +508,8 @@ namespace ArchBattle
         private string UnitDisplayName(UnitState unit)
         {
             if(ShouldRevealNyxGhost(unit))return "Nyx Var Ghost";
-            // With no unit, the name falls back to the Rifleman unit name.
-            return unit?.IsOfficer==true&&!string.IsNullOrWhiteSpace(unit.Officer.DisplayName)?unit.Officer.DisplayName:Localization.UnitName(unit?.Type??UnitType.Rifleman);
+            // With no unit, the name falls back to the Soldier unit name.
+            return unit?.IsOfficer==true&&!string.IsNullOrWhiteSpace(unit.Officer.DisplayName)?unit.Officer.DisplayName:Localization.UnitName(unit?.Type??UnitType.Soldier);
         }
 
         private static string CargoDescription(UnitState unit)

@@ -29,12 +29,12 @@ namespace ArchBattle
                 // frame rather than after the old decision expires.
                 ai.DecisionTimer = 0f;
             }
-            // This depends on enum order: Blessing and every later kind are always worth
+            // The special kinds, 4 and later, are always worth
             // collecting. Earlier kinds are sought only once shots fall to half or less, using
             // integer division, so Shots 5 means at most 2 remaining.
-            bool seekingSupply = arenaSupplyKind != ArenaSupplyKind.None
+            bool seekingSupply = arenaSupplyKind != 0
                 && CanCollectArenaSupply(attacker)
-                && (arenaSupplyKind >= ArenaSupplyKind.Blessing || reserveShots <= config.Shots / 2);
+                && (arenaSupplyKind >= 4 || reserveShots <= config.Shots / 2);
             // Lerp clamps skill to 0..1, so each value stays between its two ends. For example,
             // skill 0.5 gives inaccuracy 140, preferred range 312.5 and a firing rate of 4.25.
             float skill = CurrentBotSkill();

@@ -301,7 +301,7 @@ namespace ArchBattle
                     commanderBirthYear = playerProfileService.Profile.BirthYear > 0 ? playerProfileService.Profile.BirthYear.ToString("0000") : string.Empty;
                     commanderNamePopupOpen = true;
                     focusRankingPlayerName = playerProfileService.NeedsProfileSetup;
-                    commanderSetupField = focusRankingPlayerName ? CommanderSetupField.PlayerName : CommanderSetupField.BirthMonth;
+                    commanderSetupField = focusRankingPlayerName ? CommanderSetupField.Name : CommanderSetupField.BirthMonth;
                 }
                 // Credits, admin access and online reporting run only after a successful profile
                 // load; any failure skips the rest with a warning.

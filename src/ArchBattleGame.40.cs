@@ -30,7 +30,7 @@ namespace ArchBattle
             float y = field.y + bullet.Position.y;
             float direction = bullet.Direction;
             float pulse = 0.85f + Mathf.Sin(Time.time * 35f + bullet.Position.x * 0.04f) * 0.15f;
-            Color energy = bullet.Owner == Player.You ? Cyan : Orange;
+            Color energy = bullet.Owner == Player.P1 ? Cyan : Orange;
             Color glow = new Color(energy.r, energy.g, energy.b, 0.22f * pulse);
             Color highlight = Color.Lerp(energy, Color.white, 0.45f);
 
@@ -299,7 +299,7 @@ namespace ArchBattle
         private static void DrawMaraOverrideProjectile(
             float x, float y, float direction, float size, float pulse, bool takeover, bool hijacked, Player owner)
         {
-            Color energy = owner == Player.You ? Cyan : Orange, violet = new Color(0.78f, 0.08f, 0.92f, 1f);
+            Color energy = owner == Player.P1 ? Cyan : Orange, violet = new Color(0.78f, 0.08f, 0.92f, 1f);
             float length = size * (takeover || hijacked ? 4.9f : 3.7f);
             DrawEnergyRect(x, y, length + 15f, takeover ? 17f : 10f, new Color(violet.r, violet.g, violet.b, 0.2f * pulse), takeover ? 8.5f : 5f);
             DrawEnergyRect(x, y, length, 4f, energy, 2f);
@@ -449,13 +449,13 @@ namespace ArchBattle
                         obstacles[index].Hp -= 6f;
                         bullet.DamageScale *= 0.6f;
                         SpawnImpact(bullet.Position, UnitType.Tank, bullet.FromAttacker,
-                            (bullet.Owner == Player.You ? Cyan : Orange));
+                            (bullet.Owner == Player.P1 ? Cyan : Orange));
                         if (obstacles[index].Hp <= 0f) obstacles.RemoveAt(index);
                         PlayExplosion(UnitType.Tank);
                         return false;
                     }
                     obstacles[index].Hp--;
-                    SpawnImpact(bullet.Position, bullet.Type, bullet.FromAttacker, (bullet.Owner == Player.You ? Cyan : Orange));
+                    SpawnImpact(bullet.Position, bullet.Type, bullet.FromAttacker, (bullet.Owner == Player.P1 ? Cyan : Orange));
                     if (obstacles[index].Hp <= 0f)
                         obstacles.RemoveAt(index);
                     PlayExplosion(bullet.Type);

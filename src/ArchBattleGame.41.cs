@@ -26,7 +26,7 @@ namespace ArchBattle
             Vector2 targetPosition = hitAttacker ? defenderPosition : attackerPosition;
             // The impact effect spawns before the dodge roll, so a dodged shot still shows its
             // impact.
-            SpawnImpact(shot.Position, shot.Type, hitAttacker, (int)shot.Owner == (int)Player.One ? Cyan : Orange);
+            SpawnImpact(shot.Position, shot.Type, hitAttacker, (int)shot.Owner == (int)Player.P1 ? Cyan : Orange);
             bool targetNearDestructibleCover = IsNearCover(targetPosition);
             TerrainType attackerTerrain = hitAttacker ? model.Terrain[arenaFrom.Row, arenaFrom.Col] : model.Terrain[arenaTo.Row, arenaTo.Col];
             TerrainType defenderTerrain = hitAttacker ? model.Terrain[arenaTo.Row, arenaTo.Col] : model.Terrain[arenaFrom.Row, arenaFrom.Col];
@@ -90,7 +90,7 @@ namespace ArchBattle
             {
                 defenderHp -= damage;
                 // Hits are credited to the shooter's owner.
-                if ((int)arenaAttacker.Owner == (int)Player.One) hitsP1++; else hitsP2++;
+                if ((int)arenaAttacker.Owner == (int)Player.P1) hitsP1++; else hitsP2++;
                 if (defenderHp <= 0f)
                 {
                     defenderHp = 0f;
@@ -105,7 +105,7 @@ namespace ArchBattle
             else
             {
                 attackerHp -= damage;
-                if ((int)arenaDefender.Owner == (int)Player.One) hitsP1++; else hitsP2++;
+                if ((int)arenaDefender.Owner == (int)Player.P1) hitsP1++; else hitsP2++;
                 if (attackerHp <= 0f)
                 {
                     attackerHp = 0f;
@@ -214,7 +214,7 @@ namespace ArchBattle
                 {
                     QueueOfficerRetreatStatus(arenaDefender);
                 }
-                else if ((int)arenaDefender.Owner == (int)Player.One)
+                else if ((int)arenaDefender.Owner == (int)Player.P1)
                 {
                     lossesP1++;
                 }
@@ -240,7 +240,7 @@ namespace ArchBattle
                 {
                     QueueOfficerRetreatStatus(arenaAttacker);
                 }
-                else if ((int)arenaAttacker.Owner == (int)Player.One)
+                else if ((int)arenaAttacker.Owner == (int)Player.P1)
                 {
                     lossesP1++;
                 }
@@ -288,7 +288,7 @@ namespace ArchBattle
             // The non-null check on unit has to come before the officer settings are read.
             OfficerUnitSettings settings = unit?.IsOfficer == true ? unit.Officer : null;
             if (settings == null) return;
-            string message = Localization.Current == AppLanguage.German
+            string message = Localization.Current == GameLanguage.German
                 ? settings.RetreatStatusGerman
                 : settings.RetreatStatusEnglish;
             // An empty localized message falls back to a generic withdrawal line.
@@ -585,17 +585,17 @@ namespace ArchBattle
         {
             if (onlineMatch)
             {
-                return (int)owner == (int)Player.One
+                return (int)owner == (int)Player.P1
                     ? onlinePlayerOneName
                     : onlinePlayerTwoName;
             }
             if (quickMatchBotActive)
             {
-                return (int)owner == (int)Player.One
+                return (int)owner == (int)Player.P1
                     ? CurrentPlayerDisplayName()
                     : CurrentQuickMatchBotName();
             }
-            if ((int)owner == (int)Player.One)
+            if ((int)owner == (int)Player.P1)
             {
                 return Localization.T("SPIELER 1", "PLAYER 1");
             }
@@ -630,8 +630,8 @@ namespace ArchBattle
             if (!string.IsNullOrWhiteSpace(playerName))
                 return playerName.Trim();
             return Localization.T(
-                (int)player == (int)Player.One ? "SPIELER 1" : "SPIELER 2",
-                (int)player == (int)Player.One ? "PLAYER 1" : "PLAYER 2");
+                (int)player == (int)Player.P1 ? "SPIELER 1" : "SPIELER 2",
+                (int)player == (int)Player.P1 ? "PLAYER 1" : "PLAYER 2");
         }
 
         /// <summary>
@@ -793,7 +793,7 @@ namespace ArchBattle
         /// </summary>
         static string PrototypeArenaSoldierKey(Player owner, bool facesRight)
         {
-            if ((int)owner == (int)Player.One)
+            if ((int)owner == (int)Player.P1)
                 return facesRight ? "arena-soldier-v3-blue" : "arena-soldier-v3-blue-left";
             return facesRight ? "arena-soldier-v3-red-right" : "arena-soldier-v3-red";
         }
@@ -823,7 +823,7 @@ namespace ArchBattle
 
         Texture2D PrototypeArenaMechAtlas(Player owner, bool facesRight)
         {
-            string colour = (int)owner == (int)Player.One ? "blue" : "red";
+            string colour = (int)owner == (int)Player.P1 ? "blue" : "red";
             string direction = facesRight ? "right" : "left";
             string key = "arena-mech-v2-" + colour + "-" + direction + "-atlas";
             // Unlike the soldier textures, a null atlas is cached and not loaded again. Callers

@@ -214,6 +214,25 @@ namespace ArchBattle
             }
         }
 
+        /// <summary>
+        /// The admin entry shows only while AdminMenuVisible, at the same place in both menu
+        /// shapes, and opens the admin menu.
+        /// </summary>
+        void DrawAdminMenuEntry()
+        {
+            if (!AdminMenuVisible)
+            {
+                return;
+            }
+
+            DrawGraphicMenuButton(AdminMenuEntryRect, "ADMIN", Orange);
+            if (GUI.Button(AdminMenuEntryRect, GUIContent.none, menuHotspotStyle))
+            {
+                PlayMainMenuUi();
+                screen = ScreenMode.Admin;
+            }
+        }
+
         void DrawExitMenuEntry()
         {
             Rect rect = CurrentExitMenuEntryRect();

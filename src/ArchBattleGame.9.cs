@@ -103,7 +103,7 @@ namespace ArchBattle
             }
             // Null pages or search results are replaced by empty sequences, so a missing list is
             // simply skipped.
-            foreach (PlayerRankingEntry entry in rankingPage?.Entries ?? Array.Empty<PlayerRankingEntry>())
+            foreach (PlayerRankingEntry entry in rankingPage?.Entries ?? Enumerable.Empty<PlayerRankingEntry>())
             {
                 if (entry.PlayerId == playerId)
                 {
@@ -694,7 +694,7 @@ namespace ArchBattle
             {
                 // Incoming challenges are accepted only on the idle main menu with no other
                 // challenge pending.
-                return screen == ScreenMode.MainMenu && !onlinePopupOpen && !matchSetupOpen && incomingDirectChallenge == null;
+                return screen == ScreenMode.Menu && !onlinePopupOpen && !matchSetupOpen && incomingDirectChallenge == null;
             }
         }
 

@@ -1029,6 +1029,15 @@ namespace ArchBattle
             return false;
         }
 
+        /// <summary>
+        /// Returns the stored settings object of the cell, not a copy, so callers may change it in
+        /// place. A cell without settings gets default settings on first access.
+        /// </summary>
+        public SpecialTileSettings GetSpecialSettings(int row, int column)
+        {
+            return SpecialSettings[row, column] ??= new SpecialTileSettings();
+        }
+
         public int RemainingSpecialUses(int row, int column)
         {
             int limit = GetSpecialSettings(row, column).UsageLimit;
@@ -1103,7 +1112,7 @@ namespace ArchBattle
         {
             // Faction-restricted tiles are inert for everyone else; neutral tiles
             // can be used by both sides.
-            return settings.Access == SpecialFactionAccess.Neutral ||
+            return settings.Access == SpecialFactionAccess.Both ||
                 (settings.Access == SpecialFactionAccess.Player1 && player == Player.P1) ||
                 (settings.Access == SpecialFactionAccess.Player2 && player == Player.P2);
         }
@@ -1936,7 +1945,7 @@ namespace ArchBattle
                 int distance = Math.Abs(unitPosition.Row - row) + Math.Abs(unitPosition.Col - column);
                 // Tile-entry crates fire when standing on them; other crates fire from an adjacent
                 // field.
-                bool trigger = settings.SupplyTrigger == SpecialSupplyTrigger.TileEntry
+                bool trigger = settings.SupplyTrigger == SupplyTriggerMode.OnEnter
                     ? distance == 0
                     : distance == 1;
                 if (!trigger || !CanFactionUse(settings, triggering.Owner) ||
@@ -2033,7 +2042,7 @@ namespace ArchBattle
                 CountActiveTimedEffects(moving.TacticalMoveDebuffExpiries));
             if (moving.IsAircraftTransport)
             {
-                if (terrain != TerrainType.Plain && terrain != TerrainType.Road) return false;
+                if (terrain != TerrainType.None && terrain != TerrainType.Road) return false;
                 // A loaded aircraft can attack only within two fields, and must keep a field free
                 // next to it for the cargo.
                 int dropLimit = target == null || loadingCargo ? movementLimit : 2;

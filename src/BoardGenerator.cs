@@ -171,8 +171,8 @@ namespace ArchBattle
             officerId == "marcus-rhen" ? UnitType.Artillery : UnitType.Soldier;
         private static void ApplyBiomeSurface(ArchBattleModel model, MapBiome biome)
         {
-            // Urban maps keep whatever tiles they already have.
-            if (biome == MapBiome.Urban) return;
+            // Mixed maps keep whatever tiles they already have.
+            if (biome == MapBiome.Mixed) return;
             string[] tiles = biome switch
             {
                 MapBiome.Industrial => IndustrialTiles,

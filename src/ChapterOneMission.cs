@@ -374,7 +374,7 @@ namespace ArchBattle
         }
 
         static bool CanAllianceUse(SpecialTileSettings settings)
-        { return settings.Access==SpecialFactionAccess.Any||settings.Access==SpecialFactionAccess.Player1; }
+        { return settings.Access==SpecialFactionAccess.Both||settings.Access==SpecialFactionAccess.Player1; }
 
         void ResolvePriorityPoints(ArchBattleModel model)
         {

@@ -42,7 +42,7 @@ namespace ArchBattle
                 UnitState unit = model.Board[row, column]; TerrainType terrain = model.Terrain[row, column]; string tile = model.TerrainTiles[row, column]; BoostType boost = model.Boosts[row, column]; SpecialTileType special = model.Specials[row, column];
                 // Only cells that differ from plain grass with no unit, tile, boost or special are
                 // stored, so an untouched board captures as an empty cell list.
-                if (unit != null || terrain != TerrainType.Grass || !string.IsNullOrEmpty(tile) || boost != BoostType.None || special != SpecialTileType.None)
+                if (unit != null || terrain != TerrainType.None || !string.IsNullOrEmpty(tile) || boost != BoostType.None || special != SpecialTileType.None)
                     map.Cells.Add(new CustomMapCell { Row = row, Column = column, Terrain = terrain, TerrainTile = tile, TerrainRotation = model.TerrainTileRotations[row, column], Boost = boost, Special = special, SpecialSettings = special == SpecialTileType.None ? (SpecialTileSettings)null : model.GetSpecialSettings(row, column).Clone(), HasUnit = unit != null, UnitOwner = unit != null ? unit.Owner : Player.P1, UnitType = unit != null ? unit.Type : UnitType.Soldier, Officer = unit != null && unit.IsOfficer ? unit.Officer.Clone() : null });
             }
             return map;
@@ -237,7 +237,7 @@ namespace ArchBattle
                 // new indices start at 1 per type regardless of existing ones.
                 if (cell.SpecialSettings.IsMissionObjective) continue;
                 cell.SpecialSettings.IsMissionObjective = true;
-                cell.SpecialSettings.ObjectiveType = cell.SpecialSettings.ObjectiveLogic == MissionObjectiveLogic.Hold || cell.SpecialSettings.ObjectiveLogic == MissionObjectiveLogic.Defend ? MissionObjectiveType.Hold : MissionObjectiveType.Domain;
+                cell.SpecialSettings.ObjectiveType = cell.SpecialSettings.ObjectiveLogic == MissionObjectiveLogic.Hold || cell.SpecialSettings.ObjectiveLogic == MissionObjectiveLogic.Defend ? MissionObjectiveType.Hold : MissionObjectiveType.Goal;
                 // Hold and domain objectives are numbered separately, e.g. two domain goals and
                 // one hold goal get domain 1, 2 and hold 1.
                 cell.SpecialSettings.ObjectiveIndex = cell.SpecialSettings.ObjectiveType != MissionObjectiveType.Hold ? ++domain : ++hold;

@@ -167,7 +167,7 @@ namespace ArchBattle
         public void ResolveOutcome(ArchBattleModel model, bool success)
         {
             if (!Active || model == null) return;
-            ProcessSignal(model, success ? MissionTriggerType.AllianceWins : MissionTriggerType.ForestWins);
+            ProcessSignal(model, success ? MissionTriggerType.MissionVictory : MissionTriggerType.MissionDefeat);
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace ArchBattle
                     SpawnNearest(model, origin, configured.Side, configured.UnitType,
                         Mathf.Max(0, configured.SpawnRadius));
                 ProcessSignal(model, configured.Side == Player.P1
-                    ? MissionTriggerType.AllianceWaveSpawned : MissionTriggerType.ForestWaveSpawned,
+                    ? MissionTriggerType.ReinforcementAppeared : MissionTriggerType.EnemyWaveAppeared,
                     waveId: id);
             }
         }

@@ -41,7 +41,7 @@ namespace ArchBattle
             // gives 0.
             return model == null
                 ? 0
-                : (Math.Max(1, model.Round) - 1) * 2 + (model.Turn == Player.Two ? 1 : 0);
+                : (Math.Max(1, model.Round) - 1) * 2 + (model.Turn == Player.P2 ? 1 : 0);
         }
 
         public MatchActionResult Execute(MatchAction action)

@@ -91,7 +91,7 @@ namespace ArchBattle
             RectTransform rect = languageButton.GetComponent<RectTransform>();
             rect.offsetMin = new Vector2(-225f, 615f);
             rect.offsetMax = new Vector2(-145f, 671f);
-            languageText.text = Localization.Current == Language.English ? "EN" : "DE";
+            languageText.text = Localization.Current == GameLanguage.English ? "EN" : "DE";
             // Relabelled on each refresh so a language toggle takes effect.
             retreatButton.GetComponentInChildren<Text>().text = Localization.T("RÜCKZUG", "RETREAT");
         }

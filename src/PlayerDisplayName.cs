@@ -49,6 +49,7 @@ namespace ArchBattle
     public static class PlayerDisplayNameRules
     {
         private static readonly Regex ValidName = new Regex("^[A-Za-z0-9_-]{3,20}$", RegexOptions.CultureInvariant);
+        public const int MaximumLength = 20;
 
         public static bool TryValidate(string value, out string normalized, out string error)
         {
