@@ -227,6 +227,69 @@ namespace ArchBattle
             }
         }
 
+        public async void StartQuickMatch()
+        {
+            if (Busy || cleanupInProgress || session != null || matchmakingCancellation != null) return;
+            if (!await EnsureGameplayAvailableAsync()) return;
+            int operationGeneration = onlineOperationGeneration;
+            var cancellation = new CancellationTokenSource();
+            matchmakingCancellation = cancellation;
+            Busy = true;
+            Status = Localization.T("Suche nach einem Gegner …", "Searching for an opponent …");
+            Debug.Log("[MATCHMAKING] Search started");
+            try
+            {
+                await EnsureServicesAsync();
+                EnsureNetworkManager();
+                // Nobody found within the fallback time cancels the search; a bot takes the seat.
+                cancellation.CancelAfter(TimeSpan.FromSeconds(QuickMatchBotFallbackSeconds));
+                ISession matchedSession = await MultiplayerService.Instance.MatchmakeSessionAsync(
+                    new MatchmakerOptions { QueueName = QuickMatchQueue },
+                    new SessionOptions { MaxPlayers = 2 }.WithRelayNetwork(),
+                    cancellation.Token);
+                if (operationGeneration != onlineOperationGeneration || shuttingDown)
+                {
+                    await LeaveSupersededSessionAsync(matchedSession);
+                    return;
+                }
+                matchmakingCancellation = null;
+                session = matchedSession;
+                IsHost = session.IsHost;
+                quickMatchSession = true;
+                ActivateSession(operationGeneration);
+                RegisterNetworkCallbacks();
+                BeginMatchStartConnection();
+                if (IsHost) StartQuickMatchSetupCountdown();
+                Status = Localization.T("Gegner gefunden. Verbindung wird hergestellt …", "Opponent found. Connecting …");
+                Debug.Log("[MATCHMAKING] Match found as " + (IsHost ? "host" : "guest"));
+            }
+            catch (OperationCanceledException) when (operationGeneration == onlineOperationGeneration && !shuttingDown)
+            {
+                matchmakingCancellation = null;
+                Debug.Log("[MATCHMAKING] No opponent found; starting bot fallback");
+                BeginBotFallbackSetup();
+                await game.PrepareQuickMatchBotFallbackAsync();
+                if (operationGeneration != onlineOperationGeneration || shuttingDown) return;
+                Status = Localization.T(
+                    "Kein Gegner gefunden. Konfiguriere das Bot-Match.",
+                    "No opponent found. Configure the bot match.");
+            }
+            catch (Exception exception)
+            {
+                if (operationGeneration != onlineOperationGeneration || shuttingDown) return;
+                matchmakingCancellation = null;
+                Status = FriendlyError(Localization.T(
+                    "Quick Match fehlgeschlagen",
+                    "Quick match failed"), exception);
+                Debug.LogError("[MATCHMAKING] " + Status + "\n" + exception);
+                ResetSessionState();
+            }
+            finally
+            {
+                if (operationGeneration == onlineOperationGeneration) Busy = false;
+            }
+        }
+
         public void CancelQuickMatch()
         {
             if (matchmakingCancellation == null || session != null) return;

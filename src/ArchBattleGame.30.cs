@@ -265,6 +265,45 @@ namespace ArchBattle
 
         }
 
+        /// <summary>
+        /// The pause offer of the turn clock: the opponent's offer is modal (accept or decline);
+        /// otherwise the request button, while the one pause of the match is unused.
+        /// </summary>
+        bool HandleOnlineClockPress(Vector2 point)
+        {
+            if (onlineManager?.IsMatchStarted != true || onlineManager.OpponentDeparturePending || onlineManager.IsAgreedPauseActive)
+            {
+                return false;
+            }
+
+            if (onlineManager.HasPauseOffer)
+            {
+                if (onlineManager.LocalPlayerOfferedPause)
+                {
+                    return false;
+                }
+                if (OnlinePauseAcceptRect.Contains(point))
+                {
+                    PlayUi();
+                    onlineManager.AcceptPause();
+                }
+                else if (OnlinePauseDeclineRect.Contains(point))
+                {
+                    PlayUi();
+                    onlineManager.DeclinePause();
+                }
+                return true;
+            }
+
+            if (onlineManager.PauseUsed || !OnlinePauseButtonRect.Contains(point))
+            {
+                return false;
+            }
+            PlayUi();
+            onlineManager.RequestPause();
+            return true;
+        }
+
         void DrawOnlineDisconnectOverlay()
         {
             DrawSolidRect(new Rect(315f, 255f, 650f, 205f), new Color(0f, 0f, 0f, 0.9f));

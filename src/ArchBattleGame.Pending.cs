@@ -66,11 +66,5 @@ namespace ArchBattle
         private void DrawBugReportAdministration() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
         private void UpdateBugReportAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
         private void UpdateBotAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private bool HandleOnlineClockPress(Vector2 point) => throw new NotImplementedException("Online match between two running games on this machine");
-    }
-
-    public sealed partial class ArcBattleOnlineManager
-    {
-        public void StartQuickMatch() => throw new NotImplementedException("Online match between two running games on this machine");
     }
 }
