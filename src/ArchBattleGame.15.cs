@@ -98,6 +98,93 @@ namespace ArchBattle
             GUI.Button(rect, GUIContent.none, menuHotspotStyle);
         }
 
+        private void UpdateGraphicMenuInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+
+            // The story area is drawn by the fallback menu too; everything else of the fallback
+            // menu answers through its own buttons.
+            if (StoryMenuHeaderRect().Contains(point))
+            {
+                OpenStoryPopup();
+                return;
+            }
+
+            for (int index = 0; index < 3; index++)
+            {
+                if (StoryMenuChapterRect(index).Contains(point))
+                {
+                    if (IsChapterUnlocked(index + 1)) OpenStoryMissionPopup(index + 1);
+                    return;
+                }
+            }
+
+            if ((UseLandscapeMenu ? menuLandscapeBackdrop : menuBackdrop) == null) return;
+
+            Rect menuRect = GraphicMenuRect();
+            if (developmentLinkTexture != null && DevelopmentLinkRect(menuRect).Contains(point))
+            {
+                PlayMainMenuUi();
+                Application.OpenURL(DevelopmentDiscordInviteUrl);
+            }
+            else if (UseLandscapeMenu)
+            {
+                // In landscape the online and exit entries are labels only, so their clicks are
+                // taken here.
+                if (CurrentOnlineMenuEntryRect().Contains(point))
+                {
+                    PlayMainMenuUi();
+                    pendingAdminQuickMatchTestMap = null;
+                    onlinePopupOpen = true;
+                    onlineJoinCodeFocused = false;
+                }
+                else if (CurrentExitMenuEntryRect().Contains(point)) Application.Quit();
+                else UpdateLandscapeMenuInput(point, menuRect);
+            }
+            else if (MenuRect(menuRect, 50.8f, 23f, 56.2f, 7.9f).Contains(point))
+            {
+                versusComputer = !versusComputer;
+                PlayMainMenuUi();
+            }
+            else if (ChatMenuButton(menuRect).Contains(point)) OpenChatPopup();
+            else if (ChatSoundButton(menuRect).Contains(point))
+            {
+                PlaySoundMenuUi();
+                OpenSoundPopup();
+            }
+            else if (MenuRect(menuRect, 67.25f, 29f, 33f, 5.1f).Contains(point) || MenuRect(menuRect, 67.25f, 62.5f, 10f, 5.1f).Contains(point))
+            {
+                arenaOn = !arenaOn;
+                PlayMainMenuUi();
+            }
+            else if (MenuRect(menuRect, 72.4f, 34.3f, 9f, 4.2f).Contains(point) || MenuRect(menuRect, 72.4f, 46.3f, 12f, 4.2f).Contains(point) || MenuRect(menuRect, 72.4f, 60.7f, 8.5f, 4.2f).Contains(point))
+            {
+                arenaOn = true;
+                arenaSpeed = point.x < MenuRect(menuRect, 72.4f, 46.3f, 12f, 4.2f).x ? 1 : point.x < MenuRect(menuRect, 72.4f, 60.7f, 8.5f, 4.2f).x ? 2 : 3;
+                PlayMainMenuUi();
+            }
+            else if (StandardMapChoiceRect(menuRect).Contains(point) || RandomMapChoiceRect(menuRect).Contains(point))
+            {
+                randomMap = RandomMapChoiceRect(menuRect).Contains(point);
+                PlayMainMenuUi();
+            }
+            else if (MenuRect(menuRect, 85.1f, 23f, 56.2f, 7.6f).Contains(point)) OpenMatchSetup();
+            else if (MenuRect(menuRect, 88.5f, 88f, 8f, 7f).Contains(point))
+            {
+                PlayMainMenuUi();
+                screen = ScreenMode.Help;
+            }
+            else if (MenuRect(menuRect, 91.8f, 3f, 10.5f, 6f).Contains(point) && Localization.Current != GameLanguage.German) ToggleLanguage();
+            else if (MenuRect(menuRect, 91.8f, 13.7f, 10.5f, 6f).Contains(point) && Localization.Current != GameLanguage.English) ToggleLanguage();
+            else
+            {
+                for (int index = 0; index < 3; index++)
+                {
+                    if (DifficultyRect(menuRect, index).Contains(point)) SelectDifficulty(index);
+                }
+            }
+        }
+
         private void UpdateLandscapeMenuInput(Vector2 point, Rect menuRect)
         {
             if (LandscapeMiddleButtonRect(menuRect, 0).Contains(point))

@@ -6,7 +6,6 @@ namespace ArchBattle
     // Members that later issues write for real; each issue deletes its lines, the last one this file.
     public sealed partial class ArchBattleGame
     {
-        private void UpdateGraphicMenuInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
         private void UpdateMatchSetupInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
         private void UpdateSoundPopupInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
         private void UpdateConfirmationInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
