@@ -152,6 +152,10 @@ namespace ArchBattle
             PlayUi();
         }
 
+        private void DrawStoryIntroPopup() => DrawStoryDocument(Localization.T("STORY-MODUS", "STORY MODE"),
+            Localization.T(adminStoryGerman, adminStoryEnglishText), Localization.T("BESTÄTIGEN", "CONFIRM"));
+        private void UpdateStoryIntroPopupInput() => UpdateLaterChapterPopupInput(CloseStoryIntroPopup, ConfirmStoryIntro);
+
         private bool TryResolveStoryMission(int chapter, int mission, out MissionDefinition definition)
         {
             // The first mission of chapter 1 always comes from its fixed system definition and
@@ -226,6 +230,11 @@ namespace ArchBattle
             StartStoryMission(mission);
         }
 
+        private void DrawChapterOnePopup() => DrawStoryDocument(Localization.T("KAPITEL 1", "CHAPTER 1"),
+            Localization.T(GermanChapterOneText, EnglishChapterOneText).Replace("{COMMANDER}", SelectedStoryCommanderName),
+            Localization.T("MISSION STARTEN", "START MISSION"));
+        private void UpdateChapterOnePopupInput() => UpdateLaterChapterPopupInput(CloseChapterOnePopup, ConfirmChapterOne);
+
         private void OpenChapterTwoPopup()
         {
             if (!IsChapterTwoUnlocked) return;
@@ -239,6 +248,10 @@ namespace ArchBattle
             storyIntroDragPointer = 0;
             PlayUi();
         }
+
+        private void DrawChapterTwoPopup() => DrawLaterChapterPopup(2, GermanChapterTwoText.Replace("{ANALYST}", ChapterTwoAnalystName),
+            EnglishChapterTwoText.Replace("{ANALYST}", ChapterTwoAnalystName), false);
+        private void UpdateChapterTwoPopupInput() => UpdateLaterChapterPopupInput(CloseChapterTwoPopup, ConfirmChapterTwo);
 
         /// <summary>
         /// Confirming chapters 2 to 6 marks them completed and saves immediately. That unlocks the
@@ -267,6 +280,9 @@ namespace ArchBattle
             storyIntroDragPointer = 0;
             PlayUi();
         }
+
+        private void DrawChapterThreePopup() => DrawLaterChapterPopup(3, GermanChapterThreeText, EnglishChapterThreeText, false);
+        private void UpdateChapterThreePopupInput() => UpdateLaterChapterPopupInput(CloseChapterThreePopup, ConfirmChapterThree);
 
         private void ConfirmChapterThree()
         {
@@ -306,6 +322,57 @@ namespace ArchBattle
         private void UpdateChapterFourPopupInput() => UpdateLaterChapterPopupInput(CloseChapterFourPopup, ConfirmChapterFour);
         private void UpdateChapterFivePopupInput() => UpdateLaterChapterPopupInput(CloseChapterFivePopup, ConfirmChapterFive);
         private void UpdateChapterSixPopupInput() => UpdateLaterChapterPopupInput(CloseChapterSixPopup, ConfirmChapterSix);
+
+        /// <summary>
+        /// Chapter six is the last one: confirming it opens the epilogue.
+        /// </summary>
+        private void DrawLaterChapterPopup(int chapter, string germanText, string englishText, bool lastChapter) =>
+            DrawStoryDocument(Localization.T($"KAPITEL {chapter}", $"CHAPTER {chapter}"),
+                Localization.T(germanText, englishText).Replace("{COMMANDER}", SelectedStoryCommanderName),
+                lastChapter ? Localization.T("ZUM EPILOG", "TO THE EPILOGUE") : Localization.T("ABSCHLIESSEN", "COMPLETE"));
+
+        /// <summary>
+        /// Without a confirm action the document has only its centred close button.
+        /// </summary>
+        private void UpdateLaterChapterPopupInput(Action close, Action confirm)
+        {
+            UpdateStoryIntroScrolling();
+            if (!TryGetPointerPress(out Vector2 pointerPoint)) return;
+            if ((confirm == null ? ChapterOneCloseRect : StoryIntroCloseRect).Contains(pointerPoint)) close();
+            else if (confirm != null && StoryIntroConfirmRect.Contains(pointerPoint)) confirm();
+        }
+
+        /// <summary>
+        /// Story texts, chapters, the epilogue and biographies share one layout and one scroll
+        /// state. A biography shows the portrait left of its text, in EnemyBioScrollRect.
+        /// </summary>
+        private void DrawStoryDocument(string title, string text, string confirmLabel, CharacterProfileData character = null)
+        {
+            GUI.DrawTexture(new Rect(0f, 0f, DesignWidth, DesignHeight), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(0f, 0f, 0f, 0.82f), 0f, 0f);
+            bool enemy = character?.IsEnemy == true;
+            DrawSignalWindowFrame(StoryIntroPanelRect, enemy ? new Color32(18, 8, 12, 253) : new Color32(3, 15, 26, 253));
+            Rect titleRect = new Rect(225f, 58f, 830f, 62f);
+            DrawChamferedFrame(titleRect, enemy ? new Color32(29, 12, 14, 255) : new Color32(5, 22, 36, 255), enemy ? new Color32(151, 42, 34, 255) : new Color32(13, 87, 128, 255), 3f, 11f);
+            GUI.Label(titleRect, title, popupTitleStyle);
+
+            if (character != null) DrawAdminCharacterPortrait(new Rect(225f, 132f, 245f, 245f), character);
+            Rect viewport = character != null ? EnemyBioScrollRect : StoryIntroScrollRect;
+            float height = storyBodyStyle.CalcHeight(new GUIContent(text), viewport.width);
+            // The scrolling in Update clamps against the maximum measured here.
+            storyIntroMaxScroll = Mathf.Max(0f, height - viewport.height);
+            ClampStoryIntroScroll();
+            GUI.BeginGroup(viewport);
+            GUI.Label(new Rect(0f, -storyIntroScrollPosition.y, viewport.width, height), text, storyBodyStyle);
+            GUI.EndGroup();
+
+            if (confirmLabel == null)
+            {
+                DrawImageActionButton(ChapterOneCloseRect, Localization.T("SCHLIESSEN", "CLOSE"));
+                return;
+            }
+            DrawImageActionButton(StoryIntroCloseRect, Localization.T("SCHLIESSEN", "CLOSE"));
+            DrawImageActionButton(StoryIntroConfirmRect, confirmLabel);
+        }
 
         private void ConfirmChapterFour()
         {
@@ -351,6 +418,9 @@ namespace ArchBattle
             storyIntroDragPointer = 0;
             PlayUi();
         }
+
+        private void DrawEpiloguePopup() => DrawStoryDocument(Localization.T("EPILOG", "EPILOGUE"), Localization.T(GermanEpilogueText, EnglishEpilogueText), null);
+        private void UpdateEpiloguePopupInput() => UpdateLaterChapterPopupInput(CloseEpiloguePopup, null);
 
         private void UpdateStoryIntroScrolling()
         {
@@ -455,6 +525,48 @@ namespace ArchBattle
         }
 
         /// <summary>
+        /// Continuing from the Alliance commanders introduces the Dominion's.
+        /// </summary>
+        private void UpdateStoryPopupInput() => UpdateStoryCardsInput(false, StoryPopupCloseRect, () =>
+        {
+            CloseStoryPopup();
+            enemyRosterPopupOpen = true;
+        });
+
+        /// <summary>
+        /// A card opens that commander's biography over the roster; it closes back to the roster.
+        /// </summary>
+        private void UpdateStoryCardsInput(bool enemy, Rect continueRect, Action proceed)
+        {
+            if (!TryGetPointerPress(out Vector2 pointerPoint)) return;
+            if (continueRect.Contains(pointerPoint))
+            {
+                proceed();
+                return;
+            }
+
+            for (int index = 0; index < 6; index++)
+            {
+                if (!StoryCommanderCardRect(index).Contains(pointerPoint)) continue;
+                storyIntroScrollPosition = Vector2.zero;
+                storyIntroDragPointer = 0;
+                if (enemy)
+                {
+                    previewEnemyCommander = index;
+                    pendingEnemyChapter = 0;
+                    enemyBioPopupOpen = true;
+                }
+                else
+                {
+                    previewStoryCommander = index;
+                    commanderBioPopupOpen = true;
+                }
+                PlayUi();
+                return;
+            }
+        }
+
+        /// <summary>
         /// Six cards, 164 wide, with an 18-unit gap. Card 5 starts at 95 + 910 = 1005 and ends at
         /// 1169.
         /// </summary>
@@ -529,6 +641,10 @@ namespace ArchBattle
             PlayUi();
         }
 
+        private void DrawCommanderBioPopup() => DrawStoryDocument(Localization.T("KOMMANDEUR", "COMMANDER"),
+            CharacterProfile(false, previewStoryCommander, Localization.Current), null, CharacterAt(false, previewStoryCommander));
+        private void UpdateCommanderBioPopupInput() => UpdateLaterChapterPopupInput(CloseCommanderBioPopup, null);
+
         private void DrawEnemyRosterPopup()
         {
             GUI.DrawTexture(new Rect(0f, 0f, DesignWidth, DesignHeight), Texture2D.whiteTexture,
@@ -588,6 +704,8 @@ namespace ArchBattle
             PlayUi();
         }
 
+        private void UpdateEnemyRosterPopupInput() => UpdateStoryCardsInput(true, ChapterOneCloseRect, CloseEnemyRosterPopup);
+
         /// <summary>
         /// Returns true only when the biography popup was opened instead of the chapter. Callers
         /// must stop there, because confirming the biography opens the chapter document later
@@ -626,6 +744,15 @@ namespace ArchBattle
             storyIntroDragPointer = 0;
             PlayUi();
         }
+
+        /// <summary>
+        /// Introducing a chapter's opponent, the biography continues to the chapter; otherwise it
+        /// only closes.
+        /// </summary>
+        private void DrawEnemyBioPopup() => DrawStoryDocument(Localization.T("GEGNER", "OPPONENT"),
+            CharacterProfile(true, previewEnemyCommander, Localization.Current),
+            pendingEnemyChapter > 0 ? Localization.T("WEITER", "CONTINUE") : null, CharacterAt(true, previewEnemyCommander));
+        private void UpdateEnemyBioPopupInput() => UpdateLaterChapterPopupInput(CloseEnemyBioPopup, pendingEnemyChapter > 0 ? ConfirmEnemyIntroduction : null);
 
         private void ConfirmEnemyIntroduction()
         {
