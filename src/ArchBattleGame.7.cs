@@ -404,6 +404,41 @@ namespace ArchBattle
             }
         }
 
+        void UpdateCommanderNamePopupInput()
+        {
+            // An open touch keyboard owns the focused field's text until it closes.
+            if (commanderSetupTouchKeyboard != null)
+            {
+                SetCommanderSetupValue(commanderSetupField, commanderSetupTouchKeyboard.text);
+                if (commanderSetupTouchKeyboard.status != TouchScreenKeyboard.Status.Visible) commanderSetupTouchKeyboard = null;
+            }
+            if (commanderNameSaving) return;
+            var keyboard = Keyboard.current;
+            if (keyboard != null && commanderSetupField != CommanderSetupField.None)
+            {
+                string value = GetCommanderSetupValue(commanderSetupField);
+                if ((keyboard.leftCtrlKey.isPressed || keyboard.rightCtrlKey.isPressed) && keyboard.vKey.wasPressedThisFrame)
+                    SetCommanderSetupValue(commanderSetupField, value + GUIUtility.systemCopyBuffer);
+                if (keyboard.backspaceKey.wasPressedThisFrame && value.Length > 0)
+                    SetCommanderSetupValue(commanderSetupField, value.Substring(0, value.Length - 1));
+                // Tab walks name, month, year and back; the name is skipped once it is set.
+                if (keyboard.tabKey.wasPressedThisFrame)
+                    FocusCommanderSetupField(commanderSetupField == CommanderSetupField.BirthMonth ? CommanderSetupField.BirthYear
+                        : commanderSetupField == CommanderSetupField.BirthYear && playerProfileService.NeedsProfileSetup ? CommanderSetupField.Name
+                        : CommanderSetupField.BirthMonth);
+            }
+            if (keyboard?.enterKey.wasPressedThisFrame == true || keyboard?.numpadEnterKey.wasPressedThisFrame == true)
+            {
+                SaveCommanderName();
+                return;
+            }
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (CommanderNameInputRect.Contains(point) && playerProfileService.NeedsProfileSetup) FocusCommanderSetupField(CommanderSetupField.Name);
+            else if (CommanderBirthMonthRect.Contains(point)) FocusCommanderSetupField(CommanderSetupField.BirthMonth);
+            else if (CommanderBirthYearRect.Contains(point)) FocusCommanderSetupField(CommanderSetupField.BirthYear);
+            else if (CommanderNameSaveRect.Contains(point)) SaveCommanderName();
+        }
+
         void FocusCommanderSetupField(CommanderSetupField field)
         {
             commanderSetupField = field;

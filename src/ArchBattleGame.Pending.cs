@@ -42,7 +42,6 @@ namespace ArchBattle
         private void DrawAllianceInvitations(bool compact) => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void ReportPlayerOnlineAfterRankingReady() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void UpdateOnlinePopupInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
-        private void UpdateCommanderNamePopupInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateIncomingDirectChallengeInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void DrawChatPopup() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateChatPopupInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
