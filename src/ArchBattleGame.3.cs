@@ -447,6 +447,130 @@ namespace ArchBattle
             if (display.Length > 170) display = "…" + display.Substring(Mathf.Max(0, Mathf.Min(chatCursor, display.Length) - 150), Math.Min(170, display.Length - Mathf.Max(0, Mathf.Min(chatCursor, display.Length) - 150)));
             GUI.Label(rect, display.Length > 0 ? ChatSmileyDisplay(display) : placeholder, chatInputStyle); if (enabled) chatActions.Add((rect, () => FocusChatField(field)));
         }
+        private void DrawChatPopup()
+        {
+            if (chatBodyStyle == null)
+            {
+                chatNameStyle = new GUIStyle(rankingHeaderStyle);
+                chatBodyStyle = new GUIStyle(rankingRowStyle);
+                chatInputStyle = new GUIStyle(rankingRowStyle) { padding = new RectOffset(12, 12, 4, 4) };
+            }
+            // The clickable rects are collected anew on every draw; UpdateChatPopupInput hits them.
+            chatActions.Clear();
+            DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.82f));
+            DrawSignalWindowFrame(new Rect(85f, 50f, 1110f, 610f), new Color32(0x03, 0x0f, 0x1a, 252));
+            GUI.Label(new Rect(110f, 62f, 600f, 44f), "CHAT", rankingTitleStyle);
+            DrawChatAction(new Rect(1125f, 62f, 46f, 42f), "×", CloseChatPopup);
+            string[] tabs = { Localization.T("WELT", "WORLD"), Localization.T("ALLIANZ", "ALLIANCE"), Localization.T("PRIVAT", "PRIVATE"), Localization.T("BLOCKIERT", "BLOCKED") };
+            for (int i = 0; i < tabs.Length; i++) { ChatTab tab = (ChatTab)i; DrawChatAction(new Rect(110f + i * 190f, 112f, 180f, 42f), tabs[i], () => { SelectChatTab(tab); chatRevision++; nextChatPollAt = 0f; }, chatTab == tab, tab != ChatTab.Alliance || chatFeed.HasAlliance); }
+            ChatPlayer peer = chatPeer; bool peerBlocked = ChatPeerBlocked;
+            if (chatTab == ChatTab.Private)
+            {
+                DrawChatField(ChatRecipientRect, ChatField.Recipient, chatRecipientInput, Localization.T("Spielername", "Player name"), !chatActionBusy);
+                DrawChatAction(new Rect(885f, 166f, 140f, 38f), Localization.T("SUCHEN", "FIND"), FindChatRecipient, false, !chatActionBusy && chatRecipientInput.Trim().Length > 0);
+                if (peer != null) DrawChatAction(new Rect(1035f, 166f, 135f, 38f), peerBlocked ? Localization.T("FREIGEBEN", "UNBLOCK") : Localization.T("BLOCKIEREN", "BLOCK"), () => SetChatBlock(peer, !peerBlocked), false, !chatActionBusy);
+            }
+            // The private tab lists the conversation with the found player, or every private message before one is chosen.
+            System.Collections.Generic.List<ChatMessage> messages = chatTab == ChatTab.World ? chatFeed.World : chatTab == ChatTab.Alliance ? chatFeed.Alliance : chatFeed.Private.Where(x => peer == null || x.SenderId == peer.PlayerId || x.RecipientId == peer.PlayerId).ToList();
+            int rows = chatTab == ChatTab.Blocked ? chatFeed.Blocked.Count : messages.Count;
+            chatScrollMax = Mathf.Max(0f, rows * 52f - ChatViewport.height);
+            chatScroll = chatAtBottom ? chatScrollMax : Mathf.Clamp(chatScroll, 0f, chatScrollMax);
+            DrawPixelFrame(ChatViewport, new Color32(2, 10, 18, 255), new Color32(18, 69, 91, 255), 1f);
+            GUI.BeginGroup(ChatViewport);
+            for (int i = 0; i < rows; i++)
+            {
+                float top = i * 52f - chatScroll;
+                if (chatTab == ChatTab.Blocked)
+                {
+                    ChatPlayer player = chatFeed.Blocked[i];
+                    GUI.Label(new Rect(12f, top + 8f, 700f, 36f), player.DisplayName, chatNameStyle);
+                    DrawChatListAction(new Rect(ChatViewport.width - 167f, top + 8f, 155f, 36f), Localization.T("FREIGEBEN", "UNBLOCK"), () => SetChatBlock(player, false));
+                    continue;
+                }
+                ChatMessage message = messages[i]; bool selected = message == chatSelectedMessage;
+                if (selected) DrawSolidRect(new Rect(0f, top, ChatViewport.width, 52f), new Color32(12, 40, 58, 255));
+                GUI.Label(new Rect(12f, top + 4f, 700f, 20f), (message.IsSystem ? "SYSTEM" : message.SenderName) + " · " + message.SentAtUtc.ToLocalTime().ToString("HH:mm"), chatNameStyle);
+                GUI.Label(new Rect(12f, top + 24f, ChatViewport.width - 24f, 26f), ChatSmileyDisplay(ChatMessageDisplayText(message)), chatBodyStyle);
+                // A click on a row selects it; the selected row offers copy and, for other players, private chat, challenge and block.
+                RegisterChatListAction(new Rect(0f, top, ChatViewport.width, 52f), () => chatSelectedMessage = selected ? null : message);
+                if (!selected) continue;
+                float x = ChatViewport.width - 12f;
+                DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("KOPIEREN", "COPY"), () => GUIUtility.systemCopyBuffer = ChatMessageDisplayText(message));
+                if (message.IsSystem || message.SenderId == ChatLocalId) continue;
+                ChatPlayer sender = new ChatPlayer { PlayerId = message.SenderId, DisplayName = message.SenderName };
+                DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("BLOCKIEREN", "BLOCK"), () => SetChatBlock(sender, true));
+                DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("FORDERN", "CHALLENGE"), () => ChallengeChatPlayer(sender, message.IsBot));
+                if (peer == null) DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("PRIVAT", "PRIVATE"), () => OpenPrivateChat(sender));
+            }
+            if (rows == 0) GUI.Label(new Rect(12f, 10f, 900f, 30f), chatTab == ChatTab.Blocked ? Localization.T("Niemand blockiert.", "Nobody blocked.") : Localization.T("Keine Nachrichten.", "No messages."), rankingMutedStyle);
+            GUI.EndGroup();
+            GUI.Label(new Rect(110f, 522f, 1060f, 46f), chatStatus, rankingMutedStyle);
+            if (chatTab == ChatTab.Blocked) return;
+            bool canWrite = chatTab != ChatTab.Private || peer != null && !peerBlocked;
+            DrawChatField(ChatMessageRect, ChatField.Message, chatDraft, canWrite ? Localization.T("Nachricht schreiben …", "Write a message …") : peerBlocked ? Localization.T("Spieler blockiert.", "Player blocked.") : Localization.T("Zuerst einen Spieler suchen.", "Find a player first."), canWrite && !chatActionBusy);
+            // After an unconfirmed send the button resends the same message id.
+            DrawChatAction(new Rect(1035f, 575f, 135f, 55f), chatRetryId != null ? Localization.T("ERNEUT", "RETRY") : Localization.T("SENDEN", "SEND"), SendChatMessage, false, canWrite && !chatActionBusy && Time.unscaledTime >= chatNextSendAt);
+        }
+        private void RegisterChatListAction(Rect rect, Action action)
+        {
+            // List rects are relative to the scrolled viewport; only their visible part can be hit.
+            Rect onScreen = new Rect(rect.x + ChatViewport.x, rect.y + ChatViewport.y, rect.width, rect.height);
+            if (onScreen.Overlaps(ChatViewport)) chatActions.Add((Rect.MinMaxRect(Mathf.Max(onScreen.xMin, ChatViewport.xMin), Mathf.Max(onScreen.yMin, ChatViewport.yMin), Mathf.Min(onScreen.xMax, ChatViewport.xMax), Mathf.Min(onScreen.yMax, ChatViewport.yMax)), action));
+        }
+        private void UpdateChatPopupInput()
+        {
+            if (Time.unscaledTime >= nextChatPollAt) RefreshChatAsync();
+            if (chatTouchKeyboard != null)
+            {
+                SetChatFieldValue(chatTouchKeyboard.text ?? string.Empty); chatCursor = (chatTouchKeyboard.text ?? string.Empty).Length;
+                if (chatTouchKeyboard.status != TouchScreenKeyboard.Status.Visible) BlurChatField();
+            }
+            Keyboard keyboard = Keyboard.current;
+            if (keyboard != null)
+            {
+                if (keyboard.escapeKey.wasPressedThisFrame) { if (chatField != ChatField.None) BlurChatField(); else CloseChatPopup(); return; }
+                bool ctrl = keyboard.ctrlKey.isPressed || keyboard.leftMetaKey.isPressed || keyboard.rightMetaKey.isPressed;
+                string value = chatField == ChatField.Message ? chatDraft : chatRecipientInput;
+                if (ctrl && keyboard.cKey.wasPressedThisFrame)
+                {
+                    // Copy takes the whole field after select-all, otherwise the selected message.
+                    if (chatField != ChatField.None && chatSelectAll) GUIUtility.systemCopyBuffer = value;
+                    else if (chatSelectedMessage != null) GUIUtility.systemCopyBuffer = ChatMessageDisplayText(chatSelectedMessage);
+                }
+                else if (chatField != ChatField.None && !chatActionBusy)
+                {
+                    chatCursor = Mathf.Clamp(chatCursor, 0, value.Length);
+                    if (ctrl && keyboard.aKey.wasPressedThisFrame) { chatSelectAll = true; chatCursor = value.Length; }
+                    else if (ctrl && keyboard.vKey.wasPressedThisFrame) InsertChatText(GUIUtility.systemCopyBuffer);
+                    else if (chatSelectAll && (keyboard.backspaceKey.wasPressedThisFrame || keyboard.deleteKey.wasPressedThisFrame)) { chatCursor = 0; SetChatFieldValue(string.Empty); chatSelectAll = false; }
+                    else if (keyboard.backspaceKey.wasPressedThisFrame && chatCursor > 0) SetChatFieldValue(value.Remove(--chatCursor, 1));
+                    else if (keyboard.deleteKey.wasPressedThisFrame && chatCursor < value.Length) SetChatFieldValue(value.Remove(chatCursor, 1));
+                    else if (keyboard.leftArrowKey.wasPressedThisFrame) { chatCursor = Mathf.Max(0, chatCursor - 1); chatSelectAll = false; }
+                    else if (keyboard.rightArrowKey.wasPressedThisFrame) { chatCursor = Mathf.Min(value.Length, chatCursor + 1); chatSelectAll = false; }
+                    else if (keyboard.homeKey.wasPressedThisFrame) { chatCursor = 0; chatSelectAll = false; }
+                    else if (keyboard.endKey.wasPressedThisFrame) { chatCursor = value.Length; chatSelectAll = false; }
+                    else if (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame) { if (chatField == ChatField.Message) SendChatMessage(); else FindChatRecipient(); }
+                }
+                if (keyboard.upArrowKey.wasPressedThisFrame) ScrollChat(-52f);
+                if (keyboard.downArrowKey.wasPressedThisFrame) ScrollChat(52f);
+                if (keyboard.pageUpKey.wasPressedThisFrame) ScrollChat(-ChatViewport.height);
+                if (keyboard.pageDownKey.wasPressedThisFrame) ScrollChat(ChatViewport.height);
+            }
+            Mouse mouse = Mouse.current;
+            if (mouse != null && ChatViewport.Contains(ScreenToDesign(mouse.position.ReadValue())) && Mathf.Abs(mouse.scroll.ReadValue().y) > 0.01f) ScrollChat(-Mathf.Sign(mouse.scroll.ReadValue().y) * 52f);
+            if (chatDragging)
+            {
+                // Dragging the list up shows later messages.
+                if (TryGetHeldPointer(out Vector2 held)) { ScrollChat(chatDragPoint.y - held.y); chatDragPoint = held; }
+                if (TryGetPointerRelease(out _)) chatDragging = false;
+            }
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (ChatViewport.Contains(point)) { chatDragging = true; chatDragPoint = point; }
+            // The last registered rect is the one drawn on top, e.g. a row's button over the row.
+            for (int i = chatActions.Count - 1; i >= 0; i--)
+                if (chatActions[i].Item1.Contains(point)) { chatActions[i].Item2(); return; }
+            BlurChatField();
+        }
 
     }
 }

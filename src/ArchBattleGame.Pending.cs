@@ -42,9 +42,6 @@ namespace ArchBattle
         private void ReportPlayerOnlineAfterRankingReady() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void UpdateOnlinePopupInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateIncomingDirectChallengeInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
-        private void DrawChatPopup() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
-        private void UpdateChatPopupInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
-        private void RegisterChatListAction(Rect rect, Action action) => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void DrawAwardOverview() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateAwardOverviewInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateAdminMenuInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
