@@ -797,6 +797,22 @@ namespace ArchBattle
             DrawDirectChallengeButton(DirectChallengeBlockRect, Localization.T("BLOCKIEREN", "BLOCK"));
         }
 
+        private void UpdateIncomingDirectChallengeInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            DirectChallengeResponse challenge = incomingDirectChallenge;
+            bool accepted = DirectChallengeAcceptRect.Contains(point);
+            bool blocked = DirectChallengeBlockRect.Contains(point);
+            if (!accepted && !blocked && !DirectChallengeDeclineRect.Contains(point)) return;
+            incomingDirectChallenge = null;
+            onlineManager?.RespondToDirectChallenge(challenge, accepted);
+            // Accepting joins the challenger's session, whose setup the online popup shows; blocking
+            // declines and also puts the challenger on the chat block list.
+            if (accepted) OpenDirectChallengeWaitingRoom();
+            else if (blocked) BlockDirectChallenger(new ChatPlayer { PlayerId = challenge.ChallengerPlayerId, DisplayName = challenge.ChallengerName });
+            PlayUi();
+        }
+
         private void DrawDirectChallengeButton(Rect rect, string text)
         {
             // The style is created on first draw because GUIStyle needs an active GUI context.
