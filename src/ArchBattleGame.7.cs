@@ -312,6 +312,102 @@ namespace ArchBattle
             GUI.enabled = previousEnabled;
         }
 
+        void UpdateOnlinePopupInput()
+        {
+            Vector2 point;
+            // A host or connected guest works in the match setup panel that DrawOnlinePopup shows.
+            if (onlineManager != null && (onlineManager.IsHost || onlineManager.IsClientOnly))
+            {
+                if (!TryGetPointerPress(out point)) return;
+                OnlineMatchSetupState setup = onlineManager.MatchSetup;
+                bool canEditHost = onlineManager.CanEditHostSetup;
+                bool hostChanged = false;
+                int[] sizes = { 7, 9, 11, 13, 15 };
+                if (MatchSetupCancelRect.Contains(point))
+                {
+                    onlineManager.LeaveOnlineSession();
+                    onlinePopupOpen = false;
+                    pendingAdminQuickMatchTestMap = null;
+                }
+                // The guest checks in; a quick-match host checks in first and starts once the guest has.
+                else if (MatchSetupStartRect.Contains(point) && !onlineManager.IsHost) onlineManager.CheckInGuest();
+                else if (MatchSetupStartRect.Contains(point) && onlineManager.IsQuickMatchSetup && !setup.GuestCheckedIn) onlineManager.CheckInHost();
+                else if (MatchSetupStartRect.Contains(point)) onlineManager.StartHostMatch();
+                else if (!canEditHost)
+                {
+                    for (int index = 0; index < 8; index++)
+                        if (MatchSetupOfficerRect(true, index).Contains(point) && OfficerCatalog.IsSelectable(index))
+                            onlineManager.SetGuestOfficerMask(setup.GuestOfficerMask ^ (1 << index));
+                }
+                else if (MatchSetupStandardRect.Contains(point) || MatchSetupRandomRect.Contains(point)) { randomMap = MatchSetupRandomRect.Contains(point); hostChanged = true; }
+                else if (MatchSetupArenaOnRect.Contains(point) && setup.HostAllowsArenaCombat && setup.GuestAllowsArenaCombat) { onlineArenaCombat = true; hostChanged = true; }
+                else if (MatchSetupArenaOffRect.Contains(point)) { onlineArenaCombat = false; hostChanged = true; }
+                else
+                {
+                    for (int index = 0; index < sizes.Length; index++)
+                        if (MatchSetupSizeRect(index).Contains(point)) { randomMapSize = sizes[index]; hostChanged = true; }
+                    for (int index = 0; index < Enum.GetValues(typeof(MapBiome)).Length; index++)
+                        if (MatchSetupBiomeRect(index).Contains(point)) { randomMapBiome = (MapBiome)index; hostChanged = true; }
+                    for (int index = 0; index < 8; index++)
+                        if (MatchSetupOfficerRect(false, index).Contains(point) && OfficerCatalog.IsSelectable(index)) { allianceOfficerSelection[index] = !allianceOfficerSelection[index]; hostChanged = true; }
+                }
+                if (hostChanged) PushOnlineHostSetupDraft();
+                PlayUi();
+                return;
+            }
+
+            // The join code takes text from the touch keyboard, or Backspace, Ctrl+V and Enter.
+            if (onlineJoinCodeTouchKeyboard != null)
+            {
+                onlineJoinCodeInput = SanitizeOnlineJoinCode(onlineJoinCodeTouchKeyboard.text);
+                if (onlineJoinCodeTouchKeyboard.status != TouchScreenKeyboard.Status.Visible) CloseOnlineJoinCodeKeyboard();
+            }
+            var keyboard = Keyboard.current;
+            if (onlineJoinCodeFocused && keyboard != null)
+            {
+                if ((keyboard.leftCtrlKey.isPressed || keyboard.rightCtrlKey.isPressed) && keyboard.vKey.wasPressedThisFrame)
+                    onlineJoinCodeInput = SanitizeOnlineJoinCode(onlineJoinCodeInput + GUIUtility.systemCopyBuffer);
+                if (keyboard.backspaceKey.wasPressedThisFrame && onlineJoinCodeInput.Length > 0)
+                    onlineJoinCodeInput = onlineJoinCodeInput.Substring(0, onlineJoinCodeInput.Length - 1);
+                if (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame)
+                {
+                    CloseOnlineJoinCodeKeyboard();
+                    onlineManager?.JoinPrivateSession(onlineJoinCodeInput);
+                }
+            }
+            if (!TryGetPointerPress(out point)) return;
+            // The same states as in DrawOnlinePopup: while searching only the cancel and close
+            // buttons are live; a busy manager leaves local play and close.
+            bool searching = onlineManager != null && onlineManager.IsSearchingQuickMatch;
+            bool canStartConnection = !searching && onlineManager != null && !onlineManager.Busy;
+            bool joinCodeClicked = canStartConnection && OnlineJoinCodeRect.Contains(point);
+            if (!joinCodeClicked) CloseOnlineJoinCodeKeyboard();
+            if (joinCodeClicked)
+            {
+                onlineJoinCodeFocused = true;
+                if (TouchScreenKeyboard.isSupported)
+                    onlineJoinCodeTouchKeyboard = TouchScreenKeyboard.Open(onlineJoinCodeInput, TouchScreenKeyboardType.ASCIICapable, false, false, false, false);
+            }
+            else if (OnlineCloseRect.Contains(point))
+            {
+                onlineManager?.LeaveOnlineSession();
+                onlinePopupOpen = false;
+                pendingAdminQuickMatchTestMap = null;
+            }
+            else if (searching && OnlineQuickMatchRect.Contains(point)) onlineManager.CancelQuickMatch();
+            else if (!searching && OnlineLocalPvpRect.Contains(point))
+            {
+                onlinePopupOpen = false;
+                versusComputer = false;
+                OpenMatchSetup();
+            }
+            else if (canStartConnection && OnlineQuickMatchRect.Contains(point)) onlineManager.StartQuickMatch();
+            else if (canStartConnection && OnlineCreateRect.Contains(point)) onlineManager.CreatePrivateSession();
+            else if (canStartConnection && OnlineConnectRect.Contains(point)) onlineManager.JoinPrivateSession(onlineJoinCodeInput);
+            else return;
+            PlayUi();
+        }
+
         void DrawBuildMenuVisibilityToggles()
         {
         }
