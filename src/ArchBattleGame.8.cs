@@ -362,6 +362,69 @@ namespace ArchBattle
             awardOverviewScrollDragging = false;
         }
 
+        // Every award of the catalogue, by category and priority, with how often the local player earned it.
+        void DrawAwardOverview()
+        {
+            var awards = AwardCatalog.All.OrderBy(item => item.Category).ThenByDescending(item => item.SortPriority).ToList();
+            var earned = playerProfileService?.Profile?.Awards ?? new System.Collections.Generic.List<PlayerAwardData>();
+            DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.82f));
+            DrawSignalWindowFrame(AwardOverviewPanelRect, new Color32(0x03, 0x0f, 0x1a, 252));
+            GUI.Label(new Rect(80f, 45f, 800f, 44f), Localization.T("AUSZEICHNUNGEN", "AWARDS"), rankingTitleStyle);
+            int earnedCount = awards.Count(item => earned.Any(award => award != null && award.AwardId == item.Id && award.Count > 0));
+            GUI.Label(new Rect(80f, 88f, 800f, 28f), Localization.T($"{earnedCount} von {awards.Count} verdient", $"{earnedCount} of {awards.Count} earned"), rankingHeaderStyle);
+            GUI.Button(AwardOverviewCloseRect, Localization.T("SCHLIESSEN", "CLOSE"), difficultyButtonStyle);
+            awardOverviewScroll.y = Mathf.Clamp(awardOverviewScroll.y, 0f, Mathf.Max(0f, awards.Count * 92f - AwardOverviewListRect.height));
+            GUI.BeginGroup(AwardOverviewListRect);
+            for (int index = 0; index < awards.Count; index++)
+            {
+                AwardDefinition definition = awards[index];
+                float top = index * 92f - awardOverviewScroll.y;
+                int count = earned.Where(award => award != null && award.AwardId == definition.Id).Sum(award => award.Count);
+                Color oldColor = GUI.color;
+                // As in DrawAwardIcon, an award not yet earned is drawn faded.
+                if (count <= 0) GUI.color = new Color(oldColor.r, oldColor.g, oldColor.b, 0.28f);
+                DrawAwardDefinitionIcon(new Rect(10f, top + 6f, 70f, 80f), definition);
+                GUI.color = oldColor;
+                GUI.Label(new Rect(95f, top + 6f, 700f, 28f), definition.Name, popupLabelStyle);
+                GUI.Label(new Rect(95f, top + 34f, 700f, 22f), AwardOverviewSummary(definition), rankingHeaderStyle);
+                GUI.Label(new Rect(95f, top + 58f, 820f, 26f), definition.Description, rankingMutedStyle);
+                GUI.Label(new Rect(880f, top + 6f, 250f, 28f), count > 0 ? Localization.T("VERDIENT", "EARNED") + (count > 1 ? " ×" + count : string.Empty)
+                    : definition.IsImplemented ? Localization.T("NOCH NICHT VERDIENT", "NOT EARNED YET") : Localization.T("BALD VERFÜGBAR", "COMING SOON"), count > 0 ? popupLabelStyle : rankingMutedStyle);
+            }
+            GUI.EndGroup();
+        }
+
+        void UpdateAwardOverviewInput()
+        {
+            float maxScroll = Mathf.Max(0f, AwardCatalog.All.Count() * 92f - AwardOverviewListRect.height);
+            var keyboard = UnityEngine.InputSystem.Keyboard.current;
+            if (keyboard?.upArrowKey.wasPressedThisFrame == true) awardOverviewScroll.y -= 92f;
+            if (keyboard?.downArrowKey.wasPressedThisFrame == true) awardOverviewScroll.y += 92f;
+            if (keyboard?.pageUpKey.wasPressedThisFrame == true) awardOverviewScroll.y -= AwardOverviewListRect.height;
+            if (keyboard?.pageDownKey.wasPressedThisFrame == true) awardOverviewScroll.y += AwardOverviewListRect.height;
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            if (mouse != null && AwardOverviewListRect.Contains(ScreenToDesign(mouse.position.ReadValue())) && Mathf.Abs(mouse.scroll.ReadValue().y) > 0.01f)
+                awardOverviewScroll.y -= Mathf.Sign(mouse.scroll.ReadValue().y) * 92f;
+            if (awardOverviewScrollDragging)
+            {
+                // Dragging the list up shows the awards further down.
+                if (TryGetHeldPointer(out Vector2 held))
+                {
+                    awardOverviewScroll.y += awardOverviewLastPointer.y - held.y;
+                    awardOverviewLastPointer = held;
+                }
+                if (TryGetPointerRelease(out _)) awardOverviewScrollDragging = false;
+            }
+            awardOverviewScroll.y = Mathf.Clamp(awardOverviewScroll.y, 0f, maxScroll);
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (AwardOverviewCloseRect.Contains(point)) CloseAwardOverview();
+            else if (AwardOverviewListRect.Contains(point))
+            {
+                awardOverviewScrollDragging = true;
+                awardOverviewLastPointer = point;
+            }
+        }
+
         void DrawPlayerProfileEditor()
         {
             DrawCommanderProfileImage(new Rect(250, 145, 220, 275), profileCommanderDraft);

@@ -40,8 +40,6 @@ namespace ArchBattle
         private void DrawAllianceDetailsPopup() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void DrawAllianceInvitations(bool compact) => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void ReportPlayerOnlineAfterRankingReady() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void DrawAwardOverview() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
-        private void UpdateAwardOverviewInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateAdminMenuInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
         private void UpdateAccountManagementInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
         private void DrawRewardAdministration() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
