@@ -504,6 +504,58 @@ namespace ArchBattle
             if (botAdministrationRenameBot != null) { DrawBotRenamePopup(); }
         }
 
+        private void UpdateBotAdministrationInput()
+        {
+            UpdateBotAdministrationKeyboard();
+            Vector2 point;
+            if (botAdministrationRenameBot != null)
+            {
+                if (!TryGetPointerPress(out point)) return;
+                if (BotRenameInputRect.Contains(point)) FocusBotAdministrationField(BotAdministrationField.Rename);
+                else if (BotRenameSaveRect.Contains(point)) ChangeBotAdministrationName();
+                else if (BotRenameCancelRect.Contains(point) && !botAdministrationBusy) CloseBotAdministrationRename();
+                return;
+            }
+            // The list scrolls by wheel over it and by dragging it; DrawBotAdministrationList
+            // clamps the offset.
+            UnityEngine.InputSystem.Mouse mouse = UnityEngine.InputSystem.Mouse.current;
+            if (mouse != null && BotAdministrationListRect.Contains(ScreenToDesign(mouse.position.ReadValue())) && Mathf.Abs(mouse.scroll.ReadValue().y) > 0.01f)
+                botAdministrationScroll.y = Mathf.Max(0f, botAdministrationScroll.y - Mathf.Sign(mouse.scroll.ReadValue().y) * 30f);
+            if (botAdministrationScrollDragging)
+            {
+                if (TryGetHeldPointer(out Vector2 held)) { botAdministrationScroll.y = Mathf.Max(0f, botAdministrationScroll.y + botAdministrationLastPointer.y - held.y); botAdministrationLastPointer = held; }
+                if (TryGetPointerRelease(out _)) botAdministrationScrollDragging = false;
+            }
+            if (!TryGetPointerPress(out point)) return;
+            if (TryGetBotAdministrationField(point, out BotAdministrationField field)) { if (!botAdministrationBusy) FocusBotAdministrationField(field); return; }
+            if (BotAdministrationSearchRect.Contains(point)) { if (!botAdministrationBusy) FocusBotAdministrationField(BotAdministrationField.Search); return; }
+            BlurBotAdministrationField();
+            if (BotAdministrationBackRect.Contains(point)) { screen = ScreenMode.Admin; return; }
+            if (BotAdministrationListRect.Contains(point))
+            {
+                // Rows are 30 units apart; the name button (x 4 to 239 in the list) opens the
+                // rename and the status button (x 755 to 935) switches the bot on or off.
+                List<BotAdministrationEntry> bots = VisibleBotAdministrationEntries();
+                int index = Mathf.FloorToInt((point.y - BotAdministrationListRect.y + botAdministrationScroll.y) / 30f);
+                float x = point.x - BotAdministrationListRect.x;
+                if (index < bots.Count && x >= 4f && x < 239f && !botAdministrationBusy)
+                {
+                    botAdministrationRenameBot = bots[index];
+                    botAdministrationRenameDraft = bots[index].DisplayName;
+                    botAdministrationRenameMessage = string.Empty;
+                    FocusBotAdministrationField(BotAdministrationField.Rename);
+                }
+                else if (index < bots.Count && x >= 755f && x < 935f) SetBotAdministrationActive(bots[index]);
+                else { botAdministrationScrollDragging = true; botAdministrationLastPointer = point; }
+                return;
+            }
+            if (botAdministrationBusy) return;
+            if (new Rect(70f, 92f, 210f, 28f).Contains(point)) botAdminEnabled = !botAdminEnabled;
+            else if (BotAdministrationSaveRect.Contains(point)) SaveBotAdministrationConfiguration();
+            else if (BotAdministrationSimulationRect.Contains(point)) RunBotAdministrationSimulation();
+            else if (BotAdministrationRefreshRect.Contains(point)) LoadBotAdministration();
+        }
+
         private static bool TryGetBotAdministrationField(Vector2 point, out BotAdministrationField field)
         {
             // Hit-tests the eight form rows at 33 px spacing from y=125, matching the y values

@@ -84,6 +84,28 @@ namespace ArchBattle
             GUI.Button(BugReportCloseRect, Localization.T("SCHLIESSEN", "CLOSE"), difficultyButtonStyle);
             GUI.enabled = oldEnabled;
         }
+        private void UpdateBugReportPopupInput()
+        {
+            UpdateBugReportKeyboard();
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            // The confirmation repeats the Rects of its two buttons from DrawBugReportPopup.
+            if (bugReportSubmitted)
+            {
+                if (new Rect(350, 460, 280, 55).Contains(point)) OpenBugReportScreenshotEmail();
+                else if (new Rect(650, 460, 280, 55).Contains(point)) CloseBugReportPopup();
+                return;
+            }
+            for (BugReportField field = BugReportField.PlayerName; field <= BugReportField.Actual; field++)
+                if (BugReportFieldRect(field).Contains(point)) { FocusBugReportField(field); return; }
+            BlurBugReportField();
+            // Same order as the categories drawn in DrawBugReportPopup.
+            string[] categories = { "Gameplay", "Graphics", "Network", "Other" };
+            for (int i = 0; i < categories.Length; i++)
+                if (BugReportCategoryRect(i).Contains(point)) { bugReportCategory = categories[i]; PlayUi(); return; }
+            if (BugReportEmailScreenshotRect.Contains(point)) OpenBugReportScreenshotEmail();
+            else if (BugReportSendRect.Contains(point)) SubmitBugReport();
+            else if (BugReportCloseRect.Contains(point)) CloseBugReportPopup();
+        }
         /// <summary>
         /// The buttons are 155 wide on a 165 stride, leaving a 10-unit gap. For example, index 2
         /// starts at x 735.
@@ -365,6 +387,61 @@ namespace ArchBattle
             GUI.Button(ConfirmNoRect, Localization.T("ABBRECHEN", "CANCEL"), buttonStyle);
         }
 
+        private void DrawBugReportAdministration()
+        {
+            DrawSignalWindowFrame(new Rect(30f, 20f, 1220f, 680f), new Color32(3, 17, 28, 252));
+            GUI.Label(new Rect(60f, 25f, 1160f, 40f), "BUG-REPORTS", popupTitleStyle);
+            GUI.Label(new Rect(45f, 70f, 365f, 34f), Localization.T($"{unreadAdminBugReportCount} ungelesen · ", $"{unreadAdminBugReportCount} unread · ") + adminBugReportMessage, controlHintStyle);
+            adminBugReportScroll = GUI.BeginScrollView(BugReportAdminListRect, adminBugReportScroll, new Rect(0f, 0f, BugReportAdminListRect.width - 20f, adminBugReports.Count * 58f));
+            for (int i = 0; i < adminBugReports.Count; i++)
+            {
+                ArcBattleBugReport report = adminBugReports[i];
+                GUI.Button(new Rect(0f, i * 58f, BugReportAdminListRect.width - 20f, 54f), report.ReferenceNumber + " · " + report.Status + "\n" + report.Subject, report == selectedAdminBugReport ? difficultySelectedStyle : difficultyButtonStyle);
+            }
+            GUI.EndScrollView();
+            ArcBattleBugReport selected = selectedAdminBugReport;
+            if (selected != null)
+            {
+                GUIStyle text = new GUIStyle(smallStyle) { wordWrap = true, alignment = TextAnchor.UpperLeft };
+                GUI.Label(new Rect(440f, 66f, 780f, 40f), selected.ReferenceNumber + " · " + selected.Category + " · " + selected.PlayerName + " <" + selected.SenderEmail + "> · " + selected.CreatedAtUtc.ToString("yyyy-MM-dd HH:mm") + " UTC\n" + selected.GameVersion + " · " + selected.Platform + " · " + selected.DeviceModel, text);
+                DrawBugReportAdminText(Localization.T("BETREFF", "SUBJECT"), selected.Subject, 108f, 30f, text);
+                DrawBugReportAdminText(Localization.T("BESCHREIBUNG", "DESCRIPTION"), selected.Description, 166f, 100f, text);
+                DrawBugReportAdminText(Localization.T("SCHRITTE", "STEPS"), selected.ReproductionSteps, 294f, 76f, text);
+                DrawBugReportAdminText(Localization.T("ERWARTET", "EXPECTED"), selected.ExpectedResult, 398f, 50f, text);
+                DrawBugReportAdminText(Localization.T("TATSÄCHLICH", "ACTUAL"), selected.ActualResult, 476f, 50f, text);
+                string[] statuses = { ArcBattleBugReportStatuses.New, ArcBattleBugReportStatuses.InProgress, ArcBattleBugReportStatuses.Resolved };
+                string[] labels = { Localization.T("NEU", "NEW"), Localization.T("IN BEARBEITUNG", "IN PROGRESS"), Localization.T("ERLEDIGT", "RESOLVED") };
+                for (int i = 0; i < statuses.Length; i++)
+                    GUI.Button(BugReportAdminStatusRect(i), labels[i], selected.Status == statuses[i] ? difficultySelectedStyle : difficultyButtonStyle);
+                GUI.Button(BugReportAdminDeleteRect, Localization.T("LÖSCHEN", "DELETE"), buttonStyle);
+            }
+            GUI.Button(BugReportAdminRefreshRect, Localization.T("AKTUALISIEREN", "REFRESH"), buttonStyle);
+            GUI.Button(BugReportAdminBackRect, Localization.T("ZURÜCK", "BACK"), buttonStyle);
+            if (adminBugReportDeleteConfirmationOpen) DrawBugReportDeleteConfirmation();
+        }
+        private void UpdateBugReportAdministrationInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (adminBugReportDeleteConfirmationOpen)
+            {
+                if (ConfirmYesRect.Contains(point)) DeleteSelectedAdminBugReport();
+                else if (ConfirmNoRect.Contains(point)) adminBugReportDeleteConfirmationOpen = false;
+                return;
+            }
+            if (BugReportAdminListRect.Contains(point))
+            {
+                int index = Mathf.FloorToInt((point.y - BugReportAdminListRect.y + adminBugReportScroll.y) / 58f);
+                if (index < adminBugReports.Count) { selectedAdminBugReport = adminBugReports[index]; MarkSelectedAdminBugReportRead(); }
+                return;
+            }
+            string[] statuses = { ArcBattleBugReportStatuses.New, ArcBattleBugReportStatuses.InProgress, ArcBattleBugReportStatuses.Resolved };
+            for (int i = 0; i < statuses.Length; i++)
+                if (BugReportAdminStatusRect(i).Contains(point)) { SetAdminBugReportStatus(statuses[i]); return; }
+            if (BugReportAdminDeleteRect.Contains(point) && selectedAdminBugReport != null) adminBugReportDeleteConfirmationOpen = true;
+            else if (BugReportAdminRefreshRect.Contains(point)) LoadAdminBugReports();
+            else if (BugReportAdminBackRect.Contains(point)) screen = ScreenMode.MessagingAdministration;
+        }
+
         private void DrawMessagingAdministration()
         {
             DrawSolidRect(new Rect(0, 0, DesignWidth, DesignHeight), new Color(0, 0, 0, 0.86f));
@@ -379,6 +456,17 @@ namespace ArchBattle
             DrawGraphicMenuButton(MessagingBugReportsRect, "BUG-REPORTS", Cyan, true, false);
             GUI.Button(MessagingBugReportsRect, GUIContent.none, menuHotspotStyle);
             GUI.Button(MessagingBackRect, Localization.T("ZURÜCK", "BACK"), buttonStyle);
+        }
+        private void UpdateMessagingAdministrationInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (MessagingOnlineRect.Contains(point)) OpenOnlineMessagingAdministration();
+            else if (MessagingSystemRect.Contains(point)) OpenGlobalSystemMessageAdministration();
+            else if (MessagingAnnouncementsRect.Contains(point)) OpenAnnouncementAdministration();
+            else if (MessagingBugReportsRect.Contains(point)) OpenBugReportAdministration();
+            else if (MessagingBackRect.Contains(point)) screen = ScreenMode.Admin;
+            else return;
+            PlayUi();
         }
         private void OpenGlobalSystemMessageAdministration()
         {
@@ -406,6 +494,18 @@ namespace ArchBattle
             GUI.enabled = !globalSystemMessageBusy && !string.IsNullOrWhiteSpace(globalSystemMessageGerman) && !string.IsNullOrWhiteSpace(globalSystemMessageEnglish);
             GUI.Button(SystemMessageSendRect, Localization.T("JETZT SENDEN", "SEND NOW"), difficultySelectedStyle); GUI.enabled = true;
             GUI.Button(SystemMessageBackRect, Localization.T("ZURÜCK", "BACK"), buttonStyle);
+        }
+        private void UpdateGlobalSystemMessageAdministrationInput()
+        {
+            UpdateOnlineMessagingKeyboard();
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (SystemMessageGermanRect.Contains(point)) { FocusOnlineMessagingField(OnlineMessagingField.SystemGerman); return; }
+            if (SystemMessageEnglishRect.Contains(point)) { FocusOnlineMessagingField(OnlineMessagingField.SystemEnglish); return; }
+            onlineMessagingField = OnlineMessagingField.None; onlineMessagingTouchKeyboard = null;
+            if (SystemMessageDiscordRect.Contains(point)) globalSystemMessageToDiscord = !globalSystemMessageToDiscord;
+            // The same condition that enables the send button in the Draw method.
+            else if (SystemMessageSendRect.Contains(point) && !string.IsNullOrWhiteSpace(globalSystemMessageGerman) && !string.IsNullOrWhiteSpace(globalSystemMessageEnglish)) SendGlobalSystemMessage();
+            else if (SystemMessageBackRect.Contains(point)) screen = ScreenMode.MessagingAdministration;
         }
         private async void SendGlobalSystemMessage()
         {

@@ -107,6 +107,22 @@ namespace ArchBattle
             GUI.Button(MessagingSettingsBackRect, Localization.T("ZURÜCK", "BACK"), buttonStyle);
         }
 
+        private void UpdateOnlineMessagingAdministrationInput()
+        {
+            UpdateOnlineMessagingKeyboard();
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (MessagingWebhookRect.Contains(point)) { FocusOnlineMessagingField(OnlineMessagingField.Webhook); return; }
+            if (MessagingMessageGermanRect.Contains(point)) { FocusOnlineMessagingField(OnlineMessagingField.MessageGerman); return; }
+            if (MessagingMessageEnglishRect.Contains(point)) { FocusOnlineMessagingField(OnlineMessagingField.MessageEnglish); return; }
+            onlineMessagingField = OnlineMessagingField.None; onlineMessagingTouchKeyboard = null;
+            if (MessagingEnabledRect.Contains(point)) onlineMessagingEnabled = !onlineMessagingEnabled;
+            else if (MessagingWorldChatRect.Contains(point)) onlineMessagingPostToWorldChat = !onlineMessagingPostToWorldChat;
+            else if (MessagingSaveRect.Contains(point)) SaveOnlineMessagingAdministration(false);
+            // The same condition that enables the test button in the Draw method.
+            else if (MessagingTestRect.Contains(point) && (onlineMessagingWebhookConfigured || !string.IsNullOrWhiteSpace(onlineMessagingWebhook))) SaveOnlineMessagingAdministration(true);
+            else if (MessagingSettingsBackRect.Contains(point)) screen = ScreenMode.MessagingAdministration;
+        }
+
         private void FocusOnlineMessagingField(OnlineMessagingField field)
         {
             onlineMessagingField = field;
@@ -244,6 +260,106 @@ namespace ArchBattle
             // request fails.
             NewAdminAnnouncement();
             LoadAdminAnnouncements();
+        }
+
+        private static Rect AnnouncementTypeRect(int index) => new Rect(540f + index * 225f, 288f, 215f, 32f);
+        private static readonly string[] AnnouncementTypes = { ArcBattleAnnouncementTypes.News, ArcBattleAnnouncementTypes.Important, ArcBattleAnnouncementTypes.Maintenance };
+
+        private void DrawAnnouncementAdministration()
+        {
+            DrawSignalWindowFrame(new Rect(30f, 20f, 1220f, 680f), new Color32(3, 17, 28, 252));
+            GUI.Label(new Rect(60f, 32f, 1160f, 42f), Localization.T("MELDUNGEN / WARTUNG", "ANNOUNCEMENTS / MAINTENANCE"), popupTitleStyle);
+            ArcBattleAnnouncement draft = adminAnnouncementDraft ?? new ArcBattleAnnouncement();
+            adminAnnouncementListScroll = GUI.BeginScrollView(AnnouncementListRect, adminAnnouncementListScroll, new Rect(0f, 0f, AnnouncementListRect.width - 20f, adminAnnouncements.Count * 58f));
+            for (int i = 0; i < adminAnnouncements.Count; i++)
+            {
+                ArcBattleAnnouncement item = adminAnnouncements[i];
+                GUI.Button(new Rect(0f, i * 58f, AnnouncementListRect.width - 20f, 54f), item.Title + "\n" + item.Type + " · " + item.StartsAtUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + (item.Active ? string.Empty : Localization.T(" · INAKTIV", " · INACTIVE")), item.Id == draft.Id ? difficultySelectedStyle : difficultyButtonStyle);
+            }
+            GUI.EndScrollView();
+            GUI.Label(new Rect(420f, 90f, 115f, 30f), Localization.T("TITEL", "TITLE"), rankingHeaderStyle);
+            GUI.TextField(AnnouncementTitleRect, AnnouncementAdministrationTextDisplay(AnnouncementAdministrationField.Title, draft.Title), 122);
+            GUI.Label(new Rect(420f, 128f, 115f, 30f), Localization.T("TEXT", "MESSAGE"), rankingHeaderStyle);
+            // The message scrolls inside its Rect. Whenever the caret or the text changed since the
+            // last draw, the view follows the caret; in between, the wheel moves it freely.
+            GUIStyle messageStyle = new GUIStyle(GUI.skin.textArea) { wordWrap = true };
+            string message = AnnouncementAdministrationTextDisplay(AnnouncementAdministrationField.Message, draft.Message);
+            float messageWidth = AnnouncementMessageRect.width - 20f;
+            float messageHeight = Mathf.Max(AnnouncementMessageRect.height, messageStyle.CalcHeight(new GUIContent(message), messageWidth));
+            int messageLength = draft.Message?.Length ?? 0;
+            if (announcementAdministrationField == AnnouncementAdministrationField.Message && (announcementAdministrationCursor != announcementAdministrationLastVisibleCursor || messageLength != announcementAdministrationLastVisibleMessageLength))
+            {
+                float caretY = messageStyle.CalcHeight(new GUIContent(message.Substring(0, Mathf.Clamp(announcementAdministrationCursor, 0, message.Length))), messageWidth);
+                announcementAdministrationMessageScroll.y = Mathf.Clamp(announcementAdministrationMessageScroll.y, caretY - AnnouncementMessageRect.height, Mathf.Max(0f, caretY - 24f));
+                announcementAdministrationLastVisibleCursor = announcementAdministrationCursor;
+                announcementAdministrationLastVisibleMessageLength = messageLength;
+            }
+            announcementAdministrationMessageScroll = GUI.BeginScrollView(AnnouncementMessageRect, announcementAdministrationMessageScroll, new Rect(0f, 0f, messageWidth, messageHeight));
+            GUI.TextArea(new Rect(0f, 0f, messageWidth, messageHeight), message, 4002, messageStyle);
+            GUI.EndScrollView();
+            GUI.Label(new Rect(420f, 288f, 115f, 32f), Localization.T("TYP", "TYPE"), rankingHeaderStyle);
+            for (int i = 0; i < AnnouncementTypes.Length; i++)
+                GUI.Button(AnnouncementTypeRect(i), AnnouncementTypes[i].ToUpperInvariant(), draft.Type == AnnouncementTypes[i] ? difficultySelectedStyle : difficultyButtonStyle);
+            GUI.Label(new Rect(420f, 330f, 115f, 30f), Localization.T("START (UTC)", "START (UTC)"), rankingHeaderStyle);
+            GUI.TextField(AnnouncementStartRect, AnnouncementAdministrationTextDisplay(AnnouncementAdministrationField.Start, adminAnnouncementStart), 18);
+            GUI.Label(new Rect(800f, 330f, 105f, 30f), Localization.T("ENDE (UTC)", "END (UTC)"), rankingHeaderStyle);
+            GUI.TextField(AnnouncementEndRect, AnnouncementAdministrationTextDisplay(AnnouncementAdministrationField.End, adminAnnouncementEnd), 18);
+            GUI.Button(AnnouncementBlockRect, Localization.T("GAMEPLAY SPERREN", "BLOCK GAMEPLAY"), draft.BlockGameplay ? difficultySelectedStyle : difficultyButtonStyle);
+            GUI.Button(AnnouncementEveryLoginRect, Localization.T("BEI JEDEM LOGIN", "EVERY LOGIN"), draft.ShowOnEveryLogin ? difficultySelectedStyle : difficultyButtonStyle);
+            GUI.Button(AnnouncementActiveRect, Localization.T("AKTIV", "ACTIVE"), draft.Active ? difficultySelectedStyle : difficultyButtonStyle);
+            // The icon grid holds five icons of 44 units per row.
+            string iconId = string.IsNullOrWhiteSpace(draft.IconId) ? ArcBattleAnnouncementIconIds.DefaultForType(draft.Type) : draft.IconId;
+            for (int i = 0; i < ArcBattleAnnouncementIconIds.All.Length; i++)
+            {
+                Rect cell = new Rect(AnnouncementIconGridRect.x + i % 5 * 44f, AnnouncementIconGridRect.y + i / 5 * 44f, 44f, 44f);
+                DrawAnnouncementIcon(new Rect(cell.x + 6f, cell.y + 6f, 32f, 32f), ArcBattleAnnouncementIconIds.All[i], string.Empty);
+                if (ArcBattleAnnouncementIconIds.All[i] == iconId) DrawCellOutline(cell, Cyan, 2f);
+            }
+            GUI.Button(AnnouncementInsertIconRect, Localization.T("ICON IN TEXT EINFÜGEN", "INSERT ICON IN TEXT"), difficultyButtonStyle);
+            GUI.enabled = !announcementBusy;
+            GUI.Button(AnnouncementNewRect, Localization.T("NEU", "NEW"), buttonStyle);
+            GUI.Button(AnnouncementSaveRect, Localization.T("SPEICHERN", "SAVE"), buttonStyle);
+            GUI.Button(AnnouncementDeleteRect, Localization.T("LÖSCHEN", "DELETE"), buttonStyle);
+            GUI.Button(AnnouncementRefreshRect, Localization.T("AKTUALISIEREN", "REFRESH"), buttonStyle);
+            GUI.enabled = true;
+            GUI.Label(new Rect(50f, 620f, 960f, 50f), adminAnnouncementMessage, controlHintStyle);
+            GUI.Button(AnnouncementBackRect, Localization.T("ZURÜCK", "BACK"), buttonStyle);
+        }
+
+        private void UpdateAnnouncementAdministrationInput()
+        {
+            UpdateAnnouncementAdministrationKeyboard();
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (AnnouncementTitleRect.Contains(point)) { FocusAnnouncementAdministrationField(AnnouncementAdministrationField.Title); return; }
+            if (AnnouncementMessageRect.Contains(point)) { FocusAnnouncementAdministrationField(AnnouncementAdministrationField.Message); return; }
+            if (AnnouncementStartRect.Contains(point)) { FocusAnnouncementAdministrationField(AnnouncementAdministrationField.Start); return; }
+            if (AnnouncementEndRect.Contains(point)) { FocusAnnouncementAdministrationField(AnnouncementAdministrationField.End); return; }
+            // Inserting an icon keeps the message focus and its cursor, so it is taken before the
+            // blur below.
+            if (AnnouncementInsertIconRect.Contains(point)) { InsertSelectedAnnouncementIcon(); return; }
+            BlurAnnouncementAdministrationField();
+            if (AnnouncementBackRect.Contains(point)) { screen = ScreenMode.MessagingAdministration; return; }
+            if (adminAnnouncementDraft == null) return;
+            if (AnnouncementListRect.Contains(point))
+            {
+                int index = Mathf.FloorToInt((point.y - AnnouncementListRect.y + adminAnnouncementListScroll.y) / 58f);
+                if (index < adminAnnouncements.Count) SelectAdminAnnouncement(adminAnnouncements[index]);
+                return;
+            }
+            for (int i = 0; i < AnnouncementTypes.Length; i++)
+                if (AnnouncementTypeRect(i).Contains(point)) { adminAnnouncementDraft.Type = AnnouncementTypes[i]; return; }
+            if (AnnouncementIconGridRect.Contains(point))
+            {
+                int icon = Mathf.FloorToInt((point.y - AnnouncementIconGridRect.y) / 44f) * 5 + Mathf.FloorToInt((point.x - AnnouncementIconGridRect.x) / 44f);
+                if (icon < ArcBattleAnnouncementIconIds.All.Length) adminAnnouncementDraft.IconId = ArcBattleAnnouncementIconIds.All[icon];
+            }
+            else if (AnnouncementBlockRect.Contains(point)) adminAnnouncementDraft.BlockGameplay = !adminAnnouncementDraft.BlockGameplay;
+            else if (AnnouncementEveryLoginRect.Contains(point)) adminAnnouncementDraft.ShowOnEveryLogin = !adminAnnouncementDraft.ShowOnEveryLogin;
+            else if (AnnouncementActiveRect.Contains(point)) adminAnnouncementDraft.Active = !adminAnnouncementDraft.Active;
+            else if (AnnouncementNewRect.Contains(point) && !announcementBusy) NewAdminAnnouncement();
+            else if (AnnouncementSaveRect.Contains(point)) SaveAdminAnnouncement();
+            else if (AnnouncementDeleteRect.Contains(point)) DeleteAdminAnnouncement();
+            else if (AnnouncementRefreshRect.Contains(point)) LoadAdminAnnouncements();
         }
 
         private void NewAdminAnnouncement()

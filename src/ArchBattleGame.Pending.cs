@@ -56,15 +56,6 @@ namespace ArchBattle
         private void UpdateCreditsAdministrationInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
         private void DrawArmyDesigner() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
         private void UpdateArmyDesignerInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateMessagingAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateOnlineMessagingAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateGlobalSystemMessageAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void DrawAnnouncementAdministration() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateAnnouncementAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateBugReportPopupInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void DrawBugReportAdministration() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateBugReportAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateBotAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
         private bool HandleOnlineClockPress(Vector2 point) => throw new NotImplementedException("Online match between two running games on this machine");
     }
 
