@@ -79,6 +79,129 @@ namespace ArchBattle
             PlayUi();
         }
 
+        /// <summary>
+        /// The three region buttons share the row between the scope buttons and the colour
+        /// buttons, across the same 505-wide span.
+        /// </summary>
+        private static Rect ArmyDesignerRegionRect(int index) => new Rect(625f + index * 170f, 198f, 165f, 42f);
+
+        private void DrawArmyDesigner()
+        {
+            DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.82f));
+            DrawSignalWindowFrame(new Rect(100f, 30f, 1080f, 665f), new Color32(3, 17, 28, 252));
+            GUI.Label(new Rect(300f, 70f, 680f, 50f), "ARMY DESIGNER", popupTitleStyle);
+            UnitType unit = ArmyDesignerUnit();
+            ArmyColorUnitCatalog.TryGet(unit, out ArmyColorUnitDefinition definition);
+            GUI.Button(ArmyDesignerPreviousUnitRect, "‹", difficultyButtonStyle);
+            GUI.Label(new Rect(195f, 145f, 300f, 44f), Localization.UnitName(unit), popupChoiceStyle);
+            GUI.Button(ArmyDesignerNextUnitRect, "›", difficultyButtonStyle);
+            DrawChamferedFrame(ArmyDesignerPreviewRect, new Color32(3, 19, 31, 255), Cyan, 2f, 6f);
+            Texture2D texture = TextureFor(new UnitState(Player.P1, unit));
+            Rect inner = new Rect(ArmyDesignerPreviewRect.x + 20f, ArmyDesignerPreviewRect.y + 20f, ArmyDesignerPreviewRect.width - 40f, ArmyDesignerPreviewRect.height - 40f);
+            if (texture != null) GUI.DrawTexture(inner, armyColorTextureCache.Get(texture, unit, armyDesignerDraft), ScaleMode.ScaleToFit, true);
+            else GUI.Label(inner, UnitRules.Code(unit), popupChoiceStyle);
+            GUI.Button(ArmyDesignerGlobalRect, Localization.T("ALLE EINHEITEN", "ALL UNITS"), armyDesignerEditOverride ? difficultyButtonStyle : difficultySelectedStyle);
+            GUI.Button(ArmyDesignerOverrideRect, Localization.T("NUR DIESE EINHEIT", "THIS UNIT ONLY"), armyDesignerEditOverride ? difficultySelectedStyle : difficultyButtonStyle);
+            for (int index = 0; index < 3; index++)
+            {
+                string[] regions = Localization.Current == GameLanguage.German ? definition?.GermanRegions : definition?.EnglishRegions;
+                GUI.Button(ArmyDesignerRegionRect(index), regions?[index] ?? string.Empty, armyDesignerRegionIndex == index ? difficultySelectedStyle : difficultyButtonStyle);
+            }
+            ArmyColorRegionData region = ArmyDesignerRegion();
+            DrawArmyDesignerColorButton(ArmyDesignerColorARect, Localization.T("FARBE A", "COLOR A"), region.ColorAHex, !armyDesignerEditSecondColor);
+            DrawArmyDesignerColorButton(ArmyDesignerColorBRect, Localization.T("FARBE B", "COLOR B"), region.ColorBHex, armyDesignerEditSecondColor);
+            DrawChamferedFrame(ArmyDesignerHexRect, new Color32(2, 13, 23, 255), armyDesignerHexFocused ? Orange : (Color)new Color32(22, 92, 126, 255), 2f, 4f);
+            GUI.Label(ArmyDesignerHexRect, armyDesignerHexDraft + (armyDesignerHexFocused && Time.unscaledTime % 1f < 0.55f ? "|" : string.Empty), popupChoiceStyle);
+            EnsureArmyDesignerPickerTextures();
+            GUI.DrawTexture(ArmyDesignerSvRect, armyDesignerSvTexture, ScaleMode.StretchToFill, false);
+            GUI.DrawTexture(ArmyDesignerHueRect, armyDesignerHueTexture, ScaleMode.StretchToFill, false);
+            // The markers sit where UpdateArmyDesignerInput reads the values: saturation to the
+            // right, value upwards, hue downwards.
+            DrawSolidRect(new Rect(ArmyDesignerSvRect.x + armyDesignerSaturation * ArmyDesignerSvRect.width - 4f, ArmyDesignerSvRect.y + (1f - armyDesignerValue) * ArmyDesignerSvRect.height - 4f, 8f, 8f), Color.white);
+            DrawSolidRect(new Rect(ArmyDesignerHueRect.x - 3f, ArmyDesignerHueRect.y + armyDesignerHue * ArmyDesignerHueRect.height - 2f, ArmyDesignerHueRect.width + 6f, 4f), Color.white);
+            GUI.Button(ArmyDesignerGradientRect, region.Gradient ? Localization.T("VERLAUF: AN", "GRADIENT: ON") : Localization.T("VERLAUF: AUS", "GRADIENT: OFF"), region.Gradient ? difficultySelectedStyle : difficultyButtonStyle);
+            string direction = region.GradientDirection == 1 ? Localization.T("HORIZONTAL", "HORIZONTAL") : region.GradientDirection == 2 ? Localization.T("DIAGONAL", "DIAGONAL") : Localization.T("VERTIKAL", "VERTICAL");
+            GUI.Button(ArmyDesignerDirectionRect, direction, difficultyButtonStyle);
+            GUI.Label(new Rect(955f, 430f, 175f, 120f), armyDesignerDraft.UseOriginalColors ? Localization.T("Originalfarben aktiv", "Original colors active") : armyDesignerMessage, rankingMutedStyle);
+            GUI.Button(ArmyDesignerBackRect, Localization.T("ZURÜCK", "BACK"), difficultyButtonStyle);
+            GUI.Button(ArmyDesignerOriginalRect, Localization.T("ORIGINALFARBEN", "ORIGINAL COLORS"), armyDesignerDraft.UseOriginalColors ? difficultySelectedStyle : difficultyButtonStyle);
+            GUI.Button(ArmyDesignerResetUnitRect, Localization.T("EINHEIT ZURÜCKSETZEN", "RESET UNIT"), difficultyButtonStyle);
+            GUI.enabled = !armyDesignerSaving;
+            GUI.Button(ArmyDesignerSaveRect, Localization.T("SPEICHERN", "SAVE"), difficultySelectedStyle);
+            GUI.enabled = true;
+        }
+
+        /// <summary>
+        /// Click handling for DrawArmyDesigner. The colour square and hue strip follow the held
+        /// pointer, so dragging across them changes the colour continuously.
+        /// </summary>
+        private void UpdateArmyDesignerInput()
+        {
+            UpdateArmyDesignerHexKeyboard();
+            if (!TryGetPointerPress(out Vector2 point))
+            {
+                if (TryGetHeldPointer(out Vector2 held) && (ArmyDesignerSvRect.Contains(held) || ArmyDesignerHueRect.Contains(held))) PickArmyDesignerColor(held);
+                return;
+            }
+            armyDesignerHexFocused = ArmyDesignerHexRect.Contains(point);
+            if (armyDesignerHexFocused) return;
+            ArmyColorRegionData region = ArmyDesignerRegion();
+            if (ArmyDesignerSvRect.Contains(point) || ArmyDesignerHueRect.Contains(point)) { PickArmyDesignerColor(point); return; }
+            if (ArmyDesignerPreviousUnitRect.Contains(point)) ShiftArmyDesignerUnit(-1);
+            else if (ArmyDesignerNextUnitRect.Contains(point)) ShiftArmyDesignerUnit(1);
+            else if (ArmyDesignerGlobalRect.Contains(point)) { armyDesignerEditOverride = false; SetArmyDesignerPickerFromRegion(); }
+            else if (ArmyDesignerOverrideRect.Contains(point))
+            {
+                // An override starts as a copy of the global regions.
+                if (armyDesignerDraft.FindOverride(ArmyDesignerUnit()) == null) armyDesignerDraft.EnsureOverride(ArmyDesignerUnit());
+                armyDesignerEditOverride = true;
+                SetArmyDesignerPickerFromRegion();
+                ArmyDesignerChanged();
+            }
+            else if (ArmyDesignerRegionRect(0).Contains(point) || ArmyDesignerRegionRect(1).Contains(point) || ArmyDesignerRegionRect(2).Contains(point))
+            {
+                armyDesignerRegionIndex = ArmyDesignerRegionRect(0).Contains(point) ? 0 : ArmyDesignerRegionRect(1).Contains(point) ? 1 : 2;
+                SetArmyDesignerPickerFromRegion();
+            }
+            else if (ArmyDesignerColorARect.Contains(point)) { armyDesignerEditSecondColor = false; SetArmyDesignerPickerFromRegion(); }
+            else if (ArmyDesignerColorBRect.Contains(point)) { armyDesignerEditSecondColor = true; SetArmyDesignerPickerFromRegion(); }
+            else if (ArmyDesignerGradientRect.Contains(point) || ArmyDesignerDirectionRect.Contains(point))
+            {
+                if (ArmyDesignerGradientRect.Contains(point)) region.Gradient = !region.Gradient;
+                else region.GradientDirection = (region.GradientDirection + 1) % 3;
+                ApplyGlobalRegionToOverrides();
+                armyDesignerDraft.UseOriginalColors = false;
+                ArmyDesignerChanged();
+            }
+            else if (ArmyDesignerOriginalRect.Contains(point)) { armyDesignerDraft.UseOriginalColors = !armyDesignerDraft.UseOriginalColors; ArmyDesignerChanged(); }
+            else if (ArmyDesignerResetUnitRect.Contains(point))
+            {
+                armyDesignerDraft.UnitOverrides.RemoveAll(item => item != null && item.UnitId == ArmyDesignerUnit().ToString());
+                armyDesignerEditOverride = false;
+                SetArmyDesignerPickerFromRegion();
+                ArmyDesignerChanged();
+            }
+            else if (ArmyDesignerSaveRect.Contains(point)) SaveArmyDesigner();
+            else if (ArmyDesignerBackRect.Contains(point)) { CloseArmyDesignerToProfile(); return; }
+            else return;
+            PlayUi();
+        }
+
+        /// <summary>
+        /// Saturation grows to the right and value upwards in the square; hue runs from 0 at the
+        /// top of the strip to 1 at the bottom, as the picker textures are drawn.
+        /// </summary>
+        private void PickArmyDesignerColor(Vector2 point)
+        {
+            if (ArmyDesignerHueRect.Contains(point)) armyDesignerHue = Mathf.Clamp01((point.y - ArmyDesignerHueRect.y) / ArmyDesignerHueRect.height);
+            else
+            {
+                armyDesignerSaturation = Mathf.Clamp01((point.x - ArmyDesignerSvRect.x) / ArmyDesignerSvRect.width);
+                armyDesignerValue = 1f - Mathf.Clamp01((point.y - ArmyDesignerSvRect.y) / ArmyDesignerSvRect.height);
+            }
+            ApplyArmyDesignerPicker();
+        }
+
         private void DrawArmyDesignerColorButton(Rect rect, string label, string hex, bool selected)
         {
             Color color = ParseArmyColor(hex, Color.white);

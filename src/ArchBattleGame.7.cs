@@ -230,6 +230,8 @@ namespace ArchBattle
             {
                 PlayMainMenuUi();
                 screen = ScreenMode.Admin;
+                // The month picker starts on the latest finished month, as DrawAdminMenu allows.
+                adminRankingMonth = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-1);
             }
         }
 

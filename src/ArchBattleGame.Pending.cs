@@ -49,14 +49,6 @@ namespace ArchBattle
         private void RegisterChatListAction(Rect rect, Action action) => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void DrawAwardOverview() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateAwardOverviewInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
-        private void UpdateAdminMenuInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateAccountManagementInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawRewardAdministration() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateRewardAdministrationInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawCreditsAdministration() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateCreditsAdministrationInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawArmyDesigner() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateArmyDesignerInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
         private void UpdateMessagingAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
         private void UpdateOnlineMessagingAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
         private void UpdateGlobalSystemMessageAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");

@@ -606,6 +606,117 @@ namespace ArchBattle
         }
 
         /// <summary>
+        /// Click handling for DrawAdminMenu, from the same Rects. The story and character editors
+        /// take all input while open, and the month confirmation takes every click over the menu.
+        /// </summary>
+        private void UpdateAdminMenuInput()
+        {
+            if (adminStoryEditorOpen)
+            {
+                UpdateAdminStoryKeyboard();
+                UpdateAdminStoryEditorInput();
+                return;
+            }
+            if (adminCharacterEditorOpen)
+            {
+                UpdateAdminCharacterKeyboard();
+                UpdateAdminCharacterEditorInput();
+                return;
+            }
+            if (!TryGetPointerPress(out var point))
+                return;
+            if (adminMonthlyConfirmationOpen)
+            {
+                if (AdminMonthConfirmRect.Contains(point))
+                {
+                    adminMonthlyConfirmationOpen = false;
+                    FinalizeMonthlyRankingForAdministration();
+                    PlayUi();
+                }
+                else if (AdminMonthCancelRect.Contains(point))
+                {
+                    adminMonthlyConfirmationOpen = false;
+                    PlayUi();
+                }
+                return;
+            }
+            var latestMonth = new DateTime(
+                DateTime.UtcNow.Year,
+                DateTime.UtcNow.Month,
+                1,
+                0,
+                0,
+                0,
+                DateTimeKind.Utc
+            ).AddMonths(-1);
+            if (AdminCreatorRect.Contains(point))
+            {
+                creatingAdminQuickMatchTest = false;
+                ClearCreatorMap();
+                mapCreatorTab = MapCreatorTab.Map;
+                screen = ScreenMode.MapCreator;
+            }
+            else if (AdminQuickMatchCreateRect.Contains(point))
+                OpenAdminQuickMatchTestCreator();
+            else if (AdminQuickMatchJoinRect.Contains(point))
+            {
+                JoinAdminQuickMatchTest();
+                return;
+            }
+            else if (AdminCharactersRect.Contains(point))
+                OpenAdminCharacterEditor(adminCharacterSelection);
+            else if (AdminStoryRect.Contains(point))
+                OpenAdminStoryEditor();
+            else if (AdminAnnouncementsRect.Contains(point))
+                screen = ScreenMode.MessagingAdministration;
+            else if (AdminUnlockMissionsRect.Contains(point))
+            {
+                adminMissionsUnlocked = !adminMissionsUnlocked;
+                PlayerPrefs.SetInt(
+                    AdminMissionsUnlockedPrefKey,
+                    adminMissionsUnlocked ? 1 : 0
+                );
+                PlayerPrefs.Save();
+            }
+            else if (ArenaGraphicsToggleRect.Contains(point))
+                usePrototypeArenaSoldiers = !usePrototypeArenaSoldiers;
+            else if (AdminBotRect.Contains(point))
+                OpenBotAdministration();
+            else if (AdminAwardsRect.Contains(point))
+                awardOverviewOpen = true;
+            else if (AdminRewardsRect.Contains(point))
+            {
+                screen = ScreenMode.RewardAdministration;
+                rewardAdministrationSearch = string.Empty;
+                rewardAdministrationMessage = string.Empty;
+                focusRewardAdministrationSearch = true;
+            }
+            else if (AdminCreditsRect.Contains(point))
+            {
+                screen = ScreenMode.CreditsAdministration;
+                creditsAdministrationDraft = string.Join("\n", kickstarterCreditNames);
+                creditsAdministrationCursor = creditsAdministrationDraft.Length;
+                creditsAdministrationFocused = false;
+                creditsAdministrationMessage = string.Empty;
+            }
+            else if (AdminAccountManagementRect.Contains(point))
+                OpenAccountManagement();
+            // The month buttons follow the GUI.enabled rules of DrawAdminMenu: nothing while a
+            // finalization runs, and "next" only up to the latest finished month.
+            else if (!adminMonthlyBusy && AdminMonthPreviousRect.Contains(point))
+                adminRankingMonth = adminRankingMonth.AddMonths(-1);
+            else if (!adminMonthlyBusy && adminRankingMonth < latestMonth && AdminMonthNextRect.Contains(point))
+                adminRankingMonth = adminRankingMonth.AddMonths(1);
+            else if (!adminMonthlyBusy && AdminMonthFinalizeRect.Contains(point))
+                adminMonthlyConfirmationOpen = true;
+            else if (AdminBackRect.Contains(point))
+                screen = ScreenMode.Menu;
+            else
+                return;
+            PlayUi();
+        }
+
+        /// <summary>
         /// Inserts at the cursor, keeping the draft at no more than 12000 characters. Null or empty
         /// input is ignored. When the draft is full nothing is inserted.
         /// </summary>
@@ -632,6 +743,152 @@ namespace ArchBattle
             // float.MaxValue scrolls to the bottom. IMGUI clamps it to the content height on the
             // next draw.
             creditsAdministrationScroll.y = float.MaxValue;
+        }
+
+        /// <summary>
+        /// The credit names as one editable text, one name a line, with the caret shown while the
+        /// field has focus.
+        /// </summary>
+        private void DrawCreditsAdministration()
+        {
+            DrawSignalWindowFrame(
+                new Rect(MysteryExplosionRadius, 30f, 1080f, 660f),
+                new Color32(3, 17, 28, 252)
+            );
+            DrawBrandTitle(
+                new Rect(350f, 45f, 580f, ArenaCriticalZoneRadius),
+                TextAnchor.MiddleCenter
+            );
+            GUI.Label(
+                new Rect(300f, 108f, 680f, 42f),
+                "KICKSTARTER CREDITS",
+                popupTitleStyle
+            );
+            GUI.Label(
+                new Rect(260f, 180f, 760f, 32f),
+                Localization.T(
+                    "Ein Name pro Zeile · STRG+V",
+                    "One name per line · CTRL+V"
+                ),
+                controlHintStyle
+            );
+            var value = creditsAdministrationDraft ?? string.Empty;
+            if (creditsAdministrationFocused)
+                value = value.Insert(
+                    Mathf.Clamp(creditsAdministrationCursor, 0, value.Length),
+                    Time.unscaledTime % 1f < 0.55f ? "|" : " "
+                );
+            var editorStyle = new GUIStyle(storyBodyStyle)
+            {
+                richText = false,
+                wordWrap = true,
+                alignment = TextAnchor.UpperLeft,
+                padding = new RectOffset(8, 8, 8, 8)
+            };
+            var contentWidth = CreditsAdministrationTextRect.width - 28f;
+            var contentHeight = Mathf.Max(
+                CreditsAdministrationTextRect.height - 4f,
+                editorStyle.CalcHeight(new GUIContent(value), contentWidth) + 24f
+            );
+            DrawChamferedFrame(
+                CreditsAdministrationTextRect,
+                new Color32(2, 13, 23, 255),
+                creditsAdministrationFocused
+                    ? Orange
+                    : (Color)new Color32(22, 92, 126, 255),
+                2f,
+                4f
+            );
+            creditsAdministrationScroll = GUI.BeginScrollView(
+                CreditsAdministrationTextRect,
+                creditsAdministrationScroll,
+                new Rect(0f, 0f, contentWidth, contentHeight),
+                false,
+                true
+            );
+            GUI.Label(
+                new Rect(0f, 0f, contentWidth, contentHeight),
+                value,
+                editorStyle
+            );
+            GUI.EndScrollView();
+            GUI.Label(
+                new Rect(260f, 525f, 760f, 28f),
+                creditsAdministrationMessage,
+                rankingMutedStyle
+            );
+            GUI.Button(
+                CreditsAdministrationBackRect,
+                Localization.T("ZURÜCK", "BACK"),
+                difficultyButtonStyle
+            );
+            GUI.enabled = !creditsAdministrationBusy;
+            GUI.Button(
+                CreditsAdministrationSaveRect,
+                Localization.T("SPEICHERN", "SAVE"),
+                difficultySelectedStyle
+            );
+            GUI.enabled = true;
+        }
+
+        /// <summary>
+        /// Typed characters arrive through OnCreatorTextInput; this handles the editing keys of the
+        /// focused text and the clicks. Escape only takes the focus away.
+        /// </summary>
+        private void UpdateCreditsAdministrationInput()
+        {
+            var keyboard = UnityEngine.InputSystem.Keyboard.current;
+            if (creditsAdministrationFocused && keyboard != null)
+            {
+                var value = creditsAdministrationDraft ?? string.Empty;
+                creditsAdministrationCursor = Mathf.Clamp(
+                    creditsAdministrationCursor,
+                    0,
+                    value.Length
+                );
+                var ctrl =
+                    keyboard.leftCtrlKey.isPressed || keyboard.rightCtrlKey.isPressed;
+                if (ctrl && keyboard.vKey.wasPressedThisFrame)
+                    InsertCreditsAdministrationText(GUIUtility.systemCopyBuffer);
+                else if (
+                    keyboard.enterKey.wasPressedThisFrame
+                    || keyboard.numpadEnterKey.wasPressedThisFrame
+                )
+                    InsertCreditsAdministrationText("\n");
+                else if (
+                    keyboard.backspaceKey.wasPressedThisFrame
+                    && creditsAdministrationCursor > 0
+                )
+                    creditsAdministrationDraft = value.Remove(
+                        --creditsAdministrationCursor,
+                        1
+                    );
+                else if (keyboard.leftArrowKey.wasPressedThisFrame)
+                    creditsAdministrationCursor = Mathf.Max(0, creditsAdministrationCursor - 1);
+                else if (keyboard.rightArrowKey.wasPressedThisFrame)
+                    creditsAdministrationCursor = Mathf.Min(value.Length, creditsAdministrationCursor + 1);
+                else if (keyboard.escapeKey.wasPressedThisFrame)
+                    creditsAdministrationFocused = false;
+            }
+            if (!TryGetPointerPress(out var point))
+                return;
+            // A click in the text focuses it with the caret at the end; any other click blurs it.
+            creditsAdministrationFocused = CreditsAdministrationTextRect.Contains(point);
+            if (creditsAdministrationFocused)
+                creditsAdministrationCursor = (creditsAdministrationDraft ?? string.Empty).Length;
+            else if (
+                !creditsAdministrationBusy
+                && CreditsAdministrationSaveRect.Contains(point)
+            )
+            {
+                SaveKickstarterCredits();
+                PlayUi();
+            }
+            else if (CreditsAdministrationBackRect.Contains(point))
+            {
+                screen = ScreenMode.Admin;
+                PlayUi();
+            }
         }
 
         /// <summary>
@@ -716,6 +973,102 @@ namespace ArchBattle
             {
                 creditsAdministrationBusy = false;
             }
+        }
+
+        /// <summary>
+        /// One search line for a player; the found player's profile opens over the screen and
+        /// holds the rewards popup.
+        /// </summary>
+        private void DrawRewardAdministration()
+        {
+            DrawSignalWindowFrame(
+                new Rect(MysteryExplosionRadius, 30f, 1080f, 660f),
+                new Color32(3, 17, 28, 252)
+            );
+            DrawBrandTitle(
+                new Rect(350f, 45f, 580f, ArenaCriticalZoneRadius),
+                TextAnchor.MiddleCenter
+            );
+            GUI.Label(
+                new Rect(300f, 108f, 680f, 42f),
+                Localization.T("BELOHNUNGEN", "REWARDS"),
+                popupTitleStyle
+            );
+            GUI.SetNextControlName("RewardAdministrationSearch");
+            rewardAdministrationSearch = GUI.TextField(
+                RewardAdministrationSearchRect,
+                rewardAdministrationSearch ?? string.Empty,
+                128,
+                rankingInputStyle
+            );
+            if (string.IsNullOrEmpty(rewardAdministrationSearch))
+                GUI.Label(
+                    new Rect(272f, 293f, 575f, 34f),
+                    Localization.T(
+                        "Spielername oder Unity-UUID …",
+                        "Player name or Unity UUID …"
+                    ),
+                    rankingMutedStyle
+                );
+            if (focusRewardAdministrationSearch)
+            {
+                GUI.FocusControl("RewardAdministrationSearch");
+                focusRewardAdministrationSearch = false;
+            }
+            GUI.enabled = !rewardAdministrationSearching;
+            GUI.Button(
+                RewardAdministrationSearchButtonRect,
+                rewardAdministrationSearching
+                    ? "…"
+                    : Localization.T("SUCHEN", "SEARCH"),
+                difficultySelectedStyle
+            );
+            GUI.enabled = true;
+            GUI.Label(
+                new Rect(260f, 350f, 780f, 28f),
+                rewardAdministrationMessage,
+                rankingMutedStyle
+            );
+            GUI.Button(
+                RewardAdministrationBackRect,
+                Localization.T("ZURÜCK", "BACK"),
+                buttonStyle
+            );
+            if (playerProfileOpen)
+                DrawPlayerProfile();
+        }
+
+        /// <summary>
+        /// The open profile takes every click; otherwise Enter or the button searches.
+        /// </summary>
+        private void UpdateRewardAdministrationInput()
+        {
+            if (playerProfileOpen)
+            {
+                if (TryGetPointerPress(out var profilePoint))
+                    UpdateAdminPlayerProfileInput(profilePoint);
+                return;
+            }
+            if (
+                !rewardAdministrationSearching
+                && UnityEngine.InputSystem.Keyboard.current?.enterKey.wasPressedThisFrame == true
+            )
+            {
+                FindRewardAdministrationPlayer();
+                return;
+            }
+            if (!TryGetPointerPress(out var point))
+                return;
+            if (
+                !rewardAdministrationSearching
+                && RewardAdministrationSearchButtonRect.Contains(point)
+            )
+                FindRewardAdministrationPlayer();
+            else if (RewardAdministrationBackRect.Contains(point))
+                screen = ScreenMode.Admin;
+            else
+                return;
+            PlayUi();
         }
 
         /// <summary>
