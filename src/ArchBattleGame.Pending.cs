@@ -22,13 +22,5 @@ namespace ArchBattle
         private void DrawAllianceDetailsPopup() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void DrawAllianceInvitations(bool compact) => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void ReportPlayerOnlineAfterRankingReady() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void UpdateAdminMenuInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateAccountManagementInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawRewardAdministration() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateRewardAdministrationInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawCreditsAdministration() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateCreditsAdministrationInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawArmyDesigner() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateArmyDesignerInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
     }
 }
