@@ -92,20 +92,33 @@ namespace ArchBattle.Tests
         [Fact]
         public void EachButtonOfTheOnlinePopupDoesWhatItNames()
         {
+            // Sessions and quick-match tickets of this test stay in a folder of its own.
+            Environment.SetEnvironmentVariable("ARCHBATTLE_SESSIONS_DIR", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "archbattle-sessions-" + Guid.NewGuid().ToString("N")));
             using var game = StartAtMenu(null);
             game.Click(637, 358);
             Assert.True(game.Shows("CHOOSE MATCH TYPE"));
 
-            game.Click(640, 336); // ONLINE PRIVATE: the session service of the stand-in is unreachable
-            Until(game, () => game.Shows("Could not create session"));
+            game.Click(640, 264); // QUICK MATCH
+            Until(game, () => game.Shows("CANCEL SEARCH"));
+            game.Click(640, 264);
+            Until(game, () => game.Shows("Search canceled."));
 
+            game.Click(640, 336); // ONLINE PRIVATE: the host's setup with the session's join code
+            Until(game, () => game.Shows("JOIN-CODE: "));
+            game.Click(460, 196); // 13 x 13
+            game.Click(232, 364); // first Alliance officer
+            Assert.True(game.Shows("✓ 13 x 13"));
+            Assert.True(game.Shows("ALLIANCE (1)"));
+            game.Click(495, 650); // CLOSE leaves the session
+            Until(game, () => !game.Shows("ONLINE MATCH SETUP"));
+
+            game.Click(637, 358);
             game.Click(530, 504);
             Type(game, "ab-12x");
             game.Key("backspace");
             Assert.True(game.Shows("AB12|"));
-            game.Click(773, 501); // JOIN
+            game.Click(773, 501); // JOIN: there is no session with that code
             Until(game, () => game.Shows("Connection failed"));
-            Assert.True(game.Shows("AB12"));
 
             game.Click(640, 571); // CLOSE
             Assert.False(game.Shows("CHOOSE MATCH TYPE"));
