@@ -692,6 +692,43 @@ namespace ArchBattle
             PlayMainMenuUi();
         }
 
+        void UpdateMatchSetupInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+
+            if (MatchSetupStartRect.Contains(point))
+            {
+                matchSetupOpen = false;
+                StartMatch();
+                return;
+            }
+
+            if (MatchSetupCancelRect.Contains(point)) matchSetupOpen = false;
+            else if (MatchSetupStandardRect.Contains(point)) randomMap = false;
+            else if (MatchSetupRandomRect.Contains(point)) randomMap = true;
+            else
+            {
+                bool hit = false;
+                for (int index = 0; index < 5 && !hit; index++)
+                {
+                    if (hit = MatchSetupSizeRect(index).Contains(point)) randomMapSize = 7 + index * 2;
+                }
+                for (int index = 0; index < Enum.GetValues(typeof(MapBiome)).Length && !hit; index++)
+                {
+                    if (hit = MatchSetupBiomeRect(index).Contains(point)) randomMapBiome = (MapBiome)index;
+                }
+                for (int index = 0; index < 8 && !hit; index++)
+                {
+                    if (!OfficerCatalog.IsSelectable(index)) continue;
+                    if (hit = MatchSetupOfficerRect(false, index).Contains(point)) allianceOfficerSelection[index] = !allianceOfficerSelection[index];
+                    else if (hit = MatchSetupOfficerRect(true, index).Contains(point)) dominionOfficerSelection[index] = !dominionOfficerSelection[index];
+                }
+                if (!hit) return;
+            }
+
+            PlayUi();
+        }
+
         void DrawMatchSetupPopup()
         {
             // The full-screen dimming is drawn first so the window and its controls appear above

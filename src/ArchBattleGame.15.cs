@@ -738,6 +738,23 @@ namespace ArchBattle
             PlayUi();
         }
 
+        private void UpdateConfirmationInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+
+            if (ConfirmNoRect.Contains(point))
+            {
+                CloseConfirmation();
+            }
+            else if (ConfirmYesRect.Contains(point))
+            {
+                ConfirmationAction action = confirmationAction;
+                PlayUi();
+                AbandonMatchToMenu(true);
+                if (action == ConfirmationAction.NewGame) StartMatch();
+            }
+        }
+
         private void DrawConfirmationPopup()
         {
             GUI.DrawTexture(new Rect(0f, 0f, DesignWidth, DesignHeight), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(0f, 0f, 0f, 0.76f), 0f, 0f);
@@ -820,6 +837,43 @@ namespace ArchBattle
             DrawConfirmButton(LyraGateCancelRect, Localization.T("ABBRECHEN", "CANCEL"), new Color32(130, 145, 155, 255));
         }
 
+        private void UpdateLyraGateChoiceInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+
+            if (LyraGateCancelRect.Contains(point))
+            {
+                CloseLyraGateChoice();
+                return;
+            }
+
+            MatchActionResult result;
+            string message;
+            if (LyraGateThroughRect.Contains(point) && CanLyraUseChosenGate())
+            {
+                result = ExecuteMatchAction(MatchAction.Create(model, MatchActionType.TravelThroughGate, model.Turn, lyraGateChoiceLyra, lyraGateChoiceGate));
+                message = Localization.T("Lyra Sen geht durch das Gate.", "Lyra Sen goes through the gate.");
+            }
+            else if (LyraGateRemoveRect.Contains(point))
+            {
+                result = ExecuteOfficerAction(OfficerAbilityType.RemoveLyraGate, lyraGateChoiceLyra, lyraGateChoiceGate);
+                message = Localization.T("Lyra Sen hat die Gate-Verbindung abgebaut.", "Lyra Sen dismantled the gate connection.");
+            }
+            else return;
+
+            lyraGateChoiceOpen = false;
+            if (result.Success)
+            {
+                AppendPendingOfficerStatus(message);
+                FinishTurn();
+            }
+            else
+            {
+                status = Localization.T("Diese Gate-Aktion ist nicht möglich.", "This gate action is not possible.");
+                PlayUi();
+            }
+        }
+
         private void OpenCassianGateChoice(GridPos gatePosition)
         {
             cassianGateChoiceGate = gatePosition;
@@ -835,6 +889,36 @@ namespace ArchBattle
             awaitingCassianGateTarget = false;
             cassianActionOfficer = null;
             PlayUi();
+        }
+
+        private void UpdateCassianGateChoiceInput()
+        {
+            if (!TryGetPointerPress(out Vector2 point)) return;
+
+            if (CassianGateCancelRect.Contains(point))
+            {
+                CloseCassianGateChoice();
+                return;
+            }
+
+            bool capture = CassianGateCaptureRect.Contains(point);
+            if (!capture && !CassianGateDestroyRect.Contains(point)) return;
+
+            MatchActionResult result = ExecuteOfficerAction(capture ? OfficerAbilityType.CassianCaptureGate : OfficerAbilityType.CassianDestroyGate, cassianActionOrigin, cassianGateChoiceGate);
+            cassianGateChoiceOpen = false;
+            cassianActionOfficer = null;
+            if (result.Success)
+            {
+                AppendPendingOfficerStatus(capture
+                    ? Localization.T("Cassian übernimmt die Gate-Verbindung.", "Cassian captures the gate connection.")
+                    : Localization.T("Cassian zerstört die Gate-Verbindung.", "Cassian destroys the gate connection."));
+                FinishTurn();
+            }
+            else
+            {
+                status = Localization.T("Diese Gate-Aktion ist nicht möglich.", "This gate action is not possible.");
+                PlayUi();
+            }
         }
 
         private void DrawCassianGateChoicePopup()

@@ -522,6 +522,45 @@ namespace ArchBattle
             PlayUi();
         }
 
+        private void UpdateSoundPopupInput()
+        {
+            // The sliders follow the held pointer, so a tap sets the volume and a drag slides it.
+            if (TryGetHeldPointer(out Vector2 held))
+            {
+                if (ExpandedSliderRect(SoundMusicSliderRect).Contains(held))
+                {
+                    draftMusicVolume = SliderValue(SoundMusicSliderRect, held.x);
+                    PreviewAudioSettings();
+                }
+                else if (ExpandedSliderRect(SoundSfxSliderRect).Contains(held))
+                {
+                    draftSfxVolume = SliderValue(SoundSfxSliderRect, held.x);
+                    PreviewAudioSettings();
+                }
+            }
+
+            if (!TryGetPointerPress(out Vector2 point)) return;
+
+            if (SoundApplyRect.Contains(point)) CloseSoundPopup(true);
+            else if (SoundCloseRect.Contains(point)) CloseSoundPopup(false);
+            else if (SoundMusicOnRect.Contains(point) || SoundMusicOffRect.Contains(point))
+            {
+                draftMusicOn = SoundMusicOnRect.Contains(point);
+                PreviewAudioSettings();
+                PlaySoundMenuUi();
+            }
+            else if (SoundSfxOnRect.Contains(point) || SoundSfxOffRect.Contains(point))
+            {
+                draftSfxOn = SoundSfxOnRect.Contains(point);
+                PlaySoundMenuUi();
+            }
+            else if (SoundSpeechOnRect.Contains(point) || SoundSpeechOffRect.Contains(point))
+            {
+                draftSpeechOn = SoundSpeechOnRect.Contains(point);
+                PlaySoundMenuUi();
+            }
+        }
+
         /// <summary>
         /// Preview plays the draft values without saving; the real values stay untouched until
         /// apply.

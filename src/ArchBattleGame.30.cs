@@ -316,5 +316,43 @@ namespace ArchBattle
                 GUI.DrawTextureWithTexCoords(tab, tacticalMapPanelHandleTexture, uvRect);
             }
         }
+
+        /// <summary>
+        /// A tap on the tab folds the panel in or out; a drag moves it with the pointer and, on
+        /// release, it settles on the nearer side.
+        /// </summary>
+        bool UpdateBoardPanelTabInput()
+        {
+            if (!boardPanelTabPointerDown)
+            {
+                Rect tab = BoardPanelTabLocalRect;
+                tab.position += new Vector2(boardPanelOffset + CurrentBoardPanelXOffset, BoardPanelYOffset);
+                if (!TryGetPointerPress(out Vector2 point) || !tab.Contains(point)) return false;
+                boardPanelTabPointerDown = true;
+                boardPanelTabPointerStart = point;
+                boardPanelTabOffsetStart = boardPanelOffset;
+                boardPointerDown = false;
+                return true;
+            }
+
+            if (TryGetPointerRelease(out Vector2 releasePoint))
+            {
+                boardPanelTabPointerDown = false;
+                boardPanelCollapsed = Mathf.Abs(releasePoint.x - boardPanelTabPointerStart.x) < StoryMapDragThreshold
+                    ? !boardPanelCollapsed
+                    : boardPanelOffset > BoardPanelHiddenOffset * 0.5f;
+                PlayUi();
+            }
+            else if (TryGetHeldPointer(out Vector2 heldPoint))
+            {
+                boardPanelOffset = Mathf.Clamp(boardPanelTabOffsetStart + heldPoint.x - boardPanelTabPointerStart.x, 0f, BoardPanelHiddenOffset);
+            }
+            else
+            {
+                boardPanelTabPointerDown = false;
+            }
+
+            return true;
+        }
     }
 }

@@ -6,14 +6,6 @@ namespace ArchBattle
     // Members that later issues write for real; each issue deletes its lines, the last one this file.
     public sealed partial class ArchBattleGame
     {
-        private void UpdateMatchSetupInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateSoundPopupInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateConfirmationInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private bool UpdateBoardPanelTabInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private bool HandleBoardLocalUiPress(Vector2 point) => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private bool HandleBoardPanelPress(Vector2 point) => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateLyraGateChoiceInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateCassianGateChoiceInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
         private void DrawStoryIntroPopup() => throw new NotImplementedException("Story mode: intro, chapters, biographies and epilogue");
         private void UpdateStoryIntroPopupInput() => throw new NotImplementedException("Story mode: intro, chapters, biographies and epilogue");
         private void UpdateStoryPopupInput() => throw new NotImplementedException("Story mode: intro, chapters, biographies and epilogue");
