@@ -96,8 +96,13 @@ namespace ArchBattle.Tests
             game.Click(637, 358);
             Assert.True(game.Shows("CHOOSE MATCH TYPE"));
 
-            game.Click(640, 336); // ONLINE PRIVATE: the session service of the stand-in is unreachable
-            Until(game, () => game.Shows("Could not create session"));
+            game.Click(640, 336); // ONLINE PRIVATE: a session is created and its join code shown
+            Until(game, () => game.Shows("JOIN-CODE"));
+            var close = Engine.Texts.Last(text => text.Text == "CLOSE").Rect;
+            game.Click(close.center.x, close.center.y); // leaves the session
+            Until(game, () => !game.Shows("JOIN-CODE"));
+            if (!game.Shows("CHOOSE MATCH TYPE")) game.Click(637, 358);
+            Assert.True(game.Shows("CHOOSE MATCH TYPE"));
 
             game.Click(530, 504);
             Type(game, "ab-12x");
