@@ -6,14 +6,6 @@ namespace ArchBattle
     // Members that later issues write for real; each issue deletes its lines, the last one this file.
     public sealed partial class ArchBattleGame
     {
-        private void UpdateMatchSetupInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateSoundPopupInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateConfirmationInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private bool UpdateBoardPanelTabInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private bool HandleBoardLocalUiPress(Vector2 point) => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private bool HandleBoardPanelPress(Vector2 point) => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateLyraGateChoiceInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
-        private void UpdateCassianGateChoiceInput() => throw new NotImplementedException("Main menu, match setup, sound settings and the offline match");
         private void UpdateRankingsPopupInput() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void DrawRankingsPopup() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void DrawPlayerHonors() => throw new NotImplementedException("Rankings, player profiles and alliances");
@@ -22,22 +14,5 @@ namespace ArchBattle
         private void DrawAllianceDetailsPopup() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void DrawAllianceInvitations(bool compact) => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void ReportPlayerOnlineAfterRankingReady() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void UpdateAdminMenuInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateAccountManagementInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawRewardAdministration() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateRewardAdministrationInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawCreditsAdministration() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateCreditsAdministrationInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void DrawArmyDesigner() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateArmyDesignerInput() => throw new NotImplementedException("Admin menu, account management, rewards, credits and army designer");
-        private void UpdateMessagingAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateOnlineMessagingAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateGlobalSystemMessageAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void DrawAnnouncementAdministration() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateAnnouncementAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateBugReportPopupInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void DrawBugReportAdministration() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateBugReportAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
-        private void UpdateBotAdministrationInput() => throw new NotImplementedException("Messaging, announcements, bug reports and bot administration");
     }
 }
