@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using UnityStandIn;
@@ -257,10 +256,8 @@ namespace ArchBattle.Tests
         {
             using var backend = new LoopbackBackend((path, body) => Known(path) ?? (200, "{}"));
             using var game = StartAtMenu(backend);
-            // Nothing in this branch opens it yet (the admin menu's AWARDS entry is issue 11's handler).
-            typeof(ArchBattleGame).GetField("awardOverviewOpen", BindingFlags.NonPublic | BindingFlags.Instance)
-                .SetValue(UnityEngine.Object.FindAnyObjectByType<ArchBattleGame>(), true);
-            game.Frames(2);
+            game.Click(1165, 42); // ADMIN
+            game.Click(1017, 299); // AWARDS
             Assert.True(game.Shows($"1 of {AwardCatalog.All.Count()} earned"));
             Assert.True(game.Shows("Yearly Winner"));
             Assert.True(game.Shows("NOT EARNED YET"));
@@ -271,6 +268,7 @@ namespace ArchBattle.Tests
             Assert.True(game.Shows("EARNED ×2"));
             game.Click(1145, 76);
             Assert.False(game.Shows("Monthly Winner"));
+            Assert.True(game.Shows("LIVE OPERATIONS"));
         }
 
         [Fact]
