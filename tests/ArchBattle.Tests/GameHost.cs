@@ -11,9 +11,11 @@ namespace ArchBattle.Tests
     /// </summary>
     public sealed class GameHost : IDisposable
     {
-        public GameHost(string backendAddress = null)
+        /// <param name="dataFolder">An existing data folder to start in again (a restart); the caller deletes it.</param>
+        public GameHost(string backendAddress = null, string dataFolder = null)
         {
-            DataFolder = Path.Combine(Path.GetTempPath(), "archbattle-test-" + Guid.NewGuid().ToString("N"));
+            ownsDataFolder = dataFolder == null;
+            DataFolder = dataFolder ?? Path.Combine(Path.GetTempPath(), "archbattle-test-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable(Engine.DataFolderVariable, DataFolder);
             Environment.SetEnvironmentVariable(Backend.AddressVariable, backendAddress);
             Engine.Reset();
@@ -22,6 +24,8 @@ namespace ArchBattle.Tests
         }
 
         public string DataFolder { get; }
+
+        private readonly bool ownsDataFolder;
 
         public void Frames(int count)
         {
@@ -54,7 +58,7 @@ namespace ArchBattle.Tests
         {
             Engine.Shutdown();
             Engine.Reset();
-            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+            if (ownsDataFolder) try { Directory.Delete(DataFolder, true); } catch (IOException) { }
         }
     }
 }
