@@ -120,8 +120,8 @@ namespace ArchBattle.Tests
 
             var model = Get<ArchBattleModel>("model");
             WinChapterOne(Get<ChapterOneMission>("chapterOneMission"), model);
-            Call("FinishTurn");
-            game.Frames(2);
+            game.Click(439f, 427f); // the tank at row 8, column 5 moves one field east: the game's turn end sees the mission over
+            game.Click(511f, 427f);
             Assert.True(game.Shows("MISSION COMPLETE"));
 
             Restart(game);
