@@ -381,6 +381,312 @@ namespace ArchBattle
             GUI.enabled = restoreGui;
         }
 
+        /// <summary>
+        /// The input of the alliances panel: its two modal popups first, then the shared header,
+        /// the history pickers or the current view with filters, list, selection and the side panel.
+        /// </summary>
+        private void UpdateAlliancesPopupInput()
+        {
+            Vector2 point;
+            if (allianceDescriptionPopupOpen)
+            {
+                if (!TryGetPointerPress(out point)) return;
+                if (AllianceDescriptionCancelRect.Contains(point))
+                {
+                    allianceDescriptionPopupOpen = false;
+                }
+                else if (AllianceDescriptionApplyRect.Contains(point))
+                {
+                    // The texts go into the form; a leader still saves the alliance with it.
+                    allianceCreateDescription = allianceDescriptionDraft;
+                    allianceCreateMessageToAll = allianceMessageToAllDraft;
+                    allianceDescriptionPopupOpen = false;
+                }
+                else if (AllianceDescriptionTextRect.Contains(point)) focusAllianceDescription = true;
+                else if (AllianceMessageToAllTextRect.Contains(point)) focusAllianceMessageToAll = true;
+                return;
+            }
+            if (allianceDetailsPopupOpen)
+            {
+                UpdateAllianceMemberScrolling(AllianceDetailsMemberListRect, ref allianceDetailMemberScroll, allianceDetailMembers.Count * 32f, ref allianceDetailScrollDragPointer, ref allianceDetailScrollLastPointer);
+                if (!TryGetPointerPress(out point)) return;
+                if (AllianceDetailsCloseRect.Contains(point))
+                {
+                    allianceDetailsPopupOpen = false;
+                    allianceDetailsLoading = false;
+                }
+                else if (AllianceDetailsActionRect.Contains(point) && allianceDetails != null)
+                {
+                    JoinOrApplyToAlliance(allianceDetails);
+                }
+                else if (AllianceDetailsMemberListRect.Contains(point))
+                {
+                    int index = Mathf.FloorToInt((point.y - AllianceDetailsMemberListRect.y + allianceDetailMemberScroll.y) / 32f);
+                    if (index >= 0 && index < allianceDetailMembers.Count && !allianceDetailMembers[index].IsBot)
+                    {
+                        OpenPlayerProfile(allianceDetailMembers[index].PlayerId, false);
+                    }
+                }
+                return;
+            }
+
+            UpdateAllianceScrolling();
+            bool createNew = playerAlliance == null;
+            bool leader = IsPlayerAllianceLeader;
+            // The side panel shows one list at a time, as DrawAllianceCreationPanel decides.
+            bool invitationsShown = allianceInvitationsView && createNew;
+            bool membersShown = !invitationsShown && allianceMembersView && !createNew;
+            bool applicationsShown = !invitationsShown && !membersShown && leader && allianceApplicationsView;
+            Rect sideListRect = AlliancePanelContentRect(AllianceApplicationListRect);
+            if (rankingPeriod == RankingPeriod.Current && (invitationsShown || membersShown || applicationsShown))
+            {
+                float sideContentHeight = invitationsShown ? allianceDataSource.GetInvitations().Count * 42f
+                    : membersShown ? allianceDataSource.GetMembers().Count * 46f
+                    : allianceDataSource.GetApplications().Count * 42f;
+                UpdateAllianceMemberScrolling(sideListRect, ref allianceApplicationScroll, sideContentHeight, ref allianceMemberScrollDragPointer, ref allianceMemberScrollLastPointer);
+            }
+            if (!TryGetPointerPress(out point) || UpdateRankingsHeaderInput(point))
+            {
+                return;
+            }
+            if (rankingPeriod != RankingPeriod.Current)
+            {
+                if (ShiftRankingHistoryPeriod(point))
+                {
+                    allianceScroll = Vector2.zero;
+                    RefreshAllianceHistory();
+                }
+                return;
+            }
+            bool idle = !allianceLoading && !allianceOperationBusy;
+
+            if (createNew && AllianceFindRect.Contains(point))
+            {
+                // With invitations the button switches between them and the search.
+                allianceInvitationsView = !allianceInvitationsView && allianceDataSource.GetInvitations().Count > 0;
+                focusAllianceSearch = !allianceInvitationsView;
+                PlayMainMenuUi();
+            }
+            else if (!createNew && leader && idle && AllianceLeaderSettingsTabRect.Contains(point))
+            {
+                allianceMembersView = false;
+                allianceApplicationsView = false;
+            }
+            else if (((!createNew && leader && idle && AllianceLeaderDescriptionTabRect.Contains(point)) || (createNew && AllianceDescriptionTabRect.Contains(point))) && !allianceOperationBusy)
+            {
+                allianceDescriptionDraft = allianceCreateDescription ?? string.Empty;
+                allianceMessageToAllDraft = allianceCreateMessageToAll ?? string.Empty;
+                allianceDescriptionPopupOpen = true;
+                focusAllianceDescription = true;
+            }
+            else if (!createNew && leader && idle && AllianceLeaderMembersTabRect.Contains(point))
+            {
+                allianceMembersView = true;
+                allianceApplicationsView = false;
+                allianceApplicationScroll = Vector2.zero;
+            }
+            else if (!createNew && leader && idle && AllianceLeaderApplicationsTabRect.Contains(point))
+            {
+                allianceApplicationsView = true;
+                allianceMembersView = false;
+                allianceApplicationScroll = Vector2.zero;
+            }
+            else if (!createNew && !leader && idle && AllianceFindRect.Contains(point))
+            {
+                allianceMembersView = true;
+            }
+            else if (createNew && AllianceSettingsTabRect.Contains(point))
+            {
+                allianceInvitationsView = false;
+            }
+            else if (AllianceSearchRect.Contains(point))
+            {
+                focusAllianceSearch = true;
+            }
+            else if (AllianceListRect.Contains(point))
+            {
+                int index = Mathf.FloorToInt((point.y - AllianceListRect.y + allianceScroll.y) / 39f);
+                AllianceData alliance = allianceDataSource.GetAvailableAlliances().Where(AllianceMatches).ElementAtOrDefault(index);
+                if (index >= 0 && alliance != null)
+                {
+                    selectedAlliance = alliance;
+                    OpenAllianceDetails(alliance);
+                    PlayMainMenuUi();
+                }
+            }
+            else if (AllianceActionRect.Contains(point) && selectedAlliance != null)
+            {
+                JoinOrApplyToAlliance(selectedAlliance);
+            }
+            else if (point.x < 282f)
+            {
+                for (int index = 0; index < 4; index++)
+                {
+                    if (!AllianceFilterRect(index).Contains(point)) continue;
+                    allianceFilter = (AllianceFilter)index;
+                    allianceScroll = Vector2.zero;
+                    if (allianceFilter == AllianceFilter.Create)
+                    {
+                        allianceInvitationsView = false;
+                        focusAllianceName = createNew;
+                    }
+                    PlayMainMenuUi();
+                }
+            }
+            else if (invitationsShown || membersShown || applicationsShown)
+            {
+                UpdateAllianceSideListPress(point, sideListRect, invitationsShown, membersShown, idle);
+            }
+            else if ((createNew || leader) && !allianceOperationBusy)
+            {
+                UpdateAllianceFormPress(point, leader);
+            }
+        }
+
+        /// <summary>
+        /// Rows of the side list: invitations and applications have accept and decline buttons,
+        /// members have role, leadership and kick buttons as DrawAllianceMembers shows them, and
+        /// the name opens the member's profile; below the members, leave or disband.
+        /// </summary>
+        private void UpdateAllianceSideListPress(Vector2 point, Rect listRect, bool invitationsShown, bool membersShown, bool idle)
+        {
+            if (membersShown && AlliancePanelContentRect(AllianceMemberExitRect).Contains(point))
+            {
+                if (!allianceOperationBusy)
+                {
+                    if (IsPlayerAllianceLeader) DisbandAlliance();
+                    else LeaveAlliance();
+                }
+                return;
+            }
+            if (!listRect.Contains(point))
+            {
+                return;
+            }
+            Vector2 local = point - listRect.position + allianceApplicationScroll;
+            if (membersShown)
+            {
+                IReadOnlyList<AllianceMemberData> members = allianceDataSource.GetMembers();
+                int row = Mathf.FloorToInt(local.y / 46f);
+                if (row < 0 || row >= members.Count) return;
+                AllianceMemberData member = members[row];
+                AllianceMemberRole localRole = CurrentPlayerAllianceRole;
+                bool other = member.PlayerId != (playerProfileService?.PlayerId ?? string.Empty) && !allianceOperationBusy;
+                if (local.x < 137f)
+                {
+                    if (!member.IsBot) OpenPlayerProfile(member.PlayerId, false);
+                }
+                else if (other && localRole == AllianceMemberRole.Leader && member.Role != AllianceMemberRole.Leader && local.x >= 140f && local.x < 161f)
+                    ChangeAllianceMemberRole(member);
+                else if (other && localRole == AllianceMemberRole.Leader && member.Role != AllianceMemberRole.Leader && local.x >= 164f && local.x < 185f)
+                    TransferAllianceLeadership(member.PlayerId);
+                else if (other && (localRole == AllianceMemberRole.Leader || localRole == AllianceMemberRole.Officer) && member.Role == AllianceMemberRole.Member && local.x >= 188f && local.x < 209f)
+                    KickAllianceMember(member.PlayerId);
+                return;
+            }
+            int index = Mathf.FloorToInt(local.y / 42f);
+            bool accept = local.x >= 144f && local.x < 175f;
+            if (allianceOperationBusy || !(accept || (local.x >= 179f && local.x < 210f))) return;
+            if (invitationsShown)
+            {
+                IReadOnlyList<AllianceInvitationData> invitations = allianceDataSource.GetInvitations();
+                if (index >= 0 && index < invitations.Count) ResolveAllianceInvitation(invitations[index].AllianceId, accept);
+            }
+            else
+            {
+                IReadOnlyList<AllianceApplicationData> applications = allianceDataSource.GetApplications();
+                if (index >= 0 && index < applications.Count) ResolveAllianceApplication(applications[index].PlayerId, accept);
+            }
+        }
+
+        /// <summary>
+        /// The founding form, or the leader's settings: name, tag, faction, emblem, recruitment,
+        /// bots and their limit, then found or save once AlliancePanelError has nothing to say.
+        /// </summary>
+        private void UpdateAllianceFormPress(Vector2 point, bool leader)
+        {
+            if (AlliancePanelContentRect(AllianceNameRect).Contains(point))
+            {
+                focusAllianceName = true;
+                return;
+            }
+            if (AlliancePanelContentRect(AllianceTagRect).Contains(point))
+            {
+                focusAllianceTag = true;
+                return;
+            }
+            for (int index = 0; index < 2; index++)
+            {
+                if (AlliancePanelContentRect(AllianceFactionChoiceRect(index)).Contains(point))
+                {
+                    allianceCreateFaction = index;
+                    PlayMainMenuUi();
+                    return;
+                }
+            }
+            for (int index = 0; allianceCreateFaction >= 0 && index < AllianceEmblemCount; index++)
+            {
+                if (AlliancePanelContentRect(AllianceEmblemRect(index)).Contains(point))
+                {
+                    allianceCreateEmblem = index;
+                    PlayMainMenuUi();
+                    return;
+                }
+            }
+            for (int index = 0; index < 3; index++)
+            {
+                if (AlliancePanelContentRect(AllianceRecruitmentRect(index)).Contains(point))
+                {
+                    allianceCreateRecruitment = (AllianceRecruitmentStatus)index;
+                    PlayMainMenuUi();
+                    return;
+                }
+            }
+            if (AlliancePanelContentRect(AllianceAllowBotsRect).Contains(point))
+            {
+                allianceAllowBots = !allianceAllowBots;
+            }
+            else if (allianceAllowBots && AlliancePanelContentRect(AllianceBotLimitMinusRect).Contains(point))
+            {
+                allianceMaxBots = Mathf.Max(1, allianceMaxBots - 1);
+            }
+            else if (allianceAllowBots && AlliancePanelContentRect(AllianceBotLimitPlusRect).Contains(point))
+            {
+                allianceMaxBots = Mathf.Min(10, allianceMaxBots + 1);
+            }
+            else if (AlliancePanelContentRect(AllianceCreateRect).Contains(point) &&
+                     string.IsNullOrEmpty(AlliancePanelError()) && !allianceLoading && !allianceCreating)
+            {
+                string name = allianceCreateName.Trim();
+                string emblemId = AllianceEmblemId(allianceCreateFaction, allianceCreateEmblem);
+                if (leader)
+                    UpdateAlliance(name, allianceCreateTag, (AllianceFaction)allianceCreateFaction, allianceCreateDescription.Trim(), allianceCreateMessageToAll.Trim(), emblemId, allianceCreateRecruitment, allianceAllowBots, allianceMaxBots);
+                else
+                    CreateAlliance(name, allianceCreateTag, (AllianceFaction)allianceCreateFaction, allianceCreateDescription.Trim(), allianceCreateMessageToAll.Trim(), emblemId, allianceCreateRecruitment, allianceAllowBots, allianceMaxBots);
+                PlayMainMenuUi();
+            }
+        }
+
+        /// <summary>
+        /// Joins an open alliance or applies to one that takes applications, under the same
+        /// conditions that enable the action button.
+        /// </summary>
+        private void JoinOrApplyToAlliance(AllianceData alliance)
+        {
+            if (playerAlliance != null || alliance.MemberCount >= alliance.MaxMembers || allianceLoading || allianceOperationBusy)
+            {
+                return;
+            }
+            if (alliance.RecruitmentStatus == AllianceRecruitmentStatus.Open)
+            {
+                JoinAlliance(alliance.AllianceId);
+            }
+            else if (alliance.RecruitmentStatus == AllianceRecruitmentStatus.Application && !allianceDataSource.HasPendingApplication(alliance.AllianceId))
+            {
+                SubmitAllianceApplication(alliance.AllianceId);
+            }
+        }
+
         private void DrawAllianceHistory()
         {
             DrawChamferedFrame(
@@ -626,6 +932,55 @@ namespace ArchBattle
                 GUI.Label(new Rect(rect.x + 15f, rect.y + 34f, rect.width - 28f, 20f), subtitle, rankingMutedStyle);
                 GUI.Button(rect, GUIContent.none, menuHotspotStyle);
             }
+        }
+
+        private void DrawAllianceBrowser()
+        {
+            GUI.Label(new Rect(282f, 217f, 280f, 24f), Localization.T("ALLIANZ SUCHEN", "SEARCH ALLIANCE"), rankingHeaderStyle);
+            GUI.SetNextControlName("AllianceSearch");
+            allianceSearch = GUI.TextField(AllianceSearchRect, allianceSearch ?? string.Empty, 30, rankingInputStyle);
+            if (focusAllianceSearch)
+            {
+                GUI.FocusControl("AllianceSearch");
+                focusAllianceSearch = false;
+            }
+            GUI.Label(new Rect(322f, 256f, 50f, 22f), Localization.T("RANG", "RANK"), rankingHeaderStyle);
+            GUI.Label(new Rect(367f, 256f, 210f, 22f), Localization.T("ALLIANZ", "ALLIANCE"), rankingHeaderStyle);
+            GUI.Label(new Rect(582f, 256f, 120f, 22f), Localization.T("FRAKTION", "FACTION"), rankingHeaderStyle);
+            GUI.Label(new Rect(707f, 256f, 190f, 22f), Localization.T("MITGLIEDER · MACHT", "MEMBERS · POWER"), rankingHeaderStyle);
+            // The rank is the place in the whole list, which the service keeps in ranking order;
+            // rows are 39 high as in UpdateAllianceScrolling.
+            IReadOnlyList<AllianceData> alliances = allianceDataSource.GetAvailableAlliances();
+            int matches = AllianceMatchCount();
+            if (matches == 0)
+            {
+                GUI.Label(new Rect(300f, 330f, 590f, 42f), allianceLoading ? "…" : Localization.T("Keine Allianzen gefunden.", "No alliances found."), popupChoiceStyle);
+            }
+            else
+            {
+                allianceScroll = GUI.BeginScrollView(AllianceListRect, allianceScroll, new Rect(0f, 0f, AllianceListRect.width - StoryMapDragThreshold, Mathf.Max(AllianceListRect.height, matches * 39f)), false, true);
+                GUIStyle statusStyle = new GUIStyle(rankingMutedStyle);
+                int row = 0;
+                for (int index = 0; index < alliances.Count; index++)
+                {
+                    AllianceData alliance = alliances[index];
+                    if (!AllianceMatches(alliance)) continue;
+                    float y = row++ * 39f;
+                    if (selectedAlliance != null && selectedAlliance.AllianceId == alliance.AllianceId)
+                        DrawSolidRect(new Rect(0f, y, AllianceListRect.width - 20f, 38f), new Color(MenuYellow.r, MenuYellow.g, MenuYellow.b, 0.14f));
+                    Texture2D emblem = AllianceEmblemTexture(alliance.EmblemId);
+                    if (emblem != null) GUI.DrawTexture(new Rect(4f, y + 4f, 31f, 31f), emblem, ScaleMode.ScaleToFit, true);
+                    else GUI.Label(new Rect(4f, y + 4f, 31f, 31f), AllianceEmblemLabel(alliance.EmblemId), popupLabelStyle);
+                    GUI.Label(new Rect(40f, y + 6f, 45f, 28f), (index + 1).ToString(), rankingRowStyle);
+                    GUI.Label(new Rect(85f, y + 6f, 210f, 28f), "[" + alliance.Tag + "] " + alliance.Name, rankingRowStyle);
+                    GUI.Label(new Rect(300f, y + 6f, 120f, 28f), AllianceFactionName(alliance.Faction), rankingMutedStyle);
+                    GUI.Label(new Rect(425f, y + 6f, 110f, 28f), alliance.MemberCount + "/" + alliance.MaxMembers + " · " + FormatAlliancePower(alliance.Power), rankingRowStyle);
+                    statusStyle.normal.textColor = AllianceStatusColor(alliance.RecruitmentStatus);
+                    GUI.Label(new Rect(538f, y + 6f, 65f, 28f), AllianceStatusName(alliance.RecruitmentStatus), statusStyle);
+                }
+                GUI.EndScrollView();
+            }
+            DrawAllianceSelectionDetails();
         }
 
         private void DrawAllianceSelectionDetails()

@@ -168,6 +168,75 @@ namespace ArchBattle
             GUI.Button(AllianceDescriptionApplyRect, Localization.T("ÜBERNEHMEN", "APPLY"), difficultySelectedStyle);
         }
 
+        private void DrawAllianceDetailsPopup()
+        {
+            DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.72f));
+            DrawSignalWindowFrame(AllianceDetailsPopupRect, new Color32(3, 15, 26, 252));
+            GUI.Button(AllianceDetailsCloseRect, "×", buttonStyle);
+            AllianceData alliance = allianceDetails;
+            if (alliance == null)
+            {
+                GUI.Label(new Rect(235f, 300f, 810f, 42f), allianceDetailsError, popupChoiceStyle);
+                return;
+            }
+            Texture2D emblem = AllianceEmblemTexture(alliance.EmblemId);
+            if (emblem != null) GUI.DrawTexture(new Rect(235f, 100f, 90f, 90f), emblem, ScaleMode.ScaleToFit, true);
+            else GUI.Label(new Rect(235f, 100f, 90f, 90f), AllianceEmblemLabel(alliance.EmblemId), popupTitleStyle);
+            GUI.Label(new Rect(345f, 96f, 650f, 44f), "[" + alliance.Tag + "] " + alliance.Name, popupTitleStyle);
+            GUI.Label(new Rect(345f, 140f, 650f, 26f), AllianceFactionName(alliance.Faction) + " · Leader: " + alliance.LeaderName, rankingMutedStyle);
+            GUI.Label(
+                new Rect(345f, 166f, 650f, 26f),
+                Localization.T("Mitglieder ", "Members ") + alliance.MemberCount + "/" + alliance.MaxMembers
+                    + Localization.T(" · Macht ", " · Power ") + FormatAlliancePower(alliance.Power)
+                    + (alliance.AllowBots ? Localization.T(" · Bots bis ", " · Bots up to ") + alliance.MaxBots : string.Empty),
+                rankingRowStyle);
+            GUIStyle statusStyle = new GUIStyle(rankingHeaderStyle);
+            statusStyle.normal.textColor = AllianceStatusColor(alliance.RecruitmentStatus);
+            GUI.Label(new Rect(345f, 192f, 300f, 26f), Localization.T("Rekrutierung: ", "Recruitment: ") + AllianceStatusName(alliance.RecruitmentStatus), statusStyle);
+            GUIStyle textStyle = new GUIStyle(rankingRowStyle) { wordWrap = true, alignment = TextAnchor.UpperLeft };
+            GUI.Label(new Rect(235f, 226f, 300f, 22f), Localization.T("BESCHREIBUNG", "DESCRIPTION"), rankingHeaderStyle);
+            GUI.Label(new Rect(235f, 250f, 810f, 56f), string.IsNullOrWhiteSpace(alliance.Description) ? "—" : alliance.Description, textStyle);
+            // The message to all is for the members only.
+            if (playerAlliance != null && playerAlliance.AllianceId == alliance.AllianceId && !string.IsNullOrWhiteSpace(alliance.MessageToAll))
+            {
+                GUI.Label(new Rect(235f, 310f, 400f, 22f), Localization.T("NACHRICHT AN ALLE", "MESSAGE TO ALL"), rankingHeaderStyle);
+                GUI.Label(new Rect(235f, 332f, 810f, 24f), alliance.MessageToAll, textStyle);
+            }
+            GUI.Label(new Rect(235f, 358f, 300f, 22f), Localization.T("MITGLIEDER", "MEMBERS"), rankingHeaderStyle);
+            if (allianceDetailsLoading || allianceDetailMembers.Count == 0)
+            {
+                GUI.Label(new Rect(235f, 400f, 810f, 42f), allianceDetailsLoading ? "…" : allianceDetailsError, popupChoiceStyle);
+            }
+            else
+            {
+                // Member rows are 32 high, the step the input handler uses for a click.
+                Rect listRect = AllianceDetailsMemberListRect;
+                allianceDetailMemberScroll = GUI.BeginScrollView(listRect, allianceDetailMemberScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, Mathf.Max(listRect.height, allianceDetailMembers.Count * 32f)), false, true);
+                for (int index = 0; index < allianceDetailMembers.Count; index++)
+                {
+                    AllianceMemberData member = allianceDetailMembers[index];
+                    float y = index * 32f;
+                    GUI.Label(new Rect(8f, y + 3f, 420f, 26f), member.PlayerName + (member.IsBot ? "  [BOT]" : "  ›"), rankingRowStyle);
+                    GUI.Label(new Rect(440f, y + 3f, 160f, 26f), AllianceMemberRoleName(member.Role), rankingMutedStyle);
+                    GUI.Label(new Rect(610f, y + 3f, 160f, 26f), FormatAlliancePower(member.Power), rankingRowStyle);
+                }
+                GUI.EndScrollView();
+            }
+            bool canAction = playerAlliance == null
+                             && alliance.MemberCount < alliance.MaxMembers
+                             && (alliance.RecruitmentStatus == AllianceRecruitmentStatus.Open
+                                 || alliance.RecruitmentStatus == AllianceRecruitmentStatus.Application && !allianceDataSource.HasPendingApplication(alliance.AllianceId))
+                             && !allianceLoading && !allianceOperationBusy;
+            bool previousEnabled = GUI.enabled;
+            GUI.enabled = canAction;
+            GUI.Button(AllianceDetailsActionRect, AllianceDetailsActionLabel(alliance), difficultySelectedStyle);
+            GUI.enabled = previousEnabled;
+            if (!string.IsNullOrEmpty(allianceError))
+            {
+                GUI.Label(new Rect(235f, 600f, 560f, 30f), allianceError, rankingMutedStyle);
+            }
+        }
+
         /// <summary>
         /// Order matters: membership wins over full, full over closed, so a full alliance reads
         /// FULL whatever its recruitment mode.
@@ -195,6 +264,43 @@ namespace ArchBattle
                     : Localization.T("BEWERBEN", "APPLY");
             }
             return Localization.T("BEITRETEN", "JOIN");
+        }
+
+        private void DrawAllianceInvitations(bool panelEnabled)
+        {
+            IReadOnlyList<AllianceInvitationData> invitations = allianceDataSource.GetInvitations();
+            GUI.enabled = panelEnabled;
+            GUI.Label(AlliancePanelContentRect(new Rect(940f, 282f, 220f, 20f)), Localization.T("OFFENE EINLADUNGEN", "OPEN INVITATIONS"), rankingHeaderStyle);
+            if (invitations.Count == 0)
+            {
+                GUI.Label(AlliancePanelContentRect(new Rect(940f, 310f, 220f, 40f)), Localization.T("Keine offenen Einladungen.", "No open invitations."), rankingMutedStyle);
+            }
+            else
+            {
+                Rect listRect = AlliancePanelContentRect(AllianceApplicationListRect);
+                float contentHeight = Mathf.Max(listRect.height - 2f, invitations.Count * 42f);
+                allianceApplicationScroll = GUI.BeginScrollView(listRect, allianceApplicationScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, contentHeight), false, true);
+                GUIStyle allianceStyle = new GUIStyle(rankingRowStyle) { fontSize = 11 };
+                GUIStyle dateStyle = new GUIStyle(rankingMutedStyle) { fontSize = AllianceEmblemCount };
+                for (int i = 0; i < invitations.Count; i++)
+                {
+                    AllianceInvitationData invitation = invitations[i];
+                    float y = i * 42f;
+                    GUI.Label(new Rect(4f, y + 2f, 138f, 20f), invitation.AllianceName, allianceStyle);
+                    GUI.Label(new Rect(4f, y + 20f, 138f, StoryMapDragThreshold), invitation.CreatedAt == default ? string.Empty : invitation.CreatedAt.ToString("yyyy-MM-dd"), dateStyle);
+                    bool wasEnabled = GUI.enabled;
+                    GUI.enabled = panelEnabled && !allianceOperationBusy;
+                    GUI.Button(new Rect(144f, y + 5f, 31f, 30f), "✓", difficultySelectedStyle);
+                    GUI.Button(new Rect(179f, y + 5f, 31f, 30f), "×", difficultyButtonStyle);
+                    GUI.enabled = wasEnabled;
+                    DrawSolidRect(new Rect(2f, y + 40f, 208f, 1f), new Color(0.2f, 0.55f, 0.7f, StoryPinchZoomCooldown));
+                }
+                GUI.EndScrollView();
+            }
+            if (!string.IsNullOrEmpty(allianceError))
+            {
+                GUI.Label(AlliancePanelContentRect(new Rect(940f, 560f, 230f, 26f)), allianceError, rankingMutedStyle);
+            }
         }
 
         private void DrawAllianceApplications(bool panelEnabled)

@@ -64,6 +64,14 @@ namespace ArchBattle
             catch (Exception ex) { adminMonthlyMessage = Localization.T("Monatsabschluss fehlgeschlagen: ", "Monthly finalization failed: ") + ex.Message; Debug.LogWarning("[RANKING] Manual finalization failed: "+ex.Message); }
             finally { adminMonthlyBusy = false; }
         }
+        /// <summary>
+        /// The online announcement is reported only for a player who agreed to it by the Discord
+        /// tag of the profile (the consent dialog of the profile editor).
+        /// </summary>
+        private void ReportPlayerOnlineAfterRankingReady()
+        {
+            if (playerProfileService.Profile?.Tags?.Contains("discord") == true) PublishOnlineMessageAfterRankingReportAsync();
+        }
         private async void PublishOnlineMessageAfterRankingReportAsync() {
             const int attempts=5;
             for(int attempt=1;attempt<=attempts;attempt++) {

@@ -628,5 +628,459 @@ namespace ArchBattle
         {
             profileCommanderStart = Mathf.Clamp(profileCommanderStart + amount, 0, profileCommanderFaction == 2 ? 5 : 15);
         }
+
+        void DrawPlayerProfileView()
+        {
+            PlayerProfileData profile = viewedPlayerProfile;
+            bool ownProfile = profile.PlayerId == playerProfileService?.PlayerId;
+            DrawCommanderProfileImage(new Rect(250, 145, 220, 275), profile.CommanderProfileId);
+            GUI.Label(new Rect(500, 140, 300, 40), string.IsNullOrWhiteSpace(profile.DisplayName) ? Localization.T("Kommandant", "Commander") : profile.DisplayName, popupTitleStyle);
+            if (profile.ShowFounderBadge)
+            {
+                DrawFounderBadge(new Rect(790, 144, 32, 32));
+            }
+            GUI.Label(new Rect(500, 184, 320, 26), profile.Alliance == null ? Localization.T("Keine Allianz", "No alliance") : "[" + profile.Alliance.Tag + "] " + profile.Alliance.Name, rankingMutedStyle);
+            System.Collections.Generic.List<string> titles = ProfilePrestigeTitleLabels();
+            if (titles.Count > 0)
+            {
+                GUI.Label(new Rect(500, 212, 520, 26), string.Join(" · ", titles), rankingHeaderStyle);
+            }
+            // The moderation state shows only when the account status could be read.
+            if (playerProfileAdminStatus != null && (IsViewedPlayerBanned() || playerProfileAdminStatus.IsModerator))
+            {
+                GUI.Label(
+                    new Rect(500, 240, 520, 24),
+                    IsViewedPlayerBanned()
+                        ? playerProfileAdminStatus.IsPermanentlyBanned
+                            ? Localization.T("DAUERHAFT GESPERRT", "PERMANENTLY BANNED")
+                            : Localization.T("GESPERRT BIS ", "BANNED UNTIL ") + FormatAwardDate(playerProfileAdminStatus.BanExpiresAtUtc.Value)
+                        : "MODERATOR",
+                    rankingHeaderStyle);
+            }
+            GUI.Label(new Rect(500, 280, 300, 22), "BIO", rankingHeaderStyle);
+            GUIStyle bioStyle = new GUIStyle(rankingRowStyle) { wordWrap = true, alignment = TextAnchor.UpperLeft };
+            GUI.Label(PlayerProfileBioRect, string.IsNullOrWhiteSpace(profile.Bio) ? "—" : profile.Bio, bioStyle);
+            GUI.Label(new Rect(500, 451, 520, 24), profile.Tags.Count == 0 ? "—" : string.Join(" · ", profile.Tags.Select(PlayerProfileTagLabel)), rankingMutedStyle);
+            System.Collections.Generic.List<PlayerAwardData> awards = ProfileAwardsByPriority();
+            for (int index = 0; index < Mathf.Min(4, awards.Count); index++)
+            {
+                DrawAwardIcon(new Rect(250 + index * 58, 430, 52, 60), awards[index]);
+            }
+            if (!string.IsNullOrEmpty(playerProfileMessage))
+            {
+                GUI.Label(new Rect(250, 500, 770, 28), playerProfileMessage, rankingMutedStyle);
+            }
+            GUI.Button(PlayerHonorsButtonRect, "HALL OF HONORS", difficultyButtonStyle);
+            bool oldEnabled = GUI.enabled;
+            if (ownProfile)
+            {
+                GUI.Button(PlayerProfileViewEditRect, Localization.T("BEARBEITEN", "EDIT"), difficultySelectedStyle);
+                GUI.Button(PlayerProfileDeleteAccountIconRect, "🗑", buttonStyle);
+                // An account that is not linked yet can link superadmin access or switch to an
+                // existing account.
+                if (!ArcBattleUgsServices.IsUnityPlayerAccountLinked)
+                {
+                    GUI.enabled = oldEnabled && !playerAccountBusy;
+                    GUI.Button(PlayerAccountAccessRect, OwnAccountIsSuperAdministrator ? Localization.T("SUPERADMIN VERKNÜPFEN", "LINK SUPERADMIN") : Localization.T("KONTO ANMELDEN", "SIGN IN ACCOUNT"), difficultyButtonStyle);
+                }
+            }
+            else
+            {
+                GUI.enabled = oldEnabled && ChatAgeEligible;
+                GUI.Button(PlayerProfileChatRect, Localization.T("NACHRICHT", "MESSAGE"), difficultyButtonStyle);
+                // Each moderation button shows only when the account status grants it.
+                GUI.enabled = oldEnabled && !playerProfileAdminBusy;
+                if (playerProfileAdminStatus?.CanManageRewards == true)
+                    GUI.Button(PlayerProfileRewardsRect, "REWARDS", difficultyButtonStyle);
+                if (playerProfileAdminStatus?.CanBan == true)
+                    GUI.Button(PlayerProfileBanRect, Localization.T("SPERREN", "BAN"), difficultyButtonStyle);
+                if (playerProfileAdminStatus?.CanManageModerator == true)
+                    GUI.Button(PlayerProfileModeratorRect, playerProfileAdminStatus.IsModerator ? "MODERATOR −" : "MODERATOR +", difficultyButtonStyle);
+                if (playerProfileAdminStatus?.CanDelete == true)
+                    GUI.Button(PlayerProfileDeleteRect, Localization.T("LÖSCHEN", "DELETE"), difficultyButtonStyle);
+            }
+            GUI.enabled = oldEnabled;
+        }
+
+        bool OwnAccountIsSuperAdministrator => adminMenuAuthorized || playerProfileAdminStatus?.IsSuperAdministrator == true;
+
+        /// <summary>
+        /// The hall lists every category with a heading 30 high, then its awards in rows of
+        /// PlayerHonorsColumns cells; the rects are in the scroll content of the viewport.
+        /// </summary>
+        System.Collections.Generic.List<(Rect Rect, AwardDefinition Definition)> PlayerHonorsCells(out float contentHeight)
+        {
+            var cells = new System.Collections.Generic.List<(Rect, AwardDefinition)>();
+            float y = 0f;
+            foreach (AwardCategory category in System.Enum.GetValues(typeof(AwardCategory)))
+            {
+                System.Collections.Generic.List<AwardDefinition> definitions = HallAwardDefinitions(category);
+                y += 30f;
+                for (int index = 0; index < definitions.Count; index++)
+                {
+                    cells.Add((new Rect(index % PlayerHonorsColumns * PlayerHonorsCellWidth, y + index / PlayerHonorsColumns * PlayerHonorsCellHeight, PlayerHonorsCellWidth - 10f, PlayerHonorsCellHeight - 10f), definitions[index]));
+                }
+                y += Mathf.CeilToInt(definitions.Count / (float)PlayerHonorsColumns) * PlayerHonorsCellHeight;
+            }
+            contentHeight = y;
+            return cells;
+        }
+
+        void DrawPlayerHonors()
+        {
+            var cells = PlayerHonorsCells(out float contentHeight);
+            playerHonorsScroll = GUI.BeginScrollView(PlayerHonorsViewportRect, playerHonorsScroll, new Rect(0, 0, PlayerHonorsViewportRect.width - StoryMapDragThreshold, contentHeight), false, true);
+            AwardCategory? previousCategory = null;
+            foreach (var cell in cells)
+            {
+                if (cell.Definition.Category != previousCategory)
+                {
+                    previousCategory = cell.Definition.Category;
+                    GUI.Label(new Rect(0, cell.Rect.y - 28, 500, 24), AwardCategoryName(cell.Definition.Category), rankingHeaderStyle);
+                }
+                DrawAwardIcon(cell.Rect, FindProfileAward(cell.Definition.Id) ?? new PlayerAwardData { AwardId = cell.Definition.Id }, true);
+                if (playerPrestigeSelection && playerPrestigeTitleDraft.Contains(cell.Definition.Id))
+                {
+                    DrawCellOutline(cell.Rect, MenuYellow, 3f);
+                }
+            }
+            GUI.EndScrollView();
+            GUIStyle hintStyle = new GUIStyle(rankingMutedStyle) { wordWrap = true };
+            GUI.Label(
+                PlayerHonorsTooltipRect,
+                !string.IsNullOrEmpty(playerProfileMessage)
+                    ? playerProfileMessage
+                    : playerPrestigeSelection
+                        ? Localization.T("Wähle bis zu 5 errungene Auszeichnungen als Prestige-Titel.", "Choose up to 5 earned awards as prestige titles.")
+                        : Localization.T("Wähle eine Auszeichnung für Details.", "Choose an award for details."),
+                hintStyle);
+            bool oldEnabled = GUI.enabled;
+            GUI.enabled = !playerProfileSaving;
+            if (viewedPlayerProfile.PlayerId == playerProfileService?.PlayerId)
+            {
+                GUI.Button(PlayerPrestigeTitlesRect, playerPrestigeSelection ? Localization.T("TITEL SPEICHERN", "SAVE TITLES") : Localization.T("PRESTIGE-TITEL", "PRESTIGE TITLES"), playerPrestigeSelection ? difficultySelectedStyle : difficultyButtonStyle);
+                if (FindProfileAward("kickstarter-founder") != null)
+                {
+                    GUI.Button(PlayerFounderVisibilityRect, viewedPlayerProfile.ShowFounderBadge ? Localization.T("FOUNDER: SICHTBAR", "FOUNDER: SHOWN") : Localization.T("FOUNDER: VERBORGEN", "FOUNDER: HIDDEN"), difficultyButtonStyle);
+                }
+            }
+            GUI.enabled = oldEnabled;
+            GUI.Button(PlayerHonorsBackRect, Localization.T("ZURÜCK", "BACK"), difficultyButtonStyle);
+        }
+
+        /// <summary>
+        /// The input of the player profile: its dialogs first, topmost first as drawn, then the
+        /// honors, the editor or the view.
+        /// </summary>
+        void UpdatePlayerProfileInput()
+        {
+            bool dialogOpen = playerProfileDiscordConsentOpen || playerRewardsPopupOpen || playerProfileBanDialogOpen || playerProfileDeleteConfirmationOpen || playerAwardDetail != null;
+            if (!dialogOpen && playerHonorsOpen && viewedPlayerProfile != null && UpdatePlayerHonorsPointer())
+            {
+                return;
+            }
+            if (!dialogOpen && playerProfileEditing && TryGetPointerRelease(out Vector2 releasePoint) && profileCommanderSwipeActive)
+            {
+                // A swipe over the commander strip turns the page; a short one is a tap that
+                // picks the commander under it.
+                profileCommanderSwipeActive = false;
+                float distance = releasePoint.x - profileCommanderSwipeStart.x;
+                if (Mathf.Abs(distance) > 40f)
+                {
+                    ShiftPlayerProfileCommanderChoices(distance < 0f ? 5 : -5);
+                    return;
+                }
+                int visibleCount = profileCommanderFaction == 2 ? Mathf.Min(5, 8 - profileCommanderStart) : 5;
+                for (int offset = 0; offset < visibleCount; offset++)
+                {
+                    if (PlayerProfileCommanderChoiceRect(offset).Contains(releasePoint))
+                    {
+                        profileCommanderDraft = (profileCommanderFaction == 0 ? "helion-" : profileCommanderFaction == 1 ? "dominion-" : "vanguard-") + (profileCommanderStart + offset + 1);
+                        PlayMainMenuUi();
+                    }
+                }
+                return;
+            }
+            if (!TryGetPointerPress(out Vector2 point))
+            {
+                return;
+            }
+            if (playerProfileDiscordConsentOpen)
+            {
+                if (ConfirmYesRect.Contains(point))
+                {
+                    if (!profileTagsDraft.Contains("discord")) profileTagsDraft.Add("discord");
+                    playerProfileDiscordConsentOpen = false;
+                }
+                else if (ConfirmNoRect.Contains(point))
+                {
+                    playerProfileDiscordConsentOpen = false;
+                }
+                return;
+            }
+            if (playerRewardsPopupOpen)
+            {
+                string rewardId = PlayerRewardsVanguardRect.Contains(point) ? PlayerProfileRules.VanguardRewardId
+                    : PlayerRewardsFounderRect.Contains(point) ? PlayerProfileRules.FounderRewardId
+                    : PlayerRewardsArmyColorsRect.Contains(point) ? PlayerProfileRules.ArmyColorsRewardId
+                    : null;
+                if (rewardId != null)
+                {
+                    SetViewedPlayerReward(rewardId, playerProfileAdminStatus?.RewardIds?.Contains(rewardId) != true);
+                }
+                else if (PlayerRewardsCloseRect.Contains(point))
+                {
+                    playerRewardsPopupOpen = false;
+                }
+                return;
+            }
+            if (playerProfileBanDialogOpen)
+            {
+                // A permanent ban is sent as -1 days; 0 days lifts the ban.
+                if (PlayerProfileBanOneDayRect.Contains(point)) SetViewedPlayerBan(1);
+                else if (PlayerProfileBanTwoDaysRect.Contains(point)) SetViewedPlayerBan(2);
+                else if (PlayerProfileBanThreeDaysRect.Contains(point)) SetViewedPlayerBan(3);
+                else if (PlayerProfileBanPermanentRect.Contains(point)) SetViewedPlayerBan(-1);
+                else if (PlayerProfileUnbanRect.Contains(point) && IsViewedPlayerBanned()) SetViewedPlayerBan(0);
+                else if (PlayerProfileBanCancelRect.Contains(point)) playerProfileBanDialogOpen = false;
+                return;
+            }
+            if (playerProfileDeleteConfirmationOpen)
+            {
+                if ((playerProfileOwnDeleteConfirmation ? PlayerOwnDeleteConfirmRect : ConfirmYesRect).Contains(point))
+                {
+                    if (playerProfileOwnDeleteConfirmation) DeleteOwnPlayerAccount();
+                    else DeleteViewedPlayerAccount();
+                }
+                else if ((playerProfileOwnDeleteConfirmation ? PlayerOwnDeleteCancelRect : ConfirmNoRect).Contains(point))
+                {
+                    playerProfileDeleteConfirmationOpen = false;
+                    playerProfileOwnDeleteConfirmation = false;
+                }
+                return;
+            }
+            if (playerAwardDetail != null)
+            {
+                if (PlayerAwardDetailCloseRect.Contains(point) || !new Rect(335, 155, 610, 405).Contains(point))
+                {
+                    playerAwardDetail = null;
+                }
+                return;
+            }
+            if (PlayerProfileCloseRect.Contains(point))
+            {
+                ClosePlayerProfile();
+                PlayUi();
+                return;
+            }
+            if (playerProfileLoading || viewedPlayerProfile == null)
+            {
+                return;
+            }
+            bool ownProfile = viewedPlayerProfile.PlayerId == playerProfileService?.PlayerId;
+            if (playerHonorsOpen)
+            {
+                if (PlayerHonorsBackRect.Contains(point))
+                {
+                    playerHonorsOpen = false;
+                    playerPrestigeSelection = false;
+                    playerProfileMessage = string.Empty;
+                }
+                else if (ownProfile && !playerProfileSaving && PlayerPrestigeTitlesRect.Contains(point))
+                {
+                    if (playerPrestigeSelection)
+                    {
+                        SavePrestigeTitles();
+                    }
+                    else
+                    {
+                        playerPrestigeSelection = true;
+                        playerPrestigeTitleDraft.Clear();
+                        playerPrestigeTitleDraft.AddRange(viewedPlayerProfile.SelectedPrestigeTitleIds);
+                    }
+                }
+                else if (ownProfile && !playerProfileSaving && FindProfileAward(PlayerProfileRules.FounderRewardId) != null && PlayerFounderVisibilityRect.Contains(point))
+                {
+                    SaveFounderVisibility(!viewedPlayerProfile.ShowFounderBadge);
+                }
+                return;
+            }
+            if (playerProfileEditing)
+            {
+                UpdatePlayerProfileEditorPress(point);
+                return;
+            }
+            if (PlayerHonorsButtonRect.Contains(point))
+            {
+                playerHonorsOpen = true;
+                playerHonorsScroll = Vector2.zero;
+                playerProfileMessage = string.Empty;
+            }
+            else if (ownProfile)
+            {
+                if (PlayerProfileViewEditRect.Contains(point)) BeginPlayerProfileEdit();
+                else if (PlayerProfileDeleteAccountIconRect.Contains(point))
+                {
+                    playerProfileDeleteConfirmationOpen = true;
+                    playerProfileOwnDeleteConfirmation = true;
+                }
+                else if (!playerAccountBusy && !ArcBattleUgsServices.IsUnityPlayerAccountLinked && PlayerAccountAccessRect.Contains(point))
+                {
+                    if (OwnAccountIsSuperAdministrator) LinkSuperadminAccess();
+                    else SignInExistingAccount();
+                }
+            }
+            else if (PlayerProfileChatRect.Contains(point))
+            {
+                if (ChatAgeEligible)
+                {
+                    var player = new ChatPlayer { PlayerId = viewedPlayerProfile.PlayerId, DisplayName = viewedPlayerProfile.DisplayName };
+                    ClosePlayerProfile();
+                    OpenChatPopup();
+                    OpenPrivateChat(player);
+                }
+            }
+            else if (!playerProfileAdminBusy && playerProfileAdminStatus != null)
+            {
+                if (playerProfileAdminStatus.CanManageRewards && PlayerProfileRewardsRect.Contains(point)) playerRewardsPopupOpen = true;
+                else if (playerProfileAdminStatus.CanBan && PlayerProfileBanRect.Contains(point)) playerProfileBanDialogOpen = true;
+                else if (playerProfileAdminStatus.CanManageModerator && PlayerProfileModeratorRect.Contains(point)) SetViewedPlayerModerator(!playerProfileAdminStatus.IsModerator);
+                else if (playerProfileAdminStatus.CanDelete && PlayerProfileDeleteRect.Contains(point))
+                {
+                    playerProfileDeleteConfirmationOpen = true;
+                    playerProfileOwnDeleteConfirmation = false;
+                }
+            }
+        }
+
+        void UpdatePlayerProfileEditorPress(Vector2 point)
+        {
+            bool vanguardAvailable = VanguardCommanderProfilesAvailable();
+            float factionButtonWidth = vanguardAvailable ? 160f : 250f;
+            int faction = new Rect(500, 130, factionButtonWidth, 36).Contains(point) ? 0
+                : new Rect(vanguardAvailable ? 680 : 770, 130, factionButtonWidth, 36).Contains(point) ? 1
+                : vanguardAvailable && new Rect(860, 130, factionButtonWidth, 36).Contains(point) ? 2
+                : -1;
+            if (faction >= 0)
+            {
+                profileCommanderFaction = faction;
+                profileCommanderStart = 0;
+                PlayMainMenuUi();
+            }
+            else if (PlayerProfileCommanderPreviousRect.Contains(point))
+            {
+                ShiftPlayerProfileCommanderChoices(-5);
+            }
+            else if (PlayerProfileCommanderNextRect.Contains(point))
+            {
+                ShiftPlayerProfileCommanderChoices(5);
+            }
+            else if (PlayerProfileCommanderStripRect.Contains(point))
+            {
+                profileCommanderSwipeActive = true;
+                profileCommanderSwipeStart = point;
+            }
+            else if (PlayerProfileBioRect.Contains(point))
+            {
+                focusPlayerProfileBio = true;
+            }
+            else if (!playerProfileSaving && PlayerProfileCancelRect.Contains(point))
+            {
+                playerProfileEditing = false;
+                playerProfileMessage = string.Empty;
+            }
+            else if (!playerProfileSaving && PlayerProfileEditRect.Contains(point))
+            {
+                SavePlayerProfile();
+            }
+            else
+            {
+                for (int index = 0; index < PlayerProfileRules.AllowedTags.Length; index++)
+                {
+                    string tag = PlayerProfileRules.AllowedTags[index];
+                    if (!PlayerProfileTagRect(index).Contains(point)) continue;
+                    // Choosing the Discord tag first asks for consent to the online
+                    // announcements.
+                    if (profileTagsDraft.Contains(tag)) profileTagsDraft.Remove(tag);
+                    else if (tag == "discord") playerProfileDiscordConsentOpen = true;
+                    else profileTagsDraft.Add(tag);
+                    PlayMainMenuUi();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Wheel and drag scroll the hall; a mouse press or a touch that did not move picks the
+        /// award under it, to show its details or, while choosing prestige titles, to toggle it.
+        /// Returns true when the pointer was taken.
+        /// </summary>
+        bool UpdatePlayerHonorsPointer()
+        {
+            var cells = PlayerHonorsCells(out float contentHeight);
+            float maximum = Mathf.Max(0f, contentHeight - PlayerHonorsViewportRect.height);
+            Vector2? picked = null;
+            var mouse = UnityEngine.InputSystem.Mouse.current;
+            if (mouse != null)
+            {
+                Vector2 pointer = ScreenToDesign(mouse.position.ReadValue());
+                float wheel = mouse.scroll.ReadValue().y;
+                if (PlayerHonorsViewportRect.Contains(pointer) && Mathf.Abs(wheel) > 0.01f) playerHonorsScroll.y -= Mathf.Sign(wheel) * 62f;
+                if (mouse.leftButton.wasPressedThisFrame && PlayerHonorsViewportRect.Contains(pointer))
+                {
+                    playerHonorsScrollDragging = true;
+                    playerHonorsScrollLastPointer = pointer;
+                    picked = pointer;
+                }
+                else if (playerHonorsScrollDragging && mouse.leftButton.isPressed)
+                {
+                    playerHonorsScroll.y -= pointer.y - playerHonorsScrollLastPointer.y;
+                    playerHonorsScrollLastPointer = pointer;
+                }
+                if (mouse.leftButton.wasReleasedThisFrame) playerHonorsScrollDragging = false;
+            }
+            var touch = UnityEngine.InputSystem.Touchscreen.current;
+            if (touch != null)
+            {
+                Vector2 pointer = ScreenToDesign(touch.primaryTouch.position.ReadValue());
+                if (touch.primaryTouch.press.wasPressedThisFrame && PlayerHonorsViewportRect.Contains(pointer))
+                {
+                    playerHonorsTouchScrolling = true;
+                    playerHonorsTouchMoved = false;
+                    playerHonorsTouchStart = playerHonorsTouchLastPointer = pointer;
+                }
+                else if (playerHonorsTouchScrolling && touch.primaryTouch.press.isPressed)
+                {
+                    playerHonorsScroll.y -= pointer.y - playerHonorsTouchLastPointer.y;
+                    playerHonorsTouchLastPointer = pointer;
+                    playerHonorsTouchMoved |= Vector2.Distance(pointer, playerHonorsTouchStart) > StoryMapDragThreshold;
+                }
+                if (playerHonorsTouchScrolling && touch.primaryTouch.press.wasReleasedThisFrame)
+                {
+                    playerHonorsTouchScrolling = false;
+                    if (!playerHonorsTouchMoved) picked = pointer;
+                }
+            }
+            playerHonorsScroll.y = Mathf.Clamp(playerHonorsScroll.y, 0f, maximum);
+            if (picked == null)
+            {
+                return false;
+            }
+            Vector2 local = picked.Value - PlayerHonorsViewportRect.position + playerHonorsScroll;
+            foreach (var cell in cells)
+            {
+                if (!cell.Rect.Contains(local)) continue;
+                PlayerAwardData award = FindProfileAward(cell.Definition.Id);
+                if (!playerPrestigeSelection)
+                {
+                    playerAwardDetail = award ?? new PlayerAwardData { AwardId = cell.Definition.Id };
+                }
+                else if (award != null && !playerPrestigeTitleDraft.Remove(cell.Definition.Id) && playerPrestigeTitleDraft.Count < 5)
+                {
+                    playerPrestigeTitleDraft.Add(cell.Definition.Id);
+                }
+                PlayMainMenuUi();
+            }
+            return true;
+        }
     }
 }

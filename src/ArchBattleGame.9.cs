@@ -501,6 +501,388 @@ namespace ArchBattle
             DrawConfirmButton(ConfirmNoRect, Localization.T("ABBRECHEN", "CANCEL"), Cyan);
         }
 
+        private void DrawRankingsPopup()
+        {
+            bool restoreGui = GUI.enabled;
+            GUI.enabled = true;
+            DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.84f));
+            DrawSignalWindowFrame(RankingsPanelRect, new Color32(3, 15, 26, 252));
+            GUI.Label(new Rect(72f, 60f, 420f, 45f), Localization.T("RANGLISTEN", "RANKINGS"), rankingTitleStyle);
+            // The name-change confirmation is modal, so everything below it is drawn disabled.
+            GUI.enabled = !rankingNameChangeConfirmationOpen;
+            for (int index = 0; index < 3; index++)
+            {
+                RankingPeriod period = (RankingPeriod)index;
+                string label = period == RankingPeriod.Month
+                    ? Localization.T("MONAT", "MONTH")
+                    : period == RankingPeriod.Current
+                        ? Localization.T("AKTUELL", "CURRENT")
+                        : Localization.T("JAHR", "YEAR");
+                GUI.Button(RankingsPeriodRect(index), label, rankingPeriod == period ? difficultySelectedStyle : difficultyButtonStyle);
+            }
+            DrawRankingsAllianceTabs();
+            GUI.Button(RankingsCloseRect, "×", buttonStyle);
+
+            DrawChamferedFrame(new Rect(65f, 122f, 1119f, 62f), new Color32(5, 38, 62, 255), Cyan, 2f, 8f);
+            GUI.Label(new Rect(84f, 133f, 128f, 36f), Localization.T("DEIN STATUS", "YOUR STATUS"), rankingHeaderStyle);
+            GUI.Label(new Rect(220f, 141f, 125f, 30f), Localization.T("In-Game-Name", "In-game name"), rankingMutedStyle);
+            rankingPlayerName = GUI.TextField(RankingsPlayerNameRect, rankingPlayerName ?? string.Empty, PlayerDisplayNameRules.MaximumLength, rankingInputStyle);
+            GUI.Button(RankingsSaveNameRect, Localization.T("SPEICHERN", "SAVE"), difficultyButtonStyle);
+            GUI.Label(
+                new Rect(680f, 141f, 240f, 30f),
+                currentPlayerRanking?.IsPlaced == true
+                    ? $"#{currentPlayerRanking.GlobalRank:N0} · {RankingLeagueName(currentPlayerRanking.League)} · {currentPlayerRanking.RankingPoints:N0}"
+                    : Localization.T("Noch kein Rang", "No rank yet"),
+                rankingMutedStyle);
+            GUI.Button(RankingsProfileRect, Localization.T("PROFIL", "PROFILE"), difficultyButtonStyle);
+            GUI.Button(RankingsMyRankRect, Localization.T("MEIN RANG", "MY RANK"), difficultySelectedStyle);
+
+            string title;
+            if (rankingPeriod == RankingPeriod.Current)
+            {
+                for (int index = 0; index < 4; index++)
+                {
+                    DrawRankingLeagueTab((PlayerLeague)index, RankingsLeagueRect(index));
+                }
+                GUI.SetNextControlName("RankingSearch");
+                rankingSearch = GUI.TextField(RankingsSearchRect, rankingSearch ?? string.Empty, PlayerDisplayNameRules.MaximumLength, rankingInputStyle);
+                if (focusRankingSearch)
+                {
+                    GUI.FocusControl("RankingSearch");
+                    focusRankingSearch = false;
+                }
+                GUI.Button(RankingsClearSearchRect, "×", buttonStyle);
+                title = rankingSearchResults != null ? Localization.T("SUCHERGEBNISSE", "SEARCH RESULTS") : RankingLeagueName(rankingLeague);
+            }
+            else
+            {
+                DrawHistoricalRankingPeriodSelector();
+                title = rankingPeriod == RankingPeriod.Month
+                    ? string.Format("{0:D2} / {1:D4}", rankingHistoryMonth, rankingHistoryYear)
+                    : rankingHistoryYear.ToString("D4");
+            }
+            GUI.Label(new Rect(352f, 218f, 490f, 38f), title, popupTitleStyle);
+            // Loading comes before an error, and an error before a notice.
+            GUI.Label(
+                new Rect(352f, 254f, 832f, 22f),
+                rankingLoading
+                    ? Localization.T("Rangliste wird geladen …", "Loading ranking …")
+                    : !string.IsNullOrEmpty(rankingError) ? rankingError : rankingNotice,
+                rankingMutedStyle);
+            GUI.Label(new Rect(360f, 280f, 70f, 22f), Localization.T("RANG", "RANK"), rankingHeaderStyle);
+            GUI.Label(new Rect(460f, 280f, 280f, 22f), Localization.T("SPIELER", "PLAYER"), rankingHeaderStyle);
+            GUI.Label(new Rect(752f, 280f, 200f, 22f), Localization.T("ALLIANZ", "ALLIANCE"), rankingHeaderStyle);
+            GUI.Label(new Rect(962f, 280f, 110f, 22f), Localization.T("PUNKTE", "POINTS"), rankingHeaderStyle);
+
+            IReadOnlyList<PlayerRankingEntry> entries = CurrentRankingEntries();
+            if (entries == null || entries.Count == 0)
+            {
+                if (!rankingLoading)
+                {
+                    GUI.Label(new Rect(400f, 393f, 700f, 42f), Localization.T("Keine Einträge.", "No entries."), popupChoiceStyle);
+                }
+            }
+            else
+            {
+                // Rows are 38 high, the same step the input handler uses to find the clicked row.
+                Rect listRect = RankingsListRect;
+                rankingScroll = GUI.BeginScrollView(listRect, rankingScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, Mathf.Max(listRect.height, entries.Count * 38f)), false, true);
+                string ownPlayerId = playerProfileService?.PlayerId;
+                for (int index = 0; index < entries.Count; index++)
+                {
+                    PlayerRankingEntry entry = entries[index];
+                    float y = index * 38f;
+                    if (entry.PlayerId == ownPlayerId)
+                        DrawSolidRect(new Rect(0f, y, listRect.width - 20f, 37f), new Color(Cyan.r, Cyan.g, Cyan.b, 0.12f));
+                    else if (index % 2 == 1)
+                        DrawSolidRect(new Rect(0f, y, listRect.width - 20f, 37f), new Color(1f, 1f, 1f, 0.025f));
+                    GUI.Label(new Rect(8f, y + 5f, 70f, 28f), "#" + entry.GlobalRank.ToString("N0"), rankingRowStyle);
+                    if (entry.ShowFounderBadge)
+                        DrawFounderBadge(new Rect(80f, y + 7f, 24f, 24f));
+                    GUI.Label(new Rect(108f, y + 5f, 290f, 28f), entry.PlayerName + (entry.IsBot ? "  [BOT]" : string.Empty), rankingRowStyle);
+                    GUI.Label(new Rect(400f, y + 5f, 200f, 28f), string.IsNullOrWhiteSpace(entry.AllianceName) ? "—" : entry.AllianceName, rankingMutedStyle);
+                    GUI.Label(new Rect(610f, y + 5f, 110f, 28f), entry.RankingPoints.ToString("N0"), rankingRowStyle);
+                    if (IsDirectChallengeCandidate(entry))
+                        DrawRankingChallengeButton(new Rect(730f, y + 5f, 30f, 28f));
+                    if (IsAllianceInviteCandidate(entry))
+                        GUI.Button(new Rect(766f, y + 5f, 40f, 28f), "+", difficultyButtonStyle);
+                }
+                GUI.EndScrollView();
+            }
+
+            // Pages exist only for a league page; search results and history come as one list.
+            if (rankingPage != null && rankingSearchResults == null && rankingPeriod == RankingPeriod.Current)
+            {
+                bool previousEnabled = GUI.enabled;
+                GUI.enabled = previousEnabled && rankingPage.PageIndex > 0;
+                GUI.Button(RankingsPreviousPageRect, "‹", difficultyButtonStyle);
+                GUI.enabled = previousEnabled && rankingPage.PageIndex + 1 < rankingPage.TotalPages;
+                GUI.Button(RankingsNextPageRect, "›", difficultyButtonStyle);
+                GUI.enabled = previousEnabled;
+                GUI.Label(
+                    new Rect(948f, 642f, 148f, 28f),
+                    Localization.T("Seite ", "Page ") + (rankingPage.PageIndex + 1) + " / " + rankingPage.TotalPages,
+                    popupLabelStyle);
+            }
+
+            if (discordLinkTexture != null)
+            {
+                GUI.DrawTexture(RankingsDiscordRect, discordLinkTexture, ScaleMode.ScaleToFit, true);
+                GUI.Button(RankingsDiscordRect, GUIContent.none, menuHotspotStyle);
+            }
+            GUI.enabled = true;
+            if (rankingNameChangeConfirmationOpen)
+            {
+                DrawRankingNameChangeConfirmation();
+            }
+            GUI.enabled = restoreGui;
+        }
+
+        /// <summary>
+        /// The input of the whole rankings popup: the player profile over it first, then the
+        /// name-change confirmation, then the alliances panel or the rankings themselves.
+        /// </summary>
+        private void UpdateRankingsPopupInput()
+        {
+            if (playerProfileOpen)
+            {
+                UpdatePlayerProfileInput();
+                return;
+            }
+            if (rankingNameChangeConfirmationOpen)
+            {
+                if (TryGetPointerPress(out Vector2 confirmPoint))
+                {
+                    if (ConfirmYesRect.Contains(confirmPoint))
+                    {
+                        rankingNameChangeConfirmationOpen = false;
+                        SaveRankingPlayerNameConfirmed(pendingRankingPlayerName);
+                    }
+                    else if (ConfirmNoRect.Contains(confirmPoint))
+                    {
+                        rankingNameChangeConfirmationOpen = false;
+                    }
+                }
+                return;
+            }
+            if (alliancesPanelOpen)
+            {
+                UpdateAlliancesPopupInput();
+                return;
+            }
+
+            IReadOnlyList<PlayerRankingEntry> entries = CurrentRankingEntries();
+            UpdateAllianceMemberScrolling(RankingsListRect, ref rankingScroll, (entries?.Count ?? 0) * 38f, ref rankingScrollDragPointer, ref rankingScrollLastPointer);
+            // Enter runs the search typed into the search field.
+            if (UnityEngine.InputSystem.Keyboard.current?.enterKey.wasPressedThisFrame == true && rankingPeriod == RankingPeriod.Current)
+            {
+                rankingPageIndex = 0;
+                rankingScroll = Vector2.zero;
+                RefreshRankingView();
+            }
+            if (!TryGetPointerPress(out Vector2 point))
+            {
+                return;
+            }
+
+            if (UpdateRankingsHeaderInput(point))
+            {
+                return;
+            }
+            if (RankingsTabRect.Contains(point))
+            {
+                PlayMainMenuUi();
+            }
+            else if (RankingsPlayerNameRect.Contains(point))
+            {
+                // The text field takes the focus itself.
+            }
+            else if (RankingsSaveNameRect.Contains(point))
+            {
+                SaveRankingPlayerName();
+            }
+            else if (RankingsProfileRect.Contains(point))
+            {
+                OpenPlayerProfile(playerProfileService.PlayerId, false);
+            }
+            else if (RankingsMyRankRect.Contains(point))
+            {
+                if (currentPlayerRanking?.IsPlaced != true)
+                {
+                    rankingNotice = Localization.T("Du hast noch keinen Rang.", "You do not have a rank yet.");
+                    return;
+                }
+                // The own rank's league and page are opened, scrolled to the own row.
+                rankingPeriod = RankingPeriod.Current;
+                rankingSearch = string.Empty;
+                rankingLeague = currentPlayerRanking.League;
+                PlayerLeagueRules.GetRankRange(rankingLeague, out int firstRank, out _);
+                rankingPageIndex = (currentPlayerRanking.GlobalRank - firstRank) / RankingPageSize;
+                rankingScroll = new Vector2(0f, (currentPlayerRanking.GlobalRank - firstRank) % RankingPageSize * 38f);
+                RefreshRankingView();
+                PlayMainMenuUi();
+            }
+            else if (rankingPeriod == RankingPeriod.Current && RankingsClearSearchRect.Contains(point))
+            {
+                rankingSearch = string.Empty;
+                rankingPageIndex = 0;
+                rankingScroll = Vector2.zero;
+                RefreshRankingView();
+            }
+            else if (rankingPeriod == RankingPeriod.Current && RankingsSearchRect.Contains(point))
+            {
+                focusRankingSearch = true;
+            }
+            else if (rankingPeriod == RankingPeriod.Current && rankingPage != null && rankingSearchResults == null && RankingsPreviousPageRect.Contains(point))
+            {
+                if (rankingPage.PageIndex > 0)
+                {
+                    rankingPageIndex = rankingPage.PageIndex - 1;
+                    rankingScroll = Vector2.zero;
+                    RefreshRankingView();
+                }
+            }
+            else if (rankingPeriod == RankingPeriod.Current && rankingPage != null && rankingSearchResults == null && RankingsNextPageRect.Contains(point))
+            {
+                if (rankingPage.PageIndex + 1 < rankingPage.TotalPages)
+                {
+                    rankingPageIndex = rankingPage.PageIndex + 1;
+                    rankingScroll = Vector2.zero;
+                    RefreshRankingView();
+                }
+            }
+            else if (RankingsListRect.Contains(point) && entries != null)
+            {
+                Vector2 local = point - RankingsListRect.position + rankingScroll;
+                int index = Mathf.FloorToInt(local.y / 38f);
+                if (index < 0 || index >= entries.Count)
+                {
+                    return;
+                }
+                PlayerRankingEntry entry = entries[index];
+                if (local.x >= 730f && local.x < 760f && IsDirectChallengeCandidate(entry))
+                {
+                    if (onlineManager != null && !onlineManager.Busy)
+                    {
+                        rankingNotice = Localization.T("Fordere " + entry.PlayerName + " heraus …", "Challenging " + entry.PlayerName + " …");
+                        onlineManager.StartDirectChallenge(entry);
+                    }
+                }
+                else if (local.x >= 766f && local.x < 806f && IsAllianceInviteCandidate(entry))
+                {
+                    if (!allianceOperationBusy) InviteAlliancePlayer(entry);
+                }
+                else if (local.x >= 400f && local.x < 600f && !string.IsNullOrWhiteSpace(entry.AllianceName))
+                {
+                    OpenRankingAllianceProfile(entry);
+                }
+                else
+                {
+                    PlayMainMenuUi();
+                    OpenPlayerProfile(entry.PlayerId, false);
+                }
+            }
+            else if (rankingPeriod == RankingPeriod.Current)
+            {
+                for (int index = 0; index < 4; index++)
+                {
+                    if (RankingsLeagueRect(index).Contains(point))
+                    {
+                        rankingLeague = (PlayerLeague)index;
+                        rankingSearch = string.Empty;
+                        rankingPageIndex = 0;
+                        rankingScroll = Vector2.zero;
+                        RefreshRankingView();
+                        PlayMainMenuUi();
+                        return;
+                    }
+                }
+            }
+            else if (ShiftRankingHistoryPeriod(point))
+            {
+                rankingScroll = Vector2.zero;
+                RefreshRankingView();
+            }
+        }
+
+        /// <summary>
+        /// The controls both panels share: period buttons, the rankings/alliances tabs, close and
+        /// the Discord link. Returns true when the press was taken.
+        /// </summary>
+        private bool UpdateRankingsHeaderInput(Vector2 point)
+        {
+            for (int index = 0; index < 3; index++)
+            {
+                if (RankingsPeriodRect(index).Contains(point))
+                {
+                    rankingPeriod = (RankingPeriod)index;
+                    rankingPageIndex = 0;
+                    rankingScroll = Vector2.zero;
+                    allianceScroll = Vector2.zero;
+                    if (!alliancesPanelOpen) RefreshRankingView();
+                    else if (rankingPeriod == RankingPeriod.Current) RefreshAllianceView();
+                    else RefreshAllianceHistory();
+                    PlayMainMenuUi();
+                    return true;
+                }
+            }
+            if (RankingsCloseRect.Contains(point))
+            {
+                rankingsPopupOpen = false;
+                alliancesPanelOpen = false;
+                rankingScrollDragPointer = 0;
+                PlayUi();
+                return true;
+            }
+            if (AlliancesTabRect.Contains(point) && !alliancesPanelOpen)
+            {
+                alliancesPanelOpen = true;
+                allianceScroll = Vector2.zero;
+                RefreshAllianceView();
+                if (rankingPeriod != RankingPeriod.Current) RefreshAllianceHistory();
+                PlayMainMenuUi();
+                return true;
+            }
+            if (RankingsTabRect.Contains(point) && alliancesPanelOpen)
+            {
+                alliancesPanelOpen = false;
+                rankingScroll = Vector2.zero;
+                RefreshRankingView();
+                PlayMainMenuUi();
+                return true;
+            }
+            if (discordLinkTexture != null && RankingsDiscordRect.Contains(point))
+            {
+                PlayMainMenuUi();
+                Application.OpenURL(DiscordInviteUrl);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Moves the historical month or year by one step when a period arrow was pressed and the
+        /// rules allow it; returns true when the period changed.
+        /// </summary>
+        private bool ShiftRankingHistoryPeriod(Vector2 point)
+        {
+            int shiftedYear = rankingHistoryYear;
+            int shiftedMonth = rankingHistoryMonth;
+            bool shifted =
+                RankingsPeriodYearPreviousRect.Contains(point) ? RankingHistoryPeriodRules.TryShiftYear(rankingPeriod, rankingHistoryYear, rankingHistoryMonth, -1, DateTime.UtcNow, out shiftedYear, out shiftedMonth)
+                : RankingsPeriodYearNextRect.Contains(point) ? RankingHistoryPeriodRules.TryShiftYear(rankingPeriod, rankingHistoryYear, rankingHistoryMonth, 1, DateTime.UtcNow, out shiftedYear, out shiftedMonth)
+                : rankingPeriod == RankingPeriod.Month && RankingsPeriodMonthPreviousRect.Contains(point) ? RankingHistoryPeriodRules.TryShiftMonth(rankingHistoryYear, rankingHistoryMonth, -1, DateTime.UtcNow, out shiftedYear, out shiftedMonth)
+                : rankingPeriod == RankingPeriod.Month && RankingsPeriodMonthNextRect.Contains(point) && RankingHistoryPeriodRules.TryShiftMonth(rankingHistoryYear, rankingHistoryMonth, 1, DateTime.UtcNow, out shiftedYear, out shiftedMonth);
+            if (!shifted)
+            {
+                return false;
+            }
+            rankingHistoryYear = shiftedYear;
+            rankingHistoryMonth = shiftedMonth;
+            PlayMainMenuUi();
+            return true;
+        }
+
         private void DrawRankingsAllianceTabs()
         {
             GUI.Button(RankingsTabRect, Localization.T("RANGLISTEN", "RANKINGS"), alliancesPanelOpen ? difficultyButtonStyle : difficultySelectedStyle);

@@ -32,14 +32,6 @@ namespace ArchBattle
         private void UpdateEnemyRosterPopupInput() => throw new NotImplementedException("Story mode: intro, chapters, biographies and epilogue");
         private void DrawCommanderBioPopup() => throw new NotImplementedException("Story mode: intro, chapters, biographies and epilogue");
         private void UpdateCommanderBioPopupInput() => throw new NotImplementedException("Story mode: intro, chapters, biographies and epilogue");
-        private void UpdateRankingsPopupInput() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void DrawRankingsPopup() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void DrawPlayerHonors() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void DrawPlayerProfileView() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void DrawAllianceBrowser() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void DrawAllianceDetailsPopup() => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void DrawAllianceInvitations(bool compact) => throw new NotImplementedException("Rankings, player profiles and alliances");
-        private void ReportPlayerOnlineAfterRankingReady() => throw new NotImplementedException("Rankings, player profiles and alliances");
         private void UpdateOnlinePopupInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateCommanderNamePopupInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
         private void UpdateIncomingDirectChallengeInput() => throw new NotImplementedException("Online popup, commander setup, direct challenges, chat and awards");
