@@ -79,6 +79,129 @@ namespace ArchBattle
             PlayUi();
         }
 
+        /// <summary>
+        /// The three region buttons share the row between the scope buttons and the colour
+        /// buttons, across the same 505-wide span.
+        /// </summary>
+        private static Rect ArmyDesignerRegionRect(int index) => new Rect(625f + index * 170f, 198f, 165f, 42f);
+
+        private void DrawArmyDesigner()
+        {
+            DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.82f));
+            DrawSignalWindowFrame(new Rect(100f, 30f, 1080f, 665f), new Color32(3, 17, 28, 252));
+            GUI.Label(new Rect(300f, 70f, 680f, 50f), "ARMY DESIGNER", popupTitleStyle);
+            UnitType unit = ArmyDesignerUnit();
+            ArmyColorUnitCatalog.TryGet(unit, out ArmyColorUnitDefinition definition);
+            GUI.Button(ArmyDesignerPreviousUnitRect, "‹", difficultyButtonStyle);
+            GUI.Label(new Rect(195f, 145f, 300f, 44f), Localization.UnitName(unit), popupChoiceStyle);
+            GUI.Button(ArmyDesignerNextUnitRect, "›", difficultyButtonStyle);
+            DrawChamferedFrame(ArmyDesignerPreviewRect, new Color32(3, 19, 31, 255), Cyan, 2f, 6f);
+            Texture2D texture = TextureFor(new UnitState(Player.P1, unit));
+            Rect inner = new Rect(ArmyDesignerPreviewRect.x + 20f, ArmyDesignerPreviewRect.y + 20f, ArmyDesignerPreviewRect.width - 40f, ArmyDesignerPreviewRect.height - 40f);
+            if (texture != null) GUI.DrawTexture(inner, armyColorTextureCache.Get(texture, unit, armyDesignerDraft), ScaleMode.ScaleToFit, true);
+            else GUI.Label(inner, UnitRules.Code(unit), popupChoiceStyle);
+            GUI.Button(ArmyDesignerGlobalRect, Localization.T("ALLE EINHEITEN", "ALL UNITS"), armyDesignerEditOverride ? difficultyButtonStyle : difficultySelectedStyle);
+            GUI.Button(ArmyDesignerOverrideRect, Localization.T("NUR DIESE EINHEIT", "THIS UNIT ONLY"), armyDesignerEditOverride ? difficultySelectedStyle : difficultyButtonStyle);
+            for (int index = 0; index < 3; index++)
+            {
+                string[] regions = Localization.Current == GameLanguage.German ? definition?.GermanRegions : definition?.EnglishRegions;
+                GUI.Button(ArmyDesignerRegionRect(index), regions?[index] ?? string.Empty, armyDesignerRegionIndex == index ? difficultySelectedStyle : difficultyButtonStyle);
+            }
+            ArmyColorRegionData region = ArmyDesignerRegion();
+            DrawArmyDesignerColorButton(ArmyDesignerColorARect, Localization.T("FARBE A", "COLOR A"), region.ColorAHex, !armyDesignerEditSecondColor);
+            DrawArmyDesignerColorButton(ArmyDesignerColorBRect, Localization.T("FARBE B", "COLOR B"), region.ColorBHex, armyDesignerEditSecondColor);
+            DrawChamferedFrame(ArmyDesignerHexRect, new Color32(2, 13, 23, 255), armyDesignerHexFocused ? Orange : (Color)new Color32(22, 92, 126, 255), 2f, 4f);
+            GUI.Label(ArmyDesignerHexRect, armyDesignerHexDraft + (armyDesignerHexFocused && Time.unscaledTime % 1f < 0.55f ? "|" : string.Empty), popupChoiceStyle);
+            EnsureArmyDesignerPickerTextures();
+            GUI.DrawTexture(ArmyDesignerSvRect, armyDesignerSvTexture, ScaleMode.StretchToFill, false);
+            GUI.DrawTexture(ArmyDesignerHueRect, armyDesignerHueTexture, ScaleMode.StretchToFill, false);
+            // The markers sit where UpdateArmyDesignerInput reads the values: saturation to the
+            // right, value upwards, hue downwards.
+            DrawSolidRect(new Rect(ArmyDesignerSvRect.x + armyDesignerSaturation * ArmyDesignerSvRect.width - 4f, ArmyDesignerSvRect.y + (1f - armyDesignerValue) * ArmyDesignerSvRect.height - 4f, 8f, 8f), Color.white);
+            DrawSolidRect(new Rect(ArmyDesignerHueRect.x - 3f, ArmyDesignerHueRect.y + armyDesignerHue * ArmyDesignerHueRect.height - 2f, ArmyDesignerHueRect.width + 6f, 4f), Color.white);
+            GUI.Button(ArmyDesignerGradientRect, region.Gradient ? Localization.T("VERLAUF: AN", "GRADIENT: ON") : Localization.T("VERLAUF: AUS", "GRADIENT: OFF"), region.Gradient ? difficultySelectedStyle : difficultyButtonStyle);
+            string direction = region.GradientDirection == 1 ? Localization.T("HORIZONTAL", "HORIZONTAL") : region.GradientDirection == 2 ? Localization.T("DIAGONAL", "DIAGONAL") : Localization.T("VERTIKAL", "VERTICAL");
+            GUI.Button(ArmyDesignerDirectionRect, direction, difficultyButtonStyle);
+            GUI.Label(new Rect(955f, 430f, 175f, 120f), armyDesignerDraft.UseOriginalColors ? Localization.T("Originalfarben aktiv", "Original colors active") : armyDesignerMessage, rankingMutedStyle);
+            GUI.Button(ArmyDesignerBackRect, Localization.T("ZURÜCK", "BACK"), difficultyButtonStyle);
+            GUI.Button(ArmyDesignerOriginalRect, Localization.T("ORIGINALFARBEN", "ORIGINAL COLORS"), armyDesignerDraft.UseOriginalColors ? difficultySelectedStyle : difficultyButtonStyle);
+            GUI.Button(ArmyDesignerResetUnitRect, Localization.T("EINHEIT ZURÜCKSETZEN", "RESET UNIT"), difficultyButtonStyle);
+            GUI.enabled = !armyDesignerSaving;
+            GUI.Button(ArmyDesignerSaveRect, Localization.T("SPEICHERN", "SAVE"), difficultySelectedStyle);
+            GUI.enabled = true;
+        }
+
+        /// <summary>
+        /// Click handling for DrawArmyDesigner. The colour square and hue strip follow the held
+        /// pointer, so dragging across them changes the colour continuously.
+        /// </summary>
+        private void UpdateArmyDesignerInput()
+        {
+            UpdateArmyDesignerHexKeyboard();
+            if (!TryGetPointerPress(out Vector2 point))
+            {
+                if (TryGetHeldPointer(out Vector2 held) && (ArmyDesignerSvRect.Contains(held) || ArmyDesignerHueRect.Contains(held))) PickArmyDesignerColor(held);
+                return;
+            }
+            armyDesignerHexFocused = ArmyDesignerHexRect.Contains(point);
+            if (armyDesignerHexFocused) return;
+            ArmyColorRegionData region = ArmyDesignerRegion();
+            if (ArmyDesignerSvRect.Contains(point) || ArmyDesignerHueRect.Contains(point)) { PickArmyDesignerColor(point); return; }
+            if (ArmyDesignerPreviousUnitRect.Contains(point)) ShiftArmyDesignerUnit(-1);
+            else if (ArmyDesignerNextUnitRect.Contains(point)) ShiftArmyDesignerUnit(1);
+            else if (ArmyDesignerGlobalRect.Contains(point)) { armyDesignerEditOverride = false; SetArmyDesignerPickerFromRegion(); }
+            else if (ArmyDesignerOverrideRect.Contains(point))
+            {
+                // An override starts as a copy of the global regions.
+                if (armyDesignerDraft.FindOverride(ArmyDesignerUnit()) == null) armyDesignerDraft.EnsureOverride(ArmyDesignerUnit());
+                armyDesignerEditOverride = true;
+                SetArmyDesignerPickerFromRegion();
+                ArmyDesignerChanged();
+            }
+            else if (ArmyDesignerRegionRect(0).Contains(point) || ArmyDesignerRegionRect(1).Contains(point) || ArmyDesignerRegionRect(2).Contains(point))
+            {
+                armyDesignerRegionIndex = ArmyDesignerRegionRect(0).Contains(point) ? 0 : ArmyDesignerRegionRect(1).Contains(point) ? 1 : 2;
+                SetArmyDesignerPickerFromRegion();
+            }
+            else if (ArmyDesignerColorARect.Contains(point)) { armyDesignerEditSecondColor = false; SetArmyDesignerPickerFromRegion(); }
+            else if (ArmyDesignerColorBRect.Contains(point)) { armyDesignerEditSecondColor = true; SetArmyDesignerPickerFromRegion(); }
+            else if (ArmyDesignerGradientRect.Contains(point) || ArmyDesignerDirectionRect.Contains(point))
+            {
+                if (ArmyDesignerGradientRect.Contains(point)) region.Gradient = !region.Gradient;
+                else region.GradientDirection = (region.GradientDirection + 1) % 3;
+                ApplyGlobalRegionToOverrides();
+                armyDesignerDraft.UseOriginalColors = false;
+                ArmyDesignerChanged();
+            }
+            else if (ArmyDesignerOriginalRect.Contains(point)) { armyDesignerDraft.UseOriginalColors = !armyDesignerDraft.UseOriginalColors; ArmyDesignerChanged(); }
+            else if (ArmyDesignerResetUnitRect.Contains(point))
+            {
+                armyDesignerDraft.UnitOverrides.RemoveAll(item => item != null && item.UnitId == ArmyDesignerUnit().ToString());
+                armyDesignerEditOverride = false;
+                SetArmyDesignerPickerFromRegion();
+                ArmyDesignerChanged();
+            }
+            else if (ArmyDesignerSaveRect.Contains(point)) SaveArmyDesigner();
+            else if (ArmyDesignerBackRect.Contains(point)) { CloseArmyDesignerToProfile(); return; }
+            else return;
+            PlayUi();
+        }
+
+        /// <summary>
+        /// Saturation grows to the right and value upwards in the square; hue runs from 0 at the
+        /// top of the strip to 1 at the bottom, as the picker textures are drawn.
+        /// </summary>
+        private void PickArmyDesignerColor(Vector2 point)
+        {
+            if (ArmyDesignerHueRect.Contains(point)) armyDesignerHue = Mathf.Clamp01((point.y - ArmyDesignerHueRect.y) / ArmyDesignerHueRect.height);
+            else
+            {
+                armyDesignerSaturation = Mathf.Clamp01((point.x - ArmyDesignerSvRect.x) / ArmyDesignerSvRect.width);
+                armyDesignerValue = 1f - Mathf.Clamp01((point.y - ArmyDesignerSvRect.y) / ArmyDesignerSvRect.height);
+            }
+            ApplyArmyDesignerPicker();
+        }
+
         private void DrawArmyDesignerColorButton(Rect rect, string label, string hex, bool selected)
         {
             Color color = ParseArmyColor(hex, Color.white);
@@ -446,6 +569,130 @@ namespace ArchBattle
             // an ellipsis.
             if (display.Length > 170) display = "…" + display.Substring(Mathf.Max(0, Mathf.Min(chatCursor, display.Length) - 150), Math.Min(170, display.Length - Mathf.Max(0, Mathf.Min(chatCursor, display.Length) - 150)));
             GUI.Label(rect, display.Length > 0 ? ChatSmileyDisplay(display) : placeholder, chatInputStyle); if (enabled) chatActions.Add((rect, () => FocusChatField(field)));
+        }
+        private void DrawChatPopup()
+        {
+            if (chatBodyStyle == null)
+            {
+                chatNameStyle = new GUIStyle(rankingHeaderStyle);
+                chatBodyStyle = new GUIStyle(rankingRowStyle);
+                chatInputStyle = new GUIStyle(rankingRowStyle) { padding = new RectOffset(12, 12, 4, 4) };
+            }
+            // The clickable rects are collected anew on every draw; UpdateChatPopupInput hits them.
+            chatActions.Clear();
+            DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.82f));
+            DrawSignalWindowFrame(new Rect(85f, 50f, 1110f, 610f), new Color32(0x03, 0x0f, 0x1a, 252));
+            GUI.Label(new Rect(110f, 62f, 600f, 44f), "CHAT", rankingTitleStyle);
+            DrawChatAction(new Rect(1125f, 62f, 46f, 42f), "×", CloseChatPopup);
+            string[] tabs = { Localization.T("WELT", "WORLD"), Localization.T("ALLIANZ", "ALLIANCE"), Localization.T("PRIVAT", "PRIVATE"), Localization.T("BLOCKIERT", "BLOCKED") };
+            for (int i = 0; i < tabs.Length; i++) { ChatTab tab = (ChatTab)i; DrawChatAction(new Rect(110f + i * 190f, 112f, 180f, 42f), tabs[i], () => { SelectChatTab(tab); chatRevision++; nextChatPollAt = 0f; }, chatTab == tab, tab != ChatTab.Alliance || chatFeed.HasAlliance); }
+            ChatPlayer peer = chatPeer; bool peerBlocked = ChatPeerBlocked;
+            if (chatTab == ChatTab.Private)
+            {
+                DrawChatField(ChatRecipientRect, ChatField.Recipient, chatRecipientInput, Localization.T("Spielername", "Player name"), !chatActionBusy);
+                DrawChatAction(new Rect(885f, 166f, 140f, 38f), Localization.T("SUCHEN", "FIND"), FindChatRecipient, false, !chatActionBusy && chatRecipientInput.Trim().Length > 0);
+                if (peer != null) DrawChatAction(new Rect(1035f, 166f, 135f, 38f), peerBlocked ? Localization.T("FREIGEBEN", "UNBLOCK") : Localization.T("BLOCKIEREN", "BLOCK"), () => SetChatBlock(peer, !peerBlocked), false, !chatActionBusy);
+            }
+            // The private tab lists the conversation with the found player, or every private message before one is chosen.
+            System.Collections.Generic.List<ChatMessage> messages = chatTab == ChatTab.World ? chatFeed.World : chatTab == ChatTab.Alliance ? chatFeed.Alliance : chatFeed.Private.Where(x => peer == null || x.SenderId == peer.PlayerId || x.RecipientId == peer.PlayerId).ToList();
+            int rows = chatTab == ChatTab.Blocked ? chatFeed.Blocked.Count : messages.Count;
+            chatScrollMax = Mathf.Max(0f, rows * 52f - ChatViewport.height);
+            chatScroll = chatAtBottom ? chatScrollMax : Mathf.Clamp(chatScroll, 0f, chatScrollMax);
+            DrawPixelFrame(ChatViewport, new Color32(2, 10, 18, 255), new Color32(18, 69, 91, 255), 1f);
+            GUI.BeginGroup(ChatViewport);
+            for (int i = 0; i < rows; i++)
+            {
+                float top = i * 52f - chatScroll;
+                if (chatTab == ChatTab.Blocked)
+                {
+                    ChatPlayer player = chatFeed.Blocked[i];
+                    GUI.Label(new Rect(12f, top + 8f, 700f, 36f), player.DisplayName, chatNameStyle);
+                    DrawChatListAction(new Rect(ChatViewport.width - 167f, top + 8f, 155f, 36f), Localization.T("FREIGEBEN", "UNBLOCK"), () => SetChatBlock(player, false));
+                    continue;
+                }
+                ChatMessage message = messages[i]; bool selected = message == chatSelectedMessage;
+                if (selected) DrawSolidRect(new Rect(0f, top, ChatViewport.width, 52f), new Color32(12, 40, 58, 255));
+                GUI.Label(new Rect(12f, top + 4f, 700f, 20f), (message.IsSystem ? "SYSTEM" : message.SenderName) + " · " + message.SentAtUtc.ToLocalTime().ToString("HH:mm"), chatNameStyle);
+                GUI.Label(new Rect(12f, top + 24f, ChatViewport.width - 24f, 26f), ChatSmileyDisplay(ChatMessageDisplayText(message)), chatBodyStyle);
+                // A click on a row selects it; the selected row offers copy and, for other players, private chat, challenge and block.
+                RegisterChatListAction(new Rect(0f, top, ChatViewport.width, 52f), () => chatSelectedMessage = selected ? null : message);
+                if (!selected) continue;
+                float x = ChatViewport.width - 12f;
+                DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("KOPIEREN", "COPY"), () => GUIUtility.systemCopyBuffer = ChatMessageDisplayText(message));
+                if (message.IsSystem || message.SenderId == ChatLocalId) continue;
+                ChatPlayer sender = new ChatPlayer { PlayerId = message.SenderId, DisplayName = message.SenderName };
+                DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("BLOCKIEREN", "BLOCK"), () => SetChatBlock(sender, true));
+                DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("FORDERN", "CHALLENGE"), () => ChallengeChatPlayer(sender, message.IsBot));
+                if (peer == null) DrawChatListAction(new Rect(x -= 130f, top + 8f, 125f, 36f), Localization.T("PRIVAT", "PRIVATE"), () => OpenPrivateChat(sender));
+            }
+            if (rows == 0) GUI.Label(new Rect(12f, 10f, 900f, 30f), chatTab == ChatTab.Blocked ? Localization.T("Niemand blockiert.", "Nobody blocked.") : Localization.T("Keine Nachrichten.", "No messages."), rankingMutedStyle);
+            GUI.EndGroup();
+            GUI.Label(new Rect(110f, 522f, 1060f, 46f), chatStatus, rankingMutedStyle);
+            if (chatTab == ChatTab.Blocked) return;
+            bool canWrite = chatTab != ChatTab.Private || peer != null && !peerBlocked;
+            DrawChatField(ChatMessageRect, ChatField.Message, chatDraft, canWrite ? Localization.T("Nachricht schreiben …", "Write a message …") : peerBlocked ? Localization.T("Spieler blockiert.", "Player blocked.") : Localization.T("Zuerst einen Spieler suchen.", "Find a player first."), canWrite && !chatActionBusy);
+            // After an unconfirmed send the button resends the same message id.
+            DrawChatAction(new Rect(1035f, 575f, 135f, 55f), chatRetryId != null ? Localization.T("ERNEUT", "RETRY") : Localization.T("SENDEN", "SEND"), SendChatMessage, false, canWrite && !chatActionBusy && Time.unscaledTime >= chatNextSendAt);
+        }
+        private void RegisterChatListAction(Rect rect, Action action)
+        {
+            // List rects are relative to the scrolled viewport; only their visible part can be hit.
+            Rect onScreen = new Rect(rect.x + ChatViewport.x, rect.y + ChatViewport.y, rect.width, rect.height);
+            if (onScreen.Overlaps(ChatViewport)) chatActions.Add((Rect.MinMaxRect(Mathf.Max(onScreen.xMin, ChatViewport.xMin), Mathf.Max(onScreen.yMin, ChatViewport.yMin), Mathf.Min(onScreen.xMax, ChatViewport.xMax), Mathf.Min(onScreen.yMax, ChatViewport.yMax)), action));
+        }
+        private void UpdateChatPopupInput()
+        {
+            if (Time.unscaledTime >= nextChatPollAt) RefreshChatAsync();
+            if (chatTouchKeyboard != null)
+            {
+                SetChatFieldValue(chatTouchKeyboard.text ?? string.Empty); chatCursor = (chatTouchKeyboard.text ?? string.Empty).Length;
+                if (chatTouchKeyboard.status != TouchScreenKeyboard.Status.Visible) BlurChatField();
+            }
+            Keyboard keyboard = Keyboard.current;
+            if (keyboard != null)
+            {
+                if (keyboard.escapeKey.wasPressedThisFrame) { if (chatField != ChatField.None) BlurChatField(); else CloseChatPopup(); return; }
+                bool ctrl = keyboard.ctrlKey.isPressed || keyboard.leftMetaKey.isPressed || keyboard.rightMetaKey.isPressed;
+                string value = chatField == ChatField.Message ? chatDraft : chatRecipientInput;
+                if (ctrl && keyboard.cKey.wasPressedThisFrame)
+                {
+                    // Copy takes the whole field after select-all, otherwise the selected message.
+                    if (chatField != ChatField.None && chatSelectAll) GUIUtility.systemCopyBuffer = value;
+                    else if (chatSelectedMessage != null) GUIUtility.systemCopyBuffer = ChatMessageDisplayText(chatSelectedMessage);
+                }
+                else if (chatField != ChatField.None && !chatActionBusy)
+                {
+                    chatCursor = Mathf.Clamp(chatCursor, 0, value.Length);
+                    if (ctrl && keyboard.aKey.wasPressedThisFrame) { chatSelectAll = true; chatCursor = value.Length; }
+                    else if (ctrl && keyboard.vKey.wasPressedThisFrame) InsertChatText(GUIUtility.systemCopyBuffer);
+                    else if (chatSelectAll && (keyboard.backspaceKey.wasPressedThisFrame || keyboard.deleteKey.wasPressedThisFrame)) { chatCursor = 0; SetChatFieldValue(string.Empty); chatSelectAll = false; }
+                    else if (keyboard.backspaceKey.wasPressedThisFrame && chatCursor > 0) SetChatFieldValue(value.Remove(--chatCursor, 1));
+                    else if (keyboard.deleteKey.wasPressedThisFrame && chatCursor < value.Length) SetChatFieldValue(value.Remove(chatCursor, 1));
+                    else if (keyboard.leftArrowKey.wasPressedThisFrame) { chatCursor = Mathf.Max(0, chatCursor - 1); chatSelectAll = false; }
+                    else if (keyboard.rightArrowKey.wasPressedThisFrame) { chatCursor = Mathf.Min(value.Length, chatCursor + 1); chatSelectAll = false; }
+                    else if (keyboard.homeKey.wasPressedThisFrame) { chatCursor = 0; chatSelectAll = false; }
+                    else if (keyboard.endKey.wasPressedThisFrame) { chatCursor = value.Length; chatSelectAll = false; }
+                    else if (keyboard.enterKey.wasPressedThisFrame || keyboard.numpadEnterKey.wasPressedThisFrame) { if (chatField == ChatField.Message) SendChatMessage(); else FindChatRecipient(); }
+                }
+                if (keyboard.upArrowKey.wasPressedThisFrame) ScrollChat(-52f);
+                if (keyboard.downArrowKey.wasPressedThisFrame) ScrollChat(52f);
+                if (keyboard.pageUpKey.wasPressedThisFrame) ScrollChat(-ChatViewport.height);
+                if (keyboard.pageDownKey.wasPressedThisFrame) ScrollChat(ChatViewport.height);
+            }
+            Mouse mouse = Mouse.current;
+            if (mouse != null && ChatViewport.Contains(ScreenToDesign(mouse.position.ReadValue())) && Mathf.Abs(mouse.scroll.ReadValue().y) > 0.01f) ScrollChat(-Mathf.Sign(mouse.scroll.ReadValue().y) * 52f);
+            if (chatDragging)
+            {
+                // Dragging the list up shows later messages.
+                if (TryGetHeldPointer(out Vector2 held)) { ScrollChat(chatDragPoint.y - held.y); chatDragPoint = held; }
+                if (TryGetPointerRelease(out _)) chatDragging = false;
+            }
+            if (!TryGetPointerPress(out Vector2 point)) return;
+            if (ChatViewport.Contains(point)) { chatDragging = true; chatDragPoint = point; }
+            // The last registered rect is the one drawn on top, e.g. a row's button over the row.
+            for (int i = chatActions.Count - 1; i >= 0; i--)
+                if (chatActions[i].Item1.Contains(point)) { chatActions[i].Item2(); return; }
+            BlurChatField();
         }
 
     }

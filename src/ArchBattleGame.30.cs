@@ -265,6 +265,45 @@ namespace ArchBattle
 
         }
 
+        /// <summary>
+        /// The pause offer of the turn clock: the opponent's offer is modal (accept or decline);
+        /// otherwise the request button, while the one pause of the match is unused.
+        /// </summary>
+        bool HandleOnlineClockPress(Vector2 point)
+        {
+            if (onlineManager?.IsMatchStarted != true || onlineManager.OpponentDeparturePending || onlineManager.IsAgreedPauseActive)
+            {
+                return false;
+            }
+
+            if (onlineManager.HasPauseOffer)
+            {
+                if (onlineManager.LocalPlayerOfferedPause)
+                {
+                    return false;
+                }
+                if (OnlinePauseAcceptRect.Contains(point))
+                {
+                    PlayUi();
+                    onlineManager.AcceptPause();
+                }
+                else if (OnlinePauseDeclineRect.Contains(point))
+                {
+                    PlayUi();
+                    onlineManager.DeclinePause();
+                }
+                return true;
+            }
+
+            if (onlineManager.PauseUsed || !OnlinePauseButtonRect.Contains(point))
+            {
+                return false;
+            }
+            PlayUi();
+            onlineManager.RequestPause();
+            return true;
+        }
+
         void DrawOnlineDisconnectOverlay()
         {
             DrawSolidRect(new Rect(315f, 255f, 650f, 205f), new Color(0f, 0f, 0f, 0.9f));
@@ -315,6 +354,44 @@ namespace ArchBattle
                     : new Rect(0f, 0f, 1f, 1f);
                 GUI.DrawTextureWithTexCoords(tab, tacticalMapPanelHandleTexture, uvRect);
             }
+        }
+
+        /// <summary>
+        /// A tap on the tab folds the panel in or out; a drag moves it with the pointer and, on
+        /// release, it settles on the nearer side.
+        /// </summary>
+        bool UpdateBoardPanelTabInput()
+        {
+            if (!boardPanelTabPointerDown)
+            {
+                Rect tab = BoardPanelTabLocalRect;
+                tab.position += new Vector2(boardPanelOffset + CurrentBoardPanelXOffset, BoardPanelYOffset);
+                if (!TryGetPointerPress(out Vector2 point) || !tab.Contains(point)) return false;
+                boardPanelTabPointerDown = true;
+                boardPanelTabPointerStart = point;
+                boardPanelTabOffsetStart = boardPanelOffset;
+                boardPointerDown = false;
+                return true;
+            }
+
+            if (TryGetPointerRelease(out Vector2 releasePoint))
+            {
+                boardPanelTabPointerDown = false;
+                boardPanelCollapsed = Mathf.Abs(releasePoint.x - boardPanelTabPointerStart.x) < StoryMapDragThreshold
+                    ? !boardPanelCollapsed
+                    : boardPanelOffset > BoardPanelHiddenOffset * 0.5f;
+                PlayUi();
+            }
+            else if (TryGetHeldPointer(out Vector2 heldPoint))
+            {
+                boardPanelOffset = Mathf.Clamp(boardPanelTabOffsetStart + heldPoint.x - boardPanelTabPointerStart.x, 0f, BoardPanelHiddenOffset);
+            }
+            else
+            {
+                boardPanelTabPointerDown = false;
+            }
+
+            return true;
         }
     }
 }
