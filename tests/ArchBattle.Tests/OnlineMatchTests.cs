@@ -12,6 +12,36 @@ namespace ArchBattle.Tests
     /// Online matches between processes of the example host (examples/Player), each with its own
     /// data folder and profile; the games of a test share a sessions folder of their own.
     /// </summary>
+    public class PrivateMatchTests
+    {
+        [Fact]
+        public void TheGuestJoinsByCodeBothBoardsAgreeAMoveShowsOnTheGuestAndLeavingIsAForfeit()
+        {
+            string sessions = PlayerProcess.NewFolder();
+            using var host = new PlayerProcess(sessions, "-ugsProfile", "privateHost", "-onlineFlow", "private-host");
+            Assert.True(PlayerProcess.WaitUntil(() => host.Log.Contains("Join code: "), 20));
+            string code = Regex.Match(host.Log, @"Join code: (\w+)").Groups[1].Value;
+            using var guest = new PlayerProcess(sessions, "-ugsProfile", "privateGuest", "-onlineFlow", "private-client", "-onlineJoinCode", code);
+            guest.Send("wait 4");
+            guest.Send("click 637 358"); // PLAYER VS PLAYER: the session's match setup
+            Assert.True(PlayerProcess.WaitUntil(() => guest.Screen().Contains("button: CHECK-IN"), 15));
+            guest.Send("click 785 650"); // CHECK-IN; the host starts by itself
+            Assert.True(PlayerProcess.WaitUntil(() => guest.Log.Contains("Result: OK"), 15));
+            PlayerProcess.AssertBoardsAgree(host, guest);
+
+            host.Send("click 250 152"); // the host's soldier
+            host.Send("click 250 234"); // one tile forward
+            Assert.True(PlayerProcess.WaitUntil(() => guest.Screen().Contains("Your turn."), 10));
+            Assert.Matches(@"\[216,20\d 69x60\] label: I", guest.Screen());
+            Assert.Contains("Player 2 turn.", host.Screen());
+            PlayerProcess.AssertBoardsAgree(host, guest);
+
+            host.Send("click 815 70");  // MAIN MENU
+            host.Send("click 530 439"); // YES: forfeit
+            Assert.True(PlayerProcess.WaitUntil(() => guest.Screen().Contains("You win by forfeit."), 10));
+        }
+    }
+
     public class QuickMatchPairTests
     {
         [Fact]

@@ -96,8 +96,11 @@ namespace ArchBattle.Tests
             game.Click(637, 358);
             Assert.True(game.Shows("CHOOSE MATCH TYPE"));
 
-            game.Click(640, 336); // ONLINE PRIVATE: the session service of the stand-in is unreachable
-            Until(game, () => game.Shows("Could not create session"));
+            game.Click(640, 336); // ONLINE PRIVATE: a session with a join code, in its match setup
+            Until(game, () => game.Shows("Session created. Waiting for opponent"));
+            game.Click(495, 650); // CLOSE leaves the session
+            Assert.False(game.Shows("ONLINE MATCH SETUP"));
+            game.Click(637, 358);
 
             game.Click(530, 504);
             Type(game, "ab-12x");
