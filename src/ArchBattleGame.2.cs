@@ -119,7 +119,7 @@ namespace ArchBattle
         {
             if (playerProfileOpen)
             {
-                if (TryGetPointerPress(out Vector2 profilePoint)) UpdateAdminPlayerProfileInput(profilePoint);
+                UpdatePlayerProfileInput();
                 return;
             }
 
@@ -152,48 +152,6 @@ namespace ArchBattle
             else if (!accountManagementBusy && page > 0 && AccountManagementPreviousRect.Contains(point)) RefreshAccountManagement(page - 1);
             else if (!accountManagementBusy && page + 1 < totalPages && AccountManagementNextRect.Contains(point)) RefreshAccountManagement(page + 1);
             else if (AccountManagementBackRect.Contains(point)) screen = ScreenMode.Admin;
-            else return;
-            PlayUi();
-        }
-
-        /// <summary>
-        /// The admin actions of the player profile opened from account management or the reward
-        /// administration, topmost dialog first: rewards, ban, delete confirmation, then the
-        /// profile's own buttons, each only where the account status allows it.
-        /// </summary>
-        private void UpdateAdminPlayerProfileInput(Vector2 point)
-        {
-            if (playerRewardsPopupOpen)
-            {
-                string rewardId = PlayerRewardsVanguardRect.Contains(point) ? PlayerProfileRules.VanguardRewardId
-                    : PlayerRewardsFounderRect.Contains(point) ? PlayerProfileRules.FounderRewardId
-                    : PlayerRewardsArmyColorsRect.Contains(point) ? PlayerProfileRules.ArmyColorsRewardId : null;
-                if (rewardId != null) SetViewedPlayerReward(rewardId, playerProfileAdminStatus?.RewardIds?.Contains(rewardId) != true);
-                else if (PlayerRewardsCloseRect.Contains(point)) playerRewardsPopupOpen = false;
-                else return;
-            }
-            else if (playerProfileBanDialogOpen)
-            {
-                if (PlayerProfileBanOneDayRect.Contains(point)) SetViewedPlayerBan(1);
-                else if (PlayerProfileBanTwoDaysRect.Contains(point)) SetViewedPlayerBan(2);
-                else if (PlayerProfileBanThreeDaysRect.Contains(point)) SetViewedPlayerBan(3);
-                else if (PlayerProfileBanPermanentRect.Contains(point)) SetViewedPlayerBan(-1);
-                else if (IsViewedPlayerBanned() && PlayerProfileUnbanRect.Contains(point)) SetViewedPlayerBan(0);
-                else if (PlayerProfileBanCancelRect.Contains(point)) playerProfileBanDialogOpen = false;
-                else return;
-            }
-            else if (playerProfileDeleteConfirmationOpen)
-            {
-                if (ConfirmYesRect.Contains(point)) DeleteViewedPlayerAccount();
-                else if (ConfirmNoRect.Contains(point)) playerProfileDeleteConfirmationOpen = false;
-                else return;
-            }
-            else if (PlayerProfileCloseRect.Contains(point)) ClosePlayerProfile();
-            else if (playerProfileLoading || viewedPlayerProfile == null || playerProfileAdminBusy) return;
-            else if (playerProfileAdminStatus?.CanManageRewards == true && PlayerProfileRewardsRect.Contains(point)) playerRewardsPopupOpen = true;
-            else if (playerProfileAdminStatus?.CanBan == true && PlayerProfileBanRect.Contains(point)) playerProfileBanDialogOpen = true;
-            else if (playerProfileAdminStatus?.CanManageModerator == true && PlayerProfileModeratorRect.Contains(point)) SetViewedPlayerModerator(!playerProfileAdminStatus.IsModerator);
-            else if (playerProfileAdminStatus?.CanDelete == true && PlayerProfileDeleteRect.Contains(point)) playerProfileDeleteConfirmationOpen = true;
             else return;
             PlayUi();
         }

@@ -739,6 +739,8 @@ namespace ArchBattle
             {
                 GUI.Button(PlayerProfileViewEditRect, Localization.T("BEARBEITEN", "EDIT"), difficultySelectedStyle);
                 GUI.Button(PlayerProfileDeleteAccountIconRect, "🗑", buttonStyle);
+                if (HasArmyColorsReward())
+                    GUI.Button(PlayerArmyDesignerRect, "ARMY DESIGNER", difficultyButtonStyle);
                 // An account that is not linked yet can link superadmin access or switch to an
                 // existing account.
                 if (!ArcBattleUgsServices.IsUnityPlayerAccountLinked)
@@ -982,6 +984,7 @@ namespace ArchBattle
             else if (ownProfile)
             {
                 if (PlayerProfileViewEditRect.Contains(point)) BeginPlayerProfileEdit();
+                else if (HasArmyColorsReward() && PlayerArmyDesignerRect.Contains(point)) OpenArmyDesigner();
                 else if (PlayerProfileDeleteAccountIconRect.Contains(point))
                 {
                     playerProfileDeleteConfirmationOpen = true;

@@ -1045,8 +1045,7 @@ namespace ArchBattle
         {
             if (playerProfileOpen)
             {
-                if (TryGetPointerPress(out var profilePoint))
-                    UpdateAdminPlayerProfileInput(profilePoint);
+                UpdatePlayerProfileInput();
                 return;
             }
             if (

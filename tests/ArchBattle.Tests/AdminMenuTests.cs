@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
 using Newtonsoft.Json.Linq;
@@ -261,18 +260,17 @@ namespace ArchBattle.Tests
 
             game.Click(1070, 348);
             Called(game, backend, "GetAdminPlayerAccountStatus", body => (string)body["targetPlayerId"] == "id-Charlie");
-            Settle(game);
+            See(game, "BAN");
             game.Click(530, 609);
             game.Click(500, 334);
-            Called(game, backend, "SetAdminPlayerBan", body => (int)body["banDays"] == 1);
-            Settle(game);
+            See(game, "BANNED UNTIL");
             game.Click(530, 609);
             game.Click(780, 464);
-            Called(game, backend, "SetAdminPlayerBan", body => (int)body["banDays"] == 0);
-            Settle(game);
+            Until(game, () => !game.Shows("BANNED UNTIL"), "unban");
             game.Click(925, 609);
             game.Click(530, 439);
             Called(game, backend, "DeleteAdminPlayerAccount", body => (string)body["targetPlayerId"] == "id-Charlie");
+            Until(game, () => !game.Shows("PLAYER PROFILE"), "deletion");
             game.Key("escape");
             See(game, "ADMIN MENU");
         }
@@ -296,6 +294,7 @@ namespace ArchBattle.Tests
             Called(game, backend, "GetAdminPlayerAccountStatus", body => (string)body["targetPlayerId"] == "id-Bravo");
             Settle(game);
             game.Click(340, 609);
+            See(game, "SET YOUR ARMY COLORS (KICKSTARTER)");
             game.Click(640, 440);
             Called(game, backend, "SetAdminPlayerReward", body => (string)body["rewardId"] == "kickstarter-army-colors" && (bool)body["enabled"]);
         }
@@ -341,16 +340,22 @@ namespace ArchBattle.Tests
                 game.Seconds(3f);
                 // Credits load right after the profile and its army colors.
                 Called(game, backend, "GetKickstarterCredits", body => backend.Requests.Count(request => request.Path.EndsWith("/GetKickstarterCredits")) > (restarted ? 1 : 0));
-                // The designer opens from the player profile view, which is issue 9's screen.
+                // Rankings, then the own profile, which holds the designer's entry with the reward.
+                game.Click(637, 414);
+                game.Click(979, 156);
+                Until(game, () => game.Texts.Contains("ARMY DESIGNER"), "own profile");
+                game.Click(805, 507);
                 var instance = UnityEngine.Object.FindAnyObjectByType<ArchBattleGame>();
-                typeof(ArchBattleGame).GetMethod("OpenArmyDesigner", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(instance, null);
-                See(game, "ARMY DESIGNER");
+                See(game, "THIS UNIT ONLY");
                 game.Click(535, 167);
                 if (restarted)
                 {
                     game.Click(1007, 167);
                     See(game, "#FF0000");
                     Assert.Equal(saved, instance.OnlineLocalArmyColorsJson);
+                    game.Click(230, 654);
+                    game.Frames(2);
+                    Assert.True(game.Shows("PLAYER PROFILE") && !game.Shows("THIS UNIT ONLY"));
                     break;
                 }
                 game.Click(700, 360);
