@@ -300,7 +300,7 @@ namespace ArchBattle
             GUI.Label(new Rect(420f, 288f, 115f, 32f), Localization.T("TYP", "TYPE"), rankingHeaderStyle);
             for (int i = 0; i < AnnouncementTypes.Length; i++)
                 GUI.Button(AnnouncementTypeRect(i), AnnouncementTypes[i].ToUpperInvariant(), draft.Type == AnnouncementTypes[i] ? difficultySelectedStyle : difficultyButtonStyle);
-            GUI.Label(new Rect(420f, 330f, 115f, 30f), Localization.T("START (UTC)", "START (UTC)"), rankingHeaderStyle);
+            GUI.Label(new Rect(420f, 330f, 115f, 30f), "START (UTC)", rankingHeaderStyle);
             GUI.TextField(AnnouncementStartRect, AnnouncementAdministrationTextDisplay(AnnouncementAdministrationField.Start, adminAnnouncementStart), 18);
             GUI.Label(new Rect(800f, 330f, 105f, 30f), Localization.T("ENDE (UTC)", "END (UTC)"), rankingHeaderStyle);
             GUI.TextField(AnnouncementEndRect, AnnouncementAdministrationTextDisplay(AnnouncementAdministrationField.End, adminAnnouncementEnd), 18);

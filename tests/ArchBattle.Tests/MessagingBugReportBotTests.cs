@@ -25,7 +25,7 @@ namespace ArchBattle.Tests
             Assert.True(done(), "still waiting; the screen shows: " + string.Join(" | ", game.Texts));
         }
 
-        /// <summary>The menu after the update check, and with a backend after the first announcement poll.</summary>
+        /// <summary>The menu after the update check; with a backend, after its first announcement poll.</summary>
         static GameHost Start(LoopbackBackend backend)
         {
             var game = new GameHost(backend?.Address);
@@ -35,26 +35,12 @@ namespace ArchBattle.Tests
             return game;
         }
 
+        /// <summary>The ADMIN entry, then the admin menu's MESSAGING entry.</summary>
         static void OpenMessaging(GameHost game)
         {
             game.Click(1165f, 42f);
-            Assert.Contains("ADMIN MENU", game.Texts);
-            AdminMenu(game, 895f, 237f, "MessagingAdministration", null);
+            game.Click(895f, 237f);
             Assert.Contains("GLOBAL SYSTEM MESSAGE", game.Texts);
-        }
-
-        // TEMPORARY until the admin menu's input (issue 11) is merged: its entry is reached through
-        // the game's own action or screen.
-        static void AdminMenu(GameHost game, float x, float y, string screen, string action)
-        {
-            game.Click(x, y);
-            var instance = UnityEngine.Object.FindAnyObjectByType<ArchBattleGame>();
-            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
-            var field = typeof(ArchBattleGame).GetField("screen", flags);
-            if (field.GetValue(instance).ToString() != "Admin") return;
-            if (action != null) typeof(ArchBattleGame).GetMethod(action, flags).Invoke(instance, null);
-            else field.SetValue(instance, Enum.Parse(field.FieldType, screen));
-            game.Frames(2);
         }
 
         static JObject Sent(LoopbackBackend backend, string endpoint) =>
@@ -301,7 +287,7 @@ namespace ArchBattle.Tests
         {
             var game = Start(backend);
             game.Click(1165f, 42f);
-            AdminMenu(game, 772f, 299f, null, "OpenBotAdministration");
+            game.Click(772f, 299f);
             Until(game, () => game.Shows("Bot Echo"));
             return game;
         }
