@@ -709,19 +709,19 @@ namespace ArchBattle
             else
             {
                 bool hit = false;
-                for (int index = 0; index < 5 && !hit; index++)
+                for (int index = 0; index < 5; index++)
                 {
-                    if (hit = MatchSetupSizeRect(index).Contains(point)) randomMapSize = 7 + index * 2;
+                    if (MatchSetupSizeRect(index).Contains(point)) { randomMapSize = 7 + index * 2; hit = true; }
                 }
-                for (int index = 0; index < Enum.GetValues(typeof(MapBiome)).Length && !hit; index++)
+                for (int index = 0; index < Enum.GetValues(typeof(MapBiome)).Length; index++)
                 {
-                    if (hit = MatchSetupBiomeRect(index).Contains(point)) randomMapBiome = (MapBiome)index;
+                    if (MatchSetupBiomeRect(index).Contains(point)) { randomMapBiome = (MapBiome)index; hit = true; }
                 }
-                for (int index = 0; index < 8 && !hit; index++)
+                // Officer slots 6 and 7 are drawn disabled and do not answer.
+                for (int index = 0; index < OfficerCatalog.SelectableOfficersPerFaction; index++)
                 {
-                    if (!OfficerCatalog.IsSelectable(index)) continue;
-                    if (hit = MatchSetupOfficerRect(false, index).Contains(point)) allianceOfficerSelection[index] = !allianceOfficerSelection[index];
-                    else if (hit = MatchSetupOfficerRect(true, index).Contains(point)) dominionOfficerSelection[index] = !dominionOfficerSelection[index];
+                    if (MatchSetupOfficerRect(false, index).Contains(point)) { allianceOfficerSelection[index] = !allianceOfficerSelection[index]; hit = true; }
+                    if (MatchSetupOfficerRect(true, index).Contains(point)) { dominionOfficerSelection[index] = !dominionOfficerSelection[index]; hit = true; }
                 }
                 if (!hit) return;
             }

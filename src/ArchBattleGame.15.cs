@@ -122,6 +122,8 @@ namespace ArchBattle
             if ((UseLandscapeMenu ? menuLandscapeBackdrop : menuBackdrop) == null) return;
 
             Rect menuRect = GraphicMenuRect();
+            // The portrait hotspots of DrawGraphicMenuHotspots: slow, medium and fast arena speed.
+            Rect[] portraitSpeeds = { MenuRect(menuRect, 72.4f, 34.3f, 9f, 4.2f), MenuRect(menuRect, 72.4f, 46.3f, 12f, 4.2f), MenuRect(menuRect, 72.4f, 60.7f, 8.5f, 4.2f) };
             if (developmentLinkTexture != null && DevelopmentLinkRect(menuRect).Contains(point))
             {
                 PlayMainMenuUi();
@@ -157,10 +159,10 @@ namespace ArchBattle
                 arenaOn = !arenaOn;
                 PlayMainMenuUi();
             }
-            else if (MenuRect(menuRect, 72.4f, 34.3f, 9f, 4.2f).Contains(point) || MenuRect(menuRect, 72.4f, 46.3f, 12f, 4.2f).Contains(point) || MenuRect(menuRect, 72.4f, 60.7f, 8.5f, 4.2f).Contains(point))
+            else if (Array.FindIndex(portraitSpeeds, rect => rect.Contains(point)) is int speed && speed >= 0)
             {
                 arenaOn = true;
-                arenaSpeed = point.x < MenuRect(menuRect, 72.4f, 46.3f, 12f, 4.2f).x ? 1 : point.x < MenuRect(menuRect, 72.4f, 60.7f, 8.5f, 4.2f).x ? 2 : 3;
+                arenaSpeed = speed + 1;
                 PlayMainMenuUi();
             }
             else if (StandardMapChoiceRect(menuRect).Contains(point) || RandomMapChoiceRect(menuRect).Contains(point))
