@@ -121,6 +121,7 @@ namespace ArchBattle {
         if(model.GameOver||aiMoveAt>0f||(versusComputer&&model.Turn==Player.P2)) return false;
         if(!TryGetBoardDetail(out GridPos position,out UnitState unit)||unit==null||(chapterOneMission.Active&&chapterOneMission.IsArcTile(position))) return false;
         float top=UnitInfoCardTop;
+        // Every pair of half-width buttons (Talia, Cassian, Nyx, the mech) sits on these two places.
         Rect row=OfficerActionButtonRect(top),left=TaliaHideButtonRect(top),right=TaliaDroneButtonRect(top);
         if(!row.Contains(point)) return false;
         bool onLeft=left.Contains(point),onRight=right.Contains(point);
