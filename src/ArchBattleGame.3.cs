@@ -122,7 +122,7 @@ namespace ArchBattle
             GUI.Button(ArmyDesignerGradientRect, region.Gradient ? Localization.T("VERLAUF: AN", "GRADIENT: ON") : Localization.T("VERLAUF: AUS", "GRADIENT: OFF"), region.Gradient ? difficultySelectedStyle : difficultyButtonStyle);
             string direction = region.GradientDirection == 1 ? Localization.T("HORIZONTAL", "HORIZONTAL") : region.GradientDirection == 2 ? Localization.T("DIAGONAL", "DIAGONAL") : Localization.T("VERTIKAL", "VERTICAL");
             GUI.Button(ArmyDesignerDirectionRect, direction, difficultyButtonStyle);
-            GUI.Label(new Rect(955f, 430f, 175f, 120f), armyDesignerDraft.UseOriginalColors ? Localization.T("Originalfarben aktiv", "Original colors active") : armyDesignerMessage, rankingMutedStyle);
+            GUI.Label(new Rect(955f, 430f, 175f, 120f), armyDesignerMessage.Length == 0 && armyDesignerDraft.UseOriginalColors ? Localization.T("Originalfarben aktiv", "Original colors active") : armyDesignerMessage, rankingMutedStyle);
             GUI.Button(ArmyDesignerBackRect, Localization.T("ZURÜCK", "BACK"), difficultyButtonStyle);
             GUI.Button(ArmyDesignerOriginalRect, Localization.T("ORIGINALFARBEN", "ORIGINAL COLORS"), armyDesignerDraft.UseOriginalColors ? difficultySelectedStyle : difficultyButtonStyle);
             GUI.Button(ArmyDesignerResetUnitRect, Localization.T("EINHEIT ZURÜCKSETZEN", "RESET UNIT"), difficultyButtonStyle);
