@@ -689,15 +689,7 @@ namespace ArchBattle
             {
                 return;
             }
-            if (RankingsTabRect.Contains(point))
-            {
-                PlayMainMenuUi();
-            }
-            else if (RankingsPlayerNameRect.Contains(point))
-            {
-                // The text field takes the focus itself.
-            }
-            else if (RankingsSaveNameRect.Contains(point))
+            if (RankingsSaveNameRect.Contains(point))
             {
                 SaveRankingPlayerName();
             }
