@@ -253,9 +253,9 @@ namespace UnityStandIn
                 key.Set(true);
                 if (!was) events.Add(new Event { type = EventType.KeyDown, ScreenPosition = pointer, KeyName = name.ToLowerInvariant(), Character = name.Equals("enter", StringComparison.OrdinalIgnoreCase) ? '\n' : '\0' });
             }
-            foreach (string name in new[] { "escape", "enter", "numpadEnter", "tab", "backspace", "delete", "space", "upArrow", "downArrow", "leftArrow", "rightArrow", "home", "end", "pageUp", "pageDown", "a", "c", "d", "r", "s", "v", "w", "x", "leftShift", "rightShift", "leftCtrl", "rightCtrl", "leftMeta", "rightMeta" })
+            foreach (var (name, key) in keyboard.Keys)
             {
-                if (!heldKeys.Contains(name) && !tappedKeys.Contains(name, StringComparer.OrdinalIgnoreCase)) keyboard.Find(name).Set(false);
+                if (!heldKeys.Contains(name) && !tappedKeys.Contains(name, StringComparer.OrdinalIgnoreCase)) key.Set(false);
             }
             tappedKeys.Clear();
             foreach (char character in typed)

@@ -252,11 +252,10 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
+    /// <summary>Nothing clicks uGUI buttons on this host: listeners are accepted and never called.</summary>
     public class UnityEvent
     {
-        event UnityAction listeners;
-        public void AddListener(UnityAction call) => listeners += call;
-        public void Invoke() => listeners?.Invoke();
+        public void AddListener(UnityAction call) { }
     }
 }
 

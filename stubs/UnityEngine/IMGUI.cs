@@ -21,9 +21,6 @@ namespace UnityEngine
         internal string KeyName = string.Empty;
         internal float Scroll;
 
-        /// <summary>The pointer in the current GUI space (matrix and groups undone).</summary>
-        public Vector2 mousePosition => GUI.ToGui(ScreenPosition);
-
         public void Use()
         {
             if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used;
@@ -163,7 +160,6 @@ namespace UnityEngine
         static int controlId;
         static string nextControlName;
         static readonly Dictionary<string, int> namedControls = new Dictionary<string, int>();
-        static readonly Dictionary<int, string> controlNames = new Dictionary<int, string>();
         internal static int KeyboardControl;
         static string pendingFocusName;
         internal static Vector2 MouseDownScreenPosition = new Vector2(-1f, -1f);
@@ -188,10 +184,7 @@ namespace UnityEngine
             enabled = true;
             color = backgroundColor = contentColor = Color.white;
             namedControls.Clear();
-            controlNames.Clear();
         }
-
-        internal static Vector2 ToGui(Vector2 screen) => matrix.InverseMultiplyPoint2D(screen) - offset;
 
         internal static Rect ToScreen(Rect rect)
         {
@@ -208,7 +201,6 @@ namespace UnityEngine
             if (nextControlName != null)
             {
                 namedControls[nextControlName] = id;
-                controlNames[id] = nextControlName;
                 if (pendingFocusName == nextControlName) { KeyboardControl = id; pendingFocusName = null; }
                 nextControlName = null;
             }
@@ -299,8 +291,6 @@ namespace UnityEngine
             if (namedControls.TryGetValue(name, out int id)) KeyboardControl = id;
             else pendingFocusName = name;
         }
-
-        public static string GetNameOfFocusedControl() => controlNames.TryGetValue(KeyboardControl, out string name) ? name : string.Empty;
 
         public static void BeginGroup(Rect position)
         {

@@ -5,6 +5,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
 
@@ -98,6 +99,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl shiftKey => new AnyButtonControl(leftShiftKey, rightShiftKey);
         public ButtonControl ctrlKey => new AnyButtonControl(leftCtrlKey, rightCtrlKey);
 
+        internal IEnumerable<(string name, KeyControl key)> Keys => keys.Select(pair => (pair.Key, pair.Value)).ToList();
         internal override IEnumerable<InputControl> Controls => keys.Values;
     }
 
@@ -152,14 +154,12 @@ namespace UnityEngine.InputSystem.Controls
 
     public sealed class IntegerControl : InputControl<int>
     {
-        internal int Value;
-        public override int ReadValue() => Value;
+        public override int ReadValue() => 0;
     }
 
     public sealed class TouchPhaseControl : InputControl<TouchPhase>
     {
-        internal TouchPhase Value;
-        public override TouchPhase ReadValue() => Value;
+        public override TouchPhase ReadValue() => TouchPhase.None;
     }
 
     public sealed class TouchControl : InputControl<Vector2>

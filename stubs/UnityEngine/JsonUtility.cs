@@ -52,7 +52,7 @@ namespace UnityEngine
                 {
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (field.IsInitOnly || field.IsNotSerialized) continue;
+                        if (field.IsInitOnly || field.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                         if (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null && field.GetCustomAttribute<SerializeReference>() == null) continue;
                         if (!IsSerializableType(field.FieldType)) continue;
                         members.Insert(0, field);
@@ -85,7 +85,7 @@ namespace UnityEngine
                 if (typeof(Object).IsAssignableFrom(type)) return false;
                 if (type.Namespace == "UnityEngine") return type.IsValueType;
                 if (typeof(IEnumerable).IsAssignableFrom(type)) return false;
-                return type.IsSerializable && !type.IsAbstract && !type.IsInterface;
+                return type.IsDefined(typeof(SerializableAttribute), false) && !type.IsAbstract && !type.IsInterface;
             }
         }
 

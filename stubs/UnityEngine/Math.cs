@@ -150,15 +150,6 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        /// <summary>Inverse of the 2D part (x, y), enough for GUI matrices.</summary>
-        public Vector2 InverseMultiplyPoint2D(Vector2 p)
-        {
-            float det = m00 * m11 - m01 * m10;
-            if (Math.Abs(det) < 1e-12f) return p;
-            float dx = p.x - m03, dy = p.y - m13;
-            return new Vector2((m11 * dx - m01 * dy) / det, (-m10 * dx + m00 * dy) / det);
-        }
-
         float[] ToArray() => new[] { m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33 };
         static Matrix4x4 FromArray(float[] r) => new Matrix4x4
         {
@@ -310,7 +301,6 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public const float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
