@@ -102,9 +102,9 @@ namespace ArchBattle
             else GUI.Label(inner, UnitRules.Code(unit), popupChoiceStyle);
             GUI.Button(ArmyDesignerGlobalRect, Localization.T("ALLE EINHEITEN", "ALL UNITS"), armyDesignerEditOverride ? difficultyButtonStyle : difficultySelectedStyle);
             GUI.Button(ArmyDesignerOverrideRect, Localization.T("NUR DIESE EINHEIT", "THIS UNIT ONLY"), armyDesignerEditOverride ? difficultySelectedStyle : difficultyButtonStyle);
+            string[] regions = Localization.Current == GameLanguage.German ? definition?.GermanRegions : definition?.EnglishRegions;
             for (int index = 0; index < 3; index++)
             {
-                string[] regions = Localization.Current == GameLanguage.German ? definition?.GermanRegions : definition?.EnglishRegions;
                 GUI.Button(ArmyDesignerRegionRect(index), regions?[index] ?? string.Empty, armyDesignerRegionIndex == index ? difficultySelectedStyle : difficultyButtonStyle);
             }
             ArmyColorRegionData region = ArmyDesignerRegion();
@@ -145,7 +145,6 @@ namespace ArchBattle
             }
             armyDesignerHexFocused = ArmyDesignerHexRect.Contains(point);
             if (armyDesignerHexFocused) return;
-            ArmyColorRegionData region = ArmyDesignerRegion();
             if (ArmyDesignerSvRect.Contains(point) || ArmyDesignerHueRect.Contains(point)) { PickArmyDesignerColor(point); return; }
             if (ArmyDesignerPreviousUnitRect.Contains(point)) ShiftArmyDesignerUnit(-1);
             else if (ArmyDesignerNextUnitRect.Contains(point)) ShiftArmyDesignerUnit(1);
@@ -167,6 +166,7 @@ namespace ArchBattle
             else if (ArmyDesignerColorBRect.Contains(point)) { armyDesignerEditSecondColor = true; SetArmyDesignerPickerFromRegion(); }
             else if (ArmyDesignerGradientRect.Contains(point) || ArmyDesignerDirectionRect.Contains(point))
             {
+                ArmyColorRegionData region = ArmyDesignerRegion();
                 if (ArmyDesignerGradientRect.Contains(point)) region.Gradient = !region.Gradient;
                 else region.GradientDirection = (region.GradientDirection + 1) % 3;
                 ApplyGlobalRegionToOverrides();
