@@ -781,8 +781,6 @@ namespace ArchBattle
             var editorStyle = new GUIStyle(storyBodyStyle)
             {
                 richText = false,
-                wordWrap = true,
-                alignment = TextAnchor.UpperLeft,
                 padding = new RectOffset(8, 8, 8, 8)
             };
             var contentWidth = CreditsAdministrationTextRect.width - 28f;
