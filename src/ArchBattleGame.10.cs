@@ -413,7 +413,6 @@ namespace ArchBattle
                 if (AllianceDetailsCloseRect.Contains(point))
                 {
                     allianceDetailsPopupOpen = false;
-                    allianceDetailsLoading = false;
                 }
                 else if (AllianceDetailsActionRect.Contains(point) && allianceDetails != null)
                 {
@@ -535,7 +534,7 @@ namespace ArchBattle
             }
             else if (invitationsShown || membersShown || applicationsShown)
             {
-                UpdateAllianceSideListPress(point, sideListRect, invitationsShown, membersShown, idle);
+                UpdateAllianceSideListPress(point, sideListRect, invitationsShown, membersShown);
             }
             else if ((createNew || leader) && !allianceOperationBusy)
             {
@@ -548,7 +547,7 @@ namespace ArchBattle
         /// members have role, leadership and kick buttons as DrawAllianceMembers shows them, and
         /// the name opens the member's profile; below the members, leave or disband.
         /// </summary>
-        private void UpdateAllianceSideListPress(Vector2 point, Rect listRect, bool invitationsShown, bool membersShown, bool idle)
+        private void UpdateAllianceSideListPress(Vector2 point, Rect listRect, bool invitationsShown, bool membersShown)
         {
             if (membersShown && AlliancePanelContentRect(AllianceMemberExitRect).Contains(point))
             {
