@@ -672,7 +672,7 @@ namespace ArchBattle
         /// </summary>
         private void JoinOrApplyToAlliance(AllianceData alliance)
         {
-            if (playerAlliance != null || alliance.MemberCount >= alliance.MaxMembers || allianceLoading || allianceOperationBusy)
+            if (!CanJoinOrApplyToAlliance(alliance))
             {
                 return;
             }
@@ -680,10 +680,19 @@ namespace ArchBattle
             {
                 JoinAlliance(alliance.AllianceId);
             }
-            else if (alliance.RecruitmentStatus == AllianceRecruitmentStatus.Application && !allianceDataSource.HasPendingApplication(alliance.AllianceId))
+            else
             {
                 SubmitAllianceApplication(alliance.AllianceId);
             }
+        }
+
+        private bool CanJoinOrApplyToAlliance(AllianceData alliance)
+        {
+            return playerAlliance == null
+                   && alliance.MemberCount < alliance.MaxMembers
+                   && (alliance.RecruitmentStatus == AllianceRecruitmentStatus.Open
+                       || alliance.RecruitmentStatus == AllianceRecruitmentStatus.Application && !allianceDataSource.HasPendingApplication(alliance.AllianceId))
+                   && !allianceLoading && !allianceOperationBusy;
         }
 
         private void DrawAllianceHistory()

@@ -222,13 +222,8 @@ namespace ArchBattle
                 }
                 GUI.EndScrollView();
             }
-            bool canAction = playerAlliance == null
-                             && alliance.MemberCount < alliance.MaxMembers
-                             && (alliance.RecruitmentStatus == AllianceRecruitmentStatus.Open
-                                 || alliance.RecruitmentStatus == AllianceRecruitmentStatus.Application && !allianceDataSource.HasPendingApplication(alliance.AllianceId))
-                             && !allianceLoading && !allianceOperationBusy;
             bool previousEnabled = GUI.enabled;
-            GUI.enabled = canAction;
+            GUI.enabled = CanJoinOrApplyToAlliance(alliance);
             GUI.Button(AllianceDetailsActionRect, AllianceDetailsActionLabel(alliance), difficultySelectedStyle);
             GUI.enabled = previousEnabled;
             if (!string.IsNullOrEmpty(allianceError))
