@@ -373,7 +373,6 @@ namespace ArchBattle
             int earnedCount = awards.Count(item => earned.Any(award => award != null && award.AwardId == item.Id && award.Count > 0));
             GUI.Label(new Rect(80f, 88f, 800f, 28f), Localization.T($"{earnedCount} von {awards.Count} verdient", $"{earnedCount} of {awards.Count} earned"), rankingHeaderStyle);
             GUI.Button(AwardOverviewCloseRect, Localization.T("SCHLIESSEN", "CLOSE"), difficultyButtonStyle);
-            awardOverviewScroll.y = Mathf.Clamp(awardOverviewScroll.y, 0f, Mathf.Max(0f, awards.Count * 92f - AwardOverviewListRect.height));
             GUI.BeginGroup(AwardOverviewListRect);
             for (int index = 0; index < awards.Count; index++)
             {
@@ -824,7 +823,7 @@ namespace ArchBattle
             if (viewedPlayerProfile.PlayerId == playerProfileService?.PlayerId)
             {
                 GUI.Button(PlayerPrestigeTitlesRect, playerPrestigeSelection ? Localization.T("TITEL SPEICHERN", "SAVE TITLES") : Localization.T("PRESTIGE-TITEL", "PRESTIGE TITLES"), playerPrestigeSelection ? difficultySelectedStyle : difficultyButtonStyle);
-                if (FindProfileAward("kickstarter-founder") != null)
+                if (FindProfileAward(PlayerProfileRules.FounderRewardId) != null)
                 {
                     GUI.Button(PlayerFounderVisibilityRect, viewedPlayerProfile.ShowFounderBadge ? Localization.T("FOUNDER: SICHTBAR", "FOUNDER: SHOWN") : Localization.T("FOUNDER: VERBORGEN", "FOUNDER: HIDDEN"), difficultyButtonStyle);
                 }
