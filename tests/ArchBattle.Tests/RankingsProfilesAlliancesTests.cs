@@ -24,14 +24,13 @@ namespace ArchBattle.Tests
             public int? BanDays;
             public string Invitations = "[]";
             public string PlayerAlliance = "null", Members = "[]", Applications = "[]";
-            public World() { LoopbackBackend server = null; Server = server = new LoopbackBackend((path, body) => Answer(path, body, server)); }
-            public string Me => Server.Requests.FirstOrDefault().PlayerId;
+            public World() { Server = new LoopbackBackend(Answer); }
             public JObject Last(string endpoint) => Server.Requests.Last(request => request.Path.EndsWith("/" + endpoint)).Body;
             public bool Called(string endpoint) => Server.Requests.Any(request => request.Path.EndsWith("/" + endpoint));
 
-            (int, string) Answer(string path, JObject body, LoopbackBackend server)
+            (int, string) Answer(string path, JObject body)
             {
-                string me = server.Requests.Last().PlayerId;
+                string me = Server.Requests.Last().PlayerId;
                 string endpoint = path.Substring(path.LastIndexOf('/') + 1);
                 string alliances = "[{\"AllianceId\":\"a1\",\"Name\":\"Iron Wolves\",\"Tag\":\"WOLF\",\"Faction\":0,\"MemberCount\":12,\"RecruitmentStatus\":0,\"LeaderPlayerId\":\"p3\"}," +
                     "{\"AllianceId\":\"a2\",\"Name\":\"Red Dawn\",\"Tag\":\"DAWN\",\"Faction\":1,\"MemberCount\":8,\"RecruitmentStatus\":1,\"LeaderPlayerId\":\"p5\"}]";
@@ -51,7 +50,7 @@ namespace ArchBattle.Tests
                         return (200, $"{{\"PlayerId\":\"{target}\",\"DisplayName\":\"{(target == me ? "Vega" : "Pilot" + target.Substring(1))}\",\"Bio\":\"Hold the line\",\"Tags\":{ProfileTags},\"BirthMonth\":5,\"BirthYear\":1990,\"Awards\":[{{\"AwardId\":\"monthly-winner\",\"Count\":2}}]}}");
                     case "GetAdminPlayerAccountStatus":
                         return (200, $"{{\"CanBan\":true,\"IsPermanentlyBanned\":{(BanDays < 0 ? "true" : "false")},\"BanExpiresAtUtc\":{(BanDays > 0 ? "\"" + DateTime.UtcNow.AddDays(BanDays.Value).ToString("o") + "\"" : "null")}}}");
-                    case "SetAdminPlayerBan": BanDays = (int)body["banDays"]; return Answer("GetAdminPlayerAccountStatus", body, server);
+                    case "SetAdminPlayerBan": BanDays = (int)body["banDays"]; return Answer("GetAdminPlayerAccountStatus", body);
                     case "SavePlayerProfile": return (200, $"{{\"PlayerId\":\"{me}\",\"DisplayName\":\"Vega\",\"CommanderProfileId\":\"{body["commanderProfileId"]}\",\"Bio\":\"{body["bio"]}\",\"Tags\":{body["tags"].ToString(Newtonsoft.Json.Formatting.None)}}}");
                     case "GetMonthlyRankingHistory": return (200, $"{{\"Participants\":[{{\"PlayerId\":\"p7\",\"DisplayName\":\"Month{body["month"]}Ace\",\"Rating\":2500}}]}}");
                     case "GetYearlyRanking": return (400, "{\"message\":\"Ranking not finalized\"}");
