@@ -121,10 +121,7 @@ namespace ArchBattle {
         if(model.GameOver||aiMoveAt>0f||(versusComputer&&model.Turn==Player.P2)) return false;
         if(!TryGetBoardDetail(out GridPos position,out UnitState unit)||unit==null||(chapterOneMission.Active&&chapterOneMission.IsArcTile(position))) return false;
         float top=UnitInfoCardTop;
-        // Every pair of half-width buttons (Talia, Cassian, Nyx, the mech) sits on these two places.
-        Rect row=OfficerActionButtonRect(top),left=TaliaHideButtonRect(top),right=TaliaDroneButtonRect(top);
-        if(!row.Contains(point)) return false;
-        bool onLeft=left.Contains(point),onRight=right.Contains(point);
+        if(!OfficerActionButtonRect(top).Contains(point)) return false;
         if(CanActivateMarcusAirStrike(unit,position)){
             if(model.IsMarcusAirStrikeReady(unit)){awaitingAirStrikeTarget=true;airStrikeOfficer=unit;status=Localization.T("Wähle ein gegnerisches, nicht geschütztes Ziel für den Luftschlag.","Choose an enemy, non-protected target for the air strike.");}
         } else if(CanActivateJarekBreachingOrder(unit,position)){
@@ -134,25 +131,25 @@ namespace ArchBattle {
         } else if(CanActivateLyraGate(unit,position)){
             awaitingLyraGateTarget=true;lyraGateOfficer=unit;lyraGateOrigin=position;status=Localization.T("Wähle ein freies Feld ohne Missionsobjekt oder Wasser.","Choose a free tile without a mission feature or water.");
         } else if(CanActivateTaliaActions(unit,position)){
-            if(onLeft&&model.CanActivateTaliaHide(unit)) RunOfficerAction(OfficerAbilityType.ActivateTaliaHide,position,count=>Localization.T("Talia Rourke tarnt sich.","Talia Rourke hides."));
-            else if(onRight&&model.IsTaliaDroneReady(unit)) RunOfficerAction(OfficerAbilityType.TaliaDroneAttack,position,count=>Localization.T($"Talias Drohne trifft {count} Einheiten: −1 DEF.",$"Talia's drone hits {count} units: −1 DEF."));
+            if(TaliaHideButtonRect(top).Contains(point)&&model.CanActivateTaliaHide(unit)) RunOfficerAction(OfficerAbilityType.ActivateTaliaHide,position,count=>Localization.T("Talia Rourke tarnt sich.","Talia Rourke hides."));
+            else if(TaliaDroneButtonRect(top).Contains(point)&&model.IsTaliaDroneReady(unit)) RunOfficerAction(OfficerAbilityType.TaliaDroneAttack,position,count=>Localization.T($"Talias Drohne trifft {count} Einheiten: −1 DEF.",$"Talia's drone hits {count} units: −1 DEF."));
         } else if(CanActivateCassianActions(unit,position)||(!versusComputer&&IsCassian(unit))){
             bool ready=CanActivateCassianActions(unit,position);
-            if(onLeft&&ready&&model.HasCassianGateTarget(position,unit)){awaitingCassianGateTarget=true;cassianActionOfficer=unit;cassianActionOrigin=position;status=Localization.T("Wähle ein Gate im Umkreis von höchstens 5 Feldern.","Choose a gate no more than 5 tiles away.");}
-            else if(onRight&&ready&&model.IsCassianConversionReady(unit)){awaitingCassianConversionTarget=true;cassianActionOfficer=unit;cassianActionOrigin=position;status=Localization.T("Wähle eine gewöhnliche Allianz-Einheit in weniger als 10 Feldern Entfernung. Offiziere sind immun.","Choose a regular Alliance unit fewer than 10 tiles away. Officers are immune.");}
+            if(CassianGateActionButtonRect(top).Contains(point)&&ready&&model.HasCassianGateTarget(position,unit)){awaitingCassianGateTarget=true;cassianActionOfficer=unit;cassianActionOrigin=position;status=Localization.T("Wähle ein Gate im Umkreis von höchstens 5 Feldern.","Choose a gate no more than 5 tiles away.");}
+            else if(CassianConvertButtonRect(top).Contains(point)&&ready&&model.IsCassianConversionReady(unit)){awaitingCassianConversionTarget=true;cassianActionOfficer=unit;cassianActionOrigin=position;status=Localization.T("Wähle eine gewöhnliche Allianz-Einheit in weniger als 10 Feldern Entfernung. Offiziere sind immun.","Choose a regular Alliance unit fewer than 10 tiles away. Officers are immune.");}
         } else if(CanActivateKaelBlitzkrieg(unit,position)||(!versusComputer&&IsKael(unit))){
             if(CanActivateKaelBlitzkrieg(unit,position)&&model.IsKaelBlitzkriegReady(unit)){awaitingKaelBlitzkriegTarget=true;kaelBlitzkriegOfficer=unit;kaelBlitzkriegOrigin=position;status=Localization.T("Wähle ein freies, begehbares Feld in höchstens 5 Feldern Entfernung.","Choose a free, passable tile no more than 5 tiles away.");}
         } else if(CanActivateVarekArtillery(unit,position)||(!versusComputer&&IsVarek(unit))){
             if(CanActivateVarekArtillery(unit,position)&&model.CanCallVarekArtillery(position,unit)) RunOfficerAction(OfficerAbilityType.VarekArtillery,position,count=>Localization.T($"Varek Thorne fordert {count} Artillerieeinheiten an.",$"Varek Thorne calls in {count} artillery units."));
         } else if(CanActivateNyxActions(unit,position)||(!versusComputer&&IsNyx(unit))){
             bool ready=CanActivateNyxActions(unit,position);
-            if(onLeft&&ready&&model.CanActivateNyxFreeze(unit)) RunOfficerAction(OfficerAbilityType.NyxFreeze,position,count=>Localization.T($"Nyx Var friert {count} Allianz-Einheiten für 2 Runden ein.",$"Nyx Var freezes {count} Alliance units for 2 rounds."));
-            else if(onRight&&ready&&model.CanCastNyxGhosts(unit)) RunOfficerAction(OfficerAbilityType.NyxGhosts,position,count=>Localization.T($"Nyx Var verteilt {count} Ghosts über das Schlachtfeld.",$"Nyx Var distributes {count} ghosts across the battlefield."));
+            if(NyxFreezeButtonRect(top).Contains(point)&&ready&&model.CanActivateNyxFreeze(unit)) RunOfficerAction(OfficerAbilityType.NyxFreeze,position,count=>Localization.T($"Nyx Var friert {count} Allianz-Einheiten für 2 Runden ein.",$"Nyx Var freezes {count} Alliance units for 2 rounds."));
+            else if(NyxGhostButtonRect(top).Contains(point)&&ready&&model.CanCastNyxGhosts(unit)) RunOfficerAction(OfficerAbilityType.NyxGhosts,position,count=>Localization.T($"Nyx Var verteilt {count} Ghosts über das Schlachtfeld.",$"Nyx Var distributes {count} ghosts across the battlefield."));
         } else if(CanActivateMaraTakeover(unit,position)||(!versusComputer&&IsMara(unit))){
             if(CanActivateMaraTakeover(unit,position)&&model.HasMaraTakeoverTarget(position,unit)){awaitingMaraTakeoverTarget=true;maraTakeoverOfficer=unit;maraTakeoverOrigin=position;status=Localization.T("Wähle eine gewöhnliche Allianz-Einheit oder Anlage in höchstens 10 Feldern. Offiziere und HQ sind immun.","Choose a regular Alliance unit or facility within 10 tiles. Officers and HQ are immune.");}
         } else if(CanShowUnitAbility(unit,position)&&model.IsUnitAbilityReady(unit)){
             // The mech has two half-width buttons, every other type one; only the mech's miss the gap.
-            UnitAbilityType ability=unit.Type==UnitType.Mech?(onLeft?UnitAbilityType.Melee:onRight?UnitAbilityType.Shield:UnitAbilityType.None):UnitAbilityFor(unit.Type);
+            UnitAbilityType ability=unit.Type==UnitType.Mech?(UnitAbilityLeftButtonRect(top).Contains(point)?UnitAbilityType.Melee:UnitAbilityRightButtonRect(top).Contains(point)?UnitAbilityType.Shield:UnitAbilityType.None):UnitAbilityFor(unit.Type);
             if(ability==UnitAbilityType.None) return true;
             if(ability==UnitAbilityType.Fortify||ability==UnitAbilityType.SupportFire){
                 MatchActionResult result=ExecuteUnitAction(ability,position);
