@@ -387,6 +387,8 @@ namespace ArchBattle
             GUI.Button(ConfirmNoRect, Localization.T("ABBRECHEN", "CANCEL"), buttonStyle);
         }
 
+        private static readonly string[] BugReportAdminStatuses = { ArcBattleBugReportStatuses.New, ArcBattleBugReportStatuses.InProgress, ArcBattleBugReportStatuses.Resolved };
+
         private void DrawBugReportAdministration()
         {
             DrawSignalWindowFrame(new Rect(30f, 20f, 1220f, 680f), new Color32(3, 17, 28, 252));
@@ -409,10 +411,9 @@ namespace ArchBattle
                 DrawBugReportAdminText(Localization.T("SCHRITTE", "STEPS"), selected.ReproductionSteps, 294f, 76f, text);
                 DrawBugReportAdminText(Localization.T("ERWARTET", "EXPECTED"), selected.ExpectedResult, 398f, 50f, text);
                 DrawBugReportAdminText(Localization.T("TATSÄCHLICH", "ACTUAL"), selected.ActualResult, 476f, 50f, text);
-                string[] statuses = { ArcBattleBugReportStatuses.New, ArcBattleBugReportStatuses.InProgress, ArcBattleBugReportStatuses.Resolved };
                 string[] labels = { Localization.T("NEU", "NEW"), Localization.T("IN BEARBEITUNG", "IN PROGRESS"), Localization.T("ERLEDIGT", "RESOLVED") };
-                for (int i = 0; i < statuses.Length; i++)
-                    GUI.Button(BugReportAdminStatusRect(i), labels[i], selected.Status == statuses[i] ? difficultySelectedStyle : difficultyButtonStyle);
+                for (int i = 0; i < BugReportAdminStatuses.Length; i++)
+                    GUI.Button(BugReportAdminStatusRect(i), labels[i], selected.Status == BugReportAdminStatuses[i] ? difficultySelectedStyle : difficultyButtonStyle);
                 GUI.Button(BugReportAdminDeleteRect, Localization.T("LÖSCHEN", "DELETE"), buttonStyle);
             }
             GUI.Button(BugReportAdminRefreshRect, Localization.T("AKTUALISIEREN", "REFRESH"), buttonStyle);
@@ -434,9 +435,8 @@ namespace ArchBattle
                 if (index < adminBugReports.Count) { selectedAdminBugReport = adminBugReports[index]; MarkSelectedAdminBugReportRead(); }
                 return;
             }
-            string[] statuses = { ArcBattleBugReportStatuses.New, ArcBattleBugReportStatuses.InProgress, ArcBattleBugReportStatuses.Resolved };
-            for (int i = 0; i < statuses.Length; i++)
-                if (BugReportAdminStatusRect(i).Contains(point)) { SetAdminBugReportStatus(statuses[i]); return; }
+            for (int i = 0; i < BugReportAdminStatuses.Length; i++)
+                if (BugReportAdminStatusRect(i).Contains(point)) { SetAdminBugReportStatus(BugReportAdminStatuses[i]); return; }
             if (BugReportAdminDeleteRect.Contains(point) && selectedAdminBugReport != null) adminBugReportDeleteConfirmationOpen = true;
             else if (BugReportAdminRefreshRect.Contains(point)) LoadAdminBugReports();
             else if (BugReportAdminBackRect.Contains(point)) screen = ScreenMode.MessagingAdministration;
