@@ -58,7 +58,6 @@ namespace Unity.Netcode
         }
 
         internal IReadOnlyList<string> Values => values;
-        internal int MaxSize => maxSize;
 
         public void Dispose() { }
     }
@@ -366,7 +365,6 @@ namespace Unity.Services.Multiplayer
     {
         public int MaxPlayers { get; set; }
         public bool IsPrivate { get; set; }
-        internal bool RelayNetwork;
     }
 
     public sealed class JoinSessionOptions { }
@@ -378,11 +376,7 @@ namespace Unity.Services.Multiplayer
 
     public static class SessionOptionsExtensions
     {
-        public static T WithRelayNetwork<T>(this T options, string region = null) where T : SessionOptions
-        {
-            options.RelayNetwork = true;
-            return options;
-        }
+        public static T WithRelayNetwork<T>(this T options, string region = null) where T : SessionOptions => options;
     }
 
     public interface IMultiplayerService
