@@ -486,8 +486,7 @@ namespace ArchBattle
             string text = GetAnnouncementAdministrationField(field);
             announcementAdministrationCursor = text.Length;
             // With the anchor at 0 and the cursor at the end, focusing a field selects all of its
-            // text, so typing replaces it. An empty field gets no anchor: one at 0 would select the
-            // first typed character, and the second would replace it.
+            // text, so typing replaces it. An empty field has nothing to select and gets no anchor.
             announcementAdministrationSelectionAnchor = text.Length > 0 ? 0 : -1;
             if (field == AnnouncementAdministrationField.Message)
                 announcementAdministrationLastVisibleCursor = -1;
