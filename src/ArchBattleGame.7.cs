@@ -226,7 +226,8 @@ namespace ArchBattle
             }
 
             DrawGraphicMenuButton(AdminMenuEntryRect, "ADMIN", Orange);
-            if (GUI.Button(AdminMenuEntryRect, GUIContent.none, menuHotspotStyle))
+            // The army designer draws the menu underneath; there the entry does not answer.
+            if (GUI.Button(AdminMenuEntryRect, GUIContent.none, menuHotspotStyle) && screen == ScreenMode.Menu)
             {
                 PlayMainMenuUi();
                 screen = ScreenMode.Admin;
