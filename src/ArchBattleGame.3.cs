@@ -610,7 +610,7 @@ namespace ArchBattle
                     DrawChatListAction(new Rect(ChatViewport.width - 167f, top + 8f, 155f, 36f), Localization.T("FREIGEBEN", "UNBLOCK"), () => SetChatBlock(player, false));
                     continue;
                 }
-                ChatMessage message = messages[i]; bool selected = message == chatSelectedMessage;
+                ChatMessage message = messages[i]; bool selected = chatSelectedMessage != null && message.Id == chatSelectedMessage.Id;
                 if (selected) DrawSolidRect(new Rect(0f, top, ChatViewport.width, 52f), new Color32(12, 40, 58, 255));
                 GUI.Label(new Rect(12f, top + 4f, 700f, 20f), (message.IsSystem ? "SYSTEM" : message.SenderName) + " · " + message.SentAtUtc.ToLocalTime().ToString("HH:mm"), chatNameStyle);
                 GUI.Label(new Rect(12f, top + 24f, ChatViewport.width - 24f, 26f), ChatSmileyDisplay(ChatMessageDisplayText(message)), chatBodyStyle);

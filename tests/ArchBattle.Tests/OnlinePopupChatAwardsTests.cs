@@ -205,6 +205,9 @@ namespace ArchBattle.Tests
             game.Click(560, 580);
             Until(game, () => game.Shows("Anyone for a match?"));
             game.Click(400, 240);
+            // The selection keeps its row's actions across a poll: the second poll starts only after the first one's feed is in.
+            int polls = Calls(backend, "GetChat");
+            Until(game, () => Calls(backend, "GetChat") >= polls + 2);
             game.Click(965, 241); // BLOCK in the selected row
             Until(game, () => game.Shows("Player blocked."));
             Assert.False(game.Shows("Anyone for a match?"));
