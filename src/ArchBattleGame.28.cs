@@ -162,49 +162,49 @@ namespace ArchBattle
                     SpecialTileSettings settings = model.GetSpecialSettings(position.Row, position.Col);
                     // The left and right arrows share one branch. The left rect is tested again to
                     // choose the step of -1 or +1.
-                    if (new Rect(530f, 458f, 140f, 32f).Contains(point) ||
-                        new Rect(688f, 458f, 140f, 32f).Contains(point))
+                    if (new Rect(530f, 458f, 38f, 32f).Contains(point) ||
+                        new Rect(688f, 458f, 38f, 32f).Contains(point))
                     {
                         settings.ObjectiveType = ShiftMissionObjectiveType(
                             settings.ObjectiveType,
-                            new Rect(530f, 458f, 140f, 32f).Contains(point) ? -1 : 1);
+                            new Rect(530f, 458f, 38f, 32f).Contains(point) ? -1 : 1);
                         // Changing the type renumbers the objective within its new type and resets
                         // the logic to that type's default, so a logic value that no longer fits
                         // the type is not kept.
                         settings.ObjectiveIndex = NextCreatorObjectiveIndex(settings.ObjectiveType, position);
                         settings.ObjectiveLogic = DefaultObjectiveLogic(settings.ObjectiveType);
                     }
-                    else if (new Rect(530f, 504f, 140f, 32f).Contains(point) ||
-                             new Rect(688f, 504f, 140f, 32f).Contains(point))
+                    else if (new Rect(530f, 504f, 38f, 32f).Contains(point) ||
+                             new Rect(688f, 504f, 38f, 32f).Contains(point))
                     {
                         settings.ObjectiveLogic = ShiftObjectiveLogicForType(
                             settings.ObjectiveType,
                             settings.ObjectiveLogic,
-                            new Rect(530f, 504f, 140f, 32f).Contains(point) ? -1 : 1);
+                            new Rect(530f, 504f, 38f, 32f).Contains(point) ? -1 : 1);
                     }
-                    else if (new Rect(530f, 550f, 140f, 32f).Contains(point))
+                    else if (new Rect(530f, 550f, 38f, 32f).Contains(point))
                     {
                         // Turns stay within 1 to 99. The deadline round below allows 0, the lowest
                         // value either button can reach.
                         settings.ObjectiveTurns = Mathf.Max(1, settings.ObjectiveTurns - 1);
                     }
-                    else if (new Rect(688f, 550f, 140f, 32f).Contains(point))
+                    else if (new Rect(688f, 550f, 38f, 32f).Contains(point))
                     {
                         settings.ObjectiveTurns = Mathf.Min(
                             99,
                             settings.ObjectiveTurns + 1);
                     }
-                    else if (new Rect(530f, 596f, 140f, 32f).Contains(point))
+                    else if (new Rect(530f, 596f, 38f, 32f).Contains(point))
                     {
                         settings.ObjectiveDeadlineRound = Mathf.Max(0, settings.ObjectiveDeadlineRound - 1);
                     }
-                    else if (new Rect(688f, 596f, 140f, 32f).Contains(point))
+                    else if (new Rect(688f, 596f, 38f, 32f).Contains(point))
                     {
                         settings.ObjectiveDeadlineRound = Mathf.Min(
                             99,
                             settings.ObjectiveDeadlineRound + 1);
                     }
-                    else if (new Rect(845f, 458f, 180f, 34f).Contains(point))
+                    else if (new Rect(720f, 458f, 180f, 34f).Contains(point))
                     {
                         // Access cycles Both, then Player1, then Player2, then back to Both. Any
                         // other value also moves to Both.
@@ -544,13 +544,13 @@ namespace ArchBattle
 
             if (creatorStoryEditorOpen)
             {
-                if (new Rect(625f, 650f, 180f, 36f).Contains(point))
+                if (new Rect(625f, 50f, 180f, 36f).Contains(point))
                 {
                     creatorStoryEditorChapter = true;
                     SelectCreatorStoryEditorField();
                     creatorStoryScroll = Vector2.zero;
                 }
-                else if (new Rect(815f, 650f, 180f, 36f).Contains(point))
+                else if (new Rect(815f, 50f, 180f, 36f).Contains(point))
                 {
                     creatorStoryEditorChapter = false;
                     SelectCreatorStoryEditorField();
@@ -568,7 +568,7 @@ namespace ArchBattle
                     SelectCreatorStoryEditorField();
                     creatorStoryScroll = Vector2.zero;
                 }
-                else if (new Rect(1030f, 650f, 145f, 36f).Contains(point))
+                else if (new Rect(1030f, 50f, 145f, 36f).Contains(point))
                 {
                     creatorStoryEditorOpen = false;
                 }

@@ -303,6 +303,8 @@ namespace ArchBattle
                 return;
             }
 
+            // A focused creator field takes Escape itself, closing only its innermost layer.
+            bool creatorTakesEscape = creatorTextField != CreatorTextField.None;
             // Help and Arena have no case here. Help is handled only by the Escape branch below,
             // and Arena by the block after the AI check.
             switch (screen)
@@ -403,7 +405,7 @@ namespace ArchBattle
                     if (adminBugReportDeleteConfirmationOpen) adminBugReportDeleteConfirmationOpen = false;
                     else screen = ScreenMode.MessagingAdministration;
                 }
-                else if (screen == ScreenMode.MapCreator) OpenConfirmation(ConfirmationAction.ExitCreator, true);
+                else if (screen == ScreenMode.MapCreator && !creatorTakesEscape) OpenConfirmation(ConfirmationAction.ExitCreator, true);
                 else if (screen == ScreenMode.Admin)
                 {
                     if (adminStoryEditorOpen) CloseAdminStoryEditor();

@@ -34,7 +34,9 @@ namespace UnityEngine
         public static T FromJson<T>(string json)
         {
             if (string.IsNullOrEmpty(json)) return default;
-            return JsonConvert.DeserializeObject<T>(json, settings);
+            try { return JsonConvert.DeserializeObject<T>(json, settings); }
+            // Unity throws ArgumentException for text that is no JSON.
+            catch (JsonException exception) { throw new ArgumentException("JSON parse error: " + exception.Message, exception); }
         }
 
         public static void FromJsonOverwrite(string json, object objectToOverwrite)

@@ -100,6 +100,21 @@ namespace ArchBattle.Tests
             game.Click(385, 237);
             game.Frames(2);
             See(game, "Blank map created");
+            // A goal tile's objective: the drawn faction and REQUIRED buttons change just what they name.
+            foreach (var (x, y) in new (float, float)[] { (1120, 320), (407, 349), (1036, 94), (1179, 567), (810, 475), (1010, 475) })
+                game.Click(x, y);
+            Assert.True(game.Shows("GOAL · G1") && game.Shows("ENEMY · REACH") && game.Shows("OPTIONAL · NO DEADLINE"));
+            game.Click(990, 660);
+            // Escape in the text editor closes the editor alone.
+            game.Click(1085, 136);
+            See(game, "EDIT TEXT");
+            game.Key("escape");
+            Assert.False(game.Shows("EDIT TEXT") || game.Shows("LEAVE EDITOR?"));
+            UnityEngine.GUIUtility.systemCopyBuffer = "not a map";
+            game.Click(1036, 611);
+            game.Click(830, 600); // IMPORT FROM CLIPBOARD
+            See(game, "Map data could not be read.");
+            game.Click(917, 550);
             game.Key("escape");
             See(game, "LEAVE EDITOR?");
 
@@ -138,7 +153,7 @@ namespace ArchBattle.Tests
             game.Click(1147, 422);
             game.Click(1147, 422);
             Type(game, "The convoy must pass at dawn.");
-            game.Click(1102, 668);
+            game.Click(1102, 68); // CLOSE
             game.Click(894, 611);
             game.Frames(2);
             Assert.True(game.Shows("The convoy must pass at dawn.") && game.Shows("Chapter 1 / Mission 2 saved"));
