@@ -1759,6 +1759,11 @@ namespace ArchBattle
         private void PublishMatchSetup()
         {
             if (!IsHost || networkManager == null || !networkManager.IsListening) return;
+            // The host's own part is read when it is sent, as the guest's is in SendGuestMatchSetup:
+            // a session made at the start is made before the profile's name has loaded.
+            matchSetup.HostPlayerName = game?.OnlineLocalPlayerDisplayName ?? string.Empty;
+            matchSetup.HostArmyColorsJson = game?.OnlineLocalArmyColorsJson ?? string.Empty;
+            matchSetup.HostAllowsArenaCombat = game?.OnlineLocalAllowsArenaCombat ?? false;
             try { SendJsonToClients(SetupMessage, JsonUtility.ToJson(matchSetup)); }
             catch (Exception exception) { Debug.LogWarning("[ONLINE] Match setup send failed: " + exception.Message); }
         }

@@ -18,13 +18,20 @@ namespace ArchBattle.Tests
         public void TheGuestJoinsByCodeBothBoardsAgreeAMoveShowsOnTheGuestAndLeavingIsAForfeit()
         {
             string sessions = PlayerProcess.NewFolder();
-            using var host = new PlayerProcess(sessions, "-ugsProfile", "privateHost", "-onlineFlow", "private-host");
+            // Each game's backend gives it its display name.
+            static LoopbackBackend Names(string name) => new LoopbackBackend((path, body) =>
+                path.EndsWith("LoadPlayerData") ? (200, "{\"displayName\":\"" + name + "\"}")
+                : path.EndsWith("ChangeDisplayName") ? (200, "{\"Success\":true,\"DisplayName\":\"" + name + "\"}")
+                : path.EndsWith("GetPlayerProfile") ? (200, "{\"DisplayName\":\"" + name + "\",\"BirthMonth\":6,\"BirthYear\":1990}") : (200, "{}"));
+            using LoopbackBackend hostBackend = Names("Vega_Host"), guestBackend = Names("Orion_Guest");
+            using var host = new PlayerProcess(sessions, hostBackend.Address, "-ugsProfile", "privateHost", "-onlineFlow", "private-host");
             Assert.True(PlayerProcess.WaitUntil(() => host.Log.Contains("Join code: "), 20));
             string code = Regex.Match(host.Log, @"Join code: (\w+)").Groups[1].Value;
-            using var guest = new PlayerProcess(sessions, "-ugsProfile", "privateGuest", "-onlineFlow", "private-client", "-onlineJoinCode", code);
+            using var guest = new PlayerProcess(sessions, guestBackend.Address, "-ugsProfile", "privateGuest", "-onlineFlow", "private-client", "-onlineJoinCode", code);
             guest.Send("wait 4");
             guest.Send("click 637 358"); // PLAYER VS PLAYER: the session's match setup
             Assert.True(PlayerProcess.WaitUntil(() => guest.Screen().Contains("button: CHECK-IN"), 15));
+            Assert.True(PlayerProcess.WaitUntil(() => guest.Screen().Contains("label: Vega_Host · ALLIANCE"), 10)); // the host's name, not HOST
             guest.Send("click 785 650"); // CHECK-IN; the host starts by itself
             Assert.True(PlayerProcess.WaitUntil(() => guest.Log.Contains("Result: OK"), 15));
             PlayerProcess.AssertBoardsAgree(host, guest);
@@ -48,8 +55,8 @@ namespace ArchBattle.Tests
         public void TwoSearchesMeetTheBoardsAgreeAndBothAgreeOnAPause()
         {
             string sessions = PlayerProcess.NewFolder();
-            using var first = new PlayerProcess(sessions, "-ugsProfile", "quickA", "-onlineFlow", "quick");
-            using var second = new PlayerProcess(sessions, "-ugsProfile", "quickB", "-onlineFlow", "quick");
+            using var first = new PlayerProcess(sessions, null, "-ugsProfile", "quickA", "-onlineFlow", "quick");
+            using var second = new PlayerProcess(sessions, null, "-ugsProfile", "quickB", "-onlineFlow", "quick");
             // Nobody checks in: the host's setup countdown (30 s) and the guest's extension (10 s)
             // draw the officers and start the match.
             Assert.True(PlayerProcess.WaitUntil(() => first.Log.Contains("Result: OK") || second.Log.Contains("Result: OK"), 75));
@@ -69,7 +76,7 @@ namespace ArchBattle.Tests
         [Fact]
         public void ASearchAloneTurnsIntoTheBotMatchAfterFifteenSeconds()
         {
-            using var alone = new PlayerProcess(PlayerProcess.NewFolder(), "-ugsProfile", "alone", "-onlineFlow", "quick");
+            using var alone = new PlayerProcess(PlayerProcess.NewFolder(), null, "-ugsProfile", "alone", "-onlineFlow", "quick");
             alone.Send("wait 5");
             alone.Send("click 637 358"); // PLAYER VS PLAYER
             Assert.Contains("CANCEL SEARCH", alone.Screen());
@@ -87,14 +94,15 @@ namespace ArchBattle.Tests
         readonly StringBuilder log = new StringBuilder();
         readonly string dataFolder = NewFolder();
 
-        public PlayerProcess(string sessionsFolder, params string[] arguments)
+        /// <param name="backend">The game's backend address (UGS_STANDIN_URL); null: offline.</param>
+        public PlayerProcess(string sessionsFolder, string backend, params string[] arguments)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(PlayerDll());
             foreach (string argument in arguments) start.ArgumentList.Add(argument);
             start.Environment["ARCHBATTLE_DATA_DIR"] = dataFolder;
             start.Environment["ARCHBATTLE_SESSIONS_DIR"] = sessionsFolder;
-            start.Environment.Remove("UGS_STANDIN_URL");
+            start.Environment["UGS_STANDIN_URL"] = backend;
             process = new Process { StartInfo = start };
             process.OutputDataReceived += (_, line) => { lock (output) output.Append(line.Data).Append('\n'); };
             process.ErrorDataReceived += (_, line) => { lock (log) log.Append(line.Data).Append('\n'); };
