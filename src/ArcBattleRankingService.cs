@@ -257,6 +257,7 @@ namespace ArchBattle
                     });
             }
 
+            page.Results?.RemoveAll(e => e.Rank >= lastRank);
             return new RankingDataPage(ConvertEntries(page.Results), pageIndex, limit, totalEntries);
         }
 
