@@ -401,6 +401,7 @@ namespace ArchBattle
 
         private void SelectAdminAnnouncement(ArcBattleAnnouncement announcement)
         {
+            BlurAnnouncementAdministrationField();
             // The draft is a copy, so edits do not change the list entry until the save returns. A
             // missing icon falls back to the default for the type.
             adminAnnouncementDraft = new ArcBattleAnnouncement
