@@ -107,7 +107,7 @@ namespace ArchBattle
             switch (type)
             {
                 case MissionObjectiveType.Goal:
-                    values = new[] { MissionObjectiveLogic.Reach, MissionObjectiveLogic.Capture, MissionObjectiveLogic.InstantVictory };
+                    values = new[] { MissionObjectiveLogic.Reach, MissionObjectiveLogic.Capture, MissionObjectiveLogic.InstantVictory, MissionObjectiveLogic.Evacuate };
                     break;
                 case MissionObjectiveType.Hold:
                     values = new[] { MissionObjectiveLogic.Hold, MissionObjectiveLogic.Defend };
@@ -360,13 +360,13 @@ namespace ArchBattle
         }
 
         /// <summary>
-        /// The new mission stays in the current chapter, or chapter 1 when none is loaded, and
+        /// The new mission stays in the current chapter, or chapter 1 when none or the standard map is loaded, and
         /// takes one past the highest mission number in that chapter. Example: missions 1 and 4 in
         /// chapter 2 give mission 5.
         /// </summary>
         private void CreateBlankCreatorMission()
         {
-            var chapter = creatorMission?.Chapter ?? 1;
+            var chapter = Mathf.Max(1, creatorMission?.Chapter ?? 1);
             var nextMission = 1;
             foreach (var definition in creatorLibrary)
             {

@@ -159,6 +159,16 @@ namespace ArchBattle.Tests
             Assert.True(game.Shows("The convoy must pass at dawn.") && game.Shows("Chapter 1 / Mission 2 saved"));
             Assert.Contains(MissionLibraryStorage.LoadAll(), mission => mission.TitleEnglish == "Night Raid" && mission.StoryEnglish == "The convoy must pass at dawn.");
 
+            // A new mission made while the standard map is open goes to chapter 1, not to the
+            // standard map's chapter 0.
+            game.Click(1036, 611);
+            game.Click(640, 202);
+            game.Click(357, 550);
+            game.Click(1036, 611);
+            game.Click(727, 550);
+            game.Frames(2);
+            See(game, "Chapter 1, Mission 3 created");
+
             game.Click(1036, 611);
             game.Click(640, 286);
             game.Click(357, 550);
