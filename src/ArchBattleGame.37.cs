@@ -182,8 +182,8 @@ namespace ArchBattle
         }
         private int GetWinningPlayerNumber()
         {
-            if (model.Result.Contains("Spieler 1")) return 1;
-            if (model.Result.Contains("Spieler 2")) return 2;
+            if (model.Result.Contains("Spieler 1 gewinnt") || model.Result.Contains("Spieler 2 verliert")) return 1;
+            if (model.Result.Contains("Spieler 2 gewinnt") || model.Result.Contains("Spieler 1 verliert")) return 2;
             return 0;
         }
         private async void ReportOnlineMatchResult(int winnerPlayerNumber)
