@@ -535,7 +535,7 @@ namespace ArchBattle
                 VerticalSpeed = travelTime > 0f ? (target.y - shotSource.y) / travelTime : 0f,
                 Size = ArenaConfig(UnitType.Soldier).ProjectileSize,
                 DamageScale = ArenaHazardFlight, LaunchAt = Time.time + delay,
-                Type = UnitType.Soldier, Owner = Player.P1, FromAttacker = attacker
+                Type = UnitType.Soldier, Owner = (attacker ? arenaAttacker : arenaDefender).Owner, FromAttacker = attacker
             });
         }
         void UpdateElaraFireLines()
