@@ -819,10 +819,10 @@ namespace ArchBattle
                 }
                 finally
                 {
-                    // Only the newest request clears the loading flag; a superseded request
-                    // leaving it set keeps new calls queuing behind the loop that is still
-                    // running.
-                    if (generation == rankingRequestGeneration) rankingLoading = false;
+                    // Only the newest request, or any request once the popup is closed, clears the
+                    // loading flag; a superseded request leaving it set keeps new calls queuing
+                    // behind the loop that is still running.
+                    if (generation == rankingRequestGeneration || !rankingsPopupOpen) rankingLoading = false;
                 }
             } while (rankingRefreshPending && rankingsPopupOpen);
         }
