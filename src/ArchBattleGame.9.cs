@@ -244,14 +244,9 @@ namespace ArchBattle
             try
             {
                 AccountDeletionResultData result = await playerProfileService.DeleteOwnAccountAsync();
-                // The result is applied only if the same profile is still open when deletion
-                // returns. The app quits only after the service returns the deletion counts, which
-                // are logged first. On an exception it stays open and shows the failure instead.
-                if (!playerProfileOpen || viewedPlayerProfile?.PlayerId != playerId)
-                {
-                    return;
-                }
-
+                // The app quits once the service returns the deletion counts, which are logged
+                // first, even if the profile was closed meanwhile. On an exception it stays open
+                // and shows the failure instead.
                 Debug.Log(
                     $"[PROFILE] Account deletion verified: chatCopies={result.ChatMessageCopiesDeleted}, " +
                     $"matches={result.MatchRecordsDeleted}, monthlyRankings={result.MonthlyRankingEntriesDeleted}, " +
@@ -416,13 +411,15 @@ namespace ArchBattle
                 playerProfileAdminStatus = updated;
                 // The profile is reloaded because granting a reward can change what the profile
                 // shows. The same-player check runs again after this second await.
-                viewedPlayerProfile = await playerProfileService.GetProfileAsync(playerId);
+                var reloadedProfile = await playerProfileService.GetProfileAsync(playerId);
                 // The user may close or switch the profile during the second await, so the
                 // same-player check is repeated.
                 if (!playerProfileOpen || viewedPlayerProfile?.PlayerId != playerId)
                 {
                     return;
                 }
+
+                viewedPlayerProfile = reloadedProfile;
 
                 playerProfileMessage = enabled
                     ? Localization.T(rewardName + " wurde vergeben.", rewardName + " granted.")
