@@ -40,7 +40,7 @@ namespace ArchBattle
 
             model.Boosts[2, 2] = BoostType.Attack;
             model.Boosts[2, 4] = BoostType.Speed;
-            model.Boosts[thirdRank, 2] = BoostType.Defence;
+            model.Boosts[thirdRank, 2] = BoostType.Speed;
             model.Boosts[thirdRank, 4] = BoostType.Attack;
             model.Terrain[1, 1] = model.Terrain[1, 5] = model.Terrain[secondRank, 1] = model.Terrain[secondRank, 5] = TerrainType.Forest;
             // The centre column is road from end to end, and rows 3 and 4 become a cross road.
@@ -50,7 +50,7 @@ namespace ArchBattle
             for (int c = 0; c < model.Columns; c++)
                 if (c != 3) { model.Terrain[3, c] = TerrainType.Road; model.Terrain[4, c] = TerrainType.Road; }
             model.Terrain[2, 2] = model.Terrain[2, 4] = model.Terrain[thirdRank, 2] = TerrainType.Hill;
-            model.Terrain[thirdRank, 4] = TerrainType.Swamp;
+            model.Terrain[thirdRank, 4] = TerrainType.Hill;
             model.Terrain[3, 3] = model.Terrain[4, 3] = TerrainType.Stronghold;
         }
 

@@ -306,6 +306,19 @@ namespace ArchBattle.Tests
         }
 
         [Fact]
+        public void TheStandardMapGivesBothSidesTheSameBoostsAndTerrain()
+        {
+            var model = new ArchBattleModel();
+            model.NewGame(false);
+            for (int row = 0; row < model.Rows; row++)
+                for (int col = 0; col < model.Columns; col++)
+                {
+                    Assert.Equal(model.Boosts[row, col], model.Boosts[model.Rows - 1 - row, model.Columns - 1 - col]);
+                    Assert.Equal(model.Terrain[row, col], model.Terrain[model.Rows - 1 - row, model.Columns - 1 - col]);
+                }
+        }
+
+        [Fact]
         public void ASavedMatchIsRestoredUnitForUnit()
         {
             var model = Board((1, 2, Player.P1, UnitType.Mech), (3, 3, Player.P2, UnitType.Artillery), (0, 0, Player.P1, UnitType.HQ), (4, 4, Player.P2, UnitType.HQ));
