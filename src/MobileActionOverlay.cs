@@ -44,11 +44,11 @@ namespace ArchBattle
             // Anchored to the bottom centre; the offsets place the button to the left of centre.
             overlay.languageButton = overlay.CreateButton("Language", new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-180f, 26f), new Vector2(-95f, 82f));
             overlay.languageText = overlay.languageButton.GetComponentInChildren<Text>();
-            overlay.languageButton.onClick.AddListener(owner.ToggleLanguage);
+            overlay.languageButton.onClick.AddListener(() => overlay.game.ToggleLanguage());
             // Anchored to the bottom-right corner, 30 units in from the edge.
             overlay.retreatButton = overlay.CreateButton("Retreat", new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-225f, 26f), new Vector2(-30f, 82f));
             overlay.retreatButton.GetComponentInChildren<Text>().text = "RETREAT";
-            overlay.retreatButton.onClick.AddListener(owner.RetreatFromMobile);
+            overlay.retreatButton.onClick.AddListener(() => overlay.game.RetreatFromMobile());
             return overlay;
         }
 
