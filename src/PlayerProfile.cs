@@ -325,7 +325,10 @@ namespace ArchBattle
                     { "showFounderBadge", showFounderBadge }
                 });
             Profile = Normalize(response, PlayerId);
-            // Saving the profile also refreshes the cached DisplayName from the server's copy.
+            // Saving the profile also refreshes the cached DisplayName from the server's copy
+            // when it has one.
+            if (string.IsNullOrWhiteSpace(Profile.DisplayName))
+                Profile.DisplayName = DisplayName;
             DisplayName = Profile.DisplayName;
             return Profile;
         }
