@@ -22,6 +22,7 @@ namespace ArchBattle.Tests
             public readonly LoopbackBackend Server;
             public string ProfileTags = "[\"pvp\"]";
             public int? BanDays;
+            public int ScoresDelay;
             public string Invitations = "[]";
             public string PlayerAlliance = "null", Members = "[]", Applications = "[]";
             public World() { Server = new LoopbackBackend(Answer); }
@@ -41,6 +42,7 @@ namespace ArchBattle.Tests
                     case "ChangeDisplayName": return (200, "{\"Success\":true,\"DisplayName\":\"Vega\"}");
                     case "GetPlayerScore": return (200, "{\"PlayerId\":\"" + me + "\",\"Rank\":40,\"Score\":2960,\"Metadata\":\"{\\\"displayName\\\":\\\"Vega\\\"}\"}");
                     case "GetScores":
+                        Thread.Sleep(ScoresDelay);
                         int offset = (int?)body["options"]?["Offset"] ?? 0, limit = (int?)body["options"]?["Limit"] ?? 100;
                         var rows = Enumerable.Range(offset, Math.Max(0, Math.Min(limit, 1500 - offset))).Select(rank =>
                             new JObject { ["PlayerId"] = rank == 40 ? me : "p" + (rank + 1), ["PlayerName"] = rank == 40 ? "Vega" : "Pilot" + (rank + 1), ["Rank"] = rank, ["Score"] = 3000 - rank });
@@ -51,7 +53,7 @@ namespace ArchBattle.Tests
                     case "GetAdminPlayerAccountStatus":
                         return (200, $"{{\"CanBan\":true,\"IsPermanentlyBanned\":{(BanDays < 0 ? "true" : "false")},\"BanExpiresAtUtc\":{(BanDays > 0 ? "\"" + DateTime.UtcNow.AddDays(BanDays.Value).ToString("o") + "\"" : "null")}}}");
                     case "SetAdminPlayerBan": BanDays = (int)body["banDays"]; return Answer("GetAdminPlayerAccountStatus", body);
-                    case "SavePlayerProfile": return (200, $"{{\"PlayerId\":\"{me}\",\"DisplayName\":\"Vega\",\"CommanderProfileId\":\"{body["commanderProfileId"]}\",\"Bio\":\"{body["bio"]}\",\"Tags\":{body["tags"].ToString(Newtonsoft.Json.Formatting.None)}}}");
+                    case "SavePlayerProfile": return (200, $"{{\"PlayerId\":\"{me}\",\"CommanderProfileId\":\"{body["commanderProfileId"]}\",\"Bio\":\"{body["bio"]}\",\"Tags\":{body["tags"].ToString(Newtonsoft.Json.Formatting.None)}}}");
                     case "GetMonthlyRankingHistory": return (200, $"{{\"Participants\":[{{\"PlayerId\":\"p7\",\"DisplayName\":\"Month{body["month"]}Ace\",\"Rating\":2500}}]}}");
                     case "GetYearlyRanking": return (400, "{\"message\":\"Ranking not finalized\"}");
                     case "ReportPlayerOnline": return (200, "{\"Published\":true}");
@@ -126,6 +128,18 @@ namespace ArchBattle.Tests
             WaitFor(game, "Page 1 / 10");
             Assert.Equal(0, (int)world.Last("GetScores")["options"]["Offset"]);
             Assert.Contains(Engine.Texts, text => text.Text == "Vega" && text.Rect.y > 300f && text.Rect.y < 340f);
+
+            // A league chosen while a load runs, then the popup closed: opening it again loads anew.
+            world.ScoresDelay = 1000;
+            Click(game, "SILVER LEAGUE");
+            Click(game, "BRONZE LEAGUE");
+            game.Key("escape");
+            Thread.Sleep(1500);
+            world.ScoresDelay = 0;
+            game.Seconds(1f);
+            int loads = world.Server.Requests.Count(request => request.Path.EndsWith("/GetScores"));
+            Click(game, "RANKINGS");
+            WaitFor(game, () => world.Server.Requests.Count(request => request.Path.EndsWith("/GetScores")) > loads);
         }
 
         [Fact]
@@ -209,6 +223,8 @@ namespace ArchBattle.Tests
             Assert.Equal("Hold the line!", (string)saved["bio"]);
             Assert.Equal(new[] { "pvp", "arena" }, saved["tags"].Select(tag => (string)tag));
             Assert.True(game.Shows("PvP · Arena Fight"));
+            // The saved copy carries no name, so the name known from the sign-in stays.
+            Assert.Contains(Engine.Texts, text => text.Text == "Vega" && text.Rect.x == 500f && text.Rect.y == 140f);
         }
 
         [Fact]
