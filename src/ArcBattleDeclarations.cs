@@ -642,7 +642,7 @@ namespace ArchBattle
                         hitShake: 0.016f,
                         hitDuration: 0.085f,
                         hitFrequency: 0.65f,
-                        hitFlashDuration: DefaultHitShake,
+                        hitFlashDuration: 0.04f,
                         hitFlashColor: DefaultHitFlashColor);
                 default:
                     return new UnitAnimationParameters(

@@ -739,7 +739,7 @@ namespace ArchBattle
             allianceScroll = GUI.BeginScrollView(
                 listRect,
                 allianceScroll,
-                new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, contentHeight),
+                new Rect(0f, 0f, listRect.width - 18f, contentHeight),
                 false,
                 true);
             for (int index = 0; index < rows.Count; index++)
@@ -822,8 +822,8 @@ namespace ArchBattle
                 GUI.enabled = !allianceLoading && !allianceOperationBusy;
                 if (IsPlayerAllianceLeader)
                 {
-                    GUIStyle smallTab = new GUIStyle(difficultyButtonStyle) { fontSize = AllianceEmblemCount };
-                    GUIStyle smallSelected = new GUIStyle(difficultySelectedStyle) { fontSize = AllianceEmblemCount };
+                    GUIStyle smallTab = new GUIStyle(difficultyButtonStyle) { fontSize = 10 };
+                    GUIStyle smallSelected = new GUIStyle(difficultySelectedStyle) { fontSize = 10 };
                     GUI.Button(
                         AllianceLeaderSettingsTabRect,
                         Localization.T("DATEN", "SETUP"),
@@ -924,7 +924,7 @@ namespace ArchBattle
                 DrawChamferedFrame(
                     rect,
                     selected
-                        ? new Color(accent.r * StoryPinchZoomCooldown, accent.g * StoryPinchZoomCooldown, accent.b * StoryPinchZoomCooldown, 1f)
+                        ? new Color(accent.r * 0.18f, accent.g * 0.18f, accent.b * 0.18f, 1f)
                         : (Color)new Color32(9, 25, 38, 255),
                     accent,
                     selected ? 3 : 1,
@@ -966,7 +966,7 @@ namespace ArchBattle
             }
             else
             {
-                allianceScroll = GUI.BeginScrollView(AllianceListRect, allianceScroll, new Rect(0f, 0f, AllianceListRect.width - StoryMapDragThreshold, Mathf.Max(AllianceListRect.height, matches * 39f)), false, true);
+                allianceScroll = GUI.BeginScrollView(AllianceListRect, allianceScroll, new Rect(0f, 0f, AllianceListRect.width - 18f, Mathf.Max(AllianceListRect.height, matches * 39f)), false, true);
                 GUIStyle statusStyle = new GUIStyle(rankingMutedStyle);
                 int row = 0;
                 for (int index = 0; index < alliances.Count; index++)

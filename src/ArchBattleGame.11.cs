@@ -19,8 +19,8 @@ namespace ArchBattle
             bool previousEnabled = GUI.enabled;
             if (createNew)
             {
-                GUIStyle smallTabStyle = new GUIStyle(difficultyButtonStyle) { fontSize = AllianceEmblemCount };
-                GUIStyle compact = new GUIStyle(difficultySelectedStyle) { fontSize = AllianceEmblemCount };
+                GUIStyle smallTabStyle = new GUIStyle(difficultyButtonStyle) { fontSize = 10 };
+                GUIStyle compact = new GUIStyle(difficultySelectedStyle) { fontSize = 10 };
                 GUI.Button(AllianceSettingsTabRect, Localization.T("DATEN", "SETUP"), !allianceMembersView && !allianceApplicationsView && !allianceDescriptionPopupOpen ? compact : smallTabStyle);
                 GUI.Button(AllianceDescriptionTabRect, Localization.T("BESCHREIBUNG", "DESCRIPTION"), allianceDescriptionPopupOpen ? compact : smallTabStyle);
             }
@@ -52,7 +52,7 @@ namespace ArchBattle
             // Leaders see the form shifted 60 pixels up, and every label below uses the same
             // offset to stay aligned.
             float managementYOffset = leader ? -60f : 0f;
-            GUI.Label(new Rect(940f, 280f + managementYOffset, 220f, StoryMapDragThreshold), Localization.T("Allianzname", "Alliance name"), rankingHeaderStyle);
+            GUI.Label(new Rect(940f, 280f + managementYOffset, 220f, 18f), Localization.T("Allianzname", "Alliance name"), rankingHeaderStyle);
             GUI.SetNextControlName("AllianceName");
             allianceCreateName = GUI.TextField(AlliancePanelContentRect(AllianceNameRect), allianceCreateName ?? string.Empty, 30, rankingInputStyle);
             if (focusAllianceName)
@@ -60,7 +60,7 @@ namespace ArchBattle
                 GUI.FocusControl("AllianceName");
                 focusAllianceName = false;
             }
-            GUI.Label(new Rect(940f, 331f + managementYOffset, 220f, StoryMapDragThreshold), Localization.T("Allianz-Tag (2–5)", "Alliance tag (2–5)"), rankingHeaderStyle);
+            GUI.Label(new Rect(940f, 331f + managementYOffset, 220f, 18f), Localization.T("Allianz-Tag (2–5)", "Alliance tag (2–5)"), rankingHeaderStyle);
             GUI.SetNextControlName("AllianceTag");
             // The sanitized tag is written back every frame, so the stored value never holds
             // characters that sanitizing removes.
@@ -71,12 +71,12 @@ namespace ArchBattle
                 focusAllianceTag = false;
             }
             GUI.enabled = previousEnabled && (createNew || leader) && !allianceOperationBusy;
-            GUI.Label(new Rect(940f, 381f + managementYOffset, 220f, StoryMapDragThreshold), Localization.T("Fraktion wählen", "Choose faction"), rankingHeaderStyle);
+            GUI.Label(new Rect(940f, 381f + managementYOffset, 220f, 18f), Localization.T("Fraktion wählen", "Choose faction"), rankingHeaderStyle);
             GUIStyle factionButtonStyle = new GUIStyle(difficultyButtonStyle) { fontSize = 16 };
             GUIStyle selectedFactionButtonStyle = new GUIStyle(difficultySelectedStyle) { fontSize = 16 };
             GUI.Button(AlliancePanelContentRect(AllianceFactionChoiceRect(0)), "HELION", allianceCreateFaction == 0 ? selectedFactionButtonStyle : factionButtonStyle);
             GUI.Button(AlliancePanelContentRect(AllianceFactionChoiceRect(1)), "DOMINION", allianceCreateFaction == 1 ? selectedFactionButtonStyle : factionButtonStyle);
-            GUI.Label(new Rect(940f, 433f + managementYOffset, 220f, StoryMapDragThreshold), Localization.T("Emblem wählen", "Choose emblem"), rankingHeaderStyle);
+            GUI.Label(new Rect(940f, 433f + managementYOffset, 220f, 18f), Localization.T("Emblem wählen", "Choose emblem"), rankingHeaderStyle);
             if (allianceCreateFaction < 0)
             {
                 GUI.Label(new Rect(940f, 459f + managementYOffset, 220f, 28f), Localization.T("Zuerst Fraktion wählen", "Choose a faction first"), rankingMutedStyle);
@@ -93,7 +93,7 @@ namespace ArchBattle
                 GUIContent content = emblemTexture != null ? new GUIContent(emblemTexture, emblemId) : new GUIContent((emblemIndex + 1).ToString());
                 GUI.Button(AlliancePanelContentRect(AllianceEmblemRect(emblemIndex)), content, emblemIndex == allianceCreateEmblem ? difficultySelectedStyle : difficultyButtonStyle);
             }
-            GUI.Label(new Rect(940f, 516f + managementYOffset, 220f, StoryMapDragThreshold), Localization.T("Rekrutierung", "Recruitment"), rankingHeaderStyle);
+            GUI.Label(new Rect(940f, 516f + managementYOffset, 220f, 18f), Localization.T("Rekrutierung", "Recruitment"), rankingHeaderStyle);
             GUIStyle recruitmentStyle = new GUIStyle(difficultyButtonStyle) { fontSize = 12 };
             GUIStyle selectedRecruitmentStyle = new GUIStyle(difficultySelectedStyle) { fontSize = 12 };
             for (int recruitmentIndex = 0; recruitmentIndex < 3; recruitmentIndex++)
@@ -115,7 +115,7 @@ namespace ArchBattle
             string error = AlliancePanelError();
             GUIStyle statusStyle = new GUIStyle(rankingMutedStyle) { fontSize = 11, alignment = TextAnchor.MiddleLeft };
             statusStyle.normal.textColor = string.IsNullOrEmpty(error) && string.IsNullOrEmpty(allianceError)
-                ? new Color32((byte)RankingPageSize, 225, 150, 255)
+                ? new Color32(100, 225, 150, 255)
                 : MenuRed;
             // Busy states come before errors, and a service error comes before local validation
             // messages.
@@ -144,7 +144,7 @@ namespace ArchBattle
             DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.72f));
             DrawSignalWindowFrame(AllianceDescriptionPopupRect, new Color32(3, 15, 26, 252));
             GUI.Label(new Rect(400f, 140f, 480f, 34f), Localization.T("ALLIANZPROFIL", "ALLIANCE PROFILE"), popupTitleStyle);
-            GUI.Label(new Rect(400f, 174f, 480f, BoardPanelYOffset), Localization.T("BESCHREIBUNG", "DESCRIPTION"), rankingHeaderStyle);
+            GUI.Label(new Rect(400f, 174f, 480f, 22f), Localization.T("BESCHREIBUNG", "DESCRIPTION"), rankingHeaderStyle);
             GUI.SetNextControlName("AllianceDescription");
             // Both drafts are capped at 200 characters, which matches the counters shown below
             // them.
@@ -155,7 +155,7 @@ namespace ArchBattle
                 focusAllianceDescription = false;
             }
             GUI.Label(new Rect(788f, 312f, 92f, 20f), string.Format("{0} / {1}", allianceDescriptionDraft.Length, 200), rankingMutedStyle);
-            GUI.Label(new Rect(400f, 348f, 480f, BoardPanelYOffset), Localization.T("NACHRICHT AN ALLE / HEUTIGES ZIEL", "MESSAGE TO ALL / TODAY'S GOAL"), rankingHeaderStyle);
+            GUI.Label(new Rect(400f, 348f, 480f, 22f), Localization.T("NACHRICHT AN ALLE / HEUTIGES ZIEL", "MESSAGE TO ALL / TODAY'S GOAL"), rankingHeaderStyle);
             GUI.SetNextControlName("AllianceMessageToAll");
             allianceMessageToAllDraft = GUI.TextArea(AllianceMessageToAllTextRect, allianceMessageToAllDraft ?? string.Empty, 200, rankingInputStyle);
             if (focusAllianceMessageToAll)
@@ -211,7 +211,7 @@ namespace ArchBattle
             {
                 // Member rows are 32 high, the step the input handler uses for a click.
                 Rect listRect = AllianceDetailsMemberListRect;
-                allianceDetailMemberScroll = GUI.BeginScrollView(listRect, allianceDetailMemberScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, Mathf.Max(listRect.height, allianceDetailMembers.Count * 32f)), false, true);
+                allianceDetailMemberScroll = GUI.BeginScrollView(listRect, allianceDetailMemberScroll, new Rect(0f, 0f, listRect.width - 18f, Mathf.Max(listRect.height, allianceDetailMembers.Count * 32f)), false, true);
                 for (int index = 0; index < allianceDetailMembers.Count; index++)
                 {
                     AllianceMemberData member = allianceDetailMembers[index];
@@ -274,21 +274,21 @@ namespace ArchBattle
             {
                 Rect listRect = AlliancePanelContentRect(AllianceApplicationListRect);
                 float contentHeight = Mathf.Max(listRect.height - 2f, invitations.Count * 42f);
-                allianceApplicationScroll = GUI.BeginScrollView(listRect, allianceApplicationScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, contentHeight), false, true);
+                allianceApplicationScroll = GUI.BeginScrollView(listRect, allianceApplicationScroll, new Rect(0f, 0f, listRect.width - 18f, contentHeight), false, true);
                 GUIStyle allianceStyle = new GUIStyle(rankingRowStyle) { fontSize = 11 };
-                GUIStyle dateStyle = new GUIStyle(rankingMutedStyle) { fontSize = AllianceEmblemCount };
+                GUIStyle dateStyle = new GUIStyle(rankingMutedStyle) { fontSize = 10 };
                 for (int i = 0; i < invitations.Count; i++)
                 {
                     AllianceInvitationData invitation = invitations[i];
                     float y = i * 42f;
                     GUI.Label(new Rect(4f, y + 2f, 138f, 20f), invitation.AllianceName, allianceStyle);
-                    GUI.Label(new Rect(4f, y + 20f, 138f, StoryMapDragThreshold), invitation.CreatedAt == default ? string.Empty : invitation.CreatedAt.ToString("yyyy-MM-dd"), dateStyle);
+                    GUI.Label(new Rect(4f, y + 20f, 138f, 18f), invitation.CreatedAt == default ? string.Empty : invitation.CreatedAt.ToString("yyyy-MM-dd"), dateStyle);
                     bool wasEnabled = GUI.enabled;
                     GUI.enabled = panelEnabled && !allianceOperationBusy;
                     GUI.Button(new Rect(144f, y + 5f, 31f, 30f), "✓", difficultySelectedStyle);
                     GUI.Button(new Rect(179f, y + 5f, 31f, 30f), "×", difficultyButtonStyle);
                     GUI.enabled = wasEnabled;
-                    DrawSolidRect(new Rect(2f, y + 40f, 208f, 1f), new Color(0.2f, 0.55f, 0.7f, StoryPinchZoomCooldown));
+                    DrawSolidRect(new Rect(2f, y + 40f, 208f, 1f), new Color(0.2f, 0.55f, 0.7f, 0.18f));
                 }
                 GUI.EndScrollView();
             }
@@ -317,21 +317,21 @@ namespace ArchBattle
             // lists. Example: 3 applications give 126 pixels, then the view height minus 2 takes
             // over if it is larger.
             float contentHeight = Mathf.Max(listRect.height - 2f, applications.Count * 42f);
-            allianceApplicationScroll = GUI.BeginScrollView(listRect, allianceApplicationScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, contentHeight), false, true);
+            allianceApplicationScroll = GUI.BeginScrollView(listRect, allianceApplicationScroll, new Rect(0f, 0f, listRect.width - 18f, contentHeight), false, true);
             GUIStyle applicantStyle = new GUIStyle(rankingRowStyle) { fontSize = 11 };
-            GUIStyle applicantPowerStyle = new GUIStyle(rankingMutedStyle) { fontSize = AllianceEmblemCount };
+            GUIStyle applicantPowerStyle = new GUIStyle(rankingMutedStyle) { fontSize = 10 };
             for (int i = 0; i < applications.Count; i++)
             {
                 AllianceApplicationData app = applications[i];
                 float y = i * 42f;
                 GUI.Label(new Rect(4f, y + 2f, 138f, 20f), app.PlayerName + (app.IsBot ? "  [BOT]" : ""), applicantStyle);
-                GUI.Label(new Rect(4f, y + 20f, 138f, StoryMapDragThreshold), FormatAlliancePower(app.Power), applicantPowerStyle);
+                GUI.Label(new Rect(4f, y + 20f, 138f, 18f), FormatAlliancePower(app.Power), applicantPowerStyle);
                 bool wasEnabled = GUI.enabled;
                 GUI.enabled = panelEnabled && !allianceOperationBusy;
                 GUI.Button(new Rect(144f, y + 5f, 31f, 30f), "✓", difficultySelectedStyle);
                 GUI.Button(new Rect(179f, y + 5f, 31f, 30f), "×", difficultyButtonStyle);
                 GUI.enabled = wasEnabled;
-                DrawSolidRect(new Rect(2f, y + 40f, 208f, 1f), new Color(0.2f, 0.55f, 0.7f, StoryPinchZoomCooldown));
+                DrawSolidRect(new Rect(2f, y + 40f, 208f, 1f), new Color(0.2f, 0.55f, 0.7f, 0.18f));
             }
             GUI.EndScrollView();
             if (!string.IsNullOrEmpty(allianceError))
@@ -349,7 +349,7 @@ namespace ArchBattle
             // Member rows are 46 pixels tall instead of 42 because each row carries a role line
             // below the name.
             float contentHeight = Mathf.Max(listRect.height - 2f, members.Count * 46f);
-            allianceApplicationScroll = GUI.BeginScrollView(listRect, allianceApplicationScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, contentHeight), false, true);
+            allianceApplicationScroll = GUI.BeginScrollView(listRect, allianceApplicationScroll, new Rect(0f, 0f, listRect.width - 18f, contentHeight), false, true);
             GUIStyle memberStyle = new GUIStyle(rankingRowStyle) { fontSize = 11 };
             GUIStyle infoStyle = new GUIStyle(rankingMutedStyle) { fontSize = 9 };
             string localPlayerId = playerProfileService?.PlayerId ?? string.Empty;
@@ -359,7 +359,7 @@ namespace ArchBattle
                 AllianceMemberData member = members[i];
                 float y = i * 46f;
                 GUI.Label(new Rect(4f, y + 2f, 133f, 20f), member.PlayerName + (member.IsBot ? "  [BOT]" : "") + "  ›", memberStyle);
-                GUI.Label(new Rect(4f, y + 21f, 136f, StoryMapDragThreshold), AllianceMemberRoleName(member.Role) + " · " + FormatAlliancePower(member.Power), infoStyle);
+                GUI.Label(new Rect(4f, y + 21f, 136f, 18f), AllianceMemberRoleName(member.Role) + " · " + FormatAlliancePower(member.Power), infoStyle);
                 bool wasEnabled = GUI.enabled;
                 // Action buttons are disabled on the local player's own row, so nobody can
                 // promote, hand over leadership to or kick themselves.
@@ -377,7 +377,7 @@ namespace ArchBattle
                     GUI.Button(new Rect(188f, y + 7f, 21f, 28f), "×", difficultyButtonStyle);
                 }
                 GUI.enabled = wasEnabled;
-                DrawSolidRect(new Rect(2f, y + 44f, 208f, 1f), new Color(0.2f, 0.55f, 0.7f, StoryPinchZoomCooldown));
+                DrawSolidRect(new Rect(2f, y + 44f, 208f, 1f), new Color(0.2f, 0.55f, 0.7f, 0.18f));
             }
             GUI.EndScrollView();
             bool resignWasEnabled = GUI.enabled;

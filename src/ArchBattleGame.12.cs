@@ -601,7 +601,7 @@ namespace ArchBattle
             var isBotFallback = onlineManager.IsBotFallbackSetup;
             GUI.Label(
                 new Rect(
-                    PlayerHonorsCellHeight,
+                    110f,
                     44f,
                     1060f,
                     42f),
@@ -614,7 +614,7 @@ namespace ArchBattle
                 : onlineManager.Status;
             GUI.Label(
                 new Rect(
-                    PlayerHonorsCellHeight,
+                    110f,
                     80f,
                     1060f,
                     28f),
@@ -626,9 +626,9 @@ namespace ArchBattle
                 GUI.Label(
                     new Rect(
                         690f,
-                        PlayerHonorsCellWidth,
+                        116f,
                         460f,
-                        BoardY),
+                        38f),
                     Localization.T($"AUTO-START IN 00:{seconds:00}", $"AUTO START IN 00:{seconds:00}"),
                     popupLabelStyle);
             }
@@ -680,7 +680,7 @@ namespace ArchBattle
                     130f,
                     156f,
                     470f,
-                    BoardPanelYOffset),
+                    22f),
                 Localization.T("GRÖSSE", "SIZE"),
                 popupLabelStyle);
             var sizes = new[] { 7, 9, 11, 13, 15 };
@@ -698,7 +698,7 @@ namespace ArchBattle
                     130f,
                     211f,
                     960f,
-                    BoardPanelYOffset),
+                    22f),
                 Localization.T("BIOM", "BIOME"),
                 popupLabelStyle);
             for (var index = 0; index < Enum.GetValues(typeof(MapBiome)).Length; index++)
@@ -724,7 +724,7 @@ namespace ArchBattle
                 : Localization.T("GAST", "GUEST");
             GUI.Label(
                 new Rect(
-                    PlayerHonorsCellHeight,
+                    110f,
                     288f,
                     505f,
                     44f),
@@ -767,7 +767,7 @@ namespace ArchBattle
                     $"Choose up to {hostLimit} Dominion officers and check in.");
             GUI.Label(
                 new Rect(
-                    PlayerHonorsCellHeight,
+                    110f,
                     574f,
                     1060f,
                     36f),
@@ -863,7 +863,7 @@ namespace ArchBattle
             {
                 DrawSolidRect(
                     new Rect(
-                        rect.x + StoryMapDragThreshold,
+                        rect.x + 18f,
                         rect.yMax - 5f,
                         rect.width - 36f,
                         2f),
@@ -943,7 +943,7 @@ namespace ArchBattle
                     900f,
                     347 + index * 41,
                     166f,
-                    BoardY)
+                    38f)
                 : LandscapeRightButtonRect(
                     GraphicMenuRect(),
                     index + 1);

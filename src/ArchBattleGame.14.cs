@@ -10,7 +10,7 @@ namespace ArchBattle
         {
             // The quiet speaker sits to the left of the bar and the loud one sits past its right
             // end.
-            DrawSpeakerIcon(new Rect(rect.x - BoardY, rect.y - 5f, 28f, 32f), false);
+            DrawSpeakerIcon(new Rect(rect.x - 38f, rect.y - 5f, 28f, 32f), false);
             DrawSpeakerIcon(new Rect(rect.xMax + 13f, rect.y - 5f, 31f, 32f), true);
 
             DrawPixelFrame(rect, new Color32(2, 11, 18, 255), new Color32(65, 83, 91, 255), 2f);
@@ -93,7 +93,7 @@ namespace ArchBattle
                 return;
             }
 
-            float borderThickness = panelChrome ? BoardPanelYOffset : 16f;
+            float borderThickness = panelChrome ? 22f : 16f;
             // The panel chrome samples a small corner region of its texture, while the popup
             // chrome samples almost the whole texture minus a margin.
             Rect source = panelChrome
@@ -592,10 +592,10 @@ namespace ArchBattle
             float trace = Mathf.Max(2f, rect.width * 0.045f);
             for (int i = 0; i < 3; i++)
             {
-                float pos = circuit.x + circuit.width * (0.2f + i * ArenaHazardFlight);
+                float pos = circuit.x + circuit.width * (0.2f + i * 0.3f);
                 DrawSolidRect(new Rect(pos, circuit.y - trace * 2f, trace, trace * 2f), Cyan);
                 DrawSolidRect(new Rect(pos, circuit.yMax, trace, trace * 2f), Cyan);
-                pos = circuit.y + circuit.height * (0.2f + i * ArenaHazardFlight);
+                pos = circuit.y + circuit.height * (0.2f + i * 0.3f);
                 DrawSolidRect(new Rect(circuit.x - trace * 2f, pos, trace * 2f, trace), Cyan);
                 DrawSolidRect(new Rect(circuit.xMax, pos, trace * 2f, trace), Cyan);
             }
@@ -640,7 +640,7 @@ namespace ArchBattle
                 // each inner edge.
                 DrawSolidRect(
                     new Rect(inner.x + 12f, inner.yMax - 4f, inner.width - 24f, 2f),
-                    new Color(accent.r, accent.g, accent.b, emphasized ? 0.7f : ArenaHazardFlight));
+                    new Color(accent.r, accent.g, accent.b, emphasized ? 0.7f : 0.3f));
             }
             // The button style is shared. Its text color is set for this label and then reset
             // afterwards, so later users of the style see the default color.
@@ -771,7 +771,7 @@ namespace ArchBattle
                 randomMap);
 
             GUI.Label(
-                new Rect(130f, 156f, 470f, BoardPanelYOffset),
+                new Rect(130f, 156f, 470f, 22f),
                 Localization.T("GRÖSSE", "SIZE"),
                 popupLabelStyle);
             int[] sizes = { 7, 9, 11, 13, 15 };
@@ -787,7 +787,7 @@ namespace ArchBattle
             }
 
             GUI.Label(
-                new Rect(130f, 211f, 960f, BoardPanelYOffset),
+                new Rect(130f, 211f, 960f, 22f),
                 Localization.T("BIOM", "BIOME"),
                 popupLabelStyle);
             // Biome values are assumed to run contiguously from 0, because the loop casts each

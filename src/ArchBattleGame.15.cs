@@ -94,7 +94,7 @@ namespace ArchBattle
 
         private void Hotspot(Rect menuRect, float top, float left, float width, float height)
         {
-            Rect rect = new Rect(menuRect.x + (menuRect.width * left / MysteryExplosionRadius), menuRect.y + (menuRect.height * top / MysteryExplosionRadius), menuRect.width * width / MysteryExplosionRadius, menuRect.height * height / MysteryExplosionRadius);
+            Rect rect = new Rect(menuRect.x + (menuRect.width * left / 100f), menuRect.y + (menuRect.height * top / 100f), menuRect.width * width / 100f, menuRect.height * height / 100f);
             GUI.Button(rect, GUIContent.none, menuHotspotStyle);
         }
 

@@ -306,16 +306,16 @@ namespace ArchBattle
         }
 
         /// <summary>
-        /// Top, left, width and height are fractions over MysteryExplosionRadius of the menu rect,
-        /// so one layout scales to both menu shapes.
+        /// Top, left, width and height are percentages of the menu rect, so one layout scales to
+        /// both menu shapes.
         /// </summary>
         private static Rect MenuRect(Rect menuRect, float top, float left, float width, float height)
         {
             return new Rect(
-                menuRect.x + menuRect.width * left / MysteryExplosionRadius,
-                menuRect.y + menuRect.height * top / MysteryExplosionRadius,
-                menuRect.width * width / MysteryExplosionRadius,
-                menuRect.height * height / MysteryExplosionRadius);
+                menuRect.x + menuRect.width * left / 100f,
+                menuRect.y + menuRect.height * top / 100f,
+                menuRect.width * width / 100f,
+                menuRect.height * height / 100f);
         }
 
         private bool TryGetPointerPress(out Vector2 point)

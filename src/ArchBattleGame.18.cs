@@ -246,7 +246,7 @@ public sealed partial class ArchBattleGame
             // negative or large y, and the group clips them.
             float y = index * rowHeight - botAdministrationScroll.y;
             GUI.Button(new Rect(4f, y, 235f, 28f), bot.DisplayName, smallStyle);
-            GUI.Label(new Rect(240f, y, MysteryExplosionRadius, 28f), bot.Alliance, smallStyle);
+            GUI.Label(new Rect(240f, y, 100f, 28f), bot.Alliance, smallStyle);
             GUI.Label(new Rect(345f, y, 52f, 28f), bot.Skill.ToString(CultureInfo.InvariantCulture), smallStyle);
             GUI.Label(new Rect(405f, y, 70f, 28f), bot.Activity.ToString(CultureInfo.InvariantCulture), smallStyle);
             GUI.Label(new Rect(485f, y, 80f, 28f), bot.Rating.ToString(CultureInfo.InvariantCulture), smallStyle);
@@ -261,8 +261,8 @@ public sealed partial class ArchBattleGame
         {
             var track = new Rect(viewport.width - 9f, 2f, 6f, viewport.height - 4f);
             // The thumb is proportional to the visible fraction of the list, but never smaller
-            // than the minimum height given by BoardPanelYOffset.
-            float thumbHeight = Mathf.Max(BoardPanelYOffset, track.height * viewport.height / totalHeight);
+            // than 22 units.
+            float thumbHeight = Mathf.Max(22f, track.height * viewport.height / totalHeight);
             // The thumb travels the free track length in proportion to the scroll offset, reaching
             // the bottom of the track exactly at maxScroll.
             float thumbY = track.y + (track.height - thumbHeight) * botAdministrationScroll.y / maxScroll;
@@ -507,11 +507,11 @@ public sealed partial class ArchBattleGame
         DrawSignalWindowFrame(new Rect(300f, 95f, 680f, 550f), new Color32(3, 18, 30, 255));
         Color accent = announcement.Type == "Maintenance" ? Orange
             : announcement.Type == "Important" ? MenuRed : Cyan;
-        GUI.Label(new Rect(350f, ArenaDashDistance, 580f, 42f), announcement.Type.ToUpperInvariant(), popupTitleStyle);
+        GUI.Label(new Rect(350f, 125f, 580f, 42f), announcement.Type.ToUpperInvariant(), popupTitleStyle);
         DrawAnnouncementIcon(new Rect(335f, 158f, 76f, 76f),
             announcement.IconId, announcement.Type);
         GUI.color = accent;
-        GUI.Label(new Rect(425f, 175f, 505f, ArenaHazardCell), announcement.Title, popupTitleStyle);
+        GUI.Label(new Rect(425f, 175f, 505f, 50f), announcement.Title, popupTitleStyle);
         GUI.color = Color.white;
         var viewport = new Rect(365f, 235f, 550f, 250f);
         const float scrollbarWidth = 24f;

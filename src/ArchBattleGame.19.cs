@@ -370,7 +370,7 @@ namespace ArchBattle
             catch (Exception error) { adminBugReportMessage = error.Message; }
             finally { adminBugReportBusy = false; }
         }
-        private static Rect BugReportAdminStatusRect(int index) => new Rect(440 + index * 250, 568, 235, BoardY);
+        private static Rect BugReportAdminStatusRect(int index) => new Rect(440 + index * 250, 568, 235, 38f);
         private static void DrawBugReportAdminText(string title, string value, float y, float height, GUIStyle style)
         {
             GUI.Label(new Rect(440, y, 780, 24), title, style);
@@ -445,7 +445,7 @@ namespace ArchBattle
         private void DrawMessagingAdministration()
         {
             DrawSolidRect(new Rect(0, 0, DesignWidth, DesignHeight), new Color(0, 0, 0, 0.86f));
-            DrawSignalWindowFrame(new Rect(MysteryExplosionRadius, 40, 1080, BoardExtent), new Color32(3, 15, 26, 253));
+            DrawSignalWindowFrame(new Rect(100, 40, 1080, 620), new Color32(3, 15, 26, 253));
             GUI.Label(new Rect(300, 75, 680, 55), Localization.T("NACHRICHTEN", "MESSAGING"), popupTitleStyle);
             DrawGraphicMenuButton(MessagingOnlineRect, Localization.T("ONLINE-MELDUNGEN / DISCORD", "ONLINE NOTIFICATIONS / DISCORD"), Orange, true, false);
             GUI.Button(MessagingOnlineRect, GUIContent.none, menuHotspotStyle);

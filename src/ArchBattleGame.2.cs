@@ -27,9 +27,9 @@ namespace ArchBattle
 
         private void DrawAccountManagement()
         {
-            DrawSignalWindowFrame(new Rect(MysteryExplosionRadius, 30f, 1080f, 660f),
+            DrawSignalWindowFrame(new Rect(100f, 30f, 1080f, 660f),
                 new Color32(3, 17, 28, 252));
-            DrawBrandTitle(new Rect(350f, 45f, 580f, ArenaCriticalZoneRadius), TextAnchor.MiddleCenter);
+            DrawBrandTitle(new Rect(350f, 45f, 580f, 65f), TextAnchor.MiddleCenter);
             GUI.Label(new Rect(300f, 108f, 680f, 42f),
                 Localization.T("KONTOVERWALTUNG", "ACCOUNT MANAGEMENT"),
                 popupTitleStyle);
@@ -308,10 +308,10 @@ namespace ArchBattle
         private static void DrawArenaSupplyFallback(Rect rect, Color color, float alpha = 1f)
         {
             Color matte = new Color(0.08f, 0.1f, 0.12f, alpha);
-            Color glass = new Color(color.r * ArenaSupplyClaimDuration, color.g * ArenaSupplyClaimDuration, color.b * ArenaSupplyClaimDuration, alpha);
-            GUI.DrawTexture(new Rect(rect.x + 7f, rect.y + 13f, rect.width - BoardContentYOffset, rect.height - 20f),
+            Color glass = new Color(color.r * 0.65f, color.g * 0.65f, color.b * 0.65f, alpha);
+            GUI.DrawTexture(new Rect(rect.x + 7f, rect.y + 13f, rect.width - 14f, rect.height - 20f),
                 Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, matte, 0f, 5f);
-            GUI.DrawTexture(new Rect(rect.x + 11f, rect.y + 17f, rect.width - BoardPanelYOffset, rect.height - 28f),
+            GUI.DrawTexture(new Rect(rect.x + 11f, rect.y + 17f, rect.width - 22f, rect.height - 28f),
                 Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, glass, 0f, 3f);
             GUI.DrawTexture(new Rect(rect.x + 6f, rect.y + 11f, rect.width - 12f, 10f),
                 Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(color.r, color.g, color.b, alpha), 0f, 3f);
@@ -450,7 +450,7 @@ namespace ArchBattle
             }
             if (arenaSupplyKind == 0) return;
 
-            Rect rect = new Rect(arenaSupplyPosition.x - StoryMapDragThreshold, arenaSupplyPosition.y - StoryMapDragThreshold, 36f, 36f);
+            Rect rect = new Rect(arenaSupplyPosition.x - 18f, arenaSupplyPosition.y - 18f, 36f, 36f);
             bool attackerInside = CanCollectArenaSupply(true) && rect.Overlaps(new Rect(attackerPosition, new Vector2(48f, 48f)));
             bool defenderInside = CanCollectArenaSupply(false) && rect.Overlaps(new Rect(defenderPosition, new Vector2(48f, 48f)));
             // A claim timer builds only while a fighter stays inside without a break. Leaving, or
@@ -598,7 +598,7 @@ namespace ArchBattle
                 Color supplyColor = arenaSupplyKind == 1 ? Orange : Cyan;
                 Vector2 centre = field.position + arenaSupplyPosition;
                 Rect pickup = new Rect(centre.x - 35f, centre.y - 35f, 70f, 70f);
-                GUI.DrawTexture(new Rect(centre.x - 29f, centre.y + 15f, 58f, StoryMapDragThreshold), Texture2D.whiteTexture, ScaleMode.StretchToFill,
+                GUI.DrawTexture(new Rect(centre.x - 29f, centre.y + 15f, 58f, 18f), Texture2D.whiteTexture, ScaleMode.StretchToFill,
                     true, 0f, new Color(supplyColor.r, supplyColor.g, supplyColor.b, 0.35f), 0f, 9f);
                 // Ammo uses textures 0 and 1, heal uses 2 and 3 (chosen by the variant clamped to
                 // 0..1), and shield always uses 4.
@@ -608,10 +608,10 @@ namespace ArchBattle
                 else DrawArenaSupplyFallback(pickup, supplyColor);
                 string label = arenaSupplyKind == 3 ? Localization.T("SCHILD 4s", "SHIELD 4s") :
                     (arenaSupplyKind == 1 ? Localization.T("+5 SCHUSS", "+5 SHOTS") : "+2 HP");
-                GUI.Label(new Rect(centre.x - ArenaCriticalZoneRadius, centre.y - 55f, 130f, 25f), label, smallStyle);
+                GUI.Label(new Rect(centre.x - 65f, centre.y - 55f, 130f, 25f), label, smallStyle);
                 // The bar shrinks over the fixed 7 s lifetime set when the supply spawns.
                 float supplyRemaining = Mathf.Clamp01((arenaSupplyExpiresAt - arenaActionTime) / 7f);
-                GUI.DrawTexture(new Rect(centre.x - BoardPanelYOffset, centre.y + 36f, 44f * supplyRemaining, 3f),
+                GUI.DrawTexture(new Rect(centre.x - 22f, centre.y + 36f, 44f * supplyRemaining, 3f),
                     Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, supplyColor, 0f, 0f);
                 DrawArenaSupplyClaim(centre, 43f);
             }
@@ -642,7 +642,7 @@ namespace ArchBattle
             if (remaining <= 0f || (attacker ? attackerLyraGate : defenderLyraGate).TeleportPending) return;
             Vector2 p = field.position + (attacker ? attackerPosition : defenderPosition);
             GUI.DrawTexture(new Rect(p.x - 10f, p.y - 10f, 68f, 68f), Texture2D.whiteTexture, ScaleMode.StretchToFill,
-                true, 0f, new Color(0.1f, 0.7f, 1f, ArenaHazardFlight), 0f, 34f);
+                true, 0f, new Color(0.1f, 0.7f, 1f, 0.3f), 0f, 34f);
             GUI.Label(new Rect(p.x - 46f, p.y - 35f, 140f, 25f), Localization.T($"SCHILD {remaining:0.0}s", $"SHIELD {remaining:0.0}s"), smallStyle);
         }
     }

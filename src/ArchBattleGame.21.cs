@@ -57,11 +57,11 @@ namespace ArchBattle
             if (!TryGetPointerPress(out var pos)) return;
             // While the confirmation is open it takes every click: only its two buttons act and
             // any other press is swallowed so the editor behind stays inert.
-            if (adminCharacterDeleteConfirmationOpen) { var cancel=new Rect(395f,438f,220f,ArenaHazardCell); var confirm=new Rect(665f,438f,220f,ArenaHazardCell); if(cancel.Contains(pos)){adminCharacterDeleteConfirmationOpen=false;PlayUi();return;}if(confirm.Contains(pos)){DeleteAdminCharacter();PlayUi();} return; }
+            if (adminCharacterDeleteConfirmationOpen) { var cancel=new Rect(395f,438f,220f,50f); var confirm=new Rect(665f,438f,220f,50f); if(cancel.Contains(pos)){adminCharacterDeleteConfirmationOpen=false;PlayUi();return;}if(confirm.Contains(pos)){DeleteAdminCharacter();PlayUi();} return; }
             // The row comes from the click height plus the scroll offset, divided by the row
             // pitch; the 12 built-in entries come first, then the custom ones, and a click past
             // the last row does nothing.
-            var list=new Rect(48f,112f,310f,500f); if(list.Contains(pos)){int row=Mathf.FloorToInt((pos.y-list.y+adminCharacterListScroll.y)/BoardY);int count=12+CustomCharacterCount();if(row>=0&&row<count){OpenAdminCharacterEditor(row);PlayUi();}return;}
+            var list=new Rect(48f,112f,310f,500f); if(list.Contains(pos)){int row=Mathf.FloorToInt((pos.y-list.y+adminCharacterListScroll.y)/38f);int count=12+CustomCharacterCount();if(row>=0&&row<count){OpenAdminCharacterEditor(row);PlayUi();}return;}
             if(new Rect(48f,626f,145f,42f).Contains(pos)){CreateAdminCharacter();PlayUi();return;}
             if(new Rect(205f,626f,153f,42f).Contains(pos)){adminCharacterEditorOpen=false;adminCharacterDraft=null;adminCharacterTextField=AdminCharacterTextField.None;PlayUi();return;}
             // Switching language changes which string the focused field edits, so the cursor is
@@ -85,8 +85,8 @@ namespace ArchBattle
         }
         void DrawAdminCharacterEditor()
         {
-            DrawSolidRect(new Rect(0,0,DesignWidth,DesignHeight),Background);DrawSignalWindowFrame(new Rect(BoardPanelYOffset,BoardPanelYOffset,1236,676),(Color)new Color32(3,17,28,252));
-            GUI.Label(new Rect(48,BoardY,390,42),Localization.T("CHARAKTERE","CHARACTERS"),popupTitleStyle);GUI.Label(new Rect(48,78,330,26),Localization.T("Profile auswählen oder neu anlegen","Select profiles or create a new one"),controlHintStyle);
+            DrawSolidRect(new Rect(0,0,DesignWidth,DesignHeight),Background);DrawSignalWindowFrame(new Rect(22,22,1236,676),(Color)new Color32(3,17,28,252));
+            GUI.Label(new Rect(48,38,390,42),Localization.T("CHARAKTERE","CHARACTERS"),popupTitleStyle);GUI.Label(new Rect(48,78,330,26),Localization.T("Profile auswählen oder neu anlegen","Select profiles or create a new one"),controlHintStyle);
             // The scroll content is at least as tall as the 500-pixel view and grows by 38 per
             // row, matching the rows drawn below.
             int count=12+CustomCharacterCount();var list=new Rect(48,112,310,500);adminCharacterListScroll=GUI.BeginScrollView(list,adminCharacterListScroll,new Rect(0,0,286,Mathf.Max(500,count*38)));
@@ -106,7 +106,7 @@ namespace ArchBattle
             // never shorter than 180.
             GUI.Label(new Rect(410,274,776,26),Localization.T("STORY · STRG+A · SHIFT/STRG+PFEILE · COPY & PASTE","STORY · CTRL+A · SHIFT/CTRL+ARROWS · COPY & PASTE"),controlHintStyle);var storyText=adminCharacterEnglish?adminCharacterDraft.StoryEnglish:adminCharacterDraft.StoryGerman;var storyDisplay=AdminCharacterTextWithCursor(AdminCharacterTextField.Story,storyText);float storyHeight=Mathf.Max(180f,bodyStyle.CalcHeight(new GUIContent(storyDisplay+"\n"),730f)+24f);adminCharacterStoryScroll=GUI.BeginScrollView(new Rect(410,302,776,190),adminCharacterStoryScroll,new Rect(0,0,750,storyHeight));GUI.Label(new Rect(0,0,750,storyHeight),storyDisplay,bodyStyle);GUI.EndScrollView();
             GUI.Label(new Rect(410,508,120,28),Localization.T("BILD","IMAGE"),popupLabelStyle);DrawAdminCharacterTextBox(new Rect(530,508,470,30),AdminCharacterTextField.ImagePath,adminCharacterImagePath,inputStyle);GUI.Button(new Rect(1010,508,176,30),Localization.T("DATEIPFAD LADEN","LOAD FILE PATH"),difficultyButtonStyle);
-            DrawAdminCharacterPortrait(new Rect(1050,548,136,82),adminCharacterDraft);GUI.Label(new Rect(410,545,BoardExtent,42),Localization.T("Pfad per Copy & Paste einfügen (PNG/JPG). Das Bild wird beim Charakter gespeichert.","Paste a PNG/JPG path. The image is stored with the character."),controlHintStyle);
+            DrawAdminCharacterPortrait(new Rect(1050,548,136,82),adminCharacterDraft);GUI.Label(new Rect(410,545,620,42),Localization.T("Pfad per Copy & Paste einfügen (PNG/JPG). Das Bild wird beim Charakter gespeichert.","Paste a PNG/JPG path. The image is stored with the character."),controlHintStyle);
             GUI.Button(new Rect(410,606,180,42),Localization.T("SPEICHERN","SAVE"),difficultySelectedStyle);GUI.Button(new Rect(600,606,180,42),adminCharacterDraft.BuiltInIndex<0?Localization.T("LÖSCHEN","DELETE"):Localization.T("SYSTEMFIGUR","SYSTEM CHARACTER"),difficultyButtonStyle);GUI.Label(new Rect(800,606,385,42),adminCharacterMessage,controlHintStyle);
             if(adminCharacterDeleteConfirmationOpen)DrawAdminCharacterDeleteConfirmation();
         }
@@ -115,7 +115,7 @@ namespace ArchBattle
             DrawSolidRect(new Rect(0,0,DesignWidth,DesignHeight),new Color(0,0,0,.82f));DrawSignalWindowFrame(new Rect(335,205,610,315),(Color)new Color32(4,18,30,255));
             GUI.Label(new Rect(375,232,530,45),Localization.T("CHARAKTER LÖSCHEN?","DELETE CHARACTER?"),popupTitleStyle);
             string name=adminCharacterDraft?.Name??string.Empty;GUI.Label(new Rect(395,300,490,95),Localization.T("Soll „"+name+"“ wirklich dauerhaft gelöscht werden?\n\nDiese Aktion kann nicht rückgängig gemacht werden.","Do you really want to permanently delete “"+name+"”?\n\nThis action cannot be undone."),storyBodyStyle);
-            GUI.Button(new Rect(395,438,220,ArenaHazardCell),Localization.T("ABBRECHEN","CANCEL"),difficultyButtonStyle);GUI.Button(new Rect(665,438,220,ArenaHazardCell),Localization.T("JA, LÖSCHEN","YES, DELETE"),difficultySelectedStyle);
+            GUI.Button(new Rect(395,438,220,50f),Localization.T("ABBRECHEN","CANCEL"),difficultyButtonStyle);GUI.Button(new Rect(665,438,220,50f),Localization.T("JA, LÖSCHEN","YES, DELETE"),difficultySelectedStyle);
         }
         void DrawAdminCharacterTextBox(Rect rect,AdminCharacterTextField field,string value,GUIStyle style)
         {

@@ -798,10 +798,10 @@ namespace ArchBattle
                 creatorTextField = CreatorTextField.None;
             }
             else if (new Rect(920f, 120f, 330f, 32f).Contains(point)) OpenCreatorTextEditor(CreatorTextField.Name);
-            else if (new Rect(828f, 592f, 132f, BoardY).Contains(point)) SaveCreatorMap();
-            else if (new Rect(970f, 592f, 132f, BoardY).Contains(point)) OpenCreatorLibrary();
-            else if (new Rect(1112f, 592f, 138f, BoardY).Contains(point)) TestCreatorMap();
-            else if (new Rect(828f, 640f, 132f, BoardY).Contains(point)) OpenConfirmation(ConfirmationAction.ExitCreator, true);
+            else if (new Rect(828f, 592f, 132f, 38f).Contains(point)) SaveCreatorMap();
+            else if (new Rect(970f, 592f, 132f, 38f).Contains(point)) OpenCreatorLibrary();
+            else if (new Rect(1112f, 592f, 138f, 38f).Contains(point)) TestCreatorMap();
+            else if (new Rect(828f, 640f, 132f, 38f).Contains(point)) OpenConfirmation(ConfirmationAction.ExitCreator, true);
             else if (mapCreatorTab == MapCreatorTab.Map) UpdateMapCreatorMapTabInput(point);
             else if (mapCreatorTab == MapCreatorTab.Mission) UpdateMapCreatorMissionTabInput(point);
             else UpdateMapCreatorStoryTabInput(point);

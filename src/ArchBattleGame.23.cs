@@ -383,7 +383,7 @@ namespace ArchBattle
             DrawChamferedFrame(new Rect(12f, 10f, 1256f, 50f), new Color32(3, 18, 30, 255), new Color32(27, 117, 158, 255), 4f, 10f);
             boardUnitNameStyle.normal.textColor = Orange;
             GUI.Label(new Rect(30f, 13f, 500f, 42f), "LEVEL / MAP CREATOR", boardUnitNameStyle);
-            GUI.Label(new Rect(530f, 15f, DesignHeight, BoardY), Localization.T("Karte, Mission und Story bearbeiten", "Edit map, mission and story"), controlHintStyle);
+            GUI.Label(new Rect(530f, 15f, 720f, 38f), Localization.T("Karte, Mission und Story bearbeiten", "Edit map, mission and story"), controlHintStyle);
 
             DrawChamferedFrame(new Rect(12f, 68f, 790f, 640f), new Color32(3, 15, 25, 255), new Color32(20, 78, 108, 255), 4f, 10f);
             DrawMapCreatorGrid(new Rect(24f, 80f, 766f, 616f));
@@ -399,10 +399,10 @@ namespace ArchBattle
             else if (mapCreatorTab == MapCreatorTab.Mission) DrawMapCreatorMissionTab();
             else DrawMapCreatorStoryTab();
 
-            GUI.Button(new Rect(828f, 592f, 132f, BoardY), Localization.T("SPEICHERN", "SAVE"), difficultyButtonStyle);
-            GUI.Button(new Rect(970f, 592f, 132f, BoardY), Localization.T("BIBLIOTHEK", "LIBRARY"), difficultyButtonStyle);
-            GUI.Button(new Rect(1112f, 592f, 138f, BoardY), creatingAdminQuickMatchTest ? "QUICK MATCH" : Localization.T("TESTEN", "TEST"), difficultySelectedStyle);
-            GUI.Button(new Rect(828f, 640f, 132f, BoardY), Localization.T("ZURÜCK", "BACK"), difficultyButtonStyle);
+            GUI.Button(new Rect(828f, 592f, 132f, 38f), Localization.T("SPEICHERN", "SAVE"), difficultyButtonStyle);
+            GUI.Button(new Rect(970f, 592f, 132f, 38f), Localization.T("BIBLIOTHEK", "LIBRARY"), difficultyButtonStyle);
+            GUI.Button(new Rect(1112f, 592f, 138f, 38f), creatingAdminQuickMatchTest ? "QUICK MATCH" : Localization.T("TESTEN", "TEST"), difficultySelectedStyle);
+            GUI.Button(new Rect(828f, 640f, 132f, 38f), Localization.T("ZURÜCK", "BACK"), difficultyButtonStyle);
             GUI.Label(new Rect(970f, 638f, 280f, 42f), mapCreatorMessage, controlHintStyle);
             // Only one popup is drawn per frame, and the first open flag in this order wins.
             if (creatorSpecialSettingsOpen) DrawCreatorSpecialSettingsPopup();

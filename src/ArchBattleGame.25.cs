@@ -30,8 +30,8 @@ namespace ArchBattle
                 ? "Do you really want to delete the saved override for “" + missionName + "”?\n\nThe built-in template will be used again afterwards."
                 : "Do you really want to delete “" + missionName + "”?\n\nThis custom mission cannot be restored afterwards.";
             GUI.Label(new Rect(365f, 282f, 550f, 105f), Localization.T(germanMessage, englishMessage), storyBodyStyle);
-            GUI.Button(new Rect(365f, 430f, 245f, ArenaHazardCell), Localization.T("ABBRECHEN", "CANCEL"), difficultyButtonStyle);
-            GUI.Button(new Rect(670f, 430f, 245f, ArenaHazardCell), Localization.T("JA, LÖSCHEN", "YES, DELETE"), difficultySelectedStyle);
+            GUI.Button(new Rect(365f, 430f, 245f, 50f), Localization.T("ABBRECHEN", "CANCEL"), difficultyButtonStyle);
+            GUI.Button(new Rect(670f, 430f, 245f, 50f), Localization.T("JA, LÖSCHEN", "YES, DELETE"), difficultySelectedStyle);
         }
 
         /// <summary>
@@ -49,8 +49,8 @@ namespace ArchBattle
             GUI.Label(new Rect(365f, 282f, 550f, 100f), Localization.T(
                 "„" + missionName + "“ existiert bereits.\n\nMöchtest du diesen Eintrag wirklich überschreiben?",
                 "“" + missionName + "” already exists.\n\nDo you really want to overwrite this entry?"), storyBodyStyle);
-            GUI.Button(new Rect(365f, 430f, 245f, ArenaHazardCell), Localization.T("ABBRECHEN", "CANCEL"), difficultyButtonStyle);
-            GUI.Button(new Rect(670f, 430f, 245f, ArenaHazardCell), Localization.T("JA, ÜBERSCHREIBEN", "YES, OVERWRITE"), difficultySelectedStyle);
+            GUI.Button(new Rect(365f, 430f, 245f, 50f), Localization.T("ABBRECHEN", "CANCEL"), difficultyButtonStyle);
+            GUI.Button(new Rect(670f, 430f, 245f, 50f), Localization.T("JA, ÜBERSCHREIBEN", "YES, OVERWRITE"), difficultySelectedStyle);
         }
         /// <summary>
         /// Popup for the special tile at creatorSpecialSettingsCell. Which steppers appear depends
@@ -152,7 +152,7 @@ namespace ArchBattle
         private void DrawCreatorOfficerSettingsPopup()
         {
             DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.82f));
-            DrawSignalWindowFrame(new Rect(190f, BoardY, 900f, 642f), new Color32(4, 18, 30, 255));
+            DrawSignalWindowFrame(new Rect(190f, 38f, 900f, 642f), new Color32(4, 18, 30, 255));
             UnitState officerUnit = CurrentCreatorOfficerUnit();
             // Settings are read only when the unit is flagged as an officer. An empty cell or a
             // plain unit yields null.
@@ -246,7 +246,7 @@ namespace ArchBattle
             DrawCreatorTextBox(new Rect(230f, retreatBoxY, 400f, retreatHeight), CreatorTextField.OfficerRetreatGerman, settings.RetreatStatusGerman, true);
             DrawCreatorTextBox(new Rect(650f, retreatBoxY, 400f, retreatHeight), CreatorTextField.OfficerRetreatEnglish, settings.RetreatStatusEnglish, true);
 
-            GUI.Button(new Rect(795f, BoardExtent, 255f, 40f), Localization.T("ÜBERNEHMEN & SCHLIESSEN", "APPLY & CLOSE"), difficultySelectedStyle);
+            GUI.Button(new Rect(795f, 620f, 255f, 40f), Localization.T("ÜBERNEHMEN & SCHLIESSEN", "APPLY & CLOSE"), difficultySelectedStyle);
         }
 
         /// <summary>
@@ -281,7 +281,7 @@ namespace ArchBattle
                 DrawCreatorOfficerChoice(OfficerChoiceRect(true, index), true, index);
             }
             GUI.Label(new Rect(130f, 584f, 760f, 28f), Localization.T("Für Cassian, Darius, Marcus, Jarek, Elara, Lyra, Talia und Kael sind Spielfeld-Sprites verfügbar.", "Board sprites are available for Cassian, Darius, Marcus, Jarek, Elara, Lyra, Talia, and Kael."), controlHintStyle);
-            GUI.Button(new Rect(925f, BoardExtent, 225f, 40f), Localization.T("SCHLIESSEN", "CLOSE"), difficultyButtonStyle);
+            GUI.Button(new Rect(925f, 620f, 225f, 40f), Localization.T("SCHLIESSEN", "CLOSE"), difficultyButtonStyle);
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace ArchBattle
             // popup.
             DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, .68f));
             DrawSignalWindowFrame(new Rect(250f, 82f, 780f, 568f), new Color32(4, 18, 30, 255));
-            GUI.Label(new Rect(285f, MysteryExplosionRadius, 710f, 44f), Localization.T("CHARAKTER-BIBLIOTHEK", "CHARACTER LIBRARY"), popupTitleStyle);
+            GUI.Label(new Rect(285f, 100f, 710f, 44f), Localization.T("CHARAKTER-BIBLIOTHEK", "CHARACTER LIBRARY"), popupTitleStyle);
             GUI.Label(new Rect(285f, 142f, 710f, 25f), Localization.T("Doppelklick fügt die Referenz an der Cursorposition ein", "Double-click inserts the reference at the cursor"), controlHintStyle);
             int alliedCount = CharacterCount(false);
             int enemyCount = CharacterCount(true);
@@ -117,7 +117,7 @@ namespace ArchBattle
             // fit.
             if (label.Length > 0 && rect.width >= 24f) GUI.Label(new Rect(rect.x + 2f, rect.y + 1f, rect.width - 4f, 16f), label, badgeStyle);
             BoostType boost = model.Boosts[row, column];
-            if (boost != BoostType.None && rect.width >= 24f) GUI.Label(new Rect(rect.xMax - 19f, rect.y + 1f, StoryMapDragThreshold, 16f), BoostCode(boost), boostBadgeStyle);
+            if (boost != BoostType.None && rect.width >= 24f) GUI.Label(new Rect(rect.xMax - 19f, rect.y + 1f, 18f, 16f), BoostCode(boost), boostBadgeStyle);
             UnitState unit = model.Board[row, column];
             if (unit != null)
             {
@@ -400,7 +400,7 @@ namespace ArchBattle
                 Rect ring = new Rect(c.x - unit * 1.9f, c.y - unit * 1.9f, unit * 3.8f, unit * 3.8f);
                 DrawCellOutline(outer, glyph, Mathf.Max(1f, unit * .7f));
                 DrawCellOutline(ring, glyph, Mathf.Max(1f, unit * .6f));
-                DrawSolidRect(new Rect(c.x - unit * ArenaSupplyClaimDuration, c.y - unit * ArenaSupplyClaimDuration, unit * 1.3f, unit * 1.3f), glyph);
+                DrawSolidRect(new Rect(c.x - unit * 0.65f, c.y - unit * 0.65f, unit * 1.3f, unit * 1.3f), glyph);
             }
         }
 

@@ -75,7 +75,7 @@ namespace ArchBattle
 
                 // A tap on this button closes the library. Any other tap outside a slot keeps it
                 // open but still plays the UI sound.
-                if (new Rect(925f, BoardExtent, 225f, 40f).Contains(point))
+                if (new Rect(925f, 620f, 225f, 40f).Contains(point))
                 {
                     creatorOfficerLibraryOpen = false;
                 }
@@ -252,8 +252,7 @@ namespace ArchBattle
                 }
                 else if (new Rect(895f, 344f, 42f, 32f).Contains(point))
                 {
-                    // The upper bound reuses RankingSearchLimit as the HP cap.
-                    settings.MaxHp = Mathf.Min(RankingSearchLimit, settings.MaxHp + 1);
+                    settings.MaxHp = Mathf.Min(50, settings.MaxHp + 1);
                     unit.Hp = settings.MaxHp;
                 }
                 else if (new Rect(440f, 405f, 36f, 32f).Contains(point))
@@ -384,7 +383,7 @@ namespace ArchBattle
                                                 || settings.OfficerId == "talia-rourke" ? 486 : 444, 180f, 34f).Contains(point)) settings.DefeatMode = OfficerDefeatMode.Destroyed;
                 else if (new Rect(230f, settings.OfficerId == "marcus-rhen" || settings.OfficerId == "elara-voss" || settings.OfficerId == "talia-rourke" ? 548 : 512, 400f, settings.OfficerId == "marcus-rhen" || settings.OfficerId == "elara-voss" || settings.OfficerId == "talia-rourke" ? 54 : 82).Contains(point)) FocusCreatorText(CreatorTextField.OfficerRetreatGerman);
                 else if (new Rect(650f, settings.OfficerId == "marcus-rhen" || settings.OfficerId == "elara-voss" || settings.OfficerId == "talia-rourke" ? 548 : 512, 400f, settings.OfficerId == "marcus-rhen" || settings.OfficerId == "elara-voss" || settings.OfficerId == "talia-rourke" ? 54 : 82).Contains(point)) FocusCreatorText(CreatorTextField.OfficerRetreatEnglish);
-                else if (new Rect(795f, BoardExtent, 255f, 40f).Contains(point))
+                else if (new Rect(795f, 620f, 255f, 40f).Contains(point))
                 {
                     creatorOfficerSettingsOpen = false;
                     creatorTextField = CreatorTextField.None;
@@ -480,7 +479,7 @@ namespace ArchBattle
                 else if (type == SpecialTileType.Hospital
                          && new Rect(895f, 525f, 42f, 32f).Contains(point))
                     settings.HealingPerRound = Mathf.Min(
-                        AllianceEmblemCount,
+                        10,
                         settings.HealingPerRound + 1);
                 else if (new Rect(760f, 606f, 235f, 40f).Contains(point))
                 {

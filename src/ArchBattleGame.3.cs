@@ -548,7 +548,7 @@ namespace ArchBattle
             GUI.Label(rect, GUIContent.none, GetPvpPopupButtonStyle());
             // The shared style's colour is changed only for this label and restored right after.
             Color old = popupActionStyle.normal.textColor; popupActionStyle.normal.textColor = !enabled ? new Color32(92, 116, 128, 255) : selected ? (Color32)Orange : new Color32(255, 235, 185, 255);
-            GUI.Label(rect, label, popupActionStyle); popupActionStyle.normal.textColor = old; if (selected) DrawSolidRect(new Rect(rect.x + BoardContentYOffset, rect.yMax - 3f, rect.width - 28f, 2f), Orange);
+            GUI.Label(rect, label, popupActionStyle); popupActionStyle.normal.textColor = old; if (selected) DrawSolidRect(new Rect(rect.x + 14f, rect.yMax - 3f, rect.width - 28f, 2f), Orange);
         }
         private string ChatSmileyDisplay(string text)
         {

@@ -152,7 +152,7 @@ namespace ArchBattle
         void DrawBoard()
         {
             DrawSolidRect(
-                new Rect(CurrentBoardX - BoardContentYOffset, 24f, CurrentBoardExtent + 28f, CurrentBoardHeight + 28f),
+                new Rect(CurrentBoardX - 14f, 24f, CurrentBoardExtent + 28f, CurrentBoardHeight + 28f),
                 new Color32(3, 15, 25, 255));
 
             int visibleRows, visibleColumns, firstRow, firstColumn;

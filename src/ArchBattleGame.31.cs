@@ -91,7 +91,7 @@ namespace ArchBattle
             // The button is drawn with no content so the whole cell rect receives clicks; the
             // highlights after it are drawn over it.
             GUI.Button(rect, GUIContent.none, cellStyle);
-            GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width, 2f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(1f, 1f, 1f, ArenaDashDuration), 0f, 0f);
+            GUI.DrawTexture(new Rect(rect.x, rect.y, rect.width, 2f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(1f, 1f, 1f, 0.16f), 0f, 0f);
             GUI.DrawTexture(new Rect(rect.x, rect.yMax - 2f, rect.width, 2f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(0f, 0f, 0f, 0.48f), 0f, 0f);
             if (legal)
             {
@@ -154,13 +154,13 @@ namespace ArchBattle
             var boostColor = BoostBadgeColor(model.Boosts[row, col]);
             bool hasBoostBadge = boost.Length > 0;
             // The factory badge needs an active order and a cell wide enough to hold it.
-            bool hasFactoryBadge = special == SpecialTileType.Factory && model.FactoryHasOrder[row, col] && rect.width >= BoardY;
+            bool hasFactoryBadge = special == SpecialTileType.Factory && model.FactoryHasOrder[row, col] && rect.width >= 38f;
             if (code.Length > 0)
                 GUI.Label(new Rect(rect.x + 5f, rect.y + 3f, 42f, 20f), code, badgeStyle);
             if (hasBoostBadge)
             {
                 var badge = new Rect(rect.xMax - 29f, rect.y + 4f, 25f, 23f);
-                GUI.DrawTexture(new Rect(badge.x - 2f, badge.y - 2f, badge.width + 4f, badge.height + 4f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(boostColor.r, boostColor.g, boostColor.b, StoryPinchZoomCooldown), 0f, 6f);
+                GUI.DrawTexture(new Rect(badge.x - 2f, badge.y - 2f, badge.width + 4f, badge.height + 4f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(boostColor.r, boostColor.g, boostColor.b, 0.18f), 0f, 6f);
                 DrawChamferedFrame(badge, new Color32(5, 24, 37, 245), boostColor, 2f, 5f);
                 DrawSolidRect(new Rect(badge.x + 6f, badge.y + 4f, badge.width - 12f, 2f), new Color(1f, 1f, 1f, 0.22f));
                 DrawSolidRect(new Rect(badge.x + 5f, badge.yMax - 5f, badge.width - 10f, 2f), new Color(boostColor.r, boostColor.g, boostColor.b, 0.55f));
@@ -169,7 +169,7 @@ namespace ArchBattle
             if (hasFactoryBadge)
             {
                 int turns = model.FactoryTurnsRemaining[row, col];
-                var factoryBadge = new Rect(rect.xMax - 37f, rect.yMax - BoardPanelYOffset, 33f, StoryMapDragThreshold);
+                var factoryBadge = new Rect(rect.xMax - 37f, rect.yMax - 22f, 33f, 18f);
                 DrawChamferedFrame(factoryBadge, new Color32(12, 25, 31, 245), FactoryAccent(row, col), 1f, 3f);
                 // Zero or fewer turns remaining shows OK instead of a count.
                 GUI.Label(factoryBadge, turns > 0 ? turns + "T" : "OK", boostBadgeStyle);
@@ -206,7 +206,7 @@ namespace ArchBattle
                     // airStrikeImpactUntil; the blast grows and the bright core shrinks while both
                     // fade out.
                     float impactProgress = 1f - Mathf.Clamp01((airStrikeImpactUntil - Time.time) / 0.45f);
-                    float blastSize = Mathf.Lerp(rect.width * StoryPinchZoomCooldown, rect.width * 0.82f, impactProgress);
+                    float blastSize = Mathf.Lerp(rect.width * 0.18f, rect.width * 0.82f, impactProgress);
                     GUI.DrawTexture(new Rect(rect.center.x - blastSize * 0.5f, rect.center.y - blastSize * 0.5f, blastSize, blastSize), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(1f, 0.28f, 0.04f, 0.55f * (1f - impactProgress)), 0f, 12f);
                     float coreSize = Mathf.Lerp(rect.width * 0.34f, rect.width * 0.1f, impactProgress);
                     GUI.DrawTexture(new Rect(rect.center.x - coreSize * 0.5f, rect.center.y - coreSize * 0.5f, coreSize, coreSize), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(1f, 0.9f, 0.38f, 0.9f * (1f - impactProgress)), 0f, 4f);
@@ -223,7 +223,7 @@ namespace ArchBattle
             var unitTexture = TextureFor(piece);
             var unitRect = new Rect(rect.x + rect.width * 0.05f, rect.y + rect.height * 0.04f, rect.width * 0.9f, rect.height * 0.79f);
             var ownerAccent = piece.Owner == Player.P1 ? Cyan : Orange;
-            GUI.DrawTexture(new Rect(unitRect.x - 4f, unitRect.y - 4f, unitRect.width + 8f, unitRect.height + 8f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(ownerAccent.r, ownerAccent.g, ownerAccent.b, ArenaDashDuration), 0f, 12f);
+            GUI.DrawTexture(new Rect(unitRect.x - 4f, unitRect.y - 4f, unitRect.width + 8f, unitRect.height + 8f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, new Color(ownerAccent.r, ownerAccent.g, ownerAccent.b, 0.16f), 0f, 12f);
             if (unitTexture != null)
                 GUI.DrawTexture(unitRect, ArmyColorTextureFor(piece, unitTexture), ScaleMode.ScaleToFit, true);
             else
@@ -257,7 +257,7 @@ namespace ArchBattle
                 GUI.Label(new Rect(rect.x + 3f, rect.yMax - 42f, rect.width - 6f, 19f), tacticalModifier, boostBadgeStyle);
             if (piece.IsTransport && piece.HasCargo)
             {
-                float cargoSize = Mathf.Clamp(rect.width * 0.25f, BoardContentYOffset, 20f);
+                float cargoSize = Mathf.Clamp(rect.width * 0.25f, 14f, 20f);
                 var cargoRect = new Rect(unitRect.xMax - cargoSize, unitRect.yMax - cargoSize, cargoSize, cargoSize);
                 DrawChamferedFrame(cargoRect, new Color32(4, 22, 34, 250), ownerAccent, 2f, 4f);
                 GUI.Label(cargoRect, piece.CargoCount.ToString(), boostBadgeStyle);
@@ -273,7 +273,7 @@ namespace ArchBattle
             if (chapterOneMission.Active && chapterOneMission.IsLocked(position))
             {
                 DrawCellOutline(rect, new Color32(190, 110, 255, 255), 3f);
-                GUI.Label(new Rect(rect.x + 2f, rect.yMax - BoardPanelYOffset, rect.width - 4f, 20f), Localization.T("EINGESCHL.", "TRAPPED"), boostBadgeStyle);
+                GUI.Label(new Rect(rect.x + 2f, rect.yMax - 22f, rect.width - 4f, 20f), Localization.T("EINGESCHL.", "TRAPPED"), boostBadgeStyle);
             }
         }
 
@@ -382,7 +382,7 @@ namespace ArchBattle
                 Mathf.Lerp(visibleCell.y - cellSize * 0.75f, visibleCell.center.y,
                     Mathf.SmoothStep(0f, 1f, descentProgress)));
             float canopyWidth = cellSize * 0.56f;
-            float canopyHeight = cellSize * StoryPinchZoomCooldown;
+            float canopyHeight = cellSize * 0.18f;
             // The canopy sits above the crate and closes in by up to 35 percent of its offset as
             // the descent finishes.
             var canopyCenter = containerCenter + new Vector2(0f,
@@ -398,7 +398,7 @@ namespace ArchBattle
             GUI.DrawTexture(new Rect(canopyCenter.x - canopyWidth * 0.1f,
                     canopyCenter.y - canopyHeight * 0.5f, canopyWidth * 0.2f, canopyHeight),
                 Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0f, Orange, 0f,
-                canopyHeight * ArenaHazardFlight);
+                canopyHeight * 0.3f);
             var crate = model.TacticalDrops[tacticalDropAnimationPosition.Row, tacticalDropAnimationPosition.Col];
             var texture = TacticalDropTexture(crate);
             if (texture != null)
@@ -447,7 +447,7 @@ namespace ArchBattle
                     Mathf.Max(1.5f, cell.width * 0.025f), flame);
             }
             DrawArenaVfxRing(cell.center, radius * 0.78f, Mathf.Max(1f, cell.width * 0.014f),
-                new Color(1f, 0.72f, StoryPinchZoomCooldown, 0.45f));
+                new Color(1f, 0.72f, 0.18f, 0.45f));
         }
 
         private Texture2D TacticalDropTexture(TacticalDropType drop)

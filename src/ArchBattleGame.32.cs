@@ -477,7 +477,7 @@ namespace ArchBattle
             if (string.IsNullOrWhiteSpace(title)) title = mission.Name;
             var topBar = new Rect(620f, 68f, 642f, 42f);
             DrawChamferedFrame(topBar, new Color32(6, 25, 39, 255), new Color32(29, 66, 87, 255), 3f, 8f);
-            GUI.Label(new Rect(632f, 70f, 210f, BoardY), $"{Localization.T("RUNDE", "ROUND")} {model.Round:00}", boardRoundStyle);
+            GUI.Label(new Rect(632f, 70f, 210f, 38f), $"{Localization.T("RUNDE", "ROUND")} {model.Round:00}", boardRoundStyle);
             GUI.Label(new Rect(850f, 76f, 400f, 28f), $"{Localization.T("MISSION", "MISSION")} {mission.Mission} · {title.ToUpperInvariant()}", controlHintStyle);
 
             var missionStatus = Localization.Current == GameLanguage.German ? mission.StatusGerman : mission.StatusEnglish;

@@ -190,7 +190,7 @@ bool nyxGhostVisible=ShouldRevealNyxGhost(unit); float hp=(unit.IsNyxGhost&&!nyx
     float textHeight=chapterOneMission.Active||activeStoryMission!=null?0f:71f;
     Rect portraitRect=OfficerPortraitRect(top);
     DrawChamferedFrame(portraitRect,new Color32(4,24,38,255),accent,2f,9f);
-    Rect cell=new Rect(BoardPanelHiddenOffset,top+21f,106f,PlayerHonorsCellWidth);
+    Rect cell=new Rect(645f,top+21f,106f,116f);
     Texture2D unitTexture=TextureFor(unit);
     if(unitTexture!=null)GUI.DrawTexture(cell,ArmyColorTextureFor(unit,unitTexture),ScaleMode.ScaleToFit,true);
     else GUI.Label(cell,unit.IsOfficer?"OFF":UnitRules.Code(unit.Type),subtitleStyle);

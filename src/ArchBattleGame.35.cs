@@ -54,7 +54,7 @@ namespace ArchBattle
             // that case the extra height is free for the longer terrain text.
             float into = chapterOneMission.Active || activeStoryMission != null ? 0f : 71f;
             DrawChamferedFrame(new Rect(636f, top + 13f, 124f, 132f), new Color32(4, 24, 38, 255), yellow, 2f, 9f);
-            Rect icon = new Rect(BoardPanelHiddenOffset, top + 21f, 106f, PlayerHonorsCellWidth);
+            Rect icon = new Rect(645f, top + 21f, 106f, 116f);
             // The background follows a fixed order: special tile first, then connected road, then
             // catalog texture, then custom terrain texture, and finally a rounded block in the
             // terrain colour.
@@ -105,7 +105,7 @@ namespace ArchBattle
             Color cyan = new Color32(37, 221, 255, 255);
             DrawChamferedFrame(new Rect(BoardExtent, top, 642f, 238f), new Color32(3, 20, 32, 255), new Color32(23, 64, 86, 255), 3f, 10f);
             DrawChamferedFrame(new Rect(636f, top + 13f, 124f, 132f), new Color32(4, 24, 38, 255), cyan, 2f, 9f);
-            Rect icon = new Rect(BoardPanelHiddenOffset, top + 21f, 106f, PlayerHonorsCellWidth);
+            Rect icon = new Rect(645f, top + 21f, 106f, 116f);
             if (storyArcTexture != null)
                 GUI.DrawTexture(icon, storyArcTexture, ScaleMode.StretchToFill, true);
             else
@@ -210,20 +210,20 @@ namespace ArchBattle
             // other callers do not inherit the accent.
             Color originalPopupColor = popupLabelStyle.normal.textColor;
             popupLabelStyle.normal.textColor = accent;
-            GUI.Label(new Rect(rect.x + BoardContentYOffset, rect.y + 6f, rect.width - 28f, 25f), heading, popupLabelStyle);
+            GUI.Label(new Rect(rect.x + 14f, rect.y + 6f, rect.width - 28f, 25f), heading, popupLabelStyle);
             popupLabelStyle.normal.textColor = originalPopupColor;
-            Rect viewport = new Rect(rect.x + BoardContentYOffset, rect.y + 34f, rect.width - 28f, rect.height - 43f);
+            Rect viewport = new Rect(rect.x + 14f, rect.y + 34f, rect.width - 28f, rect.height - 43f);
             string body = string.IsNullOrWhiteSpace(text) ? Localization.T("Keine weiteren Hinweise.", "No further guidance.") : text;
             // The scroll position is reset whenever the text changes, so new status text always
             // starts at the top rather than at the old offset.
             if (body != boardStatusScrollContent) { boardStatusScrollContent = body; boardStatusScroll = Vector2.zero; }
-            float height = storyObjectiveStyle.CalcHeight(new GUIContent(body), viewport.width - StoryMapDragThreshold);
+            float height = storyObjectiveStyle.CalcHeight(new GUIContent(body), viewport.width - 18f);
             // Text that fits the viewport is drawn as a plain label without a scroll view. The
             // scroll position is kept at zero, so later overflowing text also starts at the top.
             if (height <= viewport.height) { boardStatusScroll = Vector2.zero; GUI.Label(viewport, body, storyObjectiveStyle); return; }
             // The content is made 4 units taller than the measured text so the last line is not
             // clipped at the bottom of the scroll range.
-            Rect content = new Rect(0f, 0f, viewport.width - StoryMapDragThreshold, height + 4f);
+            Rect content = new Rect(0f, 0f, viewport.width - 18f, height + 4f);
             boardStatusScroll = GUI.BeginScrollView(viewport, boardStatusScroll, content, false, true);
             GUI.Label(new Rect(0f, 0f, content.width, height), body, storyObjectiveStyle);
             GUI.EndScrollView();
@@ -234,7 +234,7 @@ namespace ArchBattle
             GUI.Label(ExpandedButtonBackgroundRect(rect, 0.45f), GUIContent.none, GetPvpPopupButtonStyle());
             // Buttons narrower than 400 use a smaller icon and tighter spacing.
             bool compact = rect.width < 400f;
-            Rect iconRect = new Rect(rect.x + (compact ? 16 : 24), rect.y + 10f, compact ? 44 : 62, rect.height - StoryMapDragThreshold);
+            Rect iconRect = new Rect(rect.x + (compact ? 16 : 24), rect.y + 10f, compact ? 44 : 62, rect.height - 18f);
             DrawBoardButtonIcon(iconRect, icon);
             float labelX = iconRect.xMax + (compact ? 12 : 26);
             GUI.Label(new Rect(labelX, rect.y, rect.xMax - labelX - 10f, rect.height), text, boardButtonLabelStyle);
@@ -275,7 +275,7 @@ namespace ArchBattle
             // negative maximum cannot divide by zero and an overfull value lights at most ten
             // segments. Example: value 7, maximum 10 gives a ratio of 0.7, so seven segments are
             // lit.
-            float ratio = Mathf.Clamp01(value / Mathf.Max(1f, maximum)); float segmentWidth = (bar.width - StoryMapDragThreshold) / 10f;
+            float ratio = Mathf.Clamp01(value / Mathf.Max(1f, maximum)); float segmentWidth = (bar.width - 18f) / 10f;
             for (int i = 0; i < 10; i++)
             {
                 // Segments are lit by rounding up, so any positive value shows at least one

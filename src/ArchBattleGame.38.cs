@@ -208,8 +208,8 @@ public sealed partial class ArchBattleGame : MonoBehaviour
     {
         switch (type)
         {
-            case UnitType.Scout: return new ArenaUnitConfig(2.6f, 14, ArenaDashDuration, 470f, 6f, 0.9f);
-            case UnitType.Soldier: return new ArenaUnitConfig(2.2f, 14, StoryPinchZoomCooldown, 430f, 6f, 1f);
+            case UnitType.Scout: return new ArenaUnitConfig(2.6f, 14, 0.16f, 470f, 6f, 0.9f);
+            case UnitType.Soldier: return new ArenaUnitConfig(2.2f, 14, 0.18f, 430f, 6f, 1f);
             case UnitType.Aircraft: return new ArenaUnitConfig(3f, 9, 0.22f, 520f, 7f, 1.35f);
             case UnitType.Mech: return new ArenaUnitConfig(1.9f, 12, 0.26f, 390f, 8f, 1.25f);
             case UnitType.Tank: return new ArenaUnitConfig(1.2f, 8, 0.38f, 340f, 11f, 1.85f);
@@ -370,7 +370,7 @@ public sealed partial class ArchBattleGame : MonoBehaviour
                 if (screen != ScreenMode.Arena) return;
                 continue;
             }
-            if (b.Position.x < BoardContentXOffset || b.Position.x > 940f) bullets.RemoveAt(i);
+            if (b.Position.x < -20f || b.Position.x > 940f) bullets.RemoveAt(i);
         }
         // The duel ends in a draw only when both sides are out of shots and no projectile, Marcus
         // reserve or collectible ammo could still change it.
@@ -399,9 +399,9 @@ public sealed partial class ArchBattleGame : MonoBehaviour
         // packet cannot drop or double a dash.
         if (localDash) localArenaDashSequence++;
         onlineManager?.SendArenaInput(local, localFire, localRetreat, localArenaDashSequence);
-        // Remote input older than ArenaHazardFlight seconds of unscaled time is treated as idle,
+        // Remote input older than 0.3 seconds of unscaled time is treated as idle,
         // so a stalled connection stops the remote fighter instead of repeating its last input.
-        bool remoteInputIsCurrent = Time.unscaledTime - remoteArenaInputReceivedAt <= ArenaHazardFlight;
+        bool remoteInputIsCurrent = Time.unscaledTime - remoteArenaInputReceivedAt <= 0.3f;
         // The dash flag is consumed at line 358 whether or not the dash could be used, so one
         // remote press triggers at most one dash.
         bool remoteDash = remoteArenaDashPending;
@@ -453,8 +453,8 @@ public sealed partial class ArchBattleGame : MonoBehaviour
         if (!onlineMatch || screen != ScreenMode.Arena || onlineManager?.IsClientOnly != true) return;
         // Positions move part-way toward the host's values to smooth corrections, while HP and
         // shots are taken exactly.
-        attackerPosition = Vector2.Lerp(attackerPosition, authoritativeAttackerPosition, ArenaSupplyClaimDuration);
-        defenderPosition = Vector2.Lerp(defenderPosition, authoritativeDefenderPosition, ArenaSupplyClaimDuration);
+        attackerPosition = Vector2.Lerp(attackerPosition, authoritativeAttackerPosition, 0.65f);
+        defenderPosition = Vector2.Lerp(defenderPosition, authoritativeDefenderPosition, 0.65f);
         attackerHp = authoritativeAttackerHp; defenderHp = authoritativeDefenderHp;
         attackerShots = authoritativeAttackerShots; defenderShots = authoritativeDefenderShots;
         ApplyArenaAction(action);
@@ -483,7 +483,7 @@ public sealed partial class ArchBattleGame : MonoBehaviour
     private bool UpdateArenaPanelInput()
     {
         if (!TryGetPointerPress(out Vector2 p)) return false;
-        if (new Rect(BoardPanelYOffset, 620f, 210f, 70f).Contains(p))
+        if (new Rect(22f, 620f, 210f, 70f).Contains(p))
         {
             arenaPaused = !arenaPaused;
             PlayUi();

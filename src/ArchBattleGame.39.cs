@@ -23,7 +23,7 @@ namespace ArchBattle
                 // widens the firing chance. Phase 0 closes in sooner and may dash.
                 ai.Phase = (ai.Phase + 1) % 3;
                 ai.PhaseTimer = ai.Phase == 2
-                    ? UnityEngine.Random.Range(ArenaSupplyClaimDuration, 1.1f)
+                    ? UnityEngine.Random.Range(0.65f, 1.1f)
                     : UnityEngine.Random.Range(1.2f, 2f);
                 // Zeroing the decision timer makes the new phase pick a direction on this same
                 // frame rather than after the old decision expires.
@@ -70,8 +70,8 @@ namespace ArchBattle
                 // The target lane is kept inside 30..385 so the unit never steers toward the arena
                 // edge.
                 float targetOffsetY = Mathf.Clamp(target.y + laneOffset, 30f, 385f) - unit.y;
-                float verticalDirection = Mathf.Abs(targetOffsetY) < BoardContentYOffset
-                    ? UnityEngine.Random.Range(-0.3f, ArenaHazardFlight) : Mathf.Sign(targetOffsetY);
+                float verticalDirection = Mathf.Abs(targetOffsetY) < 14f
+                    ? UnityEngine.Random.Range(-0.3f, 0.3f) : Mathf.Sign(targetOffsetY);
                 ai.Direction = Vector2.ClampMagnitude(
                     new Vector2(horizontalDirection, verticalDirection), 1f);
                 // These overrides are exclusive, and their order sets priority: supply first, then
@@ -97,7 +97,7 @@ namespace ArchBattle
                 }
                 // Dashes happen only while approaching from far away, and only when the landing
                 // point is outside any hazard. The per-decision chance runs from 8 to 28 percent.
-                if (ai.Phase == 0 && distance > 350f && skill >= ArenaHazardFlight
+                if (ai.Phase == 0 && distance > 350f && skill >= 0.3f
                     && !ArenaHazardThreatens(unit + ai.Direction * ArenaDashDistance)
                     && UnityEngine.Random.value < Mathf.Lerp(0.08f, 0.28f, skill))
                 {
@@ -176,7 +176,7 @@ namespace ArchBattle
                 // The unit moves vertically away from the bullet's row, with a small random
                 // horizontal drift.
                 float verticalDirection = bullet.Position.y <= aiCentreY ? 1f : -1f;
-                return new Vector2(UnityEngine.Random.Range(-0.18f, StoryPinchZoomCooldown), verticalDirection).normalized;
+                return new Vector2(UnityEngine.Random.Range(-0.18f, 0.18f), verticalDirection).normalized;
             }
             return Vector2.zero;
         }
@@ -327,7 +327,7 @@ namespace ArchBattle
                 for (int i = -1; i <= 1; i++)
                 {
                     Vector2 signalSource = source + new Vector2(
-                        shotDirection > 0f ? ArenaHazardCell : -4f, 24f + i * 28f);
+                        shotDirection > 0f ? 50f : -4f, 24f + i * 28f);
                     // The vertical speed is chosen so the bullet reaches the target's centre y as
                     // it reaches the target's x. For example, a 300 gap at speed 150 takes 2 s, so
                     // a 60 height difference gives 30 per second. The Max(1) guards against
@@ -360,7 +360,7 @@ namespace ArchBattle
                 {
                     bullets.Add(new Bullet
                     {
-                        Position = source + new Vector2(shotDirection > 0f ? RankingSearchLimit : -4, 24f + barrelVerticalNudge + (barrels == 1 ? 0 : i == 0 ? -5 : 5)),
+                        Position = source + new Vector2(shotDirection > 0f ? 50 : -4, 24f + barrelVerticalNudge + (barrels == 1 ? 0 : i == 0 ? -5 : 5)),
                         Direction = shotDirection,
                         Speed = bulletSpeed,
                         Size = bulletSize,
@@ -476,7 +476,7 @@ namespace ArchBattle
             if (storyElaraSupport)
             {
                 AddElaraSupportShot(attacker, source, shotDirection, -54f, 0.09f);
-                AddElaraSupportShot(attacker, source, shotDirection, 54f, StoryPinchZoomCooldown);
+                AddElaraSupportShot(attacker, source, shotDirection, 54f, 0.18f);
                 if (attacker)
                 {
                     attackerElaraFireLineSalvos--;
@@ -525,7 +525,7 @@ namespace ArchBattle
             var target = (attacker ? defenderPosition : attackerPosition)
                 + new Vector2(24f, 24f);
             var shotSource = source + new Vector2(
-                direction > 0f ? ArenaHazardCell : -4f, 24f + verticalOffset);
+                direction > 0f ? 50f : -4f, 24f + verticalOffset);
             var travelTime = Mathf.Abs(target.x - shotSource.x)
                 / Mathf.Max(1f, config.ProjectileSpeed);
             bullets.Add(new Bullet
@@ -534,7 +534,7 @@ namespace ArchBattle
                 Speed = config.ProjectileSpeed,
                 VerticalSpeed = travelTime > 0f ? (target.y - shotSource.y) / travelTime : 0f,
                 Size = ArenaConfig(UnitType.Soldier).ProjectileSize,
-                DamageScale = ArenaHazardFlight, LaunchAt = Time.time + delay,
+                DamageScale = 0.3f, LaunchAt = Time.time + delay,
                 Type = UnitType.Soldier, Owner = (attacker ? arenaAttacker : arenaDefender).Owner, FromAttacker = attacker
             });
         }
@@ -620,7 +620,7 @@ namespace ArchBattle
                     {
                         gate.GateActive = false;
                         gate.ExitPosition = FindLyraArenaExit(attacker);
-                        gate.EmergeAt = Time.time + ArenaHazardFlight;
+                        gate.EmergeAt = Time.time + 0.3f;
                         gate.ExitRiftUntil = gate.EmergeAt + 0.5f;
                         gate.TeleportPending = true;
                     }
@@ -653,7 +653,7 @@ namespace ArchBattle
             float preferredSide = Mathf.Sign(opponent.x - lyra.x);
             if (preferredSide == 0f) preferredSide = attacker ? 1f : -1f;
             float[] sideDistances = { 76f, 112f };
-            float[] verticalOffsets = { 0f, -70f, 70f, -125f, ArenaDashDistance };
+            float[] verticalOffsets = { 0f, -70f, 70f, -125f, 125f };
             foreach (float sideDistance in sideDistances)
             {
                 foreach (float offset in verticalOffsets)

@@ -419,7 +419,7 @@ namespace ArchBattle
             if (!arenaPaused && arenaCountdownRemaining <= 0.75f
                 && Keyboard.current != null)
             {
-                Rect hintPanel = new Rect(480f, 600f, 305f, StoryPinchZoomThreshold);
+                Rect hintPanel = new Rect(480f, 600f, 305f, 64f);
                 DrawChamferedFrame(
                     hintPanel,
                     new Color32(12, 26, 40, 245),
@@ -441,9 +441,9 @@ namespace ArchBattle
             {
                 GUI.DrawTexture(field, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0,
                     new Color32(24, 31, 35, 255), 0, 4f);
-                for (int x = 0; x < 900; x += RankingSearchLimit)
-                for (int y = 0; y < 465; y += RankingSearchLimit)
-                    if (((x + y) / RankingSearchLimit) % 2 == 0)
+                for (int x = 0; x < 900; x += 50)
+                for (int y = 0; y < 465; y += 50)
+                    if (((x + y) / 50) % 2 == 0)
                         GUI.DrawTexture(new Rect(field.x + x, field.y + y, ArenaHazardCell, ArenaHazardCell),
                             Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0,
                             new Color(1f, 1f, 1f, 0.025f), 0, 0);
@@ -511,16 +511,16 @@ namespace ArchBattle
             DrawArenaHud();
             // Invisible hotspots over the menu areas. The right one exists only while a human
             // controls the attacker.
-            GUI.Button(new Rect(BoardPanelYOffset, BoardExtent, 210f, 70f), GUIContent.none, menuHotspotStyle);
+            GUI.Button(new Rect(22f, 620f, 210f, 70f), GUIContent.none, menuHotspotStyle);
             if (HumanControlsAttacker)
-                GUI.Button(new Rect(1048f, BoardExtent, 210f, 70f), GUIContent.none, menuHotspotStyle);
+                GUI.Button(new Rect(1048f, 620f, 210f, 70f), GUIContent.none, menuHotspotStyle);
             DrawTouchControls();
             // The pause overlay returns early, so the countdown is not drawn while paused.
             if (arenaPaused)
             {
                 GUI.DrawTexture(field, Texture2D.whiteTexture, ScaleMode.StretchToFill,
                     true, 0, new Color(0f, 0f, 0f, 0.68f), 0, 0);
-                GUI.Label(new Rect(410f, 320f, 460f, MysteryExplosionRadius), Localization.T("PAUSE", "PAUSED"), titleStyle);
+                GUI.Label(new Rect(410f, 320f, 460f, 100f), Localization.T("PAUSE", "PAUSED"), titleStyle);
                 return;
             }
             if (arenaCountdownRemaining > 0f)
@@ -531,7 +531,7 @@ namespace ArchBattle
                 // time. For example, 2.3 s left shows ceil(1.55) = 2.
                 string count = arenaCountdownRemaining <= 0.75f ? "FIGHT!"
                     : Mathf.CeilToInt(arenaCountdownRemaining - 0.75f).ToString(CultureInfo.InvariantCulture);
-                GUI.Label(new Rect(field.center.x - 230f, field.center.y - 58f, 460f, PlayerHonorsCellWidth), count, titleStyle);
+                GUI.Label(new Rect(field.center.x - 230f, field.center.y - 58f, 460f, 116f), count, titleStyle);
             }
         }
 
@@ -673,7 +673,7 @@ namespace ArchBattle
                 ? traditionalWinterTexture
                 : TextureFor(unit);
             ArenaUnitVisualState visual = attacker ? attackerUnitVisual : defenderUnitVisual;
-            // Walk distance is sampled once per rendered frame. Jumps of ArenaHazardCell or more
+            // Walk distance is sampled once per rendered frame. Jumps of 50 units or more
             // are not counted as walking. The mech atlas counts almost any movement, while
             // soldiers ignore movement under 0.5.
             if ((traditionalWinterSoldierRender || addressableMechAtlas) && traditionalWinterTexture != null)
@@ -682,7 +682,7 @@ namespace ArchBattle
                 if (visual.WalkSampleFrame != frameCount)
                 {
                     float distance = Vector2.Distance(position, visual.LastWalkPosition);
-                    if (distance > (addressableMechAtlas ? 0.001f : 0.5f) && distance < ArenaHazardCell)
+                    if (distance > (addressableMechAtlas ? 0.001f : 0.5f) && distance < 50f)
                     {
                         visual.WalkDistance += distance;
                         visual.WalkLastMovedAt = Time.time;
@@ -713,17 +713,17 @@ namespace ArchBattle
                 animation.IdleSpeed * visual.Variation.IdleSpeedMultiplier,
                 visual.Variation.IdlePhase);
             Vector2 drawOffset = new Vector2(
-                idleWave * animation.IdleOffset * visual.Variation.IdleOffsetMultiplier * ArenaHazardCell,
+                idleWave * animation.IdleOffset * visual.Variation.IdleOffsetMultiplier * 50f,
                 0f);
             float fireElapsed = now - visual.FireStartedAt;
             drawOffset.x -= visual.FireDirection
                 * animation.FireRecoil
-                * ArenaHazardCell
+                * 50f
                 * UnitSpriteAnimator.EvaluateDecay(fireElapsed, animation.FireDuration);
             drawOffset += UnitSpriteAnimator.EvaluateHitOffset(
                 now - visual.HitStartedAt,
                 animation.HitDuration,
-                animation.HitShake * ArenaHazardCell,
+                animation.HitShake * 50f,
                 animation.HitFrequency);
             // Atlas mechs are drawn with no idle, recoil or shake offset, and no rotation.
             if (addressableMechAtlas) drawOffset = Vector2.zero;

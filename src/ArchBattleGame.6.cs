@@ -92,9 +92,7 @@ namespace ArchBattle
             boostBadgeStyle.normal.textColor = new Color32(255, 242, 202, 255);
             menuHotspotStyle = new GUIStyle(GUI.skin.button);
             menuHotspotStyle.normal.background = MakeTexture(Color.clear);
-            // The hover alpha reuses the StoryPinchZoomCooldown value, so changing that constant
-            // also changes this highlight.
-            menuHotspotStyle.hover.background = MakeTexture(new Color(0.2f, 0.9f, 1f, StoryPinchZoomCooldown));
+            menuHotspotStyle.hover.background = MakeTexture(new Color(0.2f, 0.9f, 1f, 0.18f));
             menuHotspotStyle.active.background = MakeTexture(new Color(0.2f, 0.9f, 1f, 0.32f));
             // Only terrain types that have no texture, or a destroyed one, get a generated
             // fallback.

@@ -25,7 +25,7 @@ namespace ArchBattle
             var title = new GUIStyle(rankingHeaderStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
             title.normal.textColor = arenaOn ? MenuYellow : MenuRed;
             GUI.Label(new Rect(box.x + 16f, box.y + 3f, box.width - 32f, 15f), "CREDITS", title);
-            Rect viewport = new Rect(box.x + StoryMapDragThreshold, box.y + 20f, box.width - 36f, box.height - BoardY);
+            Rect viewport = new Rect(box.x + 18f, box.y + 20f, box.width - 36f, box.height - 38f);
             // With no names the cycle would be a single empty row, so a placeholder text is shown
             // instead.
             if (kickstarterCreditNames.Count == 0)
@@ -84,7 +84,7 @@ namespace ArchBattle
                 // The update notice is placed to the left of the measured version text, which is
                 // right-aligned in its rect.
                 float checkingRight = rect.xMax - versionWidth - 
-                    StoryMapDragThreshold;
+                    18f;
                 GUI.Label(
                     new Rect(
                         checkingRight - checkingWidth,
@@ -132,7 +132,7 @@ namespace ArchBattle
 
             for (int index = 0; index < 16; index++)
             {
-                float loop = Mathf.Repeat(time * (StoryPinchZoomCooldown + (index % 4) * 0.018f) + index * 0.271f, 1f);
+                float loop = Mathf.Repeat(time * (0.18f + (index % 4) * 0.018f) + index * 0.271f, 1f);
                 // An index step of about 2.399 radians, roughly the golden angle, spreads the 16
                 // burst particles evenly around the impact point.
                 float angle = index * 2.399f + Mathf.Sin(time * 1.7f + index * 0.8f) * 0.12f;
@@ -144,7 +144,7 @@ namespace ArchBattle
                 Color color = index % 2 == 0
                     ? new Color(0.68f, 0.95f, 1f, alpha)
                     : new Color(1f, 0.40f, 0.09f, alpha);
-                DrawSoftParticle(particle, (ArenaDashCooldown + (index % 3) * 1.4f) * scale, color);
+                DrawSoftParticle(particle, (3.5f + (index % 3) * 1.4f) * scale, color);
             }
         }
 
@@ -441,12 +441,12 @@ namespace ArchBattle
 
         static Rect RankingsPeriodRect(int index)
         {
-            return new Rect(500f + index * 106f, 63f, MysteryExplosionRadius, 42f);
+            return new Rect(500f + index * 106f, 63f, 100f, 42f);
         }
 
         static Rect RankingsLeagueRect(int index)
         {
-            return new Rect(ArenaCriticalZoneRadius, 223f + index * 98f, 255f, 82f);
+            return new Rect(65f, 223f + index * 98f, 255f, 82f);
         }
 
         void DrawCommanderNamePopup()
@@ -456,7 +456,7 @@ namespace ArchBattle
             GUI.Label(new Rect(340f, 135f, 600f, 54f), playerProfileService.NeedsProfileSetup
                 ? Localization.T("Wie soll Dein Commander heißen?", "What should your commander be called?")
                 : Localization.T("Altersangabe für den Chat", "Age information for chat"), popupTitleStyle);
-            GUI.Label(new Rect(350f, 190f, 580f, BoardY), Localization.T("Dieser Name wird in Deinem Profil, in Online-Partien und in den Ranglisten angezeigt.", "This name is shown in your profile, online matches, and rankings."), rankingMutedStyle);
+            GUI.Label(new Rect(350f, 190f, 580f, 38f), Localization.T("Dieser Name wird in Deinem Profil, in Online-Partien und in den Ranglisten angezeigt.", "This name is shown in your profile, online matches, and rankings."), rankingMutedStyle);
             GUI.SetNextControlName("CommanderName");
             // The name field is editable only while no profile name exists; once set, the popup
             // serves just the age information for chat.
@@ -891,7 +891,7 @@ namespace ArchBattle
             GUI.Label(
                 playerProfileOwnDeleteConfirmation
                     ? new Rect(340f, 165f, 600f, 55f)
-                    : new Rect(425f, 245f, 430f, ArenaHazardCell),
+                    : new Rect(425f, 245f, 430f, 50f),
                 playerProfileOwnDeleteConfirmation
                     ? Localization.T("SPIELKONTO LÖSCHEN?", "DELETE GAME ACCOUNT?")
                     : Localization.T("SPIELER LÖSCHEN?", "DELETE PLAYER?"),

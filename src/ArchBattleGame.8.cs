@@ -569,11 +569,10 @@ namespace ArchBattle
                 return true;
             }
 
-            // Helion and Dominion portraits are spread over two sheets of AllianceEmblemCount
-            // cells each. Numbers above that count use the second sheet, and the modulo turns the
+            // Helion and Dominion portraits are spread over two sheets of 10 cells each. Numbers above that count use the second sheet, and the modulo turns the
             // number into a 0-based cell.
-            bool secondPair = imageNumber > AllianceEmblemCount;
-            cell = (imageNumber - 1) % AllianceEmblemCount;
+            bool secondPair = imageNumber > 10;
+            cell = (imageNumber - 1) % 10;
             sheet = parts[0] == "helion"
                 ? secondPair ? helionCommanderProfiles2 : helionCommanderProfiles1
                 : secondPair ? dominionCommanderProfiles2 : dominionCommanderProfiles1;
@@ -793,7 +792,7 @@ namespace ArchBattle
         void DrawPlayerHonors()
         {
             var cells = PlayerHonorsCells(out float contentHeight);
-            playerHonorsScroll = GUI.BeginScrollView(PlayerHonorsViewportRect, playerHonorsScroll, new Rect(0, 0, PlayerHonorsViewportRect.width - StoryMapDragThreshold, contentHeight), false, true);
+            playerHonorsScroll = GUI.BeginScrollView(PlayerHonorsViewportRect, playerHonorsScroll, new Rect(0, 0, PlayerHonorsViewportRect.width - 18f, contentHeight), false, true);
             AwardCategory? previousCategory = null;
             foreach (var cell in cells)
             {

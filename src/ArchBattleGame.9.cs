@@ -486,7 +486,7 @@ namespace ArchBattle
         {
             DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.76f));
             DrawSignalWindowFrame(ConfirmPanelRect, new Color32(3, 15, 26, 252));
-            GUI.Label(new Rect(425f, 250f, 430f, ArenaHazardCell), Localization.T("NAMEN ÄNDERN?", "CHANGE NAME?"), popupTitleStyle);
+            GUI.Label(new Rect(425f, 250f, 430f, 50f), Localization.T("NAMEN ÄNDERN?", "CHANGE NAME?"), popupTitleStyle);
             // The 30-day lock is only stated here. It is enforced where the rename is confirmed.
             GUI.Label(
                 new Rect(435f, 315f, 410f, 82f),
@@ -583,7 +583,7 @@ namespace ArchBattle
             {
                 // Rows are 38 high, the same step the input handler uses to find the clicked row.
                 Rect listRect = RankingsListRect;
-                rankingScroll = GUI.BeginScrollView(listRect, rankingScroll, new Rect(0f, 0f, listRect.width - StoryMapDragThreshold, Mathf.Max(listRect.height, entries.Count * 38f)), false, true);
+                rankingScroll = GUI.BeginScrollView(listRect, rankingScroll, new Rect(0f, 0f, listRect.width - 18f, Mathf.Max(listRect.height, entries.Count * 38f)), false, true);
                 string ownPlayerId = playerProfileService?.PlayerId;
                 for (int index = 0; index < entries.Count; index++)
                 {
@@ -884,8 +884,8 @@ namespace ArchBattle
             bool selected = rankingLeague == league;
             // A selected tab fills with its league colour at 22% brightness and a thicker border.
             DrawChamferedFrame(rect, selected ? new Color(color.r * 0.22f, color.g * 0.22f, color.b * 0.22f, 1f) : (Color)new Color32(12, 27, 38, 255), color, selected ? 3 : 1, 7f);
-            GUI.Label(new Rect(rect.x + StoryMapDragThreshold, rect.y + 9f, rect.width - 32f, 31f), RankingLeagueName(league), popupLabelStyle);
-            GUI.Label(new Rect(rect.x + StoryMapDragThreshold, rect.y + 41f, rect.width - 32f, 27f), RankingLeagueRange(league), rankingMutedStyle);
+            GUI.Label(new Rect(rect.x + 18f, rect.y + 9f, rect.width - 32f, 31f), RankingLeagueName(league), popupLabelStyle);
+            GUI.Label(new Rect(rect.x + 18f, rect.y + 41f, rect.width - 32f, 27f), RankingLeagueRange(league), rankingMutedStyle);
             GUI.Button(rect, GUIContent.none, menuHotspotStyle);
         }
 
@@ -1053,7 +1053,7 @@ namespace ArchBattle
             for (int index = 0; index < 5; index++)
             {
                 DrawSolidRect(new Rect(icon.x + 3f + index * 3, icon.y + 2f + index * 3, 3f, 3f), crosshair);
-                DrawSolidRect(new Rect(icon.x + BoardContentYOffset - index * 3, icon.y + 2f + index * 3, 3f, 3f), crosshair);
+                DrawSolidRect(new Rect(icon.x + 14f - index * 3, icon.y + 2f + index * 3, 3f, 3f), crosshair);
             }
             DrawSolidRect(new Rect(icon.x + 1f, icon.y + 15f, 7f, 3f), dotColor);
             DrawSolidRect(new Rect(icon.x + 12f, icon.y + 15f, 7f, 3f), dotColor);
@@ -1128,7 +1128,7 @@ namespace ArchBattle
         {
             DrawSolidRect(new Rect(0f, 0f, DesignWidth, DesignHeight), new Color(0f, 0f, 0f, 0.78f));
             DrawSignalWindowFrame(DirectChallengePanelRect, new Color32(3, 15, 26, 252));
-            GUI.Label(new Rect(350f, 195f, 580f, ArenaHazardCell), Localization.T("HERAUSFORDERUNG", "CHALLENGE"), popupTitleStyle);
+            GUI.Label(new Rect(350f, 195f, 580f, 50f), Localization.T("HERAUSFORDERUNG", "CHALLENGE"), popupTitleStyle);
             string challenger = string.IsNullOrWhiteSpace(incomingDirectChallenge?.ChallengerName)
                 ? Localization.T("Ein Ranglisten-Spieler", "A ranked player")
                 : incomingDirectChallenge.ChallengerName;

@@ -366,11 +366,11 @@ namespace ArchBattle
                 return;
             }
             DrawSignalWindowFrame(
-                new Rect(MysteryExplosionRadius, 30f, 1080f, 660f),
+                new Rect(100f, 30f, 1080f, 660f),
                 new Color32(3, 17, 28, 252)
             );
             DrawBrandTitle(
-                new Rect(350, 45, 580, ArenaCriticalZoneRadius),
+                new Rect(350, 45, 580, 65f),
                 TextAnchor.MiddleCenter
             );
             GUI.Label(
@@ -571,11 +571,11 @@ namespace ArchBattle
             if (adminMonthlyConfirmationOpen)
             {
                 DrawSolidRect(
-                    new Rect(MysteryExplosionRadius, 30f, 1080f, 660f),
+                    new Rect(100f, 30f, 1080f, 660f),
                     new Color(0f, 0f, 0f, 0.80f)
                 );
                 DrawSignalWindowFrame(
-                    new Rect(330, 260, BoardExtent, 210),
+                    new Rect(330, 260, 620, 210),
                     new Color32(3, 17, 28, 255)
                 );
 
@@ -752,11 +752,11 @@ namespace ArchBattle
         private void DrawCreditsAdministration()
         {
             DrawSignalWindowFrame(
-                new Rect(MysteryExplosionRadius, 30f, 1080f, 660f),
+                new Rect(100f, 30f, 1080f, 660f),
                 new Color32(3, 17, 28, 252)
             );
             DrawBrandTitle(
-                new Rect(350f, 45f, 580f, ArenaCriticalZoneRadius),
+                new Rect(350f, 45f, 580f, 65f),
                 TextAnchor.MiddleCenter
             );
             GUI.Label(
@@ -980,11 +980,11 @@ namespace ArchBattle
         private void DrawRewardAdministration()
         {
             DrawSignalWindowFrame(
-                new Rect(MysteryExplosionRadius, 30f, 1080f, 660f),
+                new Rect(100f, 30f, 1080f, 660f),
                 new Color32(3, 17, 28, 252)
             );
             DrawBrandTitle(
-                new Rect(350f, 45f, 580f, ArenaCriticalZoneRadius),
+                new Rect(350f, 45f, 580f, 65f),
                 TextAnchor.MiddleCenter
             );
             GUI.Label(
@@ -1194,26 +1194,26 @@ namespace ArchBattle
                 new Color32(3, 17, 28, 252)
             );
             GUI.Label(
-                new Rect(170f, 52f, 940f, ArenaHazardCell),
+                new Rect(170f, 52f, 940f, 50f),
                 Localization.T("GESCHICHTE BEARBEITEN", "EDIT STORY"),
                 popupTitleStyle
             );
             GUI.Button(
-                new Rect(245f, 112f, 180f, BoardY),
+                new Rect(245f, 112f, 180f, 38f),
                 "DEUTSCH",
                 adminStoryEnglish
                     ? difficultyButtonStyle
                     : difficultySelectedStyle
             );
             GUI.Button(
-                new Rect(435f, 112f, 180f, BoardY),
+                new Rect(435f, 112f, 180f, 38f),
                 "ENGLISH",
                 adminStoryEnglish
                     ? difficultySelectedStyle
                     : difficultyButtonStyle
             );
             GUI.Label(
-                new Rect(635f, 112f, 470f, BoardY),
+                new Rect(635f, 112f, 470f, 38f),
                 Localization.T(
                     "STRG+A/C/X/V · SHIFT+PFEILE",
                     "CTRL+A/C/X/V · SHIFT+ARROWS"
@@ -1230,10 +1230,10 @@ namespace ArchBattle
                 wordWrap = true,
                 alignment = TextAnchor.UpperLeft,
                 padding = new RectOffset(
-                    AllianceEmblemCount,
-                    AllianceEmblemCount,
-                    AllianceEmblemCount,
-                    AllianceEmblemCount
+                    10,
+                    10,
+                    10,
+                    10
                 )
             };
             var viewport = new Rect(165f, 165f, 950f, 405f);
@@ -1282,17 +1282,16 @@ namespace ArchBattle
                 GUIContent.none,
                 menuHotspotStyle
             );
-            // DesignHeight is used here as the x position. The same Rect is used again in
-            // UpdateAdminStoryEditorInput, and both must stay equal.
+            // The same Rect is used again in UpdateAdminStoryEditorInput, and both must stay equal.
             DrawGraphicMenuButton(
-                new Rect(DesignHeight, 605f, 210f, 48f),
+                new Rect(720f, 605f, 210f, 48f),
                 Localization.T("SPEICHERN", "SAVE"),
                 Orange,
                 true,
                 true
             );
             GUI.Button(
-                new Rect(DesignHeight, 605f, 210f, 48f),
+                new Rect(720f, 605f, 210f, 48f),
                 GUIContent.none,
                 menuHotspotStyle
             );
@@ -1313,7 +1312,7 @@ namespace ArchBattle
                 return;
             // Switching language resets the scroll and puts the cursor at the end of the other
             // language's text.
-            if (new Rect(245f, 112f, 180f, BoardY).Contains(pointer))
+            if (new Rect(245f, 112f, 180f, 38f).Contains(pointer))
             {
                 adminStoryEnglish = false;
                 adminStoryScroll = Vector2.zero;
@@ -1321,7 +1320,7 @@ namespace ArchBattle
                 PlayUi();
                 return;
             }
-            if (new Rect(435f, 112f, 180f, BoardY).Contains(pointer))
+            if (new Rect(435f, 112f, 180f, 38f).Contains(pointer))
             {
                 adminStoryEnglish = true;
                 adminStoryScroll = Vector2.zero;
@@ -1341,7 +1340,7 @@ namespace ArchBattle
                 PlayUi();
                 return;
             }
-            if (new Rect(DesignHeight, 605f, 210f, 48f).Contains(pointer))
+            if (new Rect(720f, 605f, 210f, 48f).Contains(pointer))
             {
                 // Both languages are written on every save. Only this button makes edits persist
                 // on the device.
@@ -1423,10 +1422,10 @@ namespace ArchBattle
                 wordWrap = true,
                 alignment = TextAnchor.UpperLeft,
                 padding = new RectOffset(
-                    AllianceEmblemCount,
-                    AllianceEmblemCount,
-                    AllianceEmblemCount,
-                    AllianceEmblemCount
+                    10,
+                    10,
+                    10,
+                    10
                 )
             };
             // Screen coordinates are turned into scroll-content coordinates by subtracting the

@@ -112,7 +112,7 @@ namespace ArchBattle
         /// The second tile is (4, 14), the row-4 crossing of the water column built in
         /// BuildTerrain.
         /// </summary>
-        public bool IsBridgeTile(GridPos position){return position.Equals(EvacuationBridge)||position.Equals(new GridPos(4,Rows));}
+        public bool IsBridgeTile(GridPos position){return position.Equals(EvacuationBridge)||position.Equals(new GridPos(4,14));}
         public bool IsIndustrial(GridPos position){return position.Row>=4&&position.Row<=10&&position.Col>=5&&position.Col<=13;}
 
         /// <summary>User-visible letter/number labels are derived from the same authoritative coordinates.</summary>
@@ -184,9 +184,9 @@ namespace ArchBattle
                 return;
             }
             bool discoveredNow=false;
-            // Finds the arc by round alone once model.Round reaches Rows (14), even if P2 never
+            // Finds the arc by round alone once model.Round reaches 14, even if P2 never
             // takes the mine tile.
-            if(!ArcDiscovered&&model.Round>=Rows)
+            if(!ArcDiscovered&&model.Round>=14)
             {
                 DiscoverArc(); discoveredNow=true;
                 StatusGerman="Dravens Bergungsteam hat die alte Mine lokalisiert. Vier Runden bis zum Dominion-Abzug.";
@@ -511,12 +511,11 @@ namespace ArchBattle
             SetCells(model,TerrainType.Forest,"0,0 0,1 0,2 0,3 0,4 0,5 1,0 1,1 1,2 1,3 1,4 1,5 2,0 2,1 2,2 2,3 2,4 3,1 3,2 3,3 3,4 3,5");
             SetCells(model,TerrainType.Swamp,"10,0 10,1 10,2 10,3 10,4 11,0 11,1 11,2 11,3 11,4 11,5 12,0 12,1 12,2 12,3 12,4 12,5 13,0 13,1 13,2 13,3 13,4 13,5");
             SetCells(model,TerrainType.Hill,"0,17 0,18 0,19 0,20 0,21 0,22 0,23 1,17 1,18 1,19 1,20 1,21 1,22 1,23 2,18 2,19 2,20 2,21 2,22 2,23 3,18 3,19 3,20 3,21 3,22 3,23 4,20 4,21 4,22 4,23 5,21 5,22 5,23 11,19 11,20 11,21 11,22 11,23 12,18 12,19 12,20 12,21 12,22 12,23 13,18 13,19 13,20 13,21 13,22 13,23");
-            // Rows is used here as a column index: column 14 becomes water except at rows 4 and 8,
-            // where the roads cross it.
-            for(int row=0;row<Rows;row++) if(row!=4&&row!=8) model.Terrain[row,Rows]=TerrainType.Water;
+            // Column 14 becomes water except at rows 4 and 8, where the roads cross it.
+            for(int row=0;row<Rows;row++) if(row!=4&&row!=8) model.Terrain[row,14]=TerrainType.Water;
             for(int col=0;col<Columns;col++) model.Terrain[8,col]=TerrainType.Road;
-            // The road on row 4 runs to column Rows (14), so it crosses the water column.
-            for(int col=3;col<=Rows;col++) model.Terrain[4,col]=TerrainType.Road;
+            // The road on row 4 runs to column 14, so it crosses the water column.
+            for(int col=3;col<=14;col++) model.Terrain[4,col]=TerrainType.Road;
             for(int row=4;row<=11;row++) model.Terrain[row,6]=TerrainType.Road;
             // The loop variable is used as the row, so this lays a road down column 10 from row 4
             // to row 8.

@@ -16,7 +16,7 @@ public sealed partial class ArchBattleGame
             // Ghost copies are spaced 13 pixels apart behind the unit. Alpha is divided by the
             // index, so the farthest ghost is the faintest.
             var p = unit - d.Direction * (i * 13f);
-            GUI.DrawTexture(new Rect(p.x + 10, p.y + 10, 28, 28), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(color.r, color.g, color.b, ArenaHazardFlight / i), 0, BoardContentYOffset);
+            GUI.DrawTexture(new Rect(p.x + 10, p.y + 10, 28, 28), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(color.r, color.g, color.b, 0.3f / i), 0, 14f);
         }
     }
 
@@ -48,17 +48,17 @@ public sealed partial class ArchBattleGame
         if (!arenaCriticalZoneActive) return;
         var centre = field.position + ArenaCriticalZoneCentre;
         var pulse = 0.5f + 0.5f * Sin(arenaCriticalZoneRemaining * 5f);
-        var color = new Color(1f, 0.83f, StoryPinchZoomCooldown, 0.9f);
+        var color = new Color(1f, 0.83f, 0.18f, 0.9f);
         DrawEnergyRect(centre.x, centre.y, 130f, 130f, new Color(1f, 0.75f, 0.08f, 0.1f + pulse * 0.07f), ArenaCriticalZoneRadius);
         DrawArenaVfxRing(centre, ArenaCriticalZoneRadius, 2f, color);
-        DrawArenaVfxRing(centre, 58f, 1f, new Color(1f, 0.9f, 0.45f, 0.25f + pulse * ArenaHazardFlight));
+        DrawArenaVfxRing(centre, 58f, 1f, new Color(1f, 0.9f, 0.45f, 0.25f + pulse * 0.3f));
         for (var i = 0; i < 4; i++)
         {
-            var a = i * PI * 0.5f + arenaCriticalZoneRemaining * ArenaHazardFlight;
+            var a = i * PI * 0.5f + arenaCriticalZoneRemaining * 0.3f;
             var dir = new Vector2(Cos(a), Sin(a));
             DrawArenaVfxLine(centre + dir * 49f, centre + dir * 59f, 3f, color);
         }
-        var label = new Rect(centre.x - 155f, centre.y - 108f, 310f, BoardY);
+        var label = new Rect(centre.x - 155f, centre.y - 108f, 310f, 38f);
         GUI.DrawTexture(label, Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(0.06f, 0.045f, 0.015f, 0.9f), 0f, 5f);
         GUI.Label(label, Localization.T($"CRITICAL ZONE · {arenaCriticalZoneRemaining:0.0}s\n+25 % PROJEKTILGESCHWINDIGKEIT", $"CRITICAL ZONE · {arenaCriticalZoneRemaining:0.0}s\n+25% PROJECTILE SPEED"), smallStyle);
         if (IsInArenaCriticalZone(attackerPosition)) DrawArenaCriticalBonus(field.position + attackerPosition);
@@ -68,7 +68,7 @@ public sealed partial class ArchBattleGame
     private void DrawArenaCriticalBonus(Vector2 position)
     {
         DrawArenaVfxRing(position + Vector2.one * 24f, 31f, 1.5f, new Color(1f, 0.9f, 0.4f, 0.8f));
-        GUI.Label(new Rect(position.x - 16f, position.y + 62f, 80f, BoardPanelYOffset), "+25 %", smallStyle);
+        GUI.Label(new Rect(position.x - 16f, position.y + 62f, 80f, 22f), "+25 %", smallStyle);
     }
 
     private void ResetArenaHazard()
@@ -127,11 +127,11 @@ public sealed partial class ArchBattleGame
         var dash = attacker ? attackerDash : defenderDash;
         // A dash is cancelled if either its midpoint or its end would land in the hazard area, so
         // a dash cannot carry the unit into danger.
-        if (dash.Remaining > 0f && (ArenaHazardThreatens(position + dash.Direction * ArenaCriticalZoneRadius)
+        if (dash.Remaining > 0f && (ArenaHazardThreatens(position + dash.Direction * 65f)
             || ArenaHazardThreatens(position + dash.Direction * ArenaDashDistance))) dash.Remaining = 0f;
         // Movement is left unchanged unless the unit is already threatened or its next stretch of
         // travel would enter the area.
-        if (!ArenaHazardThreatens(position) && !ArenaHazardThreatens(position + movement * ArenaCriticalZoneRadius))
+        if (!ArenaHazardThreatens(position) && !ArenaHazardThreatens(position + movement * 65f))
             return movement;
         var avoid = Vector2.zero;
         var best = float.NegativeInfinity;
@@ -143,7 +143,7 @@ public sealed partial class ArchBattleGame
             var hitsWhileEscaping = false;
             // Each of the eight directions is tested by repeating the real movement step, so walls
             // and bounds applied by MoveArenaUnit are honoured during the test.
-            for (var step = 0; step < AllianceEmblemCount; step++)
+            for (var step = 0; step < 10; step++)
             {
                 trial = MoveArenaUnit(trial, dir, 8f);
                 if (ArenaHazardThreatens(trial)) hitsWhileEscaping = true;
@@ -208,7 +208,7 @@ public sealed partial class ArchBattleGame
         if (arenaHazardPhase == 0) return;
         var telegraph = arenaHazardPhase == 1;
         var pulse = 0.5f + 0.5f * Sin(arenaHazardRemaining * 9f);
-        var warningColor = telegraph ? new Color(1f, ArenaSupplyClaimDuration, 0.08f, 0.12f + pulse * 0.12f) : new Color(1f, 0.15f, 0.05f, 0.2f);
+        var warningColor = telegraph ? new Color(1f, 0.65f, 0.08f, 0.12f + pulse * 0.12f) : new Color(1f, 0.15f, 0.05f, 0.2f);
         var area = Offset(arenaHazardArea, field.position);
         var lineColor = telegraph ? new Color(1f, 0.72f, 0.2f, 0.8f) : new Color(1f, 0.28f, 0.08f, 0.95f);
         DrawArenaVfxLine(new Vector2(area.x, area.y), new Vector2(area.xMax, area.y), 2f, lineColor);
@@ -245,7 +245,7 @@ public sealed partial class ArchBattleGame
                     }
                     DrawRotatedEnergyRect(bomb.x - direction.x * 13f, bomb.y - direction.y * 13f, 25f, 8f, new Color(1f, 0.25f, 0.02f, 0.25f), 4f, angle);
                     DrawRotatedEnergyRect(bomb.x - direction.x * 8f, bomb.y - direction.y * 8f, 15f, 3f, new Color(1f, 0.8f, 0.25f, 0.95f), 1.5f, angle);
-                    DrawRotatedEnergyRect(bomb.x, bomb.y, BoardContentYOffset, 6f, new Color(0.2f, 0.25f, ArenaHazardFlight, 1f), 3f, angle);
+                    DrawRotatedEnergyRect(bomb.x, bomb.y, 14f, 6f, new Color(0.2f, 0.25f, 0.3f, 1f), 3f, angle);
                     DrawRotatedEnergyRect(bomb.x + direction.x * 4f, bomb.y + direction.y * 4f, 5f, 4f, new Color(1f, 0.94f, 0.72f, 1f), 2f, angle);
                 }
                 else
@@ -275,12 +275,12 @@ public sealed partial class ArchBattleGame
             var size = 12f + age * 36f;
             DrawEnergyRect(dirt.x, dirt.y, size, size, new Color(0.13f, 0.12f, 0.11f, visibility * 0.4f), size * 0.5f);
         }
-        DrawArenaVfxRing(centre, 8f + age * 75f, 2f * visibility, new Color(1f, ArenaSupplyClaimDuration, 0.2f, visibility * 0.85f));
-        DrawEnergyRect(centre.x, centre.y, 34f * visibility, 34f * visibility, new Color(1f, StoryPinchZoomCooldown, 0.015f, visibility * 0.5f), 17f);
-        DrawEnergyRect(centre.x, centre.y, BoardPanelYOffset * visibility, BoardPanelYOffset * visibility, new Color(1f, ArenaSupplyClaimDuration, 0.06f, visibility), 11f);
+        DrawArenaVfxRing(centre, 8f + age * 75f, 2f * visibility, new Color(1f, 0.65f, 0.2f, visibility * 0.85f));
+        DrawEnergyRect(centre.x, centre.y, 34f * visibility, 34f * visibility, new Color(1f, 0.18f, 0.015f, visibility * 0.5f), 17f);
+        DrawEnergyRect(centre.x, centre.y, 22f * visibility, 22f * visibility, new Color(1f, 0.65f, 0.06f, visibility), 11f);
         DrawEnergyRect(centre.x, centre.y, 12f * visibility * visibility, 12f * visibility * visibility, new Color(1f, 0.98f, 0.83f, visibility), 6f);
         // Directional fragments sell the bomb as the local source instead of another generic burst.
-        for (var i = 0; i < 7; i++) { var a = seed * 0.8f + i * PI * 2f / 7f; var d = new Vector2(Cos(a), Sin(a)); var end = centre + d * (10f + age * (ArenaCriticalZoneRadius + i * 3f)); DrawArenaVfxLine(end - d * (7f * visibility), end, 1.5f, new Color(1f, 0.8f, 0.24f, visibility)); }
+        for (var i = 0; i < 7; i++) { var a = seed * 0.8f + i * PI * 2f / 7f; var d = new Vector2(Cos(a), Sin(a)); var end = centre + d * (10f + age * (65f + i * 3f)); DrawArenaVfxLine(end - d * (7f * visibility), end, 1.5f, new Color(1f, 0.8f, 0.24f, visibility)); }
     }
 
     private static void DrawArenaVfxRing(Vector2 centre, float radius, float thickness, Color color)
@@ -325,8 +325,8 @@ public sealed partial class ArchBattleGame
         var mystery = arenaSupplyKind == 4;
         // The kind is cleared first, so the crate cannot be collected twice.
         arenaSupplyKind = 0; arenaSupplyResultPosition = arenaSupplyPosition; arenaSupplyResultRemaining = 2.2f;
-        // Explodes in one of AllianceEmblemCount rolls.
-        if (mystery && Random.Range(0, AllianceEmblemCount) == 0)
+        // Explodes in one of 10 rolls.
+        if (mystery && Random.Range(0, 10) == 0)
         {
             // The explosion can hit both units.
             arenaSupplyResult = -1; ApplyMysteryExplosion(true); ApplyMysteryExplosion(false);
@@ -365,7 +365,7 @@ public sealed partial class ArchBattleGame
             var col = mystery ? new Color(0.75f, 0.25f, 1f, 1f) : Orange;
             var fixedAt = field.position + arenaSupplyPosition;
             // The landing spot is marked.
-            GUI.DrawTexture(new Rect(fixedAt.x - 40f, fixedAt.y - 12f, 80f, 24f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(col.r, col.g, col.b, ArenaHazardFlight), 0, 12f);
+            GUI.DrawTexture(new Rect(fixedAt.x - 40f, fixedAt.y - 12f, 80f, 24f), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(col.r, col.g, col.b, 0.3f), 0, 12f);
             var crate = fixedAt; var size = 70f;
             // Landing takes 2s, so progress runs from 0 to 1 as the arrival timer falls from 2 to
             // 0.
@@ -376,7 +376,7 @@ public sealed partial class ArchBattleGame
             {
                 size *= Lerp(0.15f, 1f, progress);
                 var remainingHeight = fixedAt.y - field.y;
-                GUI.DrawTexture(new Rect(fixedAt.x - 25f, field.y, ArenaHazardCell, remainingHeight), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(col.r, col.g, col.b, 0.12f + progress * 0.15f), 0, 0);
+                GUI.DrawTexture(new Rect(fixedAt.x - 25f, field.y, 50f, remainingHeight), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(col.r, col.g, col.b, 0.12f + progress * 0.15f), 0, 0);
             }
             var icon = GetArenaSupplyTexture(mystery ? 5 : 6);
             if (icon != null) { var old = GUI.color; if (incoming && mystery) GUI.color = new Color(1, 1, 1, progress); GUI.DrawTexture(new Rect(crate.x - size * 0.5f, crate.y - size * 0.5f, size, size), icon, ScaleMode.ScaleToFit, true); GUI.color = old; }
@@ -408,14 +408,14 @@ public sealed partial class ArchBattleGame
             if ((arenaSupplyResult & 2) != 0) text += (text.Length > 0 ? " + " : "") + "2 HP";
             if ((arenaSupplyResult & 4) != 0) text += (text.Length > 0 ? " + " : "") + Localization.T("SCHILD 4s", "SHIELD 4s");
         }
-        GUI.Label(new Rect(pos.x - 200f, pos.y - ArenaCriticalZoneRadius, 400f, 30f), text, smallStyle);
+        GUI.Label(new Rect(pos.x - 200f, pos.y - 65f, 400f, 30f), text, smallStyle);
     }
 
     private void DrawArenaSupplyParachute(Vector2 crate)
     {
-        var parachute = crate + new Vector2(0, -70f); DrawArenaSupplyRope(parachute + new Vector2(-44, 12), crate + new Vector2(BoardContentXOffset, BoardContentXOffset)); DrawArenaSupplyRope(parachute + new Vector2(44, 12), crate + new Vector2(20, BoardContentXOffset));
-        GUI.DrawTexture(new Rect(parachute.x - ArenaHazardCell, parachute.y - BoardContentYOffset, MysteryExplosionRadius, 32), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(0.85f, 0.88f, 0.75f, 1), 0, 16);
-        GUI.DrawTexture(new Rect(parachute.x - 12, parachute.y - BoardContentYOffset, 24, 32), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Orange, 0, 8);
+        var parachute = crate + new Vector2(0, -70f); DrawArenaSupplyRope(parachute + new Vector2(-44, 12), crate + new Vector2(-20, -20)); DrawArenaSupplyRope(parachute + new Vector2(44, 12), crate + new Vector2(20, -20));
+        GUI.DrawTexture(new Rect(parachute.x - 50f, parachute.y - 14f, 100f, 32), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, new Color(0.85f, 0.88f, 0.75f, 1), 0, 16);
+        GUI.DrawTexture(new Rect(parachute.x - 12, parachute.y - 14f, 24, 32), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Orange, 0, 8);
     }
 
     private void DrawArenaSupplyRope(Vector2 from, Vector2 to) { var old = GUI.matrix; var d = to - from; RotateGuiAroundDesignPivot(Atan2(d.y, d.x) * Rad2Deg, from); GUI.DrawTexture(new Rect(from.x, from.y, d.magnitude, 2), Texture2D.whiteTexture, ScaleMode.StretchToFill, true, 0, Color.white, 0, 0); GUI.matrix = old; }
