@@ -472,7 +472,7 @@ namespace ArchBattle
 
         private float BoardPanelVisibleAmount => 1f - Mathf.Clamp01(boardPanelOffset / BoardPanelHiddenOffset);
 
-        private float CurrentBoardX => 4f + 20f * BoardPanelVisibleAmount;
+        private float CurrentBoardX => BoardX + 20f * BoardPanelVisibleAmount;
 
         private float CurrentBoardExtent => BoardExtent + boardPanelOffset - 6f * BoardPanelVisibleAmount;
 
@@ -556,17 +556,17 @@ namespace ArchBattle
                     return true;
                 }
 
-                if (storyPinchZoomRemainder >= 64f)
+                if (storyPinchZoomRemainder >= StoryPinchZoomThreshold)
                 {
                     ChangeStoryZoom(-1);
                     storyPinchZoomRemainder = 0f;
-                    storyPinchNextZoomAt = Time.unscaledTime + 0.18f;
+                    storyPinchNextZoomAt = Time.unscaledTime + StoryPinchZoomCooldown;
                 }
-                else if (storyPinchZoomRemainder <= -64f)
+                else if (storyPinchZoomRemainder <= -StoryPinchZoomThreshold)
                 {
                     ChangeStoryZoom(1);
                     storyPinchZoomRemainder = 0f;
-                    storyPinchNextZoomAt = Time.unscaledTime + 0.18f;
+                    storyPinchNextZoomAt = Time.unscaledTime + StoryPinchZoomCooldown;
                 }
 
                 return true;

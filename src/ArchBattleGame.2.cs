@@ -438,7 +438,7 @@ namespace ArchBattle
                     // Special kinds get a 2 s arrival, during which claims build up but cannot
                     // complete, then 5 s of life. Plain kinds expire 7 s after spawning, and the
                     // next spawn is tried 9 s after this one, leaving at least a 2 s gap.
-                    arenaSupplyArrival = arenaSupplyKind >= 4 ? 2f : 0f;
+                    arenaSupplyArrival = arenaSupplyKind >= 4 ? SpecialSupplyArrivalDuration : 0f;
                     arenaSpecialSupplyLife = arenaSupplyKind >= 4 ? 5f : 0f;
                     arenaSupplyExpiresAt = arenaActionTime + 7f; nextArenaSupplyAt = arenaActionTime + 9f;
                     ResetArenaSupplyClaim();
@@ -484,7 +484,7 @@ namespace ArchBattle
             }
             else if (arenaSupplyKind == 3)
             {
-                if (attackerClaimed) attackerShieldRemaining = 4f; else defenderShieldRemaining = 4f;
+                if (attackerClaimed) attackerShieldRemaining = ArenaShieldDuration; else defenderShieldRemaining = ArenaShieldDuration;
             }
             else
             {
@@ -583,8 +583,8 @@ namespace ArchBattle
             arenaHazardRemaining = state.HazardRemaining; arenaHazardImpactRemaining = state.HazardImpactRemaining;
             attackerDash.Cooldown = state.AttackerCooldown; defenderDash.Cooldown = state.DefenderCooldown;
             attackerDash.Remaining = state.AttackerDash; defenderDash.Remaining = state.DefenderDash;
-            attackerShieldRemaining = Mathf.Clamp(state.AttackerShield, 0f, 4f);
-            defenderShieldRemaining = Mathf.Clamp(state.DefenderShield, 0f, 4f);
+            attackerShieldRemaining = Mathf.Clamp(state.AttackerShield, 0f, ArenaShieldDuration);
+            defenderShieldRemaining = Mathf.Clamp(state.DefenderShield, 0f, ArenaShieldDuration);
             attackerDash.Direction = state.AttackerDirection; defenderDash.Direction = state.DefenderDirection;
             arenaSupplyKind = state.SupplyKind; arenaSupplyVariant = state.SupplyVariant; arenaSupplyPosition = state.SupplyPosition;
             arenaSupplyExpiresAt = arenaActionTime + state.SupplyRemaining;

@@ -85,14 +85,14 @@ namespace ArchBattle
         }
         void DrawAdminCharacterEditor()
         {
-            DrawSolidRect(new Rect(0,0,DesignWidth,DesignHeight),Background);DrawSignalWindowFrame(new Rect(22,22,1236,676),(Color)new Color32(3,17,28,252));
+            DrawSolidRect(new Rect(0,0,DesignWidth,DesignHeight),Background);DrawSignalWindowFrame(new Rect(22,22,1236,676),new Color32(3,17,28,252));
             GUI.Label(new Rect(48,38,390,42),Localization.T("CHARAKTERE","CHARACTERS"),popupTitleStyle);GUI.Label(new Rect(48,78,330,26),Localization.T("Profile auswählen oder neu anlegen","Select profiles or create a new one"),controlHintStyle);
             // The scroll content is at least as tall as the 500-pixel view and grows by 38 per
             // row, matching the rows drawn below.
             int count=12+CustomCharacterCount();var list=new Rect(48,112,310,500);adminCharacterListScroll=GUI.BeginScrollView(list,adminCharacterListScroll,new Rect(0,0,286,Mathf.Max(500,count*38)));
             for(int i=0;i<count;i++){var item=CharacterDraftForListIndex(i);string kind=item.IsEnemy?Localization.T("GEGNER","ENEMY"):Localization.T("ALLIANZ","ALLIANCE");GUI.Button(new Rect(0,i*38,278,32),kind+" · "+item.Name,i==adminCharacterSelection?difficultySelectedStyle:difficultyButtonStyle);}GUI.EndScrollView();
             GUI.Button(new Rect(48,626,145,42),Localization.T("NEU","NEW"),difficultySelectedStyle);GUI.Button(new Rect(205,626,153,42),Localization.T("ZURÜCK","BACK"),difficultyButtonStyle);
-            if(adminCharacterDraft==null)return;DrawChamferedFrame(new Rect(382,86,838,582),(Color)new Color32(4,18,30,255),Orange,3f,9f);
+            if(adminCharacterDraft==null)return;DrawChamferedFrame(new Rect(382,86,838,582),new Color32(4,18,30,255),Orange,3f,9f);
             var inputStyle=new GUIStyle(storyBodyStyle){richText=false,wordWrap=false,alignment=TextAnchor.MiddleLeft,padding=new RectOffset(8,8,5,5)};
             var bodyStyle=new GUIStyle(storyBodyStyle){richText=false,wordWrap=true,alignment=TextAnchor.UpperLeft,padding=new RectOffset(8,8,8,8)};
             GUI.Label(new Rect(410,103,120,28),Localization.T("NAME","NAME"),popupLabelStyle);DrawAdminCharacterTextBox(new Rect(530,103,420,30),AdminCharacterTextField.Name,adminCharacterDraft.Name,inputStyle);
@@ -112,14 +112,14 @@ namespace ArchBattle
         }
         void DrawAdminCharacterDeleteConfirmation()
         {
-            DrawSolidRect(new Rect(0,0,DesignWidth,DesignHeight),new Color(0,0,0,.82f));DrawSignalWindowFrame(new Rect(335,205,610,315),(Color)new Color32(4,18,30,255));
+            DrawSolidRect(new Rect(0,0,DesignWidth,DesignHeight),new Color(0,0,0,.82f));DrawSignalWindowFrame(new Rect(335,205,610,315),new Color32(4,18,30,255));
             GUI.Label(new Rect(375,232,530,45),Localization.T("CHARAKTER LÖSCHEN?","DELETE CHARACTER?"),popupTitleStyle);
             string name=adminCharacterDraft?.Name??string.Empty;GUI.Label(new Rect(395,300,490,95),Localization.T("Soll „"+name+"“ wirklich dauerhaft gelöscht werden?\n\nDiese Aktion kann nicht rückgängig gemacht werden.","Do you really want to permanently delete “"+name+"”?\n\nThis action cannot be undone."),storyBodyStyle);
             GUI.Button(new Rect(395,438,220,50f),Localization.T("ABBRECHEN","CANCEL"),difficultyButtonStyle);GUI.Button(new Rect(665,438,220,50f),Localization.T("JA, LÖSCHEN","YES, DELETE"),difficultySelectedStyle);
         }
         void DrawAdminCharacterTextBox(Rect rect,AdminCharacterTextField field,string value,GUIStyle style)
         {
-            DrawChamferedFrame(rect,(Color)new Color32(2,13,23,255),adminCharacterTextField==field?Orange:(Color)new Color32(22,92,126,255),2f,4f);
+            DrawChamferedFrame(rect,new Color32(2,13,23,255),adminCharacterTextField==field?Orange:(Color)new Color32(22,92,126,255),2f,4f);
             GUI.Label(rect,AdminCharacterTextWithCursor(field,value),style);
         }
         string AdminCharacterTextWithCursor(AdminCharacterTextField field,string value)

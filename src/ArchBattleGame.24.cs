@@ -143,7 +143,7 @@ namespace ArchBattle
 
         private void DrawCreatorStoryCard(Rect rect, CreatorTextField field, string language, string value)
         {
-            Color frame = creatorTextField == field ? (Color)Orange : (Color)new Color32(22, 92, 126, 255);
+            Color frame = creatorTextField == field ? Orange : (Color)new Color32(22, 92, 126, 255);
             DrawChamferedFrame(rect, new Color32(5, 22, 34, 255), frame, 2f, 5f);
             GUI.Label(new Rect(rect.x + 8f, rect.y + 5f, rect.width - 16f, 22f), language, popupLabelStyle);
             string text = StripRichTextForCreator(value ?? string.Empty).Replace("\n", " ").Trim();
@@ -249,7 +249,7 @@ namespace ArchBattle
 
         private void DrawCreatorTextBox(Rect rect, CreatorTextField field, string value, bool multiline)
         {
-            Color frame = creatorTextField == field ? (Color)Orange : (Color)new Color32(22, 92, 126, 255);
+            Color frame = creatorTextField == field ? Orange : (Color)new Color32(22, 92, 126, 255);
             DrawChamferedFrame(rect, new Color32(5, 22, 34, 255), frame, 2f, 4f);
             string shown = value ?? string.Empty;
             if (multiline && shown.Length > 480) shown = shown.Substring(0, 477) + "…";

@@ -133,7 +133,7 @@ public sealed partial class ArchBattleGame : MonoBehaviour
         // there also come from the seeded sequence when rebuilding a persisted arena.
         if (arenaSeed != 0) Random.state = hazardBoardAndObstacleState;
         arenaPaused = false;
-        arenaCountdownRemaining = 3.75f;
+        arenaCountdownRemaining = ArenaCountdownActionDelay + ArenaCountdownFightDuration;
         arenaTouch.Reset();
         remoteArenaMovement = Vector2.zero;
         remoteArenaFire = false;

@@ -26,7 +26,7 @@ namespace ArchBattle
             Vector2 targetPosition = hitAttacker ? defenderPosition : attackerPosition;
             // The impact effect spawns before the dodge roll, so a dodged shot still shows its
             // impact.
-            SpawnImpact(shot.Position, shot.Type, hitAttacker, (int)shot.Owner == (int)Player.P1 ? Cyan : Orange);
+            SpawnImpact(shot.Position, shot.Type, hitAttacker, shot.Owner == Player.P1 ? Cyan : Orange);
             bool targetNearDestructibleCover = IsNearCover(targetPosition);
             TerrainType attackerTerrain = hitAttacker ? model.Terrain[arenaFrom.Row, arenaFrom.Col] : model.Terrain[arenaTo.Row, arenaTo.Col];
             TerrainType defenderTerrain = hitAttacker ? model.Terrain[arenaTo.Row, arenaTo.Col] : model.Terrain[arenaFrom.Row, arenaFrom.Col];
@@ -90,7 +90,7 @@ namespace ArchBattle
             {
                 defenderHp -= damage;
                 // Hits are credited to the shooter's owner.
-                if ((int)arenaAttacker.Owner == (int)Player.P1) hitsP1++; else hitsP2++;
+                if (arenaAttacker.Owner == Player.P1) hitsP1++; else hitsP2++;
                 if (defenderHp <= 0f)
                 {
                     defenderHp = 0f;
@@ -105,7 +105,7 @@ namespace ArchBattle
             else
             {
                 attackerHp -= damage;
-                if ((int)arenaDefender.Owner == (int)Player.P1) hitsP1++; else hitsP2++;
+                if (arenaDefender.Owner == Player.P1) hitsP1++; else hitsP2++;
                 if (attackerHp <= 0f)
                 {
                     attackerHp = 0f;
@@ -214,7 +214,7 @@ namespace ArchBattle
                 {
                     QueueOfficerRetreatStatus(arenaDefender);
                 }
-                else if ((int)arenaDefender.Owner == (int)Player.P1)
+                else if (arenaDefender.Owner == Player.P1)
                 {
                     lossesP1++;
                 }
@@ -240,7 +240,7 @@ namespace ArchBattle
                 {
                     QueueOfficerRetreatStatus(arenaAttacker);
                 }
-                else if ((int)arenaAttacker.Owner == (int)Player.P1)
+                else if (arenaAttacker.Owner == Player.P1)
                 {
                     lossesP1++;
                 }
@@ -416,7 +416,7 @@ namespace ArchBattle
                     "P1 WASD + SPACE + L-SHIFT\nP2 ARROWS + ENTER + R-SHIFT");
             // Control hints appear from the moment FIGHT shows (0.75 s left), and only when a
             // keyboard is present.
-            if (!arenaPaused && arenaCountdownRemaining <= 0.75f
+            if (!arenaPaused && arenaCountdownRemaining <= ArenaCountdownFightDuration
                 && Keyboard.current != null)
             {
                 Rect hintPanel = new Rect(480f, 600f, 305f, 64f);
@@ -529,8 +529,8 @@ namespace ArchBattle
                     true, 0, new Color(0f, 0f, 0f, 0.46f), 0, 0);
                 // The last 0.75 s shows FIGHT. Before that, the count rounds up the remaining
                 // time. For example, 2.3 s left shows ceil(1.55) = 2.
-                string count = arenaCountdownRemaining <= 0.75f ? "FIGHT!"
-                    : Mathf.CeilToInt(arenaCountdownRemaining - 0.75f).ToString(CultureInfo.InvariantCulture);
+                string count = arenaCountdownRemaining <= ArenaCountdownFightDuration ? "FIGHT!"
+                    : Mathf.CeilToInt(arenaCountdownRemaining - ArenaCountdownFightDuration).ToString(CultureInfo.InvariantCulture);
                 GUI.Label(new Rect(field.center.x - 230f, field.center.y - 58f, 460f, 116f), count, titleStyle);
             }
         }
@@ -585,17 +585,17 @@ namespace ArchBattle
         {
             if (onlineMatch)
             {
-                return (int)owner == (int)Player.P1
+                return owner == Player.P1
                     ? onlinePlayerOneName
                     : onlinePlayerTwoName;
             }
             if (quickMatchBotActive)
             {
-                return (int)owner == (int)Player.P1
+                return owner == Player.P1
                     ? CurrentPlayerDisplayName()
                     : CurrentQuickMatchBotName();
             }
-            if ((int)owner == (int)Player.P1)
+            if (owner == Player.P1)
             {
                 return Localization.T("SPIELER 1", "PLAYER 1");
             }
@@ -630,8 +630,8 @@ namespace ArchBattle
             if (!string.IsNullOrWhiteSpace(playerName))
                 return playerName.Trim();
             return Localization.T(
-                (int)player == (int)Player.P1 ? "SPIELER 1" : "SPIELER 2",
-                (int)player == (int)Player.P1 ? "PLAYER 1" : "PLAYER 2");
+                player == Player.P1 ? "SPIELER 1" : "SPIELER 2",
+                player == Player.P1 ? "PLAYER 1" : "PLAYER 2");
         }
 
         /// <summary>
@@ -793,7 +793,7 @@ namespace ArchBattle
         /// </summary>
         static string PrototypeArenaSoldierKey(Player owner, bool facesRight)
         {
-            if ((int)owner == (int)Player.P1)
+            if (owner == Player.P1)
                 return facesRight ? "arena-soldier-v3-blue" : "arena-soldier-v3-blue-left";
             return facesRight ? "arena-soldier-v3-red-right" : "arena-soldier-v3-red";
         }
@@ -823,7 +823,7 @@ namespace ArchBattle
 
         Texture2D PrototypeArenaMechAtlas(Player owner, bool facesRight)
         {
-            string colour = (int)owner == (int)Player.P1 ? "blue" : "red";
+            string colour = owner == Player.P1 ? "blue" : "red";
             string direction = facesRight ? "right" : "left";
             string key = "arena-mech-v2-" + colour + "-" + direction + "-atlas";
             // Unlike the soldier textures, a null atlas is cached and not loaded again. Callers

@@ -346,7 +346,7 @@ namespace ArchBattle
 
                 // Input and simulation start once 0.75 seconds or less of the countdown remain;
                 // the rest of the countdown is still shown while play runs.
-                bool arenaInputReady = arenaCountdownRemaining <= 0.75f;
+                bool arenaInputReady = arenaCountdownRemaining <= ArenaCountdownFightDuration;
                 // If the arena panel consumes the input, the simulation and the Escape handling
                 // skip this frame.
                 if (arenaInputReady && UpdateArenaPanelInput())
@@ -367,7 +367,7 @@ namespace ArchBattle
             {
                 // Escape during the countdown's locked phase falls through and does nothing in the
                 // arena.
-                if (screen == ScreenMode.Arena && arenaCountdownRemaining <= 0.75f)
+                if (screen == ScreenMode.Arena && arenaCountdownRemaining <= ArenaCountdownFightDuration)
                 {
                     arenaPaused = !arenaPaused;
                     return;

@@ -238,7 +238,7 @@ namespace ArchBattle
             material.SetFloat("_ProceduralProfile", definition.ProceduralMaskProfile);
             material.SetFloat("_PaletteProfile", paletteProfile);
             material.SetTexture("_MaskTex", definitionMask == null
-                ? Texture2D.blackTexture : (Texture)definitionMask);
+                ? Texture2D.blackTexture : definitionMask);
 
             var previous = RenderTexture.active;
             var temporary = RenderTexture.GetTemporary(source.width, source.height, 0,

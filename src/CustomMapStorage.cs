@@ -43,7 +43,7 @@ namespace ArchBattle
                 // Only cells that differ from plain grass with no unit, tile, boost or special are
                 // stored, so an untouched board captures as an empty cell list.
                 if (unit != null || terrain != TerrainType.None || !string.IsNullOrEmpty(tile) || boost != BoostType.None || special != SpecialTileType.None)
-                    map.Cells.Add(new CustomMapCell { Row = row, Column = column, Terrain = terrain, TerrainTile = tile, TerrainRotation = model.TerrainTileRotations[row, column], Boost = boost, Special = special, SpecialSettings = special == SpecialTileType.None ? (SpecialTileSettings)null : model.GetSpecialSettings(row, column).Clone(), HasUnit = unit != null, UnitOwner = unit != null ? unit.Owner : Player.P1, UnitType = unit != null ? unit.Type : UnitType.Soldier, Officer = unit != null && unit.IsOfficer ? unit.Officer.Clone() : null });
+                    map.Cells.Add(new CustomMapCell { Row = row, Column = column, Terrain = terrain, TerrainTile = tile, TerrainRotation = model.TerrainTileRotations[row, column], Boost = boost, Special = special, SpecialSettings = special == SpecialTileType.None ? null : model.GetSpecialSettings(row, column).Clone(), HasUnit = unit != null, UnitOwner = unit != null ? unit.Owner : Player.P1, UnitType = unit != null ? unit.Type : UnitType.Soldier, Officer = unit != null && unit.IsOfficer ? unit.Officer.Clone() : null });
             }
             return map;
         }

@@ -104,15 +104,15 @@ public sealed partial class ArchBattleGame
                 var y = Floor(point.y / ArenaHazardCell) * ArenaHazardCell - (vertical ? 0f : ArenaHazardCell);
                 // Clamp the three-cell area to the field.
                 arenaHazardArea = new Rect(Clamp(x, 0f, 900f - width), Clamp(y, 0f, 450f - height), width, height);
-                arenaHazardPhase = 1; arenaHazardRemaining = 2f;
+                arenaHazardPhase = 1; arenaHazardRemaining = ArenaHazardWarning;
             }
-            else if (arenaHazardPhase == 1) { arenaHazardPhase = 2; arenaHazardRemaining = 5f; arenaHazardImpactRemaining = ArenaHazardFlight; }
+            else if (arenaHazardPhase == 1) { arenaHazardPhase = 2; arenaHazardRemaining = ArenaHazardDuration; arenaHazardImpactRemaining = ArenaHazardFlight; }
             else { arenaHazardPhase = 0; arenaHazardRemaining = 3f; }
         }
         // After the first impact, which comes after one bomb flight time, impacts repeat every
         // 0.75s for the rest of the 5s phase.
         if (arenaHazardPhase == 2 && arenaHazardImpactRemaining <= 0f)
-        { arenaHazardImpactDue = true; arenaHazardImpactRemaining = 0.75f; }
+        { arenaHazardImpactDue = true; arenaHazardImpactRemaining = ArenaHazardInterval; }
     }
 
     /// <summary>
@@ -340,8 +340,8 @@ public sealed partial class ArchBattleGame
         arenaSupplyResult = mystery ? (roll == 0 ? 3 : roll == 1 ? 5 : 6) : 1 << roll;
         if ((arenaSupplyResult & 1) != 0) { if (attacker) attackerShots += 5; else defenderShots += 5; }
         // Healing is capped at the unit type's maximum HP.
-        if ((arenaSupplyResult & 2) != 0) { if (attacker) attackerHp = Min((float)UnitRules.For(arenaAttacker).Hp, attackerHp + 2f); else defenderHp = Min((float)UnitRules.For(arenaDefender).Hp, defenderHp + 2f); }
-        if ((arenaSupplyResult & 4) != 0) { if (attacker) attackerShieldRemaining = 4f; else defenderShieldRemaining = 4f; }
+        if ((arenaSupplyResult & 2) != 0) { if (attacker) attackerHp = Min(UnitRules.For(arenaAttacker).Hp, attackerHp + 2f); else defenderHp = Min(UnitRules.For(arenaDefender).Hp, defenderHp + 2f); }
+        if ((arenaSupplyResult & 4) != 0) { if (attacker) attackerShieldRemaining = ArenaShieldDuration; else defenderShieldRemaining = ArenaShieldDuration; }
         PlayUi();
     }
 
@@ -369,7 +369,7 @@ public sealed partial class ArchBattleGame
             var crate = fixedAt; var size = 70f;
             // Landing takes 2s, so progress runs from 0 to 1 as the arrival timer falls from 2 to
             // 0.
-            var progress = Clamp01(1f - arenaSupplyArrival / 2f);
+            var progress = Clamp01(1f - arenaSupplyArrival / SpecialSupplyArrivalDuration);
             // Ordinary drops descend on a parachute; mystery crates grow in place below a highlighted column.
             if (incoming && !mystery) { crate.y = Lerp(field.y + 70f, fixedAt.y, progress); crate.x += Sin(progress * PI * 4f) * 12f * (1f - progress); DrawArenaSupplyParachute(crate); }
             else if (incoming)
