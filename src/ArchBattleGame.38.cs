@@ -72,10 +72,10 @@ public sealed partial class ArchBattleGame : MonoBehaviour
         {
             // Mathf.Max keeps the divisor at least 1, so a unit with Attack 0 still gets a finite
             // factor of 2.
-            float attackerProjectileStats = Mathf.Max(1f, UnitRules.For(arenaAttacker).Attack);
+            float attackerAttack = Mathf.Max(1f, UnitRules.For(arenaAttacker).Attack);
             // Scales damage as if Attack were one point higher; for Attack 4 the factor is 5/4 =
             // 1.25. Attack is floored at 1 so a zero stat cannot divide by zero.
-            attackerConfig.Damage *= (attackerProjectileStats + 1f) / attackerProjectileStats;
+            attackerConfig.Damage *= (attackerAttack + 1f) / attackerAttack;
         }
         attackerHp = arenaAttacker.Hp; defenderHp = arenaDefender.Hp;
         // A Nyx-frozen unit enters with no shots at all, regardless of its config.
@@ -270,17 +270,17 @@ public sealed partial class ArchBattleGame : MonoBehaviour
         {
             // In a local versus-computer match, any unit not owned by P1 is AI-driven; in hot-seat
             // play both sides read the keyboard.
-            bool attackerNetworkIsRemote = versusComputer && arenaAttacker.Owner != Player.P1;
-            bool defenderNetworkIsRemote = versusComputer && arenaDefender.Owner != Player.P1;
-            bool quickMatchHumanIsAttacker = HumanControlsAttacker;
-            if (!model.IsNyxFrozen(arenaAttacker) && !attackerLyraGate.TeleportPending && !attackerNetworkIsRemote)
+            bool attackerIsAi = versusComputer && arenaAttacker.Owner != Player.P1;
+            bool defenderIsAi = versusComputer && arenaDefender.Owner != Player.P1;
+            bool humanIsAttacker = HumanControlsAttacker;
+            if (!model.IsNyxFrozen(arenaAttacker) && !attackerLyraGate.TeleportPending && !attackerIsAi)
             {
                 Keyboard k = Keyboard.current;
                 Vector2 m = KeyboardMovement(arenaAttacker.Owner, k);
-                if (Touchscreen.current != null && quickMatchHumanIsAttacker) m = Vector2.ClampMagnitude(m + arenaTouch.Movement, 1f);
-                if (KeyboardDash(arenaAttacker.Owner, k) || (quickMatchHumanIsAttacker && arenaTouch.DashPressed)) TryArenaDash(true, m);
+                if (Touchscreen.current != null && humanIsAttacker) m = Vector2.ClampMagnitude(m + arenaTouch.Movement, 1f);
+                if (KeyboardDash(arenaAttacker.Owner, k) || (humanIsAttacker && arenaTouch.DashPressed)) TryArenaDash(true, m);
                 attackerPosition = MoveArenaFighter(true, m, attackerConfig.Speed * 90f * speedScale * delta, delta * speedScale);
-                if (KeyboardFire(arenaAttacker.Owner, k) || (Touchscreen.current != null && quickMatchHumanIsAttacker && arenaTouch.FireHeld)) Shoot(true);
+                if (KeyboardFire(arenaAttacker.Owner, k) || (Touchscreen.current != null && humanIsAttacker && arenaTouch.FireHeld)) Shoot(true);
                 if (k?.rKey.wasPressedThisFrame == true)
                 {
                     // Retreat leaves the arena, so the rest of the frame is skipped to avoid
@@ -292,14 +292,14 @@ public sealed partial class ArchBattleGame : MonoBehaviour
             else if (!model.IsNyxFrozen(arenaAttacker) && !attackerLyraGate.TeleportPending)
                 UpdateArenaAi(true, delta, speedScale);
 
-            if (!model.IsNyxFrozen(arenaDefender) && !defenderLyraGate.TeleportPending && !defenderNetworkIsRemote)
+            if (!model.IsNyxFrozen(arenaDefender) && !defenderLyraGate.TeleportPending && !defenderIsAi)
             {
                 Keyboard k = Keyboard.current;
                 Vector2 m = KeyboardMovement(arenaDefender.Owner, k);
-                if (Touchscreen.current != null && !quickMatchHumanIsAttacker) m = Vector2.ClampMagnitude(m + arenaTouch.Movement, 1f);
-                if (KeyboardDash(arenaDefender.Owner, k) || (!quickMatchHumanIsAttacker && arenaTouch.DashPressed)) TryArenaDash(false, m);
+                if (Touchscreen.current != null && !humanIsAttacker) m = Vector2.ClampMagnitude(m + arenaTouch.Movement, 1f);
+                if (KeyboardDash(arenaDefender.Owner, k) || (!humanIsAttacker && arenaTouch.DashPressed)) TryArenaDash(false, m);
                 defenderPosition = MoveArenaFighter(false, m, defenderConfig.Speed * 90f * speedScale * delta, delta * speedScale);
-                if (KeyboardFire(arenaDefender.Owner, k) || (Touchscreen.current != null && !quickMatchHumanIsAttacker && arenaTouch.FireHeld)) Shoot(false);
+                if (KeyboardFire(arenaDefender.Owner, k) || (Touchscreen.current != null && !humanIsAttacker && arenaTouch.FireHeld)) Shoot(false);
             }
             else if (!model.IsNyxFrozen(arenaDefender) && !defenderLyraGate.TeleportPending)
                 UpdateArenaAi(false, delta, speedScale);

@@ -42,9 +42,9 @@ namespace ArchBattle
             float preferred = Mathf.Lerp(390f, 235f, skill);
             float movementSkill = Mathf.Lerp(0.5f, 1f, skill);
             float routeSkill = Mathf.Lerp(0.48f, 0.82f, skill);
-            float lane = Mathf.Lerp(0.76f, 1.08f, skill);
+            float moveSpeedFactor = Mathf.Lerp(0.76f, 1.08f, skill);
             float dodgeSkill = Mathf.Lerp(0.12f, 0.52f, skill);
-            float shot = Mathf.Lerp(2.7f, 5.8f, skill);
+            float fireRate = Mathf.Lerp(2.7f, 5.8f, skill);
             ai.DecisionTimer -= delta * speedScale;
             if (ai.DecisionTimer <= 0f)
             {
@@ -119,7 +119,7 @@ namespace ArchBattle
             Vector2 newPosition = MoveArenaFighter(
                 attacker,
                 movement,
-                config.Speed * 72f * lane * speedScale * delta,
+                config.Speed * 72f * moveSpeedFactor * speedScale * delta,
                 delta * speedScale);
             if (attacker)
             {
@@ -136,7 +136,7 @@ namespace ArchBattle
 
             if (ai.Phase != 2 && reserveShots > 0 && targetLane < 30f
                 && HasClearArenaShot(newPosition, target)
-                && UnityEngine.Random.value < delta * shot * aimWindow)
+                && UnityEngine.Random.value < delta * fireRate * aimWindow)
             {
                 Shoot(attacker);
             }
@@ -273,16 +273,16 @@ namespace ArchBattle
                 ? Mathf.Sign(defenderPosition.x - source.x)
                 : Mathf.Sign(attackerPosition.x - source.x);
             UnitState firingUnit = attacker ? arenaAttacker : arenaDefender;
-            bool wasVarek = IsVarek(firingUnit);
+            bool varekShot = IsVarek(firingUnit);
             // Two barrels are spread 5 above and below the centre row.
-            int barrels = wasVarek ? 2 : 1;
+            int barrels = varekShot ? 2 : 1;
             bool storyElaraSupport = IsElaraFireLineActive(attacker) && firingUnit.IsElaraTransport;
             ArenaLyraGateState lyraGate = attacker ? attackerLyraGate : defenderLyraGate;
-            bool seraphInkShot = IsLyra(firingUnit) && lyraGate.SurpriseShotReady;
+            bool lyraSurpriseShot = IsLyra(firingUnit) && lyraGate.SurpriseShotReady;
             bool cassianNetShot = IsCassian(firingUnit)
                 && Time.time >= (attacker ? attackerCassianLargeNetReadyAt : defenderCassianLargeNetReadyAt);
-            bool jarekScalpel = IsJarek(firingUnit);
-            bool jarekBreacherShot = jarekScalpel
+            bool jarekShot = IsJarek(firingUnit);
+            bool jarekBreacherShot = jarekShot
                 && Time.time >= (attacker ? attackerJarekBreacherReadyAt : defenderJarekBreacherReadyAt);
             bool marcusShot = IsMarcus(firingUnit);
             bool dariusShot = IsDarius(firingUnit);
@@ -297,11 +297,11 @@ namespace ArchBattle
             bool kaelShot = IsKael(firingUnit);
             bool kaelRamShot = kaelShot
                 && Time.time >= (attacker ? attackerKaelRamReadyAt : defenderKaelRamReadyAt);
-            bool darianUpperBarrel = attacker ? attackerDariusUpperBarrel : defenderDariusUpperBarrel;
+            bool dariusUpperBarrel = attacker ? attackerDariusUpperBarrel : defenderDariusUpperBarrel;
             // Normal Darius shots alternate between rows 6 above and 6 below centre. The toggle
             // further down flips only on non-interceptor shots.
             float barrelVerticalNudge = dariusShot && !dariusInterceptorShot
-                ? (darianUpperBarrel ? -6f : 6f)
+                ? (dariusUpperBarrel ? -6f : 6f)
                 : 0f;
             float elaraDamageScale = storyElaraSupport ? 0.6f : 1f;
             // The ternary order is the priority, so only one special multiplier ever applies.
@@ -369,9 +369,9 @@ namespace ArchBattle
                         Type = firingUnit.Type,
                         OfficerId = firingUnit.IsOfficer ? firingUnit.Officer.OfficerId : null,
                         Owner = firingUnit.Owner,
-                        LyraSurpriseShot = seraphInkShot,
+                        LyraSurpriseShot = lyraSurpriseShot,
                         CassianLargeArcNet = cassianNetShot,
-                        JarekShot = jarekScalpel,
+                        JarekShot = jarekShot,
                         JarekBreacherShot = jarekBreacherShot,
                         MarcusShot = marcusShot,
                         MarcusReserveShot = usingMarcusReserve,
@@ -388,7 +388,7 @@ namespace ArchBattle
             }
             // The surprise shot is spent on its first use. The gate grants it again after the next
             // teleport.
-            if (seraphInkShot)
+            if (lyraSurpriseShot)
             {
                 lyraGate.SurpriseShotReady = false;
             }
@@ -785,18 +785,18 @@ namespace ArchBattle
             // The upper drone is chased first. The (-9, -11) offset turns the drone's 30x26 box
             // into a 48x48 unit-style box with the same centre: 15 - 24 = -9 and 13 - 24 = -11.
             // This lets callers treat the result like a unit position.
-            bool player = !aiIsAttacker;
-            var drones = player ? attackerTaliaDrones : defenderTaliaDrones;
+            bool opponentIsAttacker = !aiIsAttacker;
+            var drones = opponentIsAttacker ? attackerTaliaDrones : defenderTaliaDrones;
             target = Vector2.zero;
             if (!drones.Deployed) return false;
             if (drones.UpperAlive)
             {
-                target = GetTaliaDronePosition(player, true)
+                target = GetTaliaDronePosition(opponentIsAttacker, true)
                     + new Vector2(-9f, -11f);
                 return true;
             }
             if (!drones.LowerAlive) return false;
-            target = GetTaliaDronePosition(player, false)
+            target = GetTaliaDronePosition(opponentIsAttacker, false)
                 + new Vector2(-9f, -11f);
             return true;
         }
@@ -804,13 +804,13 @@ namespace ArchBattle
         {
             // Only bullets from the opposite side can hit these drones. The owner check also
             // excludes same-owner bullets.
-            bool player = !bullet.FromAttacker;
-            var talia = player ? arenaAttacker : arenaDefender;
-            var drones = player ? attackerTaliaDrones : defenderTaliaDrones;
+            bool droneOwnerIsAttacker = !bullet.FromAttacker;
+            var talia = droneOwnerIsAttacker ? arenaAttacker : arenaDefender;
+            var drones = droneOwnerIsAttacker ? attackerTaliaDrones : defenderTaliaDrones;
             if (!IsTalia(talia) || !drones.Deployed || bullet.Owner == talia.Owner) return false;
             if (drones.UpperAlive)
             {
-                Vector2 position = GetTaliaDronePosition(player, true);
+                Vector2 position = GetTaliaDronePosition(droneOwnerIsAttacker, true);
                 // The point test uses the bullet's position against the drone's 30x26 box. At most
                 // one drone is destroyed per bullet.
                 if (new Rect(position, new Vector2(30f, 26f))
@@ -823,7 +823,7 @@ namespace ArchBattle
             }
             if (drones.LowerAlive)
             {
-                Vector2 position = GetTaliaDronePosition(player, false);
+                Vector2 position = GetTaliaDronePosition(droneOwnerIsAttacker, false);
                 if (new Rect(position, new Vector2(30f, 26f))
                     .Contains(bullet.Position))
                 {

@@ -147,31 +147,31 @@ namespace ArchBattle
         private static void DrawCassianArcNet(float x, float y, float direction, float size, float pulse, bool large)
         {
             float width = size * 5f, height = size * 4.4f;
-            Vector2 NetPoint(float id, float p) => new Vector2(
-                x + ((id + p - 1f) * width * 0.5f) + direction * size * 0.45f * pulse * Mathf.Sin(id * Mathf.PI) * Mathf.Sin(p * Mathf.PI),
-                y + (p - id) * height * 0.5f);
+            Vector2 NetPoint(float across, float along) => new Vector2(
+                x + ((across + along - 1f) * width * 0.5f) + direction * size * 0.45f * pulse * Mathf.Sin(across * Mathf.PI) * Mathf.Sin(along * Mathf.PI),
+                y + (along - across) * height * 0.5f);
             Color primary = new Color(1f, 0.25f, 0.035f, 0.96f);
             Color secondary = new Color(1f, 0.68f, 0.12f, 1f);
             int segments = large ? 6 : 4;
             for (int u = 0; u <= segments; u++)
             {
-                float id = u / (float)segments;
+                float fraction = u / (float)segments;
                 bool boundary = u == 0 || u == segments;
                 for (int p = 0; p < segments; p++)
                 {
                     float start = p / (float)segments, end = (p + 1f) / segments;
                     if (boundary)
                     {
-                        Color h = new Color(1f, 0.2f, 0.025f, 0.24f * pulse);
-                        DrawArenaVfxLine(NetPoint(id, start), NetPoint(id, end), 4f, h);
-                        DrawArenaVfxLine(NetPoint(start, id), NetPoint(end, id), 4f, h);
+                        Color glow = new Color(1f, 0.2f, 0.025f, 0.24f * pulse);
+                        DrawArenaVfxLine(NetPoint(fraction, start), NetPoint(fraction, end), 4f, glow);
+                        DrawArenaVfxLine(NetPoint(start, fraction), NetPoint(end, fraction), 4f, glow);
                     }
-                    DrawArenaVfxLine(NetPoint(id, start), NetPoint(id, end), boundary ? 1.7f : 1f, primary);
-                    DrawArenaVfxLine(NetPoint(start, id), NetPoint(end, id), boundary ? 1.7f : 1f, secondary);
+                    DrawArenaVfxLine(NetPoint(fraction, start), NetPoint(fraction, end), boundary ? 1.7f : 1f, primary);
+                    DrawArenaVfxLine(NetPoint(start, fraction), NetPoint(end, fraction), boundary ? 1.7f : 1f, secondary);
                 }
                 for (int p = 0; p <= segments; p++)
                 {
-                    Vector2 node = NetPoint(id, p / (float)segments);
+                    Vector2 node = NetPoint(fraction, p / (float)segments);
                     DrawEnergyRect(node.x, node.y, 1.8f, 1.8f, new Color(1f, 0.91f, 0.62f, 0.95f), 0.9f);
                 }
             }
@@ -241,14 +241,14 @@ namespace ArchBattle
                 DrawIonTrail(back - direction * size * 1.5f, y, direction, cyan, 4, 5f);
                 return;
             }
-            float width2 = size * 3.5f, height2 = size;
-            DrawEnergyRect(x, y, width2 + 13f, height2 + 10f, new Color(cyan.r, cyan.g, cyan.b, 0.2f * pulse), (height2 + 10f) * 0.5f);
-            DrawEnergyRect(x, y, width2, height2, hull, height2 * 0.5f);
-            DrawEnergyRect(x + direction * 2f, y, width2 * 0.74f, height2 * 0.42f, cyan, height2 * 0.21f);
-            DrawEnergyRect(x + direction * width2 * 0.38f, y, height2 * 0.58f, height2 * 0.58f, Color.white, height2 * 0.29f);
-            DrawEnergyRect(x - direction * width2 * 0.18f, y, 2.4f, height2 * 1.1f, orange, 1.2f);
-            DrawEnergyRect(x - direction * width2 * 0.36f, y, 2.4f, height2 * 0.92f, orange, 1.2f);
-            DrawIonTrail(x - direction * width2 * 0.62f, y, direction, cyan, 3, 6f);
+            float aegisWidth = size * 3.5f, aegisHeight = size;
+            DrawEnergyRect(x, y, aegisWidth + 13f, aegisHeight + 10f, new Color(cyan.r, cyan.g, cyan.b, 0.2f * pulse), (aegisHeight + 10f) * 0.5f);
+            DrawEnergyRect(x, y, aegisWidth, aegisHeight, hull, aegisHeight * 0.5f);
+            DrawEnergyRect(x + direction * 2f, y, aegisWidth * 0.74f, aegisHeight * 0.42f, cyan, aegisHeight * 0.21f);
+            DrawEnergyRect(x + direction * aegisWidth * 0.38f, y, aegisHeight * 0.58f, aegisHeight * 0.58f, Color.white, aegisHeight * 0.29f);
+            DrawEnergyRect(x - direction * aegisWidth * 0.18f, y, 2.4f, aegisHeight * 1.1f, orange, 1.2f);
+            DrawEnergyRect(x - direction * aegisWidth * 0.36f, y, 2.4f, aegisHeight * 0.92f, orange, 1.2f);
+            DrawIonTrail(x - direction * aegisWidth * 0.62f, y, direction, cyan, 3, 6f);
         }
 
         private static void DrawDariusFalconProjectile(float x, float y, float direction, float size, float pulse, bool interceptor)

@@ -53,7 +53,7 @@ namespace ArchBattle
             // Attack bonus of one point, written as a ratio of the unit's own attack. For example,
             // attack 4 gives (4 + 1) / 4 = 1.25. The divisor never drops below 1, so a zero-attack
             // unit gets 2.
-            float absentSeleneMultiplier = model.IsSeleneAttackBuffed(attackingUnit)
+            float seleneAttackMultiplier = model.IsSeleneAttackBuffed(attackingUnit)
                 ? (UnitRules.For(attackingUnit).Attack + 1f) / Mathf.Max(1f, UnitRules.For(attackingUnit).Attack)
                 : 1f;
             bool jarekActive = hitAttacker && attackerJarekBreachingOrderActive;
@@ -61,7 +61,7 @@ namespace ArchBattle
             UnitStats targetEffectiveStats = UnitRules.For(targetUnit);
             // Base defence against effective defence, floored at 0.35. For example, base 3 and
             // effective 5 give 4 / 6 ≈ 0.67.
-            float type = UnityEngine.Mathf.Max(0.35f, (targetStats.Defence + 1f) / (targetEffectiveStats.Defence + 1f));
+            float defenceBuffFactor = UnityEngine.Mathf.Max(0.35f, (targetStats.Defence + 1f) / (targetEffectiveStats.Defence + 1f));
             // The tactical attack modifier is scaled by the unit's attack and floored at 0.25. For
             // example, attack 4 with +1 gives 5 / 4 = 1.25.
             float attackAdvantage = UnityEngine.Mathf.Max(
@@ -70,22 +70,22 @@ namespace ArchBattle
                     / UnityEngine.Mathf.Max(1f, UnitRules.For(attackingUnit).Attack));
             // The tactical defence modifier lowers damage and is floored at 0.25. For example,
             // defence 3 with +1 gives 4 / 5 = 0.8.
-            float target = UnityEngine.Mathf.Max(
+            float tacticalDefenceFactor = UnityEngine.Mathf.Max(
                 0.25f,
                 (targetEffectiveStats.Defence + 1f)
                     / UnityEngine.Mathf.Max(1f, targetEffectiveStats.Defence + model.TacticalDefenceModifier(targetUnit) + 1f));
             // An active breaching order ignores both the defender's terrain defence and the cover
             // reduction. For example, shooting from Hill at a target in Forest gives 1.12 / 1.10 ≈
             // 1.02, and near cover that becomes ≈ 0.79.
-            float terrain = TerrainDamage(attackerTerrain) / (jarekActive ? 1f : TerrainDefence(defenderTerrain))
-                * attackMultiplier / defenceMultiplier * type * attackAdvantage * target
-                * absentSeleneMultiplier
+            float damageMultiplier = TerrainDamage(attackerTerrain) / (jarekActive ? 1f : TerrainDefence(defenderTerrain))
+                * attackMultiplier / defenceMultiplier * defenceBuffFactor * attackAdvantage * tacticalDefenceFactor
+                * seleneAttackMultiplier
                 * (targetNearDestructibleCover && !jarekActive ? 0.78f : 1f);
             // Every hit that lands deals at least 0.1. Repeated hits therefore always end a fight,
             // even at tiny multipliers.
             float damage = UnityEngine.Mathf.Max(
                 0.1f,
-                shooterConfig.Damage * terrain * shot.DamageScale);
+                shooterConfig.Damage * damageMultiplier * shot.DamageScale);
             if (hitAttacker)
             {
                 defenderHp -= damage;
@@ -225,14 +225,14 @@ namespace ArchBattle
                 // The winner moves into the contested cell and its origin cell is emptied.
                 model.Board[arenaTo.Row, arenaTo.Col] = arenaAttacker;
                 model.Board[arenaFrom.Row, arenaFrom.Col] = null;
-                GridPos landedBlock = arenaTo;
+                GridPos landedCell = arenaTo;
                 // A jump gate can move the winner again. The supply check then uses the final
                 // cell.
-                if (model.TryResolveJumpGate(landedBlock, out arenaJumpGateResolution))
+                if (model.TryResolveJumpGate(landedCell, out arenaJumpGateResolution))
                 {
-                    landedBlock = arenaJumpGateResolution;
+                    landedCell = arenaJumpGateResolution;
                 }
-                model.TryResolveSupplyReinforcement(landedBlock);
+                model.TryResolveSupplyReinforcement(landedCell);
             }
             else
             {
@@ -654,35 +654,35 @@ namespace ArchBattle
             Rect rect = new Rect(field.x + position.x, field.y + position.y, 48f, 48f);
             // Units face each other. Equal x counts as facing right.
             bool facesRight = (attacker ? defenderPosition.x : attackerPosition.x) >= position.x;
-            bool traditionalWinterSoldierRender = prototypeWinterArenaActive
+            bool prototypeWinterSoldier = prototypeWinterArenaActive
                 && unit.Type == UnitType.Soldier
                 && !unit.IsOfficer;
-            bool traditionalWinterMechRender = prototypeWinterArenaActive
+            bool prototypeWinterMech = prototypeWinterArenaActive
                 && unit.Type == UnitType.Tank
                 && !unit.IsOfficer;
-            Texture2D mechAtlas = traditionalWinterMechRender
+            Texture2D mechAtlas = prototypeWinterMech
                 ? PrototypeArenaMechAtlas(unit.Owner, facesRight)
                 : null;
-            bool addressableMechAtlas = mechAtlas != null;
-            Texture2D traditionalWinterTexture = traditionalWinterMechRender
+            bool hasMechAtlas = mechAtlas != null;
+            Texture2D prototypeWinterTexture = prototypeWinterMech
                 ? (mechAtlas ?? PrototypeArenaMechTexture(unit.Owner, facesRight))
-                : (traditionalWinterSoldierRender
+                : (prototypeWinterSoldier
                     ? PrototypeArenaSoldierTexture(unit.Owner, facesRight)
                     : null);
-            Texture2D texture = traditionalWinterTexture != null
-                ? traditionalWinterTexture
+            Texture2D texture = prototypeWinterTexture != null
+                ? prototypeWinterTexture
                 : TextureFor(unit);
             ArenaUnitVisualState visual = attacker ? attackerUnitVisual : defenderUnitVisual;
             // Walk distance is sampled once per rendered frame. Jumps of 50 units or more
             // are not counted as walking. The mech atlas counts almost any movement, while
             // soldiers ignore movement under 0.5.
-            if ((traditionalWinterSoldierRender || addressableMechAtlas) && traditionalWinterTexture != null)
+            if ((prototypeWinterSoldier || hasMechAtlas) && prototypeWinterTexture != null)
             {
                 int frameCount = Time.frameCount;
                 if (visual.WalkSampleFrame != frameCount)
                 {
                     float distance = Vector2.Distance(position, visual.LastWalkPosition);
-                    if (distance > (addressableMechAtlas ? 0.001f : 0.5f) && distance < 50f)
+                    if (distance > (hasMechAtlas ? 0.001f : 0.5f) && distance < 50f)
                     {
                         visual.WalkDistance += distance;
                         visual.WalkLastMovedAt = Time.time;
@@ -690,7 +690,7 @@ namespace ArchBattle
                     visual.LastWalkPosition = position;
                     visual.WalkSampleFrame = frameCount;
                 }
-                if (traditionalWinterSoldierRender
+                if (prototypeWinterSoldier
                     && Time.time - visual.WalkLastMovedAt < 0.12f)
                 {
                     // Every 12 units walked advances one of 8 frames. For example, 100 units
@@ -699,7 +699,7 @@ namespace ArchBattle
                     Texture2D walk = PrototypeArenaSoldierWalkTexture(unit.Owner, facesRight, frame);
                     if (walk != null) texture = walk;
                 }
-                if (addressableMechAtlas && !arenaPaused)
+                if (hasMechAtlas && !arenaPaused)
                 {
                     visual.MechFrameUv = PrototypeArenaMechAnimationUv(visual, Time.time);
                 }
@@ -726,21 +726,21 @@ namespace ArchBattle
                 animation.HitShake * 50f,
                 animation.HitFrequency);
             // Atlas mechs are drawn with no idle, recoil or shake offset, and no rotation.
-            if (addressableMechAtlas) drawOffset = Vector2.zero;
+            if (hasMechAtlas) drawOffset = Vector2.zero;
             // Large sprites are shifted up and left so their feet stay on the 48-unit unit cell.
-            Rect animatedRect = addressableMechAtlas
+            Rect animatedRect = hasMechAtlas
                 ? new Rect(
                     rect.center.x - 46.327312f,
                     rect.yMax - 91.79616f,
                     112f,
                     112f)
-                : traditionalWinterMechRender && traditionalWinterTexture != null
+                : prototypeWinterMech && prototypeWinterTexture != null
                     ? new Rect(
                         rect.x + drawOffset.x - 32f,
                         rect.y + drawOffset.y - 52f,
                         112f,
                         112f)
-                    : traditionalWinterSoldierRender && traditionalWinterTexture != null
+                    : prototypeWinterSoldier && prototypeWinterTexture != null
                         ? new Rect(
                             rect.x + drawOffset.x - 12f,
                             rect.y + drawOffset.y - 21f,
@@ -751,14 +751,14 @@ namespace ArchBattle
             // not leak into later draws.
             Matrix4x4 previousMatrix = GUI.matrix;
             Color previous = GUI.color;
-            if (!addressableMechAtlas)
+            if (!hasMechAtlas)
             {
                 RotateGuiAroundDesignPivot(idleWave * animation.IdleAmount
                     * visual.Variation.IdleRotationMultiplier, animatedRect.center);
             }
             if (now - visual.HitStartedAt < animation.HitFlashDuration)
                 GUI.color = animation.HitFlashColor;
-            if (addressableMechAtlas)
+            if (hasMechAtlas)
             {
                 GUI.DrawTextureWithTexCoords(
                     animatedRect,
