@@ -37,16 +37,16 @@ namespace ArchBattle
             if (mouse != null)
             {
                 Vector2 pointer = ScreenToDesign(mouse.position.ReadValue());
-                bool insidelist = listRect.Contains(pointer);
+                bool insideList = listRect.Contains(pointer);
                 float wheel = mouse.scroll.ReadValue().y;
-                if (insidelist && Mathf.Abs(wheel) > 0.01f)
+                if (insideList && Mathf.Abs(wheel) > 0.01f)
                 {
                     // Each wheel notch moves a fixed 62 units, whatever its magnitude. Scrolling
                     // up (positive y) lowers the offset.
                     allianceScroll.y -= Mathf.Sign(wheel) * 62f;
                 }
 
-                if (mouse.leftButton.wasPressedThisFrame && insidelist)
+                if (mouse.leftButton.wasPressedThisFrame && insideList)
                 {
                     // The drag owner is 1 for the mouse and 2 for touch, with 0 for none. Each
                     // device only moves the list while it owns the drag, so a mouse and a touch

@@ -584,7 +584,7 @@ namespace ArchBattle
         {
             var setup = onlineManager.MatchSetup;
             var isHost = onlineManager.IsHost;
-            var localIsAttacker = onlineManager.IsQuickMatchSetup;
+            var quickMatchSetup = onlineManager.IsQuickMatchSetup;
             var canEditHost = onlineManager.CanEditHostSetup;
             var guestSetupAvailable = onlineManager.SetupReceived;
             // Arena combat can be switched on only when both sides allow it; switching it off is
@@ -783,15 +783,15 @@ namespace ArchBattle
             // officers; starting the match is possible only once the guest has checked in. A
             // quick-match guest likewise needs exactly 2 officers.
             var canStart = isHost
-                ? localIsAttacker
+                ? quickMatchSetup
                     ? setup.GuestCheckedIn
                         ? onlineManager.CanStartMatch
                         : !setup.HostCheckedIn && hostLimit == 2
                     : onlineManager.CanStartMatch
                 : guestSetupAvailable && !setup.GuestCheckedIn &&
-                  (!localIsAttacker || guestLimit == 2);
+                  (!quickMatchSetup || guestLimit == 2);
             var primaryAction = isHost
-                ? localIsAttacker && !setup.GuestCheckedIn
+                ? quickMatchSetup && !setup.GuestCheckedIn
                     ? setup.HostCheckedIn
                         ? Localization.T("BEREIT", "READY")
                         : "CHECK-IN"
@@ -854,10 +854,10 @@ namespace ArchBattle
                 rect.height < 48f ? 15 : 18;
             // Saves GUI.enabled and restores it after the button, so disabling this button does
             // not grey out the controls drawn after it.
-            var created = UnityEngine.GUI.enabled;
+            var previousEnabled = UnityEngine.GUI.enabled;
             UnityEngine.GUI.enabled = enabled;
             UnityEngine.GUI.Button(rect, label, style);
-            GUI.enabled = created;
+            GUI.enabled = previousEnabled;
             style.fontSize = originalFontSize;
             if (selected)
             {

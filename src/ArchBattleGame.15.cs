@@ -375,8 +375,7 @@ namespace ArchBattle
                     PanStoryMap(1, 0);
                 }
 
-                Mouse mouse = Mouse.current;
-                float scrollValue = mouse?.scroll.ReadValue().y ?? 0f;
+                float scrollValue = Mouse.current?.scroll.ReadValue().y ?? 0f;
 
                 if (scrollValue > 0.1f)
                 {

@@ -300,8 +300,7 @@ namespace ArchBattle
             }
 
             // Portrait menu width in design units; the menu fills the full design height.
-            const float aspect = 470.715666f;
-            float width = aspect;
+            const float width = 470.715666f;
             return new Rect((DesignWidth - width) * 0.5f, 0f, width, DesignHeight);
         }
 

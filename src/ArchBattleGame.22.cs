@@ -581,7 +581,7 @@ namespace ArchBattle
                 return string.Empty;
             }
             bool german = language == GameLanguage.German;
-            string[] ally = enemy
+            string[] germanBonus = enemy
                 ? new[]
                 {
                     "Übernimmt oder zerstört komplette Gate-Verbindungen im Radius 5. Konvertiert gewöhnliche Allianz-Einheiten: 50 % bis 3 Felder, 25 % bis 5, 10 % bis 9; 3 Runden Abklingzeit. Offiziere und HQ sind immun.",
@@ -600,7 +600,7 @@ namespace ArchBattle
                     "Platziert ein Allianz-Gate-Paar mit frei wählbarem Ziel; ein bestehendes Paar kann wieder abgebaut werden.",
                     "Tarnt sich bis zu 5 Runden; ein Angriff aus Tarnung erlaubt Rückzug bis 3 Felder. Drohnenangriff im Radius 5: −1 DEF für 3 Runden, 5 Runden Abklingzeit."
                 };
-            string[] combat = enemy
+            string[] germanArena = enemy
                 ? new[]
                 {
                     "Alle 6 Sekunden wird der nächste abgegebene Schuss zu einem großen Arc-Netz-Projektil (1,65× Darstellung); die aktuelle Logik verändert dabei weder Schaden noch Trefferprüfung.",
@@ -657,11 +657,9 @@ namespace ArchBattle
                     "From second 6, a gate appears every 10 seconds for 3 seconds. Passing through teleports her behind the opponent; she is invulnerable during it and then gains a surprise shot.",
                     "After 6 seconds, deploys two destructible drones. They fire alternately every 0.7 seconds at 20% damage."
                 };
-            // The array "ally" holds the German bonus texts and "combat" the German arena texts,
-            // for whichever side was selected; the German and English arrays must stay in the same
-            // slot order.
-            string gameplay = german ? ally[index] : englishBonus[index];
-            string arena = german ? combat[index] : englishArena[index];
+            // The German and English arrays must stay in the same slot order.
+            string gameplay = german ? germanBonus[index] : englishBonus[index];
+            string arena = german ? germanArena[index] : englishArena[index];
             return german
                 ? "\n\n<b>BONUS:</b> " + gameplay + "\n\n<b>ARENAKAMPF:</b> " + arena
                 : "\n\n<b>BONUS:</b> " + gameplay + "\n\n<b>ARENA COMBAT:</b> " + arena;
@@ -745,12 +743,12 @@ namespace ArchBattle
                 && !mapCreatorRightEraseLatch)
             {
                 mapCreatorRightEraseLatch = true;
-                Vector2 eraseEditorPoint = ScreenToDesign(mouse.position.ReadValue());
+                Vector2 erasePoint = ScreenToDesign(mouse.position.ReadValue());
                 // A right click on a cell erases it and ends input for this frame; outside the
                 // grid, input carries on.
-                if (TryGetMapCreatorCell(eraseEditorPoint, out int eraseX, out int eraseZ))
+                if (TryGetMapCreatorCell(erasePoint, out int eraseRow, out int eraseColumn))
                 {
-                    EraseMapCreatorCell(eraseX, eraseZ);
+                    EraseMapCreatorCell(eraseRow, eraseColumn);
                     return;
                 }
             }

@@ -187,7 +187,7 @@ namespace ArchBattle
             bool marcus = settings.OfficerId == "marcus-rhen";
             bool elara = settings.OfficerId == "elara-voss";
             bool talia = settings.OfficerId == "talia-rourke";
-            bool enSpecialOfficer = marcus || elara || talia;
+            bool hasSpecialOfficerRow = marcus || elara || talia;
             // The entry round is shown as at least 1, so a stored 0 or negative value reads as
             // round 1.
             DrawCreatorOfficerRoundStepper(405f, 285f,
@@ -201,10 +201,10 @@ namespace ArchBattle
             // When the extra ability row at y=444 is present, the defeat row moves down to 486.
             // The retreat boxes shrink from 82 to 54 in height so everything still fits inside the
             // frame.
-            float defeatY = enSpecialOfficer ? 486f : 444f;
-            float retreatLabelY = enSpecialOfficer ? 524f : 486f;
-            float retreatBoxY = enSpecialOfficer ? 548f : 512f;
-            float retreatHeight = enSpecialOfficer ? 54f : 82f;
+            float defeatY = hasSpecialOfficerRow ? 486f : 444f;
+            float retreatLabelY = hasSpecialOfficerRow ? 524f : 486f;
+            float retreatBoxY = hasSpecialOfficerRow ? 548f : 512f;
+            float retreatHeight = hasSpecialOfficerRow ? 54f : 82f;
             if (marcus)
             {
                 DrawCreatorOfficerRoundStepper(444f, 285f,
@@ -321,8 +321,8 @@ namespace ArchBattle
                     Rect source = new Rect(localIndex / 3f, 0f, 1f / 3f, 1f);
                     // The aspect ratio of one column keeps the portrait from being stretched. A
                     // 1536x1024 sheet gives 512/1024 = 0.5.
-                    float texturePortrait = sheet.width / 3f / sheet.height;
-                    GUI.DrawTextureWithTexCoords(AspectFitRect(new Rect(portrait.x + 2f, portrait.y + 2f, portrait.width - 4f, portrait.height - 4f), texturePortrait), sheet, source, true);
+                    float portraitAspect = sheet.width / 3f / sheet.height;
+                    GUI.DrawTextureWithTexCoords(AspectFitRect(new Rect(portrait.x + 2f, portrait.y + 2f, portrait.width - 4f, portrait.height - 4f), portraitAspect), sheet, source, true);
                 }
             }
             else

@@ -281,9 +281,9 @@ namespace ArchBattle
             if (horizontals + verticals != 2 || horizontals == 0 || verticals == 0) return false;
             var cx = left ? roadMin : roadMax;
             var cy = up ? roadMax : roadMin;
-            var horizontalDirection = left ? x >= cx : x <= cx;
-            var verticalDirection = up ? y <= cy : y >= cy;
-            if (!horizontalDirection || !verticalDirection) return false;
+            var insideHorizontally = left ? x >= cx : x <= cx;
+            var insideVertically = up ? y <= cy : y >= cy;
+            if (!insideHorizontally || !insideVertically) return false;
             // Radius is half the road width: (46 - 17) * 0.5 = 14.5. Pixels within 1.15 of that
             // distance form an arc about two pixels wide.
             var radius = (roadMax - roadMin) * 0.5f;

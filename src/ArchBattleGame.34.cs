@@ -477,9 +477,9 @@ namespace ArchBattle
             Player timedOutPlayer=model.Turn;
             // A player who still holds mission objectives does not have victory checked on the
             // timeout EndTurn, so running out of time alone does not decide the match for them.
-            bool hostHasObjective=model.MissionObjectiveCount(timedOutPlayer)>0;
+            bool timedOutPlayerHasObjective=model.MissionObjectiveCount(timedOutPlayer)>0;
             MatchAction timeoutAction=MatchAction.Create(model,MatchActionType.EndTurn,timedOutPlayer);
-            timeoutAction.CheckVictory=!hostHasObjective;
+            timeoutAction.CheckVictory=!timedOutPlayerHasObjective;
             timeoutAction.ResolveRoundSpecials=true;
             MatchActionResult result=matchActionExecutor.Execute(timeoutAction);
             // On a failed EndTurn nothing changes locally and nothing is published.

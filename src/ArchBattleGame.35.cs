@@ -52,7 +52,7 @@ namespace ArchBattle
             Color yellow = new Color32(255, 211, 82, 255);
             // The detail box only grows by 71 when no chapter-one or story mission is active. In
             // that case the extra height is free for the longer terrain text.
-            float into = chapterOneMission.Active || activeStoryMission != null ? 0f : 71f;
+            float extraDetailHeight = chapterOneMission.Active || activeStoryMission != null ? 0f : 71f;
             DrawChamferedFrame(new Rect(636f, top + 13f, 124f, 132f), new Color32(4, 24, 38, 255), yellow, 2f, 9f);
             Rect icon = new Rect(645f, top + 21f, 106f, 116f);
             // The background follows a fixed order: special tile first, then connected road, then
@@ -94,7 +94,7 @@ namespace ArchBattle
             int progress = missionGoal ? (model.ObjectiveCompletedP1[position.Row, position.Col] ? target : Mathf.Min(model.ObjectiveProgressP1[position.Row, position.Col], target)) : 0;
             string line = missionGoal ? Localization.T($"MISSIONSZIEL {goalId} · FORTSCHRITT {progress}/{target}", $"MISSION GOAL {goalId} · PROGRESS {progress}/{target}") : special != SpecialTileType.None ? Localization.T("MISSIONSFELD · IM EDITOR KONFIGURIERBAR", "MISSION TILE · CONFIGURABLE IN THE EDITOR") : boost == BoostType.None ? Localization.T("LEERES FELD · KEIN TEAM-BONUS", "EMPTY TILE · NO TEAM BONUS") : BoostInformation(boost);
             GUI.Label(new Rect(778f, top + 111f, 454f, 26f), line, controlHintStyle);
-            Rect detail = new Rect(636f, top + 162f, 610f, 62f + into);
+            Rect detail = new Rect(636f, top + 162f, 610f, 62f + extraDetailHeight);
             DrawChamferedFrame(detail, new Color32(4, 24, 37, 255), new Color32(18, 53, 72, 255), 2f, 6f);
             string text = missionGoal ? Localization.T(goalLabel.ToUpperInvariant() + ": Dieses Feld gehört zu den Pflichtzielen der Mission.", goalLabel.ToUpperInvariant() + ": This tile is one of the mission's mandatory objectives.") : special == SpecialTileType.None ? TerrainDescription(terrain) : SpecialTileDescription(special);
             GUI.Label(new Rect(detail.x + 12f, detail.y + 7f, detail.width - 24f, detail.height - 12f), text, boardDescriptionStyle);
@@ -131,11 +131,11 @@ namespace ArchBattle
 
             // The faction whose turn it is gets the bright accent colour, and the other faction is
             // shown in a dimmed shade.
-            Color activeColor = model.Turn == Player.P1 ? Cyan : new Color32(32, 142, 182, 255);
-            Color enemyColor = model.Turn == Player.P2 ? Orange : new Color32(181, 93, 25, 255);
-            boardHeaderStyle.normal.textColor = activeColor;
+            Color playerOneColor = model.Turn == Player.P1 ? Cyan : new Color32(32, 142, 182, 255);
+            Color playerTwoColor = model.Turn == Player.P2 ? Orange : new Color32(181, 93, 25, 255);
+            boardHeaderStyle.normal.textColor = playerOneColor;
             GUI.Label(player, MatchParticipantName(Player.P1), boardHeaderStyle);
-            boardHeaderStyle.normal.textColor = enemyColor;
+            boardHeaderStyle.normal.textColor = playerTwoColor;
             GUI.Label(enemy, MatchParticipantName(Player.P2), boardHeaderStyle);
 
             Rect badge = new Rect(rect.center.x - 35f, rect.y + 7f, 70f, 36f);

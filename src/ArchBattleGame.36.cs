@@ -391,8 +391,7 @@ namespace ArchBattle
                 }
                 else
                 {
-                    var attackerType = model.Board[selected.Row, selected.Col].Type;
-                    PlayShot(attackerType);
+                    PlayShot(model.Board[selected.Row, selected.Col].Type);
                     // The turn ends here only when ResolveDirectCombatWithStatistics returns
                     // false.
                     if (!ResolveDirectCombatWithStatistics(selected, pos))

@@ -15,12 +15,12 @@ namespace ArchBattle
                 return;
             }
             Rect firstButton = LandscapeMiddleButtonRect(menuRect, 0);
-            Rect videoRow = ChatSoundRow(menuRect);
+            Rect soundRow = ChatSoundRow(menuRect);
             Rect supportButton = LandscapeRightButtonRect(menuRect, 5);
             float gap = LandscapeMiddleButtonRect(menuRect, 1).y - firstButton.yMax;
-            float top = videoRow.yMax + gap;
+            float top = soundRow.yMax + gap;
             float bottom = Mathf.Min(menuRect.yMax - 20f, supportButton.yMax + 36f);
-            Rect box = new Rect(videoRow.x + 12f, top, videoRow.width - 24f, bottom - top);
+            Rect box = new Rect(soundRow.x + 12f, top, soundRow.width - 24f, bottom - top);
             DrawSignalWindowFrame(box, new Color32(0x02, 0x0c, 0x17, 225));
             var title = new GUIStyle(rankingHeaderStyle) { alignment = TextAnchor.MiddleCenter, fontSize = 12 };
             title.normal.textColor = arenaOn ? MenuYellow : MenuRed;

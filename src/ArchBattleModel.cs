@@ -1900,16 +1900,16 @@ namespace ArchBattle
         }
         private void ResolveSeleneAttackAura()
         {
-            List<GridPos> selenes = new List<GridPos>();
+            List<GridPos> seleneFighters = new List<GridPos>();
             for (int r = 0; r < Rows; r++)
             for (int c = 0; c < Columns; c++)
             {
                 if (Board[r, c]?.IsSeleneFighter == true && Board[r, c].Owner == Player.P2)
-                    selenes.Add(new GridPos(r, c));
+                    seleneFighters.Add(new GridPos(r, c));
             }
             // The aura is refreshed each time player 2's turn starts and lasts until the next
             // round begins.
-            if (selenes.Count == 0) return;
+            if (seleneFighters.Count == 0) return;
 
             for (int tr = 0; tr < Rows; tr++)
             for (int tc = 0; tc < Columns; tc++)
@@ -1917,9 +1917,9 @@ namespace ArchBattle
                 UnitState ally = Board[tr, tc];
                 if (ally == null || ally.Owner != Player.P2 || ally.IsNyxGhost || ally.IsSeleneFighter) continue;
                 GridPos allyPos = new GridPos(tr, tc);
-                for (int i = 0; i < selenes.Count; i++)
+                for (int i = 0; i < seleneFighters.Count; i++)
                 {
-                    if (Manhattan(allyPos, selenes[i]) <= 5)
+                    if (Manhattan(allyPos, seleneFighters[i]) <= 5)
                     {
                         // One nearby Selene is enough; several do not stack.
                         ally.SeleneAttackBuffUntilRound = Mathf.Max(ally.SeleneAttackBuffUntilRound, Round + 1);
@@ -3094,11 +3094,11 @@ namespace ArchBattle
             // and flattens the bias toward the top of the list.
             int allowedChoices = Mathf.Min(candidates.Count,
                 Mathf.RoundToInt(Mathf.Lerp(7f, 1f, skill)));
-            float answerCurve = Mathf.Lerp(0.7f, 2.4f, skill);
+            float topRankBias = Mathf.Lerp(0.7f, 2.4f, skill);
             // Raising a random value to a power above 1 pushes picks toward rank 0; for example
             // 0.5 with power 2.4 and 4 choices gives rank 0.
             int selected = Mathf.Min(allowedChoices - 1,
-                Mathf.FloorToInt(Mathf.Pow(UnityEngine.Random.value, answerCurve) * allowedChoices));
+                Mathf.FloorToInt(Mathf.Pow(UnityEngine.Random.value, topRankBias) * allowedChoices));
             choice = candidates[selected];
             return true;
         }
@@ -3157,9 +3157,9 @@ namespace ArchBattle
 
             if (target != null)
             {
-                UnitStats attacker = UnitRules.For(mover), guarded = UnitRules.For(target);
-                int attackRoll = Mathf.Max(1, attacker.Attack + AttackBonus(from) - guarded.Defence - DefenceBonus(to));
-                int counterRoll = Mathf.Max(1, guarded.Attack + AttackBonus(to) - attacker.Defence - DefenceBonus(from));
+                UnitStats attacker = UnitRules.For(mover), defender = UnitRules.For(target);
+                int attackRoll = Mathf.Max(1, attacker.Attack + AttackBonus(from) - defender.Defence - DefenceBonus(to));
+                int counterRoll = Mathf.Max(1, defender.Attack + AttackBonus(to) - attacker.Defence - DefenceBonus(from));
                 bool finishes = attackRoll >= target.Hp;
                 bool riskyTrade = counterRoll >= mover.Hp && !finishes;
 
@@ -3185,7 +3185,7 @@ namespace ArchBattle
                 {
                     score += TacticalDropValue(TacticalDrops[to.Row, to.Col], mover) * 0.85f;
                 }
-                if (target.Hp < guarded.Hp) score += (guarded.Hp - target.Hp) * 8f;
+                if (target.Hp < defender.Hp) score += (defender.Hp - target.Hp) * 8f;
                 score += destinationBonus * 0.55f - sourceBonus * 0.45f;
                 return score;
             }

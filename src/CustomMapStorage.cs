@@ -228,7 +228,7 @@ namespace ArchBattle
         static void NormalizeMissionObjectives(CustomMapDefinition map)
         {
             if (map == null || map.Cells == null) return;
-            int domain = 0, hold = 0;
+            int goal = 0, hold = 0;
             foreach (CustomMapCell cell in map.Cells)
             {
                 if (cell == null || cell.Special != SpecialTileType.VictoryGoal) continue;
@@ -238,9 +238,9 @@ namespace ArchBattle
                 if (cell.SpecialSettings.IsMissionObjective) continue;
                 cell.SpecialSettings.IsMissionObjective = true;
                 cell.SpecialSettings.ObjectiveType = cell.SpecialSettings.ObjectiveLogic == MissionObjectiveLogic.Hold || cell.SpecialSettings.ObjectiveLogic == MissionObjectiveLogic.Defend ? MissionObjectiveType.Hold : MissionObjectiveType.Goal;
-                // Hold and domain objectives are numbered separately, e.g. two domain goals and
-                // one hold goal get domain 1, 2 and hold 1.
-                cell.SpecialSettings.ObjectiveIndex = cell.SpecialSettings.ObjectiveType != MissionObjectiveType.Hold ? ++domain : ++hold;
+                // Goal and hold objectives are numbered separately, e.g. two goals and one hold
+                // goal get goal 1, 2 and hold 1.
+                cell.SpecialSettings.ObjectiveIndex = cell.SpecialSettings.ObjectiveType != MissionObjectiveType.Hold ? ++goal : ++hold;
                 cell.SpecialSettings.ObjectiveRequired = true;
             }
         }
