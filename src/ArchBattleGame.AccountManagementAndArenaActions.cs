@@ -177,7 +177,7 @@ namespace ArchBattle
                 AdminPlayerAccountPageData page = await playerProfileService.GetAdminPlayerAccountsAsync(
                     (accountManagementSearch ?? string.Empty).Trim(),
                     pageIndex,
-                    6);
+                    AccountManagementPageSize);
                 // The player may have left the screen while the request was in flight. A late
                 // result is discarded so it does not overwrite state belonging to another screen.
                 if (screen != ScreenMode.AccountManagement)

@@ -205,7 +205,7 @@ namespace ArchBattle
                     // A "Pending" status is polled up to 6 extra times; after that it is treated
                     // as final.
                     if (string.Equals(response?.Status, "Pending", StringComparison.OrdinalIgnoreCase) &&
-                        pendingRetries < 6)
+                        pendingRetries < MatchResultPendingRetryCount)
                     {
                         pendingRetries++;
                         await Task.Delay(MatchResultPendingRetryDelayMilliseconds);

@@ -1023,7 +1023,7 @@ namespace ArchBattle
             // bots at #35 to #45 qualify, except #40 itself.
             int distance = Math.Abs(entry.GlobalRank - currentPlayerRanking.GlobalRank);
             // In C# && binds tighter than ||, so this reads as !IsBot || (distance within 1..5).
-            return !entry.IsBot || distance >= 1 && distance <= 5;
+            return !entry.IsBot || distance >= 1 && distance <= DirectChallengeRankRange;
         }
 
         private bool IsAllianceInviteCandidate(PlayerRankingEntry entry)
