@@ -268,9 +268,10 @@ namespace ArchBattle
             }
             finally
             {
-                // Only the newest request clears the loading flag. A stale request that finishes
-                // late leaves it set for the request still running.
-                if (generation == rankingRequestGeneration) rankingLoading = false;
+                // Only the newest request, or any request once the popup is closed, clears the
+                // loading flag. A stale request that finishes late leaves it set for the request
+                // still running.
+                if (generation == rankingRequestGeneration || !rankingsPopupOpen) rankingLoading = false;
             }
             // The view refreshes outside the try block, after loading is cleared, so the refresh
             // is not blocked by the rankingLoading guard and its failures are not reported as a
