@@ -57,6 +57,7 @@ namespace ArchBattle.Tests
                     case "GetMonthlyRankingHistory": return (200, $"{{\"Participants\":[{{\"PlayerId\":\"p7\",\"DisplayName\":\"Month{body["month"]}Ace\",\"Rating\":2500}}]}}");
                     case "GetYearlyRanking": return (400, "{\"message\":\"Ranking not finalized\"}");
                     case "ReportPlayerOnline": return (200, "{\"Published\":true}");
+                    case "DeleteOwnPlayerAccount": Thread.Sleep(500); return (200, "{\"SharedDataVerifiedDeleted\":true,\"AuthenticationDeleted\":true}");
                     case "GetAllianceDetails": return (200, "{\"Alliance\":" + JArray.Parse(alliances).First(a => (string)a["AllianceId"] == (string)body["allianceId"]) + ",\"Members\":[{\"PlayerId\":\"p5\",\"PlayerName\":\"Pilot5\",\"Role\":0}]}");
                     case "GetAlliances": case "JoinAlliance": case "SubmitAllianceApplication": case "RejectAllianceInvitation": case "AcceptAllianceApplication":
                     case "SetAllianceMemberRole": case "KickAllianceMember": case "TransferAllianceLeadership": case "UpdateAlliance":
@@ -225,6 +226,12 @@ namespace ArchBattle.Tests
             Assert.True(game.Shows("PvP · Arena Fight"));
             // The saved copy carries no name, so the name known from the sign-in stays.
             Assert.Contains(Engine.Texts, text => text.Text == "Vega" && text.Rect.x == 500f && text.Rect.y == 140f);
+
+            // The own account is deleted; the profile closed meanwhile, the game still quits.
+            game.Click(969f, 103f);
+            Click(game, "DELETE ACCOUNT");
+            game.Key("escape");
+            WaitFor(game, () => Engine.QuitRequested);
         }
 
         [Fact]
