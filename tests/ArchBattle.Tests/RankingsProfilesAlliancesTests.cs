@@ -138,9 +138,10 @@ namespace ArchBattle.Tests
             Thread.Sleep(1500);
             world.ScoresDelay = 0;
             game.Seconds(1f);
-            int loads = world.Server.Requests.Count(request => request.Path.EndsWith("/GetScores"));
+            int Loads() => world.Server.Requests.Count(request => request.Path.EndsWith("/GetScores"));
+            int loads = Loads();
             Click(game, "RANKINGS");
-            WaitFor(game, () => world.Server.Requests.Count(request => request.Path.EndsWith("/GetScores")) > loads);
+            WaitFor(game, () => Loads() > loads);
         }
 
         [Fact]
